@@ -1,0 +1,16 @@
+using System.Windows;
+using System.Windows.Controls;
+using static System.Net.Mime.MediaTypeNames;
+
+namespace MELVILIX.UIComponent.Controls
+{
+    /// <summary>
+    /// Named Slider subclass with no added behaviour, so styles can target it.
+    /// </summary>
+    public class RegHorSlider : Slider
+    {
+        public RegHorSlider()
+        {
+        }
+    }
+}

@@ -1,0 +1,16 @@
+using System.Windows;
+using System.Windows.Controls;
+using static System.Net.Mime.MediaTypeNames;
+
+namespace MELVILIX.UIComponent.Controls
+{
+    /// <summary>
+    /// Named TextBlock subclass with no added behaviour, so styles can target it.
+    /// </summary>
+    public class RegTextBlock : TextBlock
+    {
+        public RegTextBlock()
+        {
+        }
+    }
+}

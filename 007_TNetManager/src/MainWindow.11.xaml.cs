@@ -1,0 +1,76 @@
+using CommunityToolkit.Mvvm.Messaging;
+using DY.BLCommand;
+using MELVILIX.BLService;
+using MELVILIX.UIComponent;
+using DY.UIControl;
+using MELVILIX.UIDevice;
+using NLog;
+using SkiaSharp;
+using SkiaSharp.HarfBuzz;
+using System.Collections.Concurrent;
+using System.Net.Http;
+using System.Net.Http.Json;
+using System.Runtime.ConstrainedExecution;
+using System.Text.Json;
+using System.Windows;
+using System.Windows.Controls;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using System.Diagnostics.Eventing.Reader;
+using System.Windows.Controls.Primitives;
+using System.Reflection.Emit;
+using System.Windows.Media.Media3D;
+using WindowsApp1;
+using System.Windows.Threading;
+using System.CodeDom.Compiler;
+using System.ComponentModel.Design;
+using MELVILIX.BLSignal;
+using System.Windows.Media.Animation;
+
+namespace TNetManager
+{
+   public partial class MainWindow
+   {
+      /// <summary>
+      /// Steps of the main window's flow, from online check through finding gateways, reading their
+      /// state and equipment lists, to sending the current setting; IDE is the offline edit mode.
+      /// </summary>
+      enum MAINSTEP
+      {
+         LOADING,
+         IDE,
+         ONLINE,                 //檢查線上/
+         ONLINECHECKING,
+         ONLINECHECKEND,
+         OFFLINE,                //問使用者上線問題。
+         FIND,                   //廣播找附近TNET裝置
+         FINDING,                //找TNET中...
+         FINDERROR,
+         FINDEND,                //是否要重找或IDE
+         QUERYSTATE,             //讀取TNET訊息
+         QUERYSTATEING,
+         QUERYEQ,                //讀取公司/儀器/模組列表
+         QUERYEQING,
+         QUERYEQEND,
+         SENDCURRENT,
+         SENDCURRENTING,
+         EXIT,
+      };
+
+
+      /// <summary>
+      /// Reports how many gateways the search has found so far and whether the search is finished.
+      /// </summary>
+      public delegate void MainFindStepChangedEventHandler(int nfindcount, bool bfindfinish);
+
+      /// <summary>
+      /// Where an online session takes its data from: the gateway itself or the current setting.
+      /// </summary>
+      enum ONLINETYPE
+      {
+         FROMDEVICE,
+         CURRENTSETTING
+      };
+
+   }
+}

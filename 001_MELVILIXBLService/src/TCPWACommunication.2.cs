@@ -152,22 +152,22 @@ public partial class TCPWACommunication
 			// to "Gain", so these do not follow the enum names.
 			switch (command)
 			{
-				case EQBindFilterCommand.State:
+				case EQBindFilterCommand.EQBindFilterCmdDisableClick:
 					return "State";
             
-				case EQBindFilterCommand.FilterType:
+				case EQBindFilterCommand.EQBindFilterCmdFilterClick:
 					return "FilterType";
             
-				case EQBindFilterCommand.Frequency:
+				case EQBindFilterCommand.EQBindFilterCmdFreqeSet:
 					return "Frequency";
             
-				case EQBindFilterCommand.QFactor:
+				case EQBindFilterCommand.EQBindFilterCmdQValueSet:
 					return "Q";
             
-				case EQBindFilterCommand.Slope:
+				case EQBindFilterCommand.EQBindFilterCmdSlopefilterClick:
 					return "Slope";
             
-				case EQBindFilterCommand.Boost:
+				case EQBindFilterCommand.EQBindFilterCmdGainSet:
 					return "Gain";
             
 				default:
@@ -184,20 +184,20 @@ public partial class TCPWACommunication
 		{
 		    switch (bindType)
 		    {
-			    case EQBindFilterCommand.State:
+			    case EQBindFilterCommand.EQBindFilterCmdDisableClick:
 			       // The bases equal the OutputCmdType codes for band 1 (State 0x10, FilterType
 			       // 0x1A, and so on). Index 0 is band 1, so index 3 with Boost gives 0x45, which
 			       // is EqBand4Boost. These bases do not match InputCmdType.
 			       return (byte)(0x10 + nPointIndex);
-			    case EQBindFilterCommand.FilterType:
+			    case EQBindFilterCommand.EQBindFilterCmdFilterClick:
 			       return (byte)(0x1A + nPointIndex);
-			    case EQBindFilterCommand.Frequency:
+			    case EQBindFilterCommand.EQBindFilterCmdFreqeSet:
 			       return (byte)(0x24 + nPointIndex);
-			    case EQBindFilterCommand.QFactor:
+			    case EQBindFilterCommand.EQBindFilterCmdQValueSet:
 			       return (byte)(0x2E + nPointIndex);
-			    case EQBindFilterCommand.Slope:
+			    case EQBindFilterCommand.EQBindFilterCmdSlopefilterClick:
 			       return (byte)(0x38 + nPointIndex);
-			    case EQBindFilterCommand.Boost:
+			    case EQBindFilterCommand.EQBindFilterCmdGainSet:
 			       return (byte)(0x42 + nPointIndex);
 			    default:
 				    throw new ArgumentException($"Unsupported bind type: {bindType}");
@@ -236,9 +236,9 @@ public partial class TCPWACommunication
 		{
 		    // 将Q值约束在有效范围内并放大100倍
 		    dQ = Math.Max(0.01, Math.Min(30.00, dQ));
-		    // The value is clamped to 0.01..30.00 and scaled by 100 with truncation. For example,
-		    // 0.707 gives 70 and 30.0 gives 3000.
-		    ushort qValue = (ushort)(dQ * 100);
+		    // The value is clamped to 0.01..30.00 and scaled by 100 with rounding. For example,
+		    // 0.707 gives 71, 1.15 gives 115 and 30.0 gives 3000.
+		    ushort qValue = (ushort)Math.Round(dQ * 100, MidpointRounding.AwayFromZero);
 		    
 		    // 转换为高低字节排列的16位整数
 		    byte[] qBytes = BitConverter.GetBytes(qValue);

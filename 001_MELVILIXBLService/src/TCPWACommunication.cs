@@ -1,5 +1,3 @@
-using MELVILIX.BLCommand;
-
 namespace MELVILIX.BLService;
 
 public partial class TCPWACommunication

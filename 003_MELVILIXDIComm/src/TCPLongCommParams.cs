@@ -4,7 +4,6 @@ using System.Collections.Concurrent;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using MELVILIX.BLService;
-using MELVILIX.BLService.Backup;
 
 namespace MELVILIX.DIComm
 {

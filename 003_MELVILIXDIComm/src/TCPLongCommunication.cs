@@ -1,5 +1,4 @@
 using System.Net.Sockets;
-using MELVILIX.BLService.TCPWACommunication;
 
 namespace MELVILIX.DIComm
 {

@@ -1,6 +1,4 @@
-using MELVILIX.BLService;
-using MELVILIX.BLService.DataModels;
-using MELVILIX.BLService.TCPWACommunication;
+using static MELVILIX.BLService.TCPWACommunication;
 using System.Collections.Concurrent;
 
 namespace MELVILIX.DIComm
@@ -285,13 +283,13 @@ namespace MELVILIX.DIComm
                 var cmdData = new byte[] { 0xBB };
                 var packetBytes = DYDataPacketBuilder.CreateDeviceControlPacket(
                     (ushort)deviceId, 
-                    (byte)PacketType.DeviceControl, 
+                    (byte)PacketType.TCPCONTROL, 
                     0x21, 
                     cmdData);
 
                 var message = new TCPCommMessage
                 {
-                    PacketType = PacketType.DeviceControl,
+                    PacketType = PacketType.TCPCONTROL,
                     CmdType = 0x21,
 #pragma warning disable BL0005
                     DeviceId = (ushort)deviceId,
@@ -621,17 +619,14 @@ namespace MELVILIX.DIComm
             try
             {
                 // 批量发送所有设备命令
-                var messages = new Dictionary<uint, TCPCommMessage>();
-                
                 foreach (var command in deviceCommands)
                 {
                     var message = CreateCommMessage(command);
-                    // Commands with the same DeviceId overwrite each other in this dictionary.
-                    // Only the last command for each device is sent.
-                    messages[command.DeviceId] = message;
+                    // One message per call, so several commands for one device (EQ bands) all
+                    // go out, in the order given.
+                    var messages = new Dictionary<uint, TCPCommMessage> { { command.DeviceId, message } };
+                    var results = await SendMultipleAsync(messages);
                 }
-                
-                var results = await SendMultipleAsync(messages);
             }
             catch (Exception)
             {

@@ -1,8 +1,6 @@
 namespace MELVILIX.DIComm
 {
-    using MELVILIX.BLService.Network;
-    using MELVILIX.BLService.Serial;
-    using MELVILIX.BLService.TCPWACommunication;
+    using static MELVILIX.BLService.TCPWACommunication;
     using System;
     using System.Collections.Concurrent;
     using System.Collections.Generic;
@@ -184,7 +182,7 @@ namespace MELVILIX.DIComm
                             DeviceId = id,
                             PacketType = (PacketType)type,
                             CmdType = cmd,
-                            DataLen = (int)datalen,
+                            DataLen = datalen,
                             Data = data,
                             IPAddress = ipa,
                             Port = port,

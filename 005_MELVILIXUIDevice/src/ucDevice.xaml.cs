@@ -178,32 +178,32 @@ namespace MELVILIX.UIDevice
 
         /// <summary>
         /// Runs on every Loaded, so the style is reapplied each time the control is re-added to the
-        /// tree. Only SDC gets the small style; all other cases, including unknown values, get the
+        /// tree. Only CYRITO gets the small style; all other cases, including unknown values, get the
         /// regular label style.
         /// </summary>
         private void GetDeviceModeShowByCompnay()
         {
             switch (currentCompany)
             {
-                case Company.InvalidType:
+                case Company.DY:
                     tbDeviceModeShow.Style = (Style)FindResource("RegDeviceLabelStyle");
                     break;
-                case Company.Stadium:
+                case Company.SYLAZO:
                     tbDeviceModeShow.Style = (Style)FindResource("RegDeviceLabelStyle");
                     break;
-                case Company.Other:
+                case Company.BRASAVAN:
                     tbDeviceModeShow.Style = (Style)FindResource("RegDeviceLabelStyle");
                     break;
-                case Company.SDC:
+                case Company.CYRITO:
                     tbDeviceModeShow.Style = (Style)FindResource("RegDeviceModeSmallStyle");
                     break;
-                case Company.Radio:
+                case Company.SYLALIA:
                     tbDeviceModeShow.Style = (Style)FindResource("RegDeviceLabelStyle");
                     break;
-                case Company.Television:
+                case Company.PELLELIX:
                     tbDeviceModeShow.Style = (Style)FindResource("RegDeviceLabelStyle");
                     break;
-                case Company.Emergency:
+                case Company.ZALROVEX:
                     tbDeviceModeShow.Style = (Style)FindResource("RegDeviceLabelStyle");
                     break;
                 default:
@@ -225,7 +225,7 @@ namespace MELVILIX.UIDevice
                 CleanupAnimations();
 
                 // Find the flash image inside the button's template
-                Image flashImage = FindVisualChild<Image>(button, "PART_FlashImage");
+                Image flashImage = DeviceModel.FindVisualChild<Image>(button, "PART_FlashImage");
                 // Returns without animating when the template has no PART_FlashImage, for example
                 // before the template is applied.
                 if (flashImage == null) return;
@@ -278,30 +278,6 @@ namespace MELVILIX.UIDevice
                     }
                 }
             }
-        }
-
-        /// <summary>
-        /// Depth-first search that returns the first element of type T with the exact name, or
-        /// null.
-        /// </summary>
-        private T FindVisualChild<T>(DependencyObject obj, string name) where T : FrameworkElement
-        {
-            if (obj == null) return null;
-
-            for (int i = 0; i < VisualTreeHelper.GetChildrenCount(obj); i++)
-            {
-                var child = VisualTreeHelper.GetChild(obj, i);
-                if (child is T element && element.Name == name)
-                {
-                    return element;
-                }
-
-                var result = FindVisualChild<T>(child, name);
-                if (result != null)
-                    return result;
-            }
-
-            return null;
         }
 
         /// <summary>

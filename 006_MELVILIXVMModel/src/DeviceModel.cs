@@ -5,6 +5,7 @@ using MELVILIX.BLCommand;
 using MELVILIX.BLSignal;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Media;
 using System.Windows.Media.Animation;
 
 namespace MELVILIX.VMModel
@@ -38,6 +39,14 @@ namespace MELVILIX.VMModel
         {
             get { return nvirtualid; }
             set { SetProperty(ref nvirtualid, value); }
+        }
+
+        // 设备子类型（96 为网络处理器，ucDevice 据此切换样式和 Solo 按钮）
+        private int mdevsubtype = 0;
+        public int mDevSubType
+        {
+            get { return mdevsubtype; }
+            set { SetProperty(ref mdevsubtype, value); }
         }
 
         // ID
@@ -493,7 +502,7 @@ namespace MELVILIX.VMModel
         {
             // The new ID travels as the message value in place of nVirtualID, keyed by a plain
             // string and not a DeviceCommand constant.
-            WeakReferenceMessenger.Default.Send(new CommandDeviceMessage("ChangeID", nNewID));
+            WeakReferenceMessenger.Default.Send(new CommandDeviceMessage(DeviceCommand.DEVICECHANGEID, nNewID));
         }
 
         // Gain命令
@@ -644,6 +653,30 @@ namespace MELVILIX.VMModel
 
             // 直接应用动画
             flashImage.BeginAnimation(UIElement.OpacityProperty, animation);
+        }
+
+        /// <summary>
+        /// Depth-first search that returns the first element of type T with the exact name, or
+        /// null.
+        /// </summary>
+        public static T FindVisualChild<T>(DependencyObject obj, string name) where T : FrameworkElement
+        {
+            if (obj == null) return null;
+
+            for (int i = 0; i < VisualTreeHelper.GetChildrenCount(obj); i++)
+            {
+                var child = VisualTreeHelper.GetChild(obj, i);
+                if (child is T element && element.Name == name)
+                {
+                    return element;
+                }
+
+                var result = FindVisualChild<T>(child, name);
+                if (result != null)
+                    return result;
+            }
+
+            return null;
         }
         #endregion
     }

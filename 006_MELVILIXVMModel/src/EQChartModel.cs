@@ -125,7 +125,7 @@ namespace MELVILIX.VMModel
                     // X is stored as log10(f) so the log-spaced frequencies sit evenly along the
                     // axis. For example, 20 Hz gives about 1.30 and 20 kHz gives about 4.30.
                     pointsPool[bandIndex][i].X = Math.Log10(frequencies[i]);
-                    pointsPool[bandIndex][i].Y = Convert.ToDouble(result[i].gain);
+                    pointsPool[bandIndex][i].Y = Convert.ToDouble(result[i].y);
                 }
                 return pointsPool[bandIndex];
             }
@@ -140,7 +140,7 @@ namespace MELVILIX.VMModel
                 {
                     points[i] = new ObservablePoint(
                         Math.Log10(frequencies[i]),
-                        Convert.ToDouble(result[i].gain)
+                        Convert.ToDouble(result[i].y)
                     );
                 }
                 return points;

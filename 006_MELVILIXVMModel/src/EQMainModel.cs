@@ -110,7 +110,7 @@ namespace MELVILIX.VMModel
             // bEQ is sent as it is. This command does not toggle it, so the binding must already
             // have updated it.
             stbindfilter.commandValue = bEQ;
-            WeakReferenceMessenger.Default.Send(new CommandEQMessage(EQBindFilterCommand.eEQ, stbindfilter));
+            WeakReferenceMessenger.Default.Send(new CommandEQMessage(EQBindFilterCommand.EQBindFilterCmdButtonClick, stbindfilter));
         }
 
         [RelayCommand]
@@ -133,7 +133,7 @@ namespace MELVILIX.VMModel
             stbindfilter.nGroupID = DeviceModel.nGroupID;
             stbindfilter.nPointIndex = 0;
             stbindfilter.commandValue = true;
-            WeakReferenceMessenger.Default.Send(new CommandEQMessage(EQBindFilterCommand.eFlatten, stbindfilter));
+            WeakReferenceMessenger.Default.Send(new CommandEQMessage(EQBindFilterCommand.EQBindFilterCmdFlatClick, stbindfilter));
         }
 
         [RelayCommand]
@@ -148,7 +148,7 @@ namespace MELVILIX.VMModel
             stbindfilter.nGroupID = DeviceModel.nGroupID;
             stbindfilter.nPointIndex = nindex;
             stbindfilter.commandValue = lstInputBand[nindex].nBandType;
-            WeakReferenceMessenger.Default.Send(new CommandEQMessage(EQBindFilterCommand.eType, stbindfilter));
+            WeakReferenceMessenger.Default.Send(new CommandEQMessage(EQBindFilterCommand.EQBindFilterCmdFilterClick, stbindfilter));
         }
 
         [RelayCommand]
@@ -161,7 +161,7 @@ namespace MELVILIX.VMModel
             stbindfilter.nGroupID = DeviceModel.nGroupID;
             stbindfilter.nPointIndex = nindex;
             stbindfilter.commandValue = lstInputBand[nindex].dQ;
-            WeakReferenceMessenger.Default.Send(new CommandEQMessage(EQBindFilterCommand.eQ, stbindfilter));
+            WeakReferenceMessenger.Default.Send(new CommandEQMessage(EQBindFilterCommand.EQBindFilterCmdQValueSet, stbindfilter));
         }
 
         [RelayCommand]
@@ -176,7 +176,7 @@ namespace MELVILIX.VMModel
             stbindfilter.nGroupID = DeviceModel.nGroupID;
             stbindfilter.nPointIndex = nbandindex;
             stbindfilter.commandValue = lstInputBand[nbandindex].nSlpoe;
-            WeakReferenceMessenger.Default.Send(new CommandEQMessage(EQBindFilterCommand.eSlope, stbindfilter));
+            WeakReferenceMessenger.Default.Send(new CommandEQMessage(EQBindFilterCommand.EQBindFilterCmdSlopefilterClick, stbindfilter));
         }
 
         [RelayCommand]
@@ -196,7 +196,7 @@ namespace MELVILIX.VMModel
             stbindfilter.nGroupID = DeviceModel.nGroupID;
             stbindfilter.nPointIndex = npointindex;
             stbindfilter.commandValue = lstInputBand[npointindex].bBypass;
-            WeakReferenceMessenger.Default.Send(new CommandEQMessage(EQBindFilterCommand.eBypass, stbindfilter));
+            WeakReferenceMessenger.Default.Send(new CommandEQMessage(EQBindFilterCommand.EQBindFilterCmdDisableClick, stbindfilter));
         }
 
         #region TextBoxNumper箭头控件特殊处理
@@ -559,7 +559,7 @@ namespace MELVILIX.VMModel
                     nPointIndex = nindex,
                     commandValue = value
                 };
-                WeakReferenceMessenger.Default.Send(new CommandEQMessage(EQBindFilterCommand.eFreq, stbindfilter));
+                WeakReferenceMessenger.Default.Send(new CommandEQMessage(EQBindFilterCommand.EQBindFilterCmdFreqeSet, stbindfilter));
             }
         }
 
@@ -590,7 +590,7 @@ namespace MELVILIX.VMModel
                     nPointIndex = nindex,
                     commandValue = value
                 };
-                WeakReferenceMessenger.Default.Send(new CommandEQMessage(EQBindFilterCommand.eGain, stbindfilter));
+                WeakReferenceMessenger.Default.Send(new CommandEQMessage(EQBindFilterCommand.EQBindFilterCmdGainSet, stbindfilter));
             }
         }
 
@@ -621,7 +621,7 @@ namespace MELVILIX.VMModel
                     nPointIndex = nindex,
                     commandValue = value
                 };
-                WeakReferenceMessenger.Default.Send(new CommandEQMessage(EQBindFilterCommand.eQ, stbindfilter));
+                WeakReferenceMessenger.Default.Send(new CommandEQMessage(EQBindFilterCommand.EQBindFilterCmdQValueSet, stbindfilter));
             }
         }
 

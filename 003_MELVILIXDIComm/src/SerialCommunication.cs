@@ -705,10 +705,11 @@ namespace MELVILIX.DIComm
             try
             {
                 // 检查是否有等待此设备响应的请求
-                if (_pendingResponses.TryGetValue(message.DeviceId, out var tcs))
+                // Removed before it is completed: the waiter may go on inline and register the
+                // next request for this device, which a later removal would drop.
+                if (_pendingResponses.TryRemove(message.DeviceId, out var tcs))
                 {
                     tcs.TrySetResult(message);
-                    _pendingResponses.TryRemove(message.DeviceId, out _);
                 }
 
                 // 触发事件通知所有订阅者

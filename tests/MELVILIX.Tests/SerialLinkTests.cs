@@ -1,0 +1,65 @@
+using System.Diagnostics;
+using MELVILIX.BLService;
+using MELVILIX.DIComm;
+
+namespace MELVILIX.Tests;
+
+/// <summary>The RS485 jobs through SerialCommunication over a socat pseudo-terminal pair.</summary>
+public class SerialLinkTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory().FullName;
+    private readonly Process _socat;
+    private readonly SimulatorHost _host;
+    private readonly SerialCommunication _serial = new();
+
+    public SerialLinkTests()
+    {
+        string device = Path.Combine(_dir, "device"), pc = Path.Combine(_dir, "pc");
+        _socat = Process.Start(new ProcessStartInfo("socat", $"pty,raw,echo=0,link={device} pty,raw,echo=0,link={pc}"));
+        SimulatorHost.WaitUntil(() => File.Exists(device) && File.Exists(pc)).Wait();
+        _host = new SimulatorHost(device);
+        Assert.True(_serial.Connect(new SerialCommParams(pc, 9600)));
+    }
+
+    public void Dispose()
+    {
+        _serial.Dispose();
+        _host.Dispose();
+        _socat.Kill();
+        _socat.WaitForExit();
+        Directory.Delete(_dir, true);
+    }
+
+    private Task<CommMessage> Ask(DeviceCmdType cmd, byte[] payload = null) =>
+        _serial.SendMessageAndWaitForResponseAsync(
+            DYDataPacketBuilder.CreateDeviceControlPacket(1, PacketType.CALL, DeviceType.L208A, cmd, payload ?? new byte[32]), 2000);
+
+    [Fact]
+    public async Task StateReplyCarriesTheUnitsValuesAndMuteChangesIt()
+    {
+        _host.Unit(1).Gain = -10;
+        _host.Unit(1).Hpf = 80;
+
+        var state = await Ask(DeviceCmdType.STATE);
+        Assert.Equal((DeviceCmdType.STATE, PacketType.EMIT), (state.CmdType, state.PacketType));
+        Assert.Equal((70, 80, 0), (state.Data[21], state.Data[13], state.Data[17]));
+
+        var muted = await Ask(DeviceCmdType.MUTE, DeviceCmdTypeData.CreateMuteData(true));
+        Assert.Equal(DeviceCmdType.MUTE, muted.CmdType);
+        Assert.True(_host.Unit(1).Mute);
+        Assert.Equal(1, (await Ask(DeviceCmdType.STATE)).Data[17]);
+    }
+
+    [Fact]
+    public async Task EqQueryReturnsTwoBandRecords()
+    {
+        _host.Unit(1).Bands[3].Gain = 4.5;
+        _host.Unit(1).Bands[3].Enabled = false;
+
+        var reply = await Ask(DeviceCmdType.EQ3EQ4);
+        Assert.Equal(DeviceCmdType.EQ3EQ4, reply.CmdType);
+        Assert.Equal((byte)0x00, reply.Data[0]);       // band 3 active
+        Assert.Equal((byte)0xFF, reply.Data[9]);       // band 4 bypassed
+        Assert.Equal(195, (reply.Data[16] << 8) | reply.Data[17]); // (4.5 + 15) * 10
+    }
+}

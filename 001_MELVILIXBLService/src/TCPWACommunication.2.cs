@@ -10,6 +10,13 @@ public partial class TCPWACommunication
 	/// </summary>
 	public class TCPDeviceCmdTypeData
 	{
+		/// <summary>
+		/// 创建数据块偏移数据：16位，高字节在前
+		/// </summary>
+		public static byte[] CreateDataMasterData(int nOffset)
+		{
+			return new byte[] { (byte)(nOffset >> 8), (byte)(nOffset & 0xFF) };
+		}
 		///<summary>
 		/// 创建查找参数数据
 		/// <r>00 00</r>

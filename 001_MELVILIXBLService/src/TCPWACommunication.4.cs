@@ -63,6 +63,28 @@ public partial class TCPWACommunication
 		/// <summary>
 		/// 输出通道4
 		/// </summary>
-		OUTPUT4 = 0xB4
+		OUTPUT4 = 0xB4,
+		/// <summary>
+		/// 子参数设置 (SubHPF/SubLPF)
+		/// </summary>
+		SETPARMD = 0x85,
+		/// <summary>
+		/// 子参数命令 (SubSaveSOM2)
+		/// </summary>
+		CMDPARMD = 0x86
+	}
+
+	/// <summary>
+	/// 子参数与数据块命令码 (SETPARMD/CMDPARMD/OUTPUT1)
+	/// </summary>
+	public enum TCPDeviceCmdType : byte
+	{
+		SubHPF = 0x01,
+		SubLPF = 0x02,
+		SubSaveSOM2 = 0x03,
+		/// <summary>
+		/// 滤波数据块起始偏移 (OUTPUT1)
+		/// </summary>
+		DataMasterOffset = 0xC1
 	}
 }

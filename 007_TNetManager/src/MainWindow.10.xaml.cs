@@ -9,15 +9,11 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Markup;
 using System.Windows.Media.Effects;
-using DY.BLCommand;
 using MELVILIX.DIComm;
-using DY.Tools;
-using DY.UIControl.CControl;
-using DY.UIControl.DeviceWindow;
 using MELVILIX.VMModel;
 using Microsoft.Win32;
 using MELVILIX.BLService;
-using MELVILIX.BLService.TCPWACommunication;
+using PacketType = MELVILIX.BLService.TCPWACommunication.PacketType;
 using System.Windows.Automation;
 using System.Net.NetworkInformation;
 using System.Security.Cryptography;
@@ -28,8 +24,6 @@ using Expander = System.Windows.Controls.Expander;
 using File = System.IO.File;
 using MessageBox = System.Windows.MessageBox;
 using Point = System.Windows.Point;
-using MELVILIX.BLService.RecieveObject;
-using MELVILIX.BLService.SendObject;
 using MELVILIX.UIComponent;
 using SkiaSharp;
 using System.Windows.Threading;
@@ -73,7 +67,7 @@ namespace TNetManager
                         allCommands.Add(new DeviceCommandInfo
                         {
                             DeviceId = (ushort)targetDevice.nDeviceID,
-                            PacketType = PacketType.DEVICE_TRANS,
+                            PacketType = PacketType.OUTPUT1,
                             CmdType = cmdType,
                             CmdData = commandBuilder(inputBandModel),
                             IPDestination = targetDevice.szIpAddress
@@ -326,7 +320,7 @@ namespace TNetManager
                                     allCommands.Add(new DeviceCommandInfo
                                     {
                                         DeviceId = (ushort)targetDeviceModel.nDeviceID,
-                                        PacketType = PacketType.DEVICE_TRANS,
+                                        PacketType = PacketType.OUTPUT1,
                                         CmdType = cmdType,
                                         CmdData = commandBuilder(inputBandModel),
                                         IPDestination = targetDeviceModel.szIpAddress
@@ -362,7 +356,7 @@ namespace TNetManager
                                 targetDeviceModel.szDeviceName);
 
                             SendDeviceCommand((uint)targetDeviceModel.nDeviceID, devType,
-                                DeviceCmdType.SETEQSWITCH
+                                DeviceCmdType.EQ
                                 , DeviceCmdTypeData.CreateEqSwitchData(bEQTriger)); 
                             
                             

@@ -1,8 +1,6 @@
 using CommunityToolkit.Mvvm.Messaging;
-using DY.BLCommand;
 using MELVILIX.BLService;
 using MELVILIX.UIComponent;
-using DY.UIControl;
 using MELVILIX.UIDevice;
 using NLog;
 using SkiaSharp;
@@ -20,7 +18,6 @@ using System.Diagnostics.Eventing.Reader;
 using System.Windows.Controls.Primitives;
 using System.Reflection.Emit;
 using System.Windows.Media.Media3D;
-using WindowsApp1;
 using System.Windows.Threading;
 using System.CodeDom.Compiler;
 using System.ComponentModel.Design;

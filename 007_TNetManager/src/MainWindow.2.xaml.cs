@@ -1,7 +1,5 @@
-using DY.BLCommand;         // 添加对新库的引用
 using MELVILIX.BLService;         // 添加对新库的引用
 using MELVILIX.BLSignal;          // 添加对新库的引用
-using MELVILIX.BLService.General; // 新增：引用统一的数据变化事件参数命名空间
 using System.IO;
 using System;
 using System.Collections.Generic;
@@ -20,36 +18,15 @@ using System.Windows.Documents;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using CommunityToolkit.Mvvm.Input;
-using MELVILIX.BLService.DYConst;
-using MELVILIX.BLService.SignalControl;
-using MELVILIX.BLService.MonitorControl.POLLING;
-using MELVILIX.BLService.MonitorControl.UDP;
-using MELVILIX.BLService.TCPWACommunication;
+using PacketType = MELVILIX.BLService.TCPWACommunication.PacketType;
+using DYDataPacketBuilder = MELVILIX.BLService.TCPWACommunication.DYDataPacketBuilder;
 using MELVILIX.DIComm;
-using DY.UIControl.Message;
-using DY.UIControl.Window;
 using MELVILIX.UIDevice;
-using MELVILIX.UIComponent.ViewModels;
 using MELVILIX.VMModel;
-using TNetManager.Device;
-using TNetManager.EQ;
-using TNetManager.Monitor;
-using TNetManager.Protocol;
-using TNetManager.SignalView;
-using TNetManager.Control;
-using static DY.UIControl.Window.WifiWindow;
 using NLog;
-using static TNetManager.Common.LogConfig;
-using DY.UIControl.Component;
-using DY.UIControl.Component.UIModel;
-using static DY.UIControl.Component.DYENUM;
-using static DY.UIControl.Message.WPFMessageBox;
 using System.Windows.Markup;
 using System.Windows.Media.Media3D;
 using DeviceModel = MELVILIX.VMModel.DeviceModel;
-using TNetManager.Control.Group;
-using TNetManager.Control.Routing;
-using TNetManager.Control.IRemote;
 using Path = System.IO.Path;
 
 namespace TNetManager
@@ -130,8 +107,8 @@ namespace TNetManager
                         deviceCommands.Add(new DeviceCommandInfo // 定义每个参数内容
                         {
                             DeviceId = device.DeviceId,            // 设备ID
-                            PacketType = PacketType.DeviceControl, // 命令类型
-                            CmdType = (byte)CmdType.Active,        // 命令类型
+                            PacketType = PacketType.CONN, // 命令类型
+                            CmdType = (byte)TCPWACommunication.DeviceConnCmdType.Connect,        // 命令类型
                             CmdData = cmdData,                     // 命令数据
                             IPDestination = device.szIpAddress     // IP地址
                         });
@@ -151,8 +128,8 @@ namespace TNetManager
                         deviceCommands.Add(new DeviceCommandInfo            // 定义每个参数内容
                         {
                             DeviceId = (ushort)device.nDeviceID.Value,      // 设备ID
-                            PacketType = PacketType.DeviceControl,          // 命令类型
-                            CmdType = (byte)CmdType.Active,                 // 命令类型
+                            PacketType = PacketType.CONN,          // 命令类型
+                            CmdType = (byte)TCPWACommunication.DeviceConnCmdType.Connect,                 // 命令类型
                             CmdData = cmdData,                              // 命令数据
                             IPDestination = device.szIpAddress              // IP地址
                         });
@@ -175,7 +152,7 @@ namespace TNetManager
             if (bgroup)
             {
                 List<DeviceCommandInfo> deviceCommands = new List<DeviceCommandInfo>();
-                var devicesInSameGroup = CCommonInfo.lstDevices.Where(d => d.nGroup == ndeviceorgroupidid).ToList();
+                var devicesInSameGroup = CCommonInfo.lstDevices.Where(d => d.nGroupID == ndeviceorgroupidid).ToList();
 
                 foreach (var device in devicesInSameGroup)
                 {// 对该分组内每个在线设备发送取消激活指令
@@ -185,8 +162,8 @@ namespace TNetManager
                         deviceCommands.Add(new DeviceCommandInfo
                         {
                             DeviceId = (ushort)device.nDeviceID.Value, // 设备ID
-                            PacketType = PacketType.DeviceControl,     // 命令类型
-                            CmdType = (byte)CmdType.Active,            // 命令类型
+                            PacketType = PacketType.CONN,     // 命令类型
+                            CmdType = (byte)TCPWACommunication.DeviceConnCmdType.Connect,            // 命令类型
                             CmdData = cmdData,                          // 命令数据
                             IPDestination = device.szIpAddress         // IP地址
                         });
@@ -209,8 +186,8 @@ namespace TNetManager
 
                 // 构建取消激活命令
                 byte[] cmdData = { 0x00 };
-                var packet = DYDataPacketBuilder.CreateDeviceControlPacket(nDeviceAddress, (byte)PacketType.DeviceControl, (byte)CmdType.Active, cmdData);
-                CCommonInfo.TcpShortManager.SendDeviceCommand(nDeviceAddress, PacketType.DeviceControl, (byte)CmdType.Active, cmdData, device.szIpAddress);
+                var packet = DYDataPacketBuilder.CreateDeviceControlPacket(nDeviceAddress, (byte)PacketType.CONN, (byte)TCPWACommunication.DeviceConnCmdType.Connect, cmdData);
+                CCommonInfo.TcpShortManager.SendDeviceCommand(nDeviceAddress, PacketType.CONN, (byte)TCPWACommunication.DeviceConnCmdType.Connect, cmdData, device.szIpAddress);
             }
         }
 
@@ -221,7 +198,7 @@ namespace TNetManager
         /// <returns></returns>
         private async Task SendSingalDeviceAsync(bool bsignal)
         {
-            if (CCommonInfo.communicationMode == CommunicationMode.WiFi)
+            if (CCommonInfo.communicationMode == CommunicationMode.TCP)
             {
                 List<DeviceCommandInfo> deviceCommands = new List<DeviceCommandInfo>();
                 for (int i = 0; i < CCommonInfo.lstDevices.Count; i++)
@@ -236,26 +213,26 @@ namespace TNetManager
                         if (bsignal)
                         {
                             cmdData = new byte[] { 0x01 };// 构建激活命令
-                            var packet = DYDataPacketBuilder.CreateDeviceControlPacket((ushort)nDeviceAddress, (byte)PacketType.ReadWA, (byte)CmdType.SetDeviceSignal, cmdData);
+                            var packet = DYDataPacketBuilder.CreateDeviceControlPacket((ushort)nDeviceAddress, (byte)PacketType.TCPCONTROL, (byte)TCPWACommunication.TcpControlCmdType.LevelUpload, cmdData);
                         }
                         else
                         {
                             cmdData = new byte[] { 0x00 };
-                            var packet = DYDataPacketBuilder.CreateDeviceControlPacket((ushort)nDeviceAddress, (byte)PacketType.ReadWA, (byte)CmdType.SetDeviceSignal, cmdData);
+                            var packet = DYDataPacketBuilder.CreateDeviceControlPacket((ushort)nDeviceAddress, (byte)PacketType.TCPCONTROL, (byte)TCPWACommunication.TcpControlCmdType.LevelUpload, cmdData);
                         }
 
                         deviceCommands.Add(new DeviceCommandInfo       // 定义每个参数内容
                         {
                             DeviceId = (ushort)device.nDeviceID.Value, // 设备ID
-                            PacketType = PacketType.ReadWA,            // 命令类型
-                            CmdType = (byte)CmdType.SetDeviceSignal,   // 命令类型
+                            PacketType = PacketType.TCPCONTROL,            // 命令类型
+                            CmdType = (byte)TCPWACommunication.TcpControlCmdType.LevelUpload,   // 命令类型
                             CmdData = cmdData,                         // 命令数据
                             IPDestination = device.szIpAddress         // IP地址
                         });
                     }
                 }
 
-                if (deviceCommands.Count > 0 && CCommonInfo.communicationMode == CommunicationMode.WiFi) // TCP连接下执行此函数
+                if (deviceCommands.Count > 0 && CCommonInfo.communicationMode == CommunicationMode.TCP) // TCP连接下执行此函数
                 {
                     CCommonInfo.TcpShortManager.SendDeviceBatchCommands(deviceCommands);
                 }
@@ -270,12 +247,12 @@ namespace TNetManager
         /// <returns></returns>
         private async Task SendDisSingalDeviceAsync(int ndeviceorgroupid, bool bgroup)
         {
-            if (CCommonInfo.communicationMode == CommunicationMode.WiFi)
+            if (CCommonInfo.communicationMode == CommunicationMode.TCP)
             {
                 if (bgroup)
                 {
                     List<DeviceCommandInfo> deviceCommands = new List<DeviceCommandInfo>();
-                    var devicesInSameGroup = CCommonInfo.lstDevices.Where(d => d.nGroup == ndeviceorgroupid).ToList();
+                    var devicesInSameGroup = CCommonInfo.lstDevices.Where(d => d.nGroupID == ndeviceorgroupid).ToList();
 
                     foreach (var device in devicesInSameGroup)
                     {// 对该分组内每个在线设备发送取消指示信号的指令
@@ -285,20 +262,20 @@ namespace TNetManager
                         {
                             int nDeviceAddress = Convert.ToInt16(device.nDeviceID);
                             byte[] cmdData = new byte[] { 0x00 };
-                            var packet = DYDataPacketBuilder.CreateDeviceControlPacket((ushort)nDeviceAddress, (byte)PacketType.ReadWA, (byte)CmdType.SetDeviceSignal, cmdData);
+                            var packet = DYDataPacketBuilder.CreateDeviceControlPacket((ushort)nDeviceAddress, (byte)PacketType.TCPCONTROL, (byte)TCPWACommunication.TcpControlCmdType.LevelUpload, cmdData);
 
                             deviceCommands.Add(new DeviceCommandInfo
                             {
                                 DeviceId = (ushort)device.nDeviceID.Value,// 设备ID
-                                PacketType = PacketType.ReadWA,           // 命令类型
-                                CmdType = (byte)CmdType.SetDeviceSignal,  // 命令类型
+                                PacketType = PacketType.TCPCONTROL,           // 命令类型
+                                CmdType = (byte)TCPWACommunication.TcpControlCmdType.LevelUpload,  // 命令类型
                                 CmdData = cmdData,                        // 命令数据
                                 IPDestination = device.szIpAddress        // IP地址
                             });
                         }
                     }
 
-                    if (deviceCommands.Count > 0 && CCommonInfo.communicationMode == CommunicationMode.WiFi)
+                    if (deviceCommands.Count > 0 && CCommonInfo.communicationMode == CommunicationMode.TCP)
                     {
                         // 批量发送
                         CCommonInfo.TcpShortManager.SendDeviceBatchCommands(deviceCommands);
@@ -313,8 +290,8 @@ namespace TNetManager
 
                     // 构建取消指示信号命令
                     byte[] cmdData = { 0x00 };
-                    var packet = DYDataPacketBuilder.CreateDeviceControlPacket((ushort)nDeviceAddress, (byte)PacketType.ReadWA, (byte)CmdType.SetDeviceSignal, cmdData);
-                    CCommonInfo.TcpShortManager.SendDeviceCommand(nDeviceAddress, PacketType.ReadWA, (byte)CmdType.SetDeviceSignal, cmdData, device.szIpAddress);
+                    var packet = DYDataPacketBuilder.CreateDeviceControlPacket((ushort)nDeviceAddress, (byte)PacketType.TCPCONTROL, (byte)TCPWACommunication.TcpControlCmdType.LevelUpload, cmdData);
+                    CCommonInfo.TcpShortManager.SendDeviceCommand(nDeviceAddress, PacketType.TCPCONTROL, (byte)TCPWACommunication.TcpControlCmdType.LevelUpload, cmdData, device.szIpAddress);
                 }
             }
         }
@@ -330,7 +307,7 @@ namespace TNetManager
             try
             {
                 mainStep = MAINSTEP.FINDING;// 查找设备阶段
-                if (CCommonInfo.communicationMode == CommunicationMode.WiFi)
+                if (CCommonInfo.communicationMode == CommunicationMode.TCP)
                 {
                     const int maxRetries = 3; // 最大重试次数
                     // Discovery runs at most three rounds. It stops early once the found count
@@ -349,8 +326,8 @@ namespace TNetManager
                                 TCPCommMessage findCommand = new TCPCommMessage
                                 {
                                     DeviceId = 0x0000,           // 广播查找命令
-                                    PacketType = PacketType.DeviceControl,      // read/write 为控制命令，DIRECT为查询命令
-                                    CmdType = (byte)DeviceCmdType.Active,       // 查找设备命令类型
+                                    PacketType = PacketType.CONN,      // read/write 为控制命令，DIRECT为查询命令
+                                    CmdType = (byte)TCPWACommunication.DeviceConnCmdType.Call,       // 查找设备命令类型
                                     DataLen = (byte)cmdData.Length, // 数据长度
                                     Data = cmdData,              // 查找命令数据
                                     IPAddress = localInfo.LocalIP.ToString(),
@@ -440,7 +417,7 @@ namespace TNetManager
         /// </summary>
         private async Task SendSynchDevices()
         {
-            if (CCommonInfo.communicationMode == CommunicationMode.WiFi)
+            if (CCommonInfo.communicationMode == CommunicationMode.TCP)
             {
                 // 批量激活
                 List<DeviceCommandInfo> deviceCommands = new List<DeviceCommandInfo>();
@@ -454,8 +431,8 @@ namespace TNetManager
                     deviceCommands.Add(new DeviceCommandInfo
                     {
                         DeviceId = device.DeviceId,
-                        PacketType = PacketType.ReadDY, // 读数据
-                        CmdType = (byte)CmdType.Synch,  // 建立联系
+                        PacketType = PacketType.SYNCH, // 读数据
+                        CmdType = (byte)TCPWACommunication.DeviceSynchCmdType.SyncStart,  // 建立联系
                         CmdData = cmdData,              // 命令数据
                         IPDestination = device.szIpAddress // IP地址
                     });
@@ -469,7 +446,7 @@ namespace TNetManager
                     }
                 }
 
-                if (deviceCommands.Count > 0 && CCommonInfo.communicationMode == CommunicationMode.WiFi) // TCP连接下执行此函数
+                if (deviceCommands.Count > 0 && CCommonInfo.communicationMode == CommunicationMode.TCP) // TCP连接下执行此函数
                 {
                     // Synch commands go out on the long-lived TCP manager, while every other
                     // command here uses the short one.
@@ -484,7 +461,7 @@ namespace TNetManager
         /// <param name="changeDevice"></param>
         private async void SendChangeDeviceID(SetDeviceSystem changeDevice)
         {
-            if (CCommonInfo.communicationMode == CommunicationMode.WiFi)
+            if (CCommonInfo.communicationMode == CommunicationMode.TCP)
             {
                 int ndeviceID = changeDevice.nOldDeviceID;
                 var findDevice = CCommonInfo.lstTCPFindDevices.FirstOrDefault(m => m.DeviceId == ndeviceID);
@@ -508,7 +485,7 @@ namespace TNetManager
                     }
 
                     // 创建TCP命令
-                    CCommonInfo.TcpShortManager.SendDeviceCommand((ushort)ndeviceID, PacketType.ReadWA, (byte)CmdType.SetDeviceID, cmdData, findDevice.szIpAddress);
+                    CCommonInfo.TcpShortManager.SendDeviceCommand((ushort)ndeviceID, PacketType.TCPCONTROL, (byte)TCPWACommunication.TcpControlCmdType.ModifyId, cmdData, findDevice.szIpAddress);
 
                     var device = CCommonInfo.lstDevices.FirstOrDefault(p => p.nDeviceID == ndeviceID);
                     if (device != null)
@@ -527,7 +504,7 @@ namespace TNetManager
         /// <param name="setDeviceDHCP"></param>
         private async void SendSetDeviceDHCP(SetDeviceSystem setDeviceDHCP)
         {
-            if (CCommonInfo.communicationMode == CommunicationMode.WiFi)
+            if (CCommonInfo.communicationMode == CommunicationMode.TCP)
             {
                 int ndeviceID = setDeviceDHCP.nOldDeviceID;
                 var findDevice = CCommonInfo.lstTCPFindDevices.FirstOrDefault(m => m.DeviceId == ndeviceID);
@@ -535,7 +512,7 @@ namespace TNetManager
                 {
                     // DHCP mode is selected by a single zero byte of data.
                     byte[] cmdData = new byte[1];
-                    CCommonInfo.TcpShortManager.SendDeviceCommand((ushort)ndeviceID, PacketType.ReadWA, (byte)CmdType.SetDeviceIPMode, cmdData, findDevice.szIpAddress);
+                    CCommonInfo.TcpShortManager.SendDeviceCommand((ushort)ndeviceID, PacketType.TCPCONTROL, (byte)TCPWACommunication.TcpControlCmdType.SetDhcp, cmdData, findDevice.szIpAddress);
                 }
             }
         }
@@ -546,7 +523,7 @@ namespace TNetManager
         /// <param name="setDeviceSTATIC"></param>
         private async void SendSetDeviceSTATIC(SetDeviceSystem setDeviceSTATIC)
         {
-            if (CCommonInfo.communicationMode == CommunicationMode.WiFi)
+            if (CCommonInfo.communicationMode == CommunicationMode.TCP)
             {
                 int ndeviceID = setDeviceSTATIC.nOldDeviceID;
                 string szIP = setDeviceSTATIC.szIP;
@@ -557,7 +534,7 @@ namespace TNetManager
                 if (findDevice != null)
                 {
                     byte[] cmdData = NetworkValidator.ConvertNetworkSettingsToBytes(szIP, szNetMask, szGateWay);
-                    CCommonInfo.TcpShortManager.SendDeviceCommand((ushort)ndeviceID, PacketType.ReadWA, (byte)CmdType.SetDeviceIP, cmdData, findDevice.szIpAddress);
+                    CCommonInfo.TcpShortManager.SendDeviceCommand((ushort)ndeviceID, PacketType.TCPCONTROL, (byte)TCPWACommunication.TcpControlCmdType.SetStaticIp, cmdData, findDevice.szIpAddress);
 
                     var findmillion = CCommonInfo.lstDevices.FirstOrDefault(p => p.nDeviceID == ndeviceID);
                     if (findmillion != null)
@@ -700,13 +677,13 @@ namespace TNetManager
                     // In the idle step, queries always go through the group-aware handler. That
                     // handler checks bGroupSelected itself.
                     case MAINSTEP.IDE:
-                        if (message.CmdType == DeviceCmdType.QUERY && device != null)
+                        if (message.CmdType == DeviceCmdType.STATE && device != null)
                         {
                             await HandleDeviceStateQueryPart(message, device, eQMainModel);
                         }
                         break;
                     case MAINSTEP.FINDING:
-                        if (message.CmdType == DeviceCmdType.Active)
+                        if (message.CmdType == DeviceCmdType.DeviceFirmwareName)
                         {
                             HandleDeviceFinding(message);
                         }
@@ -714,8 +691,8 @@ namespace TNetManager
                     case MAINSTEP.QUERYSTATEING:
                         // Status and EQ replies are handled in these steps only when not in WiFi
                         // mode.
-                        if (CCommonInfo.communicationMode != CommunicationMode.WiFi &&
-                            message.CmdType == DeviceCmdType.QUERY &&
+                        if (CCommonInfo.communicationMode != CommunicationMode.TCP &&
+                            message.CmdType == DeviceCmdType.STATE &&
                             device != null)
                         {
                             // 单独运行状态查询时分两种情况
@@ -732,7 +709,7 @@ namespace TNetManager
                         }
                         break;
                     case MAINSTEP.QUERYEQING:
-                        if (CCommonInfo.communicationMode != CommunicationMode.WiFi &&
+                        if (CCommonInfo.communicationMode != CommunicationMode.TCP &&
                             device != null &&
                             eQMainModel != null)
                         {
@@ -1030,7 +1007,7 @@ namespace TNetManager
                     case 1:
                         // 高通 EQ系数
                         eqUpdated1 = true;
-                        if (CCommonInfo.communicationMode != CommunicationMode.WiFi)
+                        if (CCommonInfo.communicationMode != CommunicationMode.TCP)
                         {
                             eQMainModel.szHPFA1(items[0].fAxis.ToString());
                             eQMainModel.szHPFA2(items[1].fAxis.ToString());
@@ -1044,7 +1021,7 @@ namespace TNetManager
                         break;
                     case 2:
                         eqUpdated2 = true;
-                        if (CCommonInfo.communicationMode != CommunicationMode.WiFi)
+                        if (CCommonInfo.communicationMode != CommunicationMode.TCP)
                         {
                             eQMainModel.szLPFA1(items[0].fAxis.ToString());
                             eQMainModel.szLPFA2(items[1].fAxis.ToString());
@@ -1058,7 +1035,7 @@ namespace TNetManager
                         break;
                     case 3:
                         eqUpdated3 = true;
-                        if (CCommonInfo.communicationMode != CommunicationMode.WiFi)
+                        if (CCommonInfo.communicationMode != CommunicationMode.TCP)
                         {
                             eQMainModel.szLPFA1(items[0].fAxis.ToString());
                             eQMainModel.szLPFA2(items[1].fAxis.ToString());
@@ -1073,7 +1050,7 @@ namespace TNetManager
                     case 4:
                         eqUpdated4 = true;
 
-                        if (CCommonInfo.communicationMode != CommunicationMode.WiFi)
+                        if (CCommonInfo.communicationMode != CommunicationMode.TCP)
                         {
                             eQMainModel.szLPFA1(items[0].fAxis.ToString());
                             eQMainModel.szLPFA2(items[1].fAxis.ToString());
@@ -1107,7 +1084,7 @@ namespace TNetManager
                         // Over WiFi the progress count comes from lstTCPFindDevices, otherwise
                         // from lstFindDevices. Both reads are made under the same lock the finding
                         // handler uses.
-                        if (CCommonInfo.communicationMode == CommunicationMode.WiFi)
+                        if (CCommonInfo.communicationMode == CommunicationMode.TCP)
                         {
                             nDeviceCount = CCommonInfo.lstTCPFindDevices.Count;
                         }

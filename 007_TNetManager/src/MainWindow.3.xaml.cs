@@ -1,8 +1,6 @@
-using DY.BLCommand;
 using MELVILIX.BLService;
 using MELVILIX.BLSignal;
 using MELVILIX.DIComm;
-using DY.UIControl.Controls;
 using MELVILIX.VMModel;
 using NLog;
 using System;
@@ -260,7 +258,7 @@ namespace TNetManager
                         }
 
                         //状态检查结束
-                        if (onLineType == ONLINETYPE.NORMAL)
+                        if (onLineType == ONLINETYPE.FROMDEVICE)
                             mainStep = MAINSTEP.QUERYSTATE;
                         else if (onLineType == ONLINETYPE.CURRENTSETTING)
                             mainStep = MAINSTEP.SENDCURRENT;
@@ -494,7 +492,7 @@ namespace TNetManager
             byte[] funcData2 = device.Data.ToArray();
 
             //基本设置数据
-            byte[] data2 = DYDataPacketBuilder.CreateDeviceControlPacket(nDeviceId, PacketType.ConfigRequest, deviceType,
+            byte[] data2 = DYDataPacketBuilder.CreateDeviceControlPacket(nDeviceId, PacketType.CALL, deviceType,
                 DeviceCmdType.SET_BASEPRARMETERS_CMD, funcData2);
 
             // The three commands are sent in order: base parameters, input EQ, then device name.
@@ -507,7 +505,7 @@ namespace TNetManager
                 return false;
 
             //加载均衡数据
-            byte[] data3 = DYDataPacketBuilder.CreateDeviceControlPacket(nDeviceId, PacketType.ConfigRequest, deviceType,
+            byte[] data3 = DYDataPacketBuilder.CreateDeviceControlPacket(nDeviceId, PacketType.CALL, deviceType,
                                             DeviceCmdType.SET_EQINPUT_CMD, funcData2);
             bool success2 = await CCommonInfo.WiredArrayComunication.SendMessageAndWaitForResponseAsync(
                 data3, SHUTDOWN_DELAY);
@@ -516,7 +514,7 @@ namespace TNetManager
                 return false;
 
             //加载设备名称
-            byte[] data4 = DYDataPacketBuilder.CreateDeviceControlPacket(nDeviceId, PacketType.ConfigRequest, deviceType,
+            byte[] data4 = DYDataPacketBuilder.CreateDeviceControlPacket(nDeviceId, PacketType.CALL, deviceType,
                                             DeviceCmdType.SET_DEVICE_NAME_CMD, funcData2, 0, 0, 0, 0);
             // The name packet uses the same buffer with four extra zero arguments. The result of
             // this last step decides overall success.
@@ -649,7 +647,7 @@ namespace TNetManager
                                         {
                                             //通用功能,发送空数据包，并且所有开关协议默认开启
                                             var data = DYDataPacketBuilder.CreateDeviceControlPacket(currentDeviceId,
-                                                PacketType.ConfigRequest, deviceType, DeviceCmdType.REFLASH_STATUS_CMD, cmddata);
+                                                PacketType.CALL, deviceType, DeviceCmdType.STATE, cmddata);
 
                                             await CCommonInfo.WiredArrayComunication.SendMessageAndWaitForResponseAsync(
                                                 data, SHUTDOWN_DELAY,false );
@@ -814,25 +812,25 @@ namespace TNetManager
             //发送均衡器状态查询命令
             if (mainStep == MAINSTEP.QUERYEQING)
             {
-                byte[] dataeq = DYDataPacketBuilder.CreateDeviceControlPacket(nDeviceId, PacketType.ConfigRequest, deviceType,
-                    DeviceCmdType.REQUEST_EQSTATE_A1, data);  //查询A路1&2均衡状态
+                byte[] dataeq = DYDataPacketBuilder.CreateDeviceControlPacket(nDeviceId, PacketType.CALL, deviceType,
+                    DeviceCmdType.EQ1EQ2, data);  //查询A路1&2均衡状态
                 CCommonInfo.WiredArrayComunication.SendMessage(dataeq, false);
                 // The four sends are spaced 50 ms apart with a blocking sleep on the calling
                 // thread, so the device is not sent overlapping requests.
                 System.Threading.Thread.Sleep(50);
 
-                dataeq = DYDataPacketBuilder.CreateDeviceControlPacket(nDeviceId, PacketType.ConfigRequest, deviceType,
-                    DeviceCmdType.REQUEST_EQSTATE_A2, data);  //查询A路3&4均衡状态
+                dataeq = DYDataPacketBuilder.CreateDeviceControlPacket(nDeviceId, PacketType.CALL, deviceType,
+                    DeviceCmdType.EQ3EQ4, data);  //查询A路3&4均衡状态
                 CCommonInfo.WiredArrayComunication.SendMessage(dataeq, false);
                 System.Threading.Thread.Sleep(50);
 
-                dataeq = DYDataPacketBuilder.CreateDeviceControlPacket(nDeviceId, PacketType.ConfigRequest, deviceType,
-                    DeviceCmdType.REQUEST_EQSTATE_A3, data);  //查询A路5&6均衡状态
+                dataeq = DYDataPacketBuilder.CreateDeviceControlPacket(nDeviceId, PacketType.CALL, deviceType,
+                    DeviceCmdType.EQ5EQ6, data);  //查询A路5&6均衡状态
                 CCommonInfo.WiredArrayComunication.SendMessage(dataeq, false);
                 System.Threading.Thread.Sleep(50);
 
-                dataeq = DYDataPacketBuilder.CreateDeviceControlPacket(nDeviceId, PacketType.ConfigRequest, deviceType,
-                    DeviceCmdType.REQUEST_EQSTATE_A4, data);  //查询A路7&8均衡状态
+                dataeq = DYDataPacketBuilder.CreateDeviceControlPacket(nDeviceId, PacketType.CALL, deviceType,
+                    DeviceCmdType.EQ7EQ8, data);  //查询A路7&8均衡状态
                 CCommonInfo.WiredArrayComunication.SendMessage(dataeq, false);
                 System.Threading.Thread.Sleep(50);
             }
@@ -1033,7 +1031,7 @@ namespace TNetManager
                 // reply refreshes dtUDPTime, which brings the device back online on the next
                 // check.
                 var buildData = DYDataPacketBuilder.CreateDeviceControlPacket((byte)device.nDeviceID.Value,
-                PacketType.ConfigRequest, DeviceType.All, DeviceCmdType.NoCmd, data);
+                PacketType.CALL, DeviceType.All, DeviceCmdType.NoCmd, data);
 
                 CCommonInfo.WiredArrayComunication.SendMessage(buildData, false);
 

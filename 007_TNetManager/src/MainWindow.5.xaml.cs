@@ -1,9 +1,8 @@
-using DY.BLCommand;
+using MELVILIX.BLCommand;
 using MELVILIX.DIComm;
 using DY.UIControl;
 using MELVILIX.UIDevice;
 using MELVILIX.VMModel;
-using MELVILIX.VMModel.Signal;
 using NLog;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

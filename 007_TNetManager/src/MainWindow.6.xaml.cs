@@ -1,7 +1,5 @@
-using DY.BLCommand;
 using MELVILIX.BLService;
 using MELVILIX.DIComm;
-using MELVILIX.DIComm.FileLogTool;
 using MELVILIX.UIComponent;
 using DY.UIControl;
 using MELVILIX.UIDevice;
@@ -23,7 +21,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Documents;
-using TNetManager.Skia;
 using static MELVILIX.VMModel.MainModel;
 
 namespace TNetManager;
@@ -189,11 +186,11 @@ public partial class MainWindow : Window
                         // 255 on command 0x01, while polarity and the other switches send 255 for
                         // on.
                         byte[] bData = [0];
-                        CCommonInfo.TcpShortManager.SendDeviceCommand(nDeviceid, TCPWACommunication.PacketType.SETDATA2, 0x01, bData, curDevice.szIpAddress);
+                        CCommonInfo.TcpShortManager.SendDeviceCommand(nDeviceid, TCPWACommunication.PacketType.OUTPUT1, 0x01, bData, curDevice.szIpAddress);
                     }
                     else
                     {
-                        SendDeviceCommand(nDeviceid, _DeviceType, DeviceCmdType.Mute, DeviceCmdTypeData.CreateMuteData(true));
+                        SendDeviceCommand(nDeviceid, _DeviceType, DeviceCmdType.MUTE, DeviceCmdTypeData.CreateMuteData(true));
                     }
                 }
                 else
@@ -201,11 +198,11 @@ public partial class MainWindow : Window
                     if (CCommonInfo.communicationMode == CommunicationMode.TCP)
                     {
                         byte[] bData = [255];
-                        CCommonInfo.TcpShortManager.SendDeviceCommand(nDeviceid, TCPWACommunication.PacketType.SETDATA2, 0x01, bData, curDevice.szIpAddress);
+                        CCommonInfo.TcpShortManager.SendDeviceCommand(nDeviceid, TCPWACommunication.PacketType.OUTPUT1, 0x01, bData, curDevice.szIpAddress);
                     }
                     else
                     {
-                        SendDeviceCommand(nDeviceid, _DeviceType, DeviceCmdType.Mute, DeviceCmdTypeData.CreateMuteData(false));
+                        SendDeviceCommand(nDeviceid, _DeviceType, DeviceCmdType.MUTE, DeviceCmdTypeData.CreateMuteData(false));
                     }
                 }
             }
@@ -224,11 +221,11 @@ public partial class MainWindow : Window
                     if (CCommonInfo.communicationMode == CommunicationMode.TCP)
                     {
                         byte[] bData = [255];
-                        CCommonInfo.TcpShortManager.SendDeviceCommand(nDeviceid, TCPWACommunication.PacketType.SETDATA2, 0x57, bData, curDevice.szIpAddress);
+                        CCommonInfo.TcpShortManager.SendDeviceCommand(nDeviceid, TCPWACommunication.PacketType.OUTPUT1, 0x57, bData, curDevice.szIpAddress);
                     }
                     else
                     {
-                        SendDeviceCommand(nDeviceid, _DeviceType, DeviceCmdType.Polarity, DeviceCmdTypeData.CreatePolarityData(true));
+                        SendDeviceCommand(nDeviceid, _DeviceType, DeviceCmdType.POLARITY, DeviceCmdTypeData.CreatePolarityData(true));
                     }
                 }
                 else
@@ -236,11 +233,11 @@ public partial class MainWindow : Window
                     if (CCommonInfo.communicationMode == CommunicationMode.TCP)
                     {
                         byte[] bData = [0];
-                        CCommonInfo.TcpShortManager.SendDeviceCommand(nDeviceid, TCPWACommunication.PacketType.SETDATA2, 0x57, bData, curDevice.szIpAddress);
+                        CCommonInfo.TcpShortManager.SendDeviceCommand(nDeviceid, TCPWACommunication.PacketType.OUTPUT1, 0x57, bData, curDevice.szIpAddress);
                     }
                     else
                     {
-                        SendDeviceCommand(nDeviceid, _DeviceType, DeviceCmdType.Polarity, DeviceCmdTypeData.CreatePolarityData(false));
+                        SendDeviceCommand(nDeviceid, _DeviceType, DeviceCmdType.POLARITY, DeviceCmdTypeData.CreatePolarityData(false));
                     }
                 }
             }
@@ -264,12 +261,12 @@ public partial class MainWindow : Window
                         // The TCP delay encoding is computed at a 48000 Hz sample rate, unlike the
                         // non-TCP encoding which takes only the delay value.
                         var dataDelay = MELVILIX.BLSignal.UtilBaseInfo.ConvertDisplayTCPDelayCmdData(curDevice.nDelay, 48000);
-                        CCommonInfo.TcpShortManager.SendDeviceCommand(nDeviceid, TCPWACommunication.PacketType.SETDATA2, 0x56, dataDelay, curDevice.szIpAddress);
+                        CCommonInfo.TcpShortManager.SendDeviceCommand(nDeviceid, TCPWACommunication.PacketType.OUTPUT1, 0x56, dataDelay, curDevice.szIpAddress);
                     }
                     else
                     {
                         var bdataDelay = MELVILIX.BLSignal.UtilBaseInfo.ConvertDisplayDelayCmdData(curDevice.nDelay);
-                        SendDeviceCommand(nDeviceid, _DeviceType, DeviceCmdType.Delay, bdataDelay);
+                        SendDeviceCommand(nDeviceid, _DeviceType, DeviceCmdType.DELAY, bdataDelay);
                     }
                 }
             }
@@ -297,12 +294,12 @@ public partial class MainWindow : Window
                     if (CCommonInfo.communicationMode == CommunicationMode.TCP)
                     {
                         var bData = MELVILIX.BLSignal.UtilBaseInfo.ConvertTCPGainToCmdData(curDevice.nGain);
-                        CCommonInfo.TcpShortManager.SendDeviceCommand(nDeviceid, TCPWACommunication.PacketType.SETDATA2, 0x05, bData, curDevice.szIpAddress);
+                        CCommonInfo.TcpShortManager.SendDeviceCommand(nDeviceid, TCPWACommunication.PacketType.OUTPUT1, 0x05, bData, curDevice.szIpAddress);
                     }
                     else
                     {
                         var bData = MELVILIX.BLSignal.UtilBaseInfo.ConvertGainToCmdData(curDevice.nGain);
-                        SendDeviceCommand(nDeviceid, _DeviceType, DeviceCmdType.Gain, bData);
+                        SendDeviceCommand(nDeviceid, _DeviceType, DeviceCmdType.GAIN, bData);
                     }
 
                 }
@@ -323,7 +320,7 @@ public partial class MainWindow : Window
                         if (CCommonInfo.communicationMode == CommunicationMode.TCP)
                         {
                             byte[] bData = [(byte)curDevice.nAAC];
-                            CCommonInfo.TcpShortManager.SendDeviceCommand(nDeviceid, TCPWACommunication.PacketType.SETDATA2, 0x5B, bData, curDevice.szIpAddress);
+                            CCommonInfo.TcpShortManager.SendDeviceCommand(nDeviceid, TCPWACommunication.PacketType.OUTPUT1, 0x5B, bData, curDevice.szIpAddress);
                         }
                         else
                         {
@@ -347,11 +344,11 @@ public partial class MainWindow : Window
                             if (CCommonInfo.communicationMode == CommunicationMode.TCP)
                             {
                                 byte[] bData = [255];
-                                CCommonInfo.TcpShortManager.SendDeviceCommand(nDeviceid, TCPWACommunication.PacketType.SETDATA2, 0x5A, bData, curDevice.szIpAddress);
+                                CCommonInfo.TcpShortManager.SendDeviceCommand(nDeviceid, TCPWACommunication.PacketType.OUTPUT1, 0x5A, bData, curDevice.szIpAddress);
                             }
                             else
                             {
-                                SendDeviceCommand(nDeviceid, _DeviceType, DeviceCmdType.ACCMode, DeviceCmdTypeData.CreateAACSwitchData(true));
+                                SendDeviceCommand(nDeviceid, _DeviceType, DeviceCmdType.AACSWITCH, DeviceCmdTypeData.CreateAACSwitchData(true));
 
                             }
 
@@ -361,11 +358,11 @@ public partial class MainWindow : Window
                             if (CCommonInfo.communicationMode == CommunicationMode.TCP)
                             {
                                 byte[] bData = [0];
-                                CCommonInfo.TcpShortManager.SendDeviceCommand(nDeviceid, TCPWACommunication.PacketType.SETDATA2, 0x5A, bData, curDevice.szIpAddress);
+                                CCommonInfo.TcpShortManager.SendDeviceCommand(nDeviceid, TCPWACommunication.PacketType.OUTPUT1, 0x5A, bData, curDevice.szIpAddress);
                             }
                             else
                             {
-                                SendDeviceCommand(nDeviceid, _DeviceType, DeviceCmdType.ACCMode, DeviceCmdTypeData.CreateAACSwitchData(false));
+                                SendDeviceCommand(nDeviceid, _DeviceType, DeviceCmdType.AACSWITCH, DeviceCmdTypeData.CreateAACSwitchData(false));
                             }
 
                         }
@@ -389,11 +386,11 @@ public partial class MainWindow : Window
                     if (CCommonInfo.communicationMode == CommunicationMode.TCP)
                     {
                         byte[] bData = [(byte)curDevice.nMode];
-                        CCommonInfo.TcpShortManager.SendDeviceCommand(nDeviceid, TCPWACommunication.PacketType.SETDATA2, 0x59, bData, curDevice.szIpAddress);
+                        CCommonInfo.TcpShortManager.SendDeviceCommand(nDeviceid, TCPWACommunication.PacketType.OUTPUT1, 0x59, bData, curDevice.szIpAddress);
                     }
                     else
                     {
-                        SendDeviceCommand(nDeviceid, _DeviceType, DeviceCmdType.BassMode, DeviceCmdTypeData.CreateBassModeData(_BassMode));
+                        SendDeviceCommand(nDeviceid, _DeviceType, DeviceCmdType.MODE, DeviceCmdTypeData.CreateBassModeData(_BassMode));
                     }
                 }
             }
@@ -411,11 +408,11 @@ public partial class MainWindow : Window
                         if (CCommonInfo.communicationMode == CommunicationMode.TCP)
                         {
                             byte[] bData = [(byte)curDevice.nSAMode];
-                            CCommonInfo.TcpShortManager.SendDeviceCommand(nDeviceid, TCPWACommunication.PacketType.SETDATA2, 0x59, bData, curDevice.szIpAddress);
+                            CCommonInfo.TcpShortManager.SendDeviceCommand(nDeviceid, TCPWACommunication.PacketType.OUTPUT1, 0x59, bData, curDevice.szIpAddress);
                         }
                         else
                         {
-                            SendDeviceCommand(nDeviceid, _DeviceType, DeviceCmdType.BassMode, DeviceCmdTypeData.CreateBassModeData(_SABassMode));
+                            SendDeviceCommand(nDeviceid, _DeviceType, DeviceCmdType.MODE, DeviceCmdTypeData.CreateBassModeData(_SABassMode));
                         }
 
                     }
@@ -433,11 +430,11 @@ public partial class MainWindow : Window
                         if (CCommonInfo.communicationMode == CommunicationMode.TCP)
                         {
                             byte[] bData = curDevice.bMode ? [255] : [0];
-                            CCommonInfo.TcpShortManager.SendDeviceCommand(nDeviceid, TCPWACommunication.PacketType.SETDATA2, 0x58, bData, curDevice.szIpAddress);
+                            CCommonInfo.TcpShortManager.SendDeviceCommand(nDeviceid, TCPWACommunication.PacketType.OUTPUT1, 0x58, bData, curDevice.szIpAddress);
                         }
                         else
                         {
-                            SendDeviceCommand(nDeviceid, _DeviceType, DeviceCmdType.ModeSwitch, DeviceCmdTypeData.CreateModeSwitchData(curDevice.bMode));
+                            SendDeviceCommand(nDeviceid, _DeviceType, DeviceCmdType.MODESWITCH, DeviceCmdTypeData.CreateModeSwitchData(curDevice.bMode));
                         }
 
 
@@ -456,12 +453,12 @@ public partial class MainWindow : Window
                 if (CCommonInfo.communicationMode == CommunicationMode.TCP)
                 {
                     byte[] bData = TCPWACommunication.TCPDeviceCmdTypeData.CreateHpfData(curDevice.nHPF);
-                    CCommonInfo.TcpShortManager.SendDeviceCommand(nDeviceid, TCPWACommunication.PacketType.SETDATA2, 0x07, bData, curDevice.szIpAddress);
+                    CCommonInfo.TcpShortManager.SendDeviceCommand(nDeviceid, TCPWACommunication.PacketType.OUTPUT1, 0x07, bData, curDevice.szIpAddress);
 
                 }
                 else
                 {
-                    SendDeviceCommand(nDeviceid, _DeviceType, DeviceCmdType.HighPass, DeviceCmdTypeData.CreateHpfData(curDevice.nHPF));
+                    SendDeviceCommand(nDeviceid, _DeviceType, DeviceCmdType.HPF, DeviceCmdTypeData.CreateHpfData(curDevice.nHPF));
 
                 }
             }
@@ -481,11 +478,11 @@ public partial class MainWindow : Window
                 if (CCommonInfo.communicationMode == CommunicationMode.TCP)
                 {
                     var bData = TCPWACommunication.TCPDeviceCmdTypeData.CreateLpfData(curDevice.nLPF);
-                    CCommonInfo.TcpShortManager.SendDeviceCommand(nDeviceid, TCPWACommunication.PacketType.SETDATA2, 0x09, bData, curDevice.szIpAddress);
+                    CCommonInfo.TcpShortManager.SendDeviceCommand(nDeviceid, TCPWACommunication.PacketType.OUTPUT1, 0x09, bData, curDevice.szIpAddress);
                 }
                 else
                 {
-                    SendDeviceCommand(nDeviceid, _DeviceType, DeviceCmdType.LowPass, DeviceCmdTypeData.CreateLpfData(curDevice.nLPF));
+                    SendDeviceCommand(nDeviceid, _DeviceType, DeviceCmdType.LPF, DeviceCmdTypeData.CreateLpfData(curDevice.nLPF));
                 }
             }
     }
@@ -734,37 +731,37 @@ public partial class MainWindow : Window
             {
                 // The filter block goes first, then the remaining parameters, each followed by a 5
                 // ms pause so the speaker is not sent commands back to back.
-                await CCommonInfo.TcpShortManager.SendDeviceCommand(targetDevice, TCPWACommunication.PacketType.SETDATA2, 0xC0, _filtersBuffer.ToArray());
+                await CCommonInfo.TcpShortManager.SendDeviceCommand(targetDevice, TCPWACommunication.PacketType.OUTPUT1, 0xC0, _filtersBuffer.ToArray());
                 await Task.Delay(5);
                 // data master评议
-                await CCommonInfo.TcpShortManager.SendDeviceCommand(targetDevice, TCPWACommunication.PacketType.SETDATA2, TCPWACommunication.TCPDeviceCmdType.DataMasterOffset, TCPWACommunication.TCPDeviceCmdTypeData.CreateDataMasterData(0));
+                await CCommonInfo.TcpShortManager.SendDeviceCommand(targetDevice, TCPWACommunication.PacketType.OUTPUT1, TCPWACommunication.TCPDeviceCmdType.DataMasterOffset, TCPWACommunication.TCPDeviceCmdTypeData.CreateDataMasterData(0));
                 await Task.Delay(5);
 
-                await CCommonInfo.TcpShortManager.SendDeviceCommand(targetDevice, TCPWACommunication.PacketType.SETDATA2, 0x5b, [(byte)targetDevice.nAAC]);
+                await CCommonInfo.TcpShortManager.SendDeviceCommand(targetDevice, TCPWACommunication.PacketType.OUTPUT1, 0x5b, [(byte)targetDevice.nAAC]);
                 await Task.Delay(5);
                 byte[] baACC = targetDevice.bAAC ? [255] : [0];
-                await CCommonInfo.TcpShortManager.SendDeviceCommand(targetDevice, TCPWACommunication.PacketType.SETDATA2, 0x5a, baACC);
+                await CCommonInfo.TcpShortManager.SendDeviceCommand(targetDevice, TCPWACommunication.PacketType.OUTPUT1, 0x5a, baACC);
                 await Task.Delay(5);
 
 
                 byte[] bData = [(byte)targetDevice.nMode];
-                await CCommonInfo.TcpShortManager.SendDeviceCommand(targetDevice.nDeviceID, TCPWACommunication.PacketType.SETDATA2, 0x59, bData, targetDevice.szIpAddress);
+                await CCommonInfo.TcpShortManager.SendDeviceCommand(targetDevice.nDeviceID, TCPWACommunication.PacketType.OUTPUT1, 0x59, bData, targetDevice.szIpAddress);
                 await Task.Delay(5);
 
                 byte[] bData58 = [targetDevice.bMode ? (byte)255 : (byte)0];
-                await CCommonInfo.TcpShortManager.SendDeviceCommand(targetDevice.nDeviceID, TCPWACommunication.PacketType.SETDATA2, 0x58, bData58, targetDevice.szIpAddress);
+                await CCommonInfo.TcpShortManager.SendDeviceCommand(targetDevice.nDeviceID, TCPWACommunication.PacketType.OUTPUT1, 0x58, bData58, targetDevice.szIpAddress);
                 await Task.Delay(5);
 
                 byte[] bData56 = MELVILIX.BLSignal.UtilBaseInfo.ConvertDisplayTCPDelayCmdData(targetDevice.nDelay, 48000);
-                await CCommonInfo.TcpShortManager.SendDeviceCommand(targetDevice.nDeviceID, TCPWACommunication.PacketType.SETDATA2, 0x56, bData56, targetDevice.szIpAddress);
+                await CCommonInfo.TcpShortManager.SendDeviceCommand(targetDevice.nDeviceID, TCPWACommunication.PacketType.OUTPUT1, 0x56, bData56, targetDevice.szIpAddress);
                 await Task.Delay(5);
 
-                byte[] bData5 = [targetDevice.bMute ? (byte)255 : (byte)0];
-                await CCommonInfo.TcpShortManager.SendDeviceCommand(targetDevice.nDeviceID, TCPWACommunication.PacketType.SETDATA2, 0x01, bData5, targetDevice.szIpAddress);
+                byte[] bData5 = [targetDevice.bMute ? (byte)0 : (byte)255];
+                await CCommonInfo.TcpShortManager.SendDeviceCommand(targetDevice.nDeviceID, TCPWACommunication.PacketType.OUTPUT1, 0x01, bData5, targetDevice.szIpAddress);
                 await Task.Delay(5);
 
                 byte[] bData57 = [targetDevice.bPolarity ? (byte)255 : (byte)0];
-                await CCommonInfo.TcpShortManager.SendDeviceCommand(targetDevice.nDeviceID, TCPWACommunication.PacketType.SETDATA2, 0x57, bData57, targetDevice.szIpAddress);
+                await CCommonInfo.TcpShortManager.SendDeviceCommand(targetDevice.nDeviceID, TCPWACommunication.PacketType.OUTPUT1, 0x57, bData57, targetDevice.szIpAddress);
                 await Task.Delay(5);
 
                 var datahpfacc = TCPWACommunication.TCPDeviceCmdTypeData.CreateHpfData(targetDevice.nHPF);
@@ -789,18 +786,17 @@ public partial class MainWindow : Window
                 // 参数设置命令
                 await SendDeviceCommand(targetDevice.nDeviceID, (DeviceType)Enum.Parse(typeof(DeviceType), targetDevice.szDeviceName), DeviceCmdType.SetEQ, _filtersBuffer.ToArray(), true);
                 await SendDeviceCommand(targetDevice.nDeviceID, (DeviceType)Enum.Parse(typeof(DeviceType), targetDevice.szDeviceName), DeviceCmdType.AAC, DeviceCmdTypeData.CreateAacData(targetDevice.nAAC));
-                // Over USB the AAC switch is sent as MuteTwo here, while the single-setting path
-                // sends it as ACCMode.
-                await SendDeviceCommand(targetDevice.nDeviceID, (DeviceType)Enum.Parse(typeof(DeviceType), targetDevice.szDeviceName), DeviceCmdType.MuteTwo, DeviceCmdTypeData.CreateAACSwitchData(targetDevice.bAAC));
+                // The AAC switch goes out as AACSWITCH, as on the single-setting path.
+                await SendDeviceCommand(targetDevice.nDeviceID, (DeviceType)Enum.Parse(typeof(DeviceType), targetDevice.szDeviceName), DeviceCmdType.AACSWITCH, DeviceCmdTypeData.CreateAACSwitchData(targetDevice.bAAC));
 
 
-                await SendDeviceCommand(targetDevice.nDeviceID, (DeviceType)Enum.Parse(typeof(DeviceType), targetDevice.szDeviceName), DeviceCmdType.BassMode, DeviceCmdTypeData.CreateBassModeData((DeviceCmdTypeData.BassMode)targetDevice.nMode));
-                await SendDeviceCommand(targetDevice.nDeviceID, (DeviceType)Enum.Parse(typeof(DeviceType), targetDevice.szDeviceName), DeviceCmdType.ModeSwitch, DeviceCmdTypeData.CreateModeSwitchData(targetDevice.bMode));
-                await SendDeviceCommand(targetDevice.nDeviceID, (DeviceType)Enum.Parse(typeof(DeviceType), targetDevice.szDeviceName), DeviceCmdType.Delay, MELVILIX.BLSignal.UtilBaseInfo.ConvertDisplayDelayCmdData(targetDevice.nDelay));
-                await SendDeviceCommand(targetDevice.nDeviceID, (DeviceType)Enum.Parse(typeof(DeviceType), targetDevice.szDeviceName), DeviceCmdType.Gain, MELVILIX.BLSignal.UtilBaseInfo.ConvertGainToCmdData(targetDevice.nGain));
-                await SendDeviceCommand(targetDevice.nDeviceID, (DeviceType)Enum.Parse(typeof(DeviceType), targetDevice.szDeviceName), DeviceCmdType.Mute, DeviceCmdTypeData.CreateMuteData(targetDevice.bMute));
-                await SendDeviceCommand(targetDevice.nDeviceID, (DeviceType)Enum.Parse(typeof(DeviceType), targetDevice.szDeviceName), DeviceCmdType.Polarity, DeviceCmdTypeData.CreatePolarityData(targetDevice.bPolarity));
-                await SendDeviceCommand(targetDevice.nDeviceID, (DeviceType)Enum.Parse(typeof(DeviceType), targetDevice.szDeviceName), DeviceCmdType.LowPass, DeviceCmdTypeData.CreateLpfData(targetDevice.nLPF));
+                await SendDeviceCommand(targetDevice.nDeviceID, (DeviceType)Enum.Parse(typeof(DeviceType), targetDevice.szDeviceName), DeviceCmdType.MODE, DeviceCmdTypeData.CreateBassModeData((DeviceCmdTypeData.BassMode)targetDevice.nMode));
+                await SendDeviceCommand(targetDevice.nDeviceID, (DeviceType)Enum.Parse(typeof(DeviceType), targetDevice.szDeviceName), DeviceCmdType.MODESWITCH, DeviceCmdTypeData.CreateModeSwitchData(targetDevice.bMode));
+                await SendDeviceCommand(targetDevice.nDeviceID, (DeviceType)Enum.Parse(typeof(DeviceType), targetDevice.szDeviceName), DeviceCmdType.DELAY, MELVILIX.BLSignal.UtilBaseInfo.ConvertDisplayDelayCmdData(targetDevice.nDelay));
+                await SendDeviceCommand(targetDevice.nDeviceID, (DeviceType)Enum.Parse(typeof(DeviceType), targetDevice.szDeviceName), DeviceCmdType.GAIN, MELVILIX.BLSignal.UtilBaseInfo.ConvertGainToCmdData(targetDevice.nGain));
+                await SendDeviceCommand(targetDevice.nDeviceID, (DeviceType)Enum.Parse(typeof(DeviceType), targetDevice.szDeviceName), DeviceCmdType.MUTE, DeviceCmdTypeData.CreateMuteData(targetDevice.bMute));
+                await SendDeviceCommand(targetDevice.nDeviceID, (DeviceType)Enum.Parse(typeof(DeviceType), targetDevice.szDeviceName), DeviceCmdType.POLARITY, DeviceCmdTypeData.CreatePolarityData(targetDevice.bPolarity));
+                await SendDeviceCommand(targetDevice.nDeviceID, (DeviceType)Enum.Parse(typeof(DeviceType), targetDevice.szDeviceName), DeviceCmdType.LPF, DeviceCmdTypeData.CreateLpfData(targetDevice.nLPF));
 
                 await Task.Delay(5);
             }

@@ -1,8 +1,6 @@
-using DY.BLCommand;
 using MELVILIX.BLService;
-using MELVILIX.BLService.TCPWACommunication;
+using PacketType = MELVILIX.BLService.TCPWACommunication.PacketType;
 using MELVILIX.DIComm;
-using DY.UIControl;
 using MELVILIX.UIDevice;
 using MELVILIX.VMModel;
 using Microsoft.Win32;
@@ -22,11 +20,6 @@ namespace TNetManager
     /// </summary>
     public partial class MainWindow : Window
     {
-        private readonly RecentFilesManager _recentFilesManager;
-        private DY.UIControl.ucEQ ucEQ;
-        private  MELVILIX.VMModel.MainModel mainModel;
-        private MAINSTEP mainStep = MAINSTEP.OFFLINE;
-        private MELVILIX.UIDevice.ucDevice dragSourceDevice;
         /// <summary>
         /// Empties every settings panel before another device is shown. Each child that implements
         /// IDisposable is disposed before its panel is cleared, so no control that is still
@@ -354,21 +347,21 @@ namespace TNetManager
                     {
                         // In Short mode the mute state goes in the one-byte payload: 0x01 for
                         // muted. The unmuted branch below sends 0xFF.
-                        if(CCommonInfo.communicationMode==CommunicationMode.Short)
+                        if(CCommonInfo.communicationMode==CommunicationMode.TCP)
                         { byte[] cmdData = new byte[1];
-                            CCommonInfo.TcpShortManager.SendDeviceCommand((ushort)device.nDeviceID.Value, PacketType.MUTE_OFF_STATE_GET, 0x01, cmdData, device.szIpAddress);
+                            CCommonInfo.TcpShortManager.SendDeviceCommand((ushort)device.nDeviceID.Value, PacketType.OUTPUT1, 0x01, cmdData, device.szIpAddress);
                         }
-                        else SendDeviceCommand((ushort)device.nDeviceID.Value, dType, DeviceCmdType.CMD_MUTE_SET, DeviceCmdTypeData.CreateMuteData(true));
+                        else SendDeviceCommand((ushort)device.nDeviceID.Value, dType, DeviceCmdType.MUTE, DeviceCmdTypeData.CreateMuteData(true));
                     }
                     else
                     {
-                        if (CCommonInfo.communicationMode == CommunicationMode.Short)
+                        if (CCommonInfo.communicationMode == CommunicationMode.TCP)
                         {
                             byte[] cmdData = new byte[] {0xFF };
-                            CCommonInfo.TcpShortManager.SendDeviceCommand((ushort)device.nDeviceID.Value, PacketType.MUTE_OFF_STATE_GET, 0x01, cmdData, device.szIpAddress);
+                            CCommonInfo.TcpShortManager.SendDeviceCommand((ushort)device.nDeviceID.Value, PacketType.OUTPUT1, 0x01, cmdData, device.szIpAddress);
 
                         }
-                        else SendDeviceCommand((ushort)device.nDeviceID.Value, dType, DeviceCmdType.CMD_MUTE_SET, DeviceCmdTypeData.CreateMuteData(false));
+                        else SendDeviceCommand((ushort)device.nDeviceID.Value, dType, DeviceCmdType.MUTE, DeviceCmdTypeData.CreateMuteData(false));
                     }
                 }
             }
@@ -915,7 +908,7 @@ namespace TNetManager
             // Short mode shuts down in order: the signal and connect-off commands go out first,
             // then both TCP managers drop their devices, then the discovered list is cleared. The
             // 20 ms pauses space out the steps.
-            if (CCommonInfo.communicationMode == CommunicationMode.Short)
+            if (CCommonInfo.communicationMode == CommunicationMode.TCP)
             {
                 await SendSingalDeviceAsync(false);
                 await Task.Delay(20);

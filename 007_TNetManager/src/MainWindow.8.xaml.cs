@@ -1,8 +1,8 @@
-using DY.BLCommand;
+using MELVILIX.BLCommand;
 using MELVILIX.BLService;
-using MELVILIX.BLService.TCPWACommunication;
+using static MELVILIX.BLService.TCPWACommunication;
+using PacketType = MELVILIX.BLService.TCPWACommunication.PacketType;
 using MELVILIX.DIComm;
-using DY.UIControl.C1Extension;
 using MELVILIX.UIDevice;
 using MELVILIX.VMModel;
 using NLog;
@@ -120,7 +120,7 @@ namespace TNetManager
                                                 {
                                                     // Group paste finds the target model by IP, while
                                                     // group band edits below match by nVirtualID.
-                                                    var eqMainModel = mainModel.EQMainModels.FirstOrDefault(p => { return p.DeviceModel != null && p.DeviceModel.szDeviceIP == curDevice.szDeviceIP; });
+                                                    var eqMainModel = mainModel.EQMainModels.FirstOrDefault(p => { return p.DeviceModel != null && p.DeviceModel.szIpAddress == curDevice.szIpAddress; });
                                                     if (eqMainModel != null)
                                                     {
                                                         //ID冲突的设备不允许粘贴(回读ID冲突的更新了，UI仍然显示旧数据的问题)
@@ -133,16 +133,16 @@ namespace TNetManager
                                                         var isEQSelected = eqMainModel.bEQ;
                                                         if (curDevice.bOnline)
                                                         {
-                                                            if (CCommonInfo.communicationMode == CommunicationMode.COMM_TCP)
+                                                            if (CCommonInfo.communicationMode == CommunicationMode.TCP)
                                                             {                                                               
                                                                 // The EQ switch payload is one byte: 0xff for on,
                                                                 // 0x00 for off.
-                                                                await CCommonInfo.TcpShortManager.SendDeviceCommand((ushort)curDevice.nDeviceID!, PacketType.DeviceDebug, (byte)OutputCmdType.EqSwitch,
+                                                                await CCommonInfo.TcpShortManager.SendDeviceCommand((ushort)curDevice.nDeviceID!, PacketType.OUTPUT1, (byte)OutputCmdType.EqAllSwitch,
                                                                                                                     new byte[] { (byte)(isEQSelected ? 0xff : 0x00) }, curDevice.szIpAddress);
                                                                 await Task.Delay(20, cts.Token);
                                                             }
                                                             else
-                                                                SendDeviceCommand(nDeviceID!, deviceType, DeviceCmdType.EqSwitch, DeviceCmdTypeData.CreateEqSwitchData(isEQSelected));
+                                                                SendDeviceCommand(nDeviceID!, deviceType, DeviceCmdType.EQ, DeviceCmdTypeData.CreateEqSwitchData(isEQSelected));
                                                         }
                                                         // Offline devices still get their local model and
                                                         // saved state updated. Only the network sends are
@@ -157,7 +157,7 @@ namespace TNetManager
                                                             for (int i = 0; i < 8; i++)
                                                             {
                                                                 var inputBandData = eqMainModel.lstInputBand[i];
-                                                                if (CCommonInfo.communicationMode == CommunicationMode.COMM_TCP)
+                                                                if (CCommonInfo.communicationMode == CommunicationMode.TCP)
                                                                 {
                                                                     // 多指令复合发送
                                                                     int bandIndex = i;
@@ -178,7 +178,7 @@ namespace TNetManager
                                                                         deviceCmds.Add(new DeviceCommandInfo
                                                                         {
                                                                             DeviceId = (ushort)nDeviceID,
-                                                                            PacketType = PacketType.DeviceDebug,
+                                                                            PacketType = PacketType.OUTPUT1,
                                                                             CmdType = (byte)actualCmdType,
                                                                             CmdData = getDataFunc(inputBandData),
                                                                             IPDestination = curDevice.szIpAddress
@@ -189,7 +189,7 @@ namespace TNetManager
                                                                     SendEQBandCommand(nDeviceID, deviceType, i, inputBandData);
                                                             }
                                                             // TCP采用批量提交
-                                                            if (deviceCmds.Count > 0 && CCommonInfo.communicationMode == CommunicationMode.COMM_TCP)
+                                                            if (deviceCmds.Count > 0 && CCommonInfo.communicationMode == CommunicationMode.TCP)
                                                             {
                                                                 // Over TCP, all band commands for one device go in a
                                                                 // single batch. Over UDP, each band was already sent
@@ -280,7 +280,7 @@ namespace TNetManager
                                     {
                                         var nDeviceID = Convert.ToUInt16(paste.nDeviceID);
                                         var deviceType = (DeviceType)Enum.Parse(typeof(DeviceType), paste.szDeviceName);
-                                        var eqMainModel = mainModel.EQMainModels.FirstOrDefault(p => { return p.DeviceModel != null && p.DeviceModel.szDeviceIP == paste.szDeviceIP; });
+                                        var eqMainModel = mainModel.EQMainModels.FirstOrDefault(p => { return p.DeviceModel != null && p.DeviceModel.szIpAddress == paste.szIpAddress; });
                                         var CopiedEQData = mainModel.CopiedEQData;
                                         if (eqMainModel != null && CopiedEQData != null)
                                         {
@@ -310,9 +310,9 @@ namespace TNetManager
                                             var isEQSelected = eqMainModel.bEQ;
                                             if (paste.bOnline)
                                             {
-                                                if (CCommonInfo.communicationMode == CommunicationMode.COMM_TCP)
+                                                if (CCommonInfo.communicationMode == CommunicationMode.TCP)
                                                 {                                                    
-                                                    await CCommonInfo.TcpShortManager.SendDeviceCommand((ushort)paste.nDeviceID!, PacketType.DeviceDebug, (byte)OutputCmdType.EqSwitch,
+                                                    await CCommonInfo.TcpShortManager.SendDeviceCommand((ushort)paste.nDeviceID!, PacketType.OUTPUT1, (byte)OutputCmdType.EqAllSwitch,
                                                                                                         new byte[] { (byte)(isEQSelected ? 0xff : 0x00) }, paste.szIpAddress);
                                                     // Unlike group paste, these delays take no token,
                                                     // because single-device paste shows no loading
@@ -320,7 +320,7 @@ namespace TNetManager
                                                     await Task.Delay(20);
                                                 }
                                                 else
-                                                    SendDeviceCommand(nDeviceID!, deviceType, DeviceCmdType.EqSwitch, DeviceCmdTypeData.CreateEqSwitchData(isEQSelected));
+                                                    SendDeviceCommand(nDeviceID!, deviceType, DeviceCmdType.EQ, DeviceCmdTypeData.CreateEqSwitchData(isEQSelected));
                                             }
                                             if (paste.bOnline)
                                             {
@@ -328,7 +328,7 @@ namespace TNetManager
                                                 for (int i = 0; i < 8; i++)
                                                 {
                                                     var inputBandData = eqMainModel.lstInputBand[i];
-                                                    if (CCommonInfo.communicationMode == CommunicationMode.COMM_TCP)
+                                                    if (CCommonInfo.communicationMode == CommunicationMode.TCP)
                                                     {
                                                         // 多指令复合发送
                                                         int bandIndex = i;
@@ -341,7 +341,7 @@ namespace TNetManager
                                                             deviceCmds.Add(new DeviceCommandInfo
                                                             {
                                                                 DeviceId = (ushort)nDeviceID,
-                                                                PacketType = PacketType.DeviceDebug,
+                                                                PacketType = PacketType.OUTPUT1,
                                                                 CmdType = (byte)actualCmdType,
                                                                 CmdData = getDataFunc(inputBandData),
                                                                 IPDestination = paste.szIpAddress
@@ -358,7 +358,7 @@ namespace TNetManager
                                                     }
                                                 }
                                                 // TCP采用批量提交
-                                                if (deviceCmds.Count > 0 && CCommonInfo.communicationMode == CommunicationMode.COMM_TCP)
+                                                if (deviceCmds.Count > 0 && CCommonInfo.communicationMode == CommunicationMode.TCP)
                                                 {
                                                     await CCommonInfo.TcpShortManager.SendDeviceBatchCommands(deviceCmds);
                                                     await Task.Delay(20);
@@ -446,21 +446,21 @@ namespace TNetManager
                                             if (device.bOnline)
                                             {
                                                 // TCP时增加到批量指令集合
-                                                if (CCommonInfo.communicationMode == CommunicationMode.COMM_TCP)
+                                                if (CCommonInfo.communicationMode == CommunicationMode.TCP)
                                                 {
                                                     byte[] eqState = new byte[] { (byte)(mainmodel.bEQ ? 0xff : 0x00) };
                                                     deviceCmds.Add(new DeviceCommandInfo
                                                     {
                                                         DeviceId = (ushort)device.nDeviceID!,
-                                                        PacketType = PacketType.DeviceDebug,
-                                                        CmdType = (byte)OutputCmdType.EqSwitch,
+                                                        PacketType = PacketType.OUTPUT1,
+                                                        CmdType = (byte)OutputCmdType.EqAllSwitch,
                                                         CmdData = eqState,
                                                         IPDestination = device.szIpAddress
                                                     });
                                                 }
                                                 else
                                                 {
-                                                    SendDeviceCommand((uint)device.nDeviceID!, deviceType, DeviceCmdType.EqSwitch, DeviceCmdTypeData.CreateEqSwitchData(mainmodel.bEQ));
+                                                    SendDeviceCommand((uint)device.nDeviceID!, deviceType, DeviceCmdType.EQ, DeviceCmdTypeData.CreateEqSwitchData(mainmodel.bEQ));
                                                 }                                               
                                             }
                                             await Task.Run(() => {
@@ -474,22 +474,22 @@ namespace TNetManager
                                         {
                                             if (device.bOnline)
                                             {
-                                                if (CCommonInfo.communicationMode == CommunicationMode.COMM_TCP)
+                                                if (CCommonInfo.communicationMode == CommunicationMode.TCP)
                                                 {
                                                     // Flatten sends one fixed byte as payload.
                                                     byte[] eqState = new byte[] { 0xAA };
                                                     deviceCmds.Add(new DeviceCommandInfo
                                                     {
                                                         DeviceId = (ushort)device.nDeviceID!,
-                                                        PacketType = PacketType.DeviceDebug,
-                                                        CmdType = (byte)OutputCmdType.FlattenChutron,
+                                                        PacketType = PacketType.OUTPUT1,
+                                                        CmdType = (byte)OutputCmdType.EqFlatten,
                                                         CmdData = eqState,
                                                         IPDestination = device.szIpAddress
                                                     });
                                                 }
                                                 else
                                                 {
-                                                    SendDeviceCommand((uint)device.nDeviceID!, deviceType, DeviceCmdType.FlattenChutron, DeviceCmdTypeData.CreateFlattenData());
+                                                    SendDeviceCommand((uint)device.nDeviceID!, deviceType, DeviceCmdType.FLATTEN, DeviceCmdTypeData.CreateFlattenData());
                                                 }                                            
                                             }
                                             // The local model is reset even for offline devices,
@@ -508,7 +508,7 @@ namespace TNetManager
                                             if (device.bOnline)
                                             {
                                                 // TCP时增加到批量指令集合
-                                                if (CCommonInfo.communicationMode == CommunicationMode.COMM_TCP)
+                                                if (CCommonInfo.communicationMode == CommunicationMode.TCP)
                                                 {
                                                     // The map key is derived from the edit command. If
                                                     // the map has no entry for it, the TCP command is
@@ -524,7 +524,7 @@ namespace TNetManager
                                                         deviceCmds.Add(new DeviceCommandInfo
                                                         {
                                                             DeviceId = (ushort)device.nDeviceID!,
-                                                            PacketType = PacketType.DeviceDebug,
+                                                            PacketType = PacketType.OUTPUT1,
                                                             CmdType = (byte)cmdType,
                                                             CmdData = bypassData,
                                                             IPDestination = device.szIpAddress
@@ -538,7 +538,7 @@ namespace TNetManager
                                                 // nGroupID is -1 so the update message targets the
                                                 // single device's view, identified by nVirtualID and
                                                 // the band's sort index.
-                                                WndMessager.SendMessage((int)MainEventCmd.EQUpdateBandCommand, new BindFilter() {nVirtualID = device.nVirtualID.GetValueOrDefault(), nPointIndex = inputband.nSortIndex.GetValueOrDefault(), bypass = inputband.bBypass, nGroupID = -1 });
+                                                WndMessager.SendMessage((int)MainEventCmd.EQUpdateBandCommand, new BindFilter() {nVirtualID = device.nVirtualID, nPointIndex = inputband.nBandNo - 1, bypass = inputband.bBypass, nGroupID = -1 });
                                                 WndMessager.SendMessage((int)MainEventCmd.SaveEQStateCommand, device);
                                             });                                              
                                                 
@@ -550,7 +550,7 @@ namespace TNetManager
                                             inputband.nBandType = (int)Convert.ToInt16(bindFilter.commandValue);
                                             if (device.bOnline)
                                             {
-                                                if (CCommonInfo.communicationMode == CommunicationMode.COMM_TCP)
+                                                if (CCommonInfo.communicationMode == CommunicationMode.TCP)
                                                 {
                                                     string cmdKey = TCPDeviceCmdTypeData.GetEqTransMapKey(message.EQBindFilterCommand);
                                                     if (MainWindow.TCPEqTransMap.TryGetValue(cmdKey, out var filterMapping))
@@ -562,7 +562,7 @@ namespace TNetManager
                                                         deviceCmds.Add(new DeviceCommandInfo
                                                         {
                                                             DeviceId = (ushort)device.nDeviceID!,
-                                                            PacketType = PacketType.DeviceDebug,
+                                                            PacketType = PacketType.OUTPUT1,
                                                             CmdType = (byte)cmdType,
                                                             CmdData = filterTypeData,
                                                             IPDestination = device.szIpAddress
@@ -573,7 +573,7 @@ namespace TNetManager
                                                     SendEQBandCommand((uint)device.nDeviceID!, deviceType, bindFilter.nPointIndex, inputband);
                                             }                                            
                                             await Task.Run(() => {
-                                                WndMessager.SendMessage((int)MainEventCmd.EQUpdateBandCommand, new BindFilter() {nVirtualID = device.nVirtualID.GetValueOrDefault(), nPointIndex = inputband.nSortIndex.GetValueOrDefault(), nBandType = inputband.nBandType, nGroupID = -1 });
+                                                WndMessager.SendMessage((int)MainEventCmd.EQUpdateBandCommand, new BindFilter() {nVirtualID = device.nVirtualID, nPointIndex = inputband.nBandNo - 1, nBandType = inputband.nBandType, nGroupID = -1 });
                                                 WndMessager.SendMessage((int)MainEventCmd.SaveEQStateCommand, device);
                                             });                                           
                                                 
@@ -587,7 +587,7 @@ namespace TNetManager
                                             // local value and saved state still change.
                                             if (device.bOnline && inputband.nBandType != 0 && inputband.nBandType != 5)
                                             {
-                                                if (CCommonInfo.communicationMode == CommunicationMode.COMM_TCP)
+                                                if (CCommonInfo.communicationMode == CommunicationMode.TCP)
                                                 {
                                                     string cmdKey = TCPDeviceCmdTypeData.GetEqTransMapKey(message.EQBindFilterCommand);
                                                     if (MainWindow.TCPEqTransMap.TryGetValue(cmdKey, out var slopeMapping))
@@ -599,7 +599,7 @@ namespace TNetManager
                                                         deviceCmds.Add(new DeviceCommandInfo
                                                         {
                                                             DeviceId = (ushort)device.nDeviceID!,
-                                                            PacketType = PacketType.DeviceDebug,
+                                                            PacketType = PacketType.OUTPUT1,
                                                             CmdType = (byte)cmdType,
                                                             CmdData = slopeData,
                                                             IPDestination = device.szIpAddress
@@ -610,7 +610,7 @@ namespace TNetManager
                                                     SendEQBandCommand((uint)device.nDeviceID!, deviceType, bindFilter.nPointIndex, inputband);
                                             }
                                             await Task.Run(() => {
-                                                WndMessager.SendMessage((int)MainEventCmd.EQUpdateBandCommand, new BindFilter() {nVirtualID = device.nVirtualID.GetValueOrDefault(), nPointIndex = inputband.nSortIndex.GetValueOrDefault(), nSlope = inputband.nSlpoe, nGroupID = -1 });
+                                                WndMessager.SendMessage((int)MainEventCmd.EQUpdateBandCommand, new BindFilter() {nVirtualID = device.nVirtualID, nPointIndex = inputband.nBandNo - 1, nSlope = inputband.nSlpoe, nGroupID = -1 });
                                                 WndMessager.SendMessage((int)MainEventCmd.SaveEQStateCommand, device);
                                             });                                          
                                                 
@@ -622,7 +622,7 @@ namespace TNetManager
                                             inputband.dQ = Convert.ToDouble(bindFilter.commandValue);
                                             if (device.bOnline)
                                             {
-                                                if (CCommonInfo.communicationMode == CommunicationMode.COMM_TCP)
+                                                if (CCommonInfo.communicationMode == CommunicationMode.TCP)
                                                 {
                                                     string cmdKey = TCPDeviceCmdTypeData.GetEqTransMapKey(message.EQBindFilterCommand);
                                                     if (MainWindow.TCPEqTransMap.TryGetValue(cmdKey, out var qMapping))
@@ -634,7 +634,7 @@ namespace TNetManager
                                                         deviceCmds.Add(new DeviceCommandInfo
                                                         {
                                                             DeviceId = (ushort)device.nDeviceID!,
-                                                            PacketType = PacketType.DeviceDebug,
+                                                            PacketType = PacketType.OUTPUT1,
                                                             CmdType = (byte)cmdType,
                                                             CmdData = qData,
                                                             IPDestination = device.szIpAddress
@@ -646,7 +646,7 @@ namespace TNetManager
                                             }
                                             
                                             await Task.Run(() => {
-                                                WndMessager.SendMessage((int)MainEventCmd.EQUpdateBandCommand, new BindFilter() {nVirtualID = device.nVirtualID.GetValueOrDefault(), nPointIndex = inputband.nSortIndex.GetValueOrDefault(), dQ = inputband.dQ, nGroupID = -1 });
+                                                WndMessager.SendMessage((int)MainEventCmd.EQUpdateBandCommand, new BindFilter() {nVirtualID = device.nVirtualID, nPointIndex = inputband.nBandNo - 1, dQ = inputband.dQ, nGroupID = -1 });
                                                 WndMessager.SendMessage((int)MainEventCmd.SaveEQStateCommand, device);
                                             });
                                                 
@@ -658,7 +658,7 @@ namespace TNetManager
                                             inputband.dFreq = Convert.ToDouble(bindFilter.commandValue);
                                             if (device.bOnline)
                                             {
-                                                if (CCommonInfo.communicationMode == CommunicationMode.COMM_TCP)
+                                                if (CCommonInfo.communicationMode == CommunicationMode.TCP)
                                                 {
                                                     string cmdKey = TCPDeviceCmdTypeData.GetEqTransMapKey(message.EQBindFilterCommand);
                                                     if (MainWindow.TCPEqTransMap.TryGetValue(cmdKey, out var freqMapping))
@@ -670,7 +670,7 @@ namespace TNetManager
                                                         deviceCmds.Add(new DeviceCommandInfo
                                                         {
                                                             DeviceId = (ushort)device.nDeviceID!,
-                                                            PacketType = PacketType.DeviceDebug,
+                                                            PacketType = PacketType.OUTPUT1,
                                                             CmdType = (byte)cmdType,
                                                             CmdData = freqData,
                                                             IPDestination = device.szIpAddress
@@ -681,7 +681,7 @@ namespace TNetManager
                                                     SendEQBandCommand((uint)device.nDeviceID!, deviceType, bindFilter.nPointIndex, inputband);
                                             }                                            
                                             await Task.Run(() => {
-                                                WndMessager.SendMessage((int)MainEventCmd.EQUpdateBandCommand, new BindFilter() {nVirtualID = device.nVirtualID.GetValueOrDefault(), nPointIndex = inputband.nSortIndex.GetValueOrDefault(), dFreq = inputband.dFreq, nGroupID = -1 });
+                                                WndMessager.SendMessage((int)MainEventCmd.EQUpdateBandCommand, new BindFilter() {nVirtualID = device.nVirtualID, nPointIndex = inputband.nBandNo - 1, dFreq = inputband.dFreq, nGroupID = -1 });
                                                 WndMessager.SendMessage((int)MainEventCmd.SaveEQStateCommand, device);
                                             });                                          
                                                 
@@ -693,7 +693,7 @@ namespace TNetManager
                                             inputband.dGain = Convert.ToDouble(bindFilter.commandValue);
                                             if (device.bOnline)
                                             {
-                                                if (CCommonInfo.communicationMode == CommunicationMode.COMM_TCP)
+                                                if (CCommonInfo.communicationMode == CommunicationMode.TCP)
                                                 {
                                                     string cmdKey = TCPDeviceCmdTypeData.GetEqTransMapKey(message.EQBindFilterCommand);
                                                     if (MainWindow.TCPEqTransMap.TryGetValue(cmdKey, out var gainMapping))
@@ -705,7 +705,7 @@ namespace TNetManager
                                                         deviceCmds.Add(new DeviceCommandInfo
                                                         {
                                                             DeviceId = (ushort)device.nDeviceID!,
-                                                            PacketType = PacketType.DeviceDebug,
+                                                            PacketType = PacketType.OUTPUT1,
                                                             CmdType = (byte)cmdType,
                                                             CmdData = gainData,
                                                             IPDestination = device.szIpAddress
@@ -716,7 +716,7 @@ namespace TNetManager
                                                     SendEQBandCommand((uint)device.nDeviceID!, deviceType, bindFilter.nPointIndex, inputband);
                                             }                                            
                                             await Task.Run(() => {
-                                                WndMessager.SendMessage((int)MainEventCmd.EQUpdateBandCommand, new BindFilter() {nVirtualID = device.nVirtualID.GetValueOrDefault(), nPointIndex = inputband.nSortIndex.GetValueOrDefault(), dGain = inputband.dGain, nGroupID = -1 });
+                                                WndMessager.SendMessage((int)MainEventCmd.EQUpdateBandCommand, new BindFilter() {nVirtualID = device.nVirtualID, nPointIndex = inputband.nBandNo - 1, dGain = inputband.dGain, nGroupID = -1 });
                                                 WndMessager.SendMessage((int)MainEventCmd.SaveEQStateCommand, device);
                                             });
                                             
@@ -752,7 +752,7 @@ namespace TNetManager
                                             }
                                             if (device.bOnline)
                                             {
-                                                if (CCommonInfo.communicationMode == CommunicationMode.COMM_TCP)
+                                                if (CCommonInfo.communicationMode == CommunicationMode.TCP)
                                                 {
                                                     // 先Gain后Frequency（和原UDP设计保持一致）
                                                     string cmdKey = TCPDeviceCmdTypeData.GetEqTransMapKey(EQBindFilterCommand.EQBindFilterCmdGainSet);
@@ -765,7 +765,7 @@ namespace TNetManager
                                                         deviceCmds.Add(new DeviceCommandInfo
                                                         {
                                                             DeviceId = (ushort)device.nDeviceID!,
-                                                            PacketType = PacketType.DeviceDebug,
+                                                            PacketType = PacketType.OUTPUT1,
                                                             CmdType = (byte)cmdType,
                                                             CmdData = gainData,
                                                             IPDestination = device.szIpAddress
@@ -782,7 +782,7 @@ namespace TNetManager
                                                         deviceCmds.Add(new DeviceCommandInfo
                                                         {
                                                             DeviceId = (ushort)device.nDeviceID!,
-                                                            PacketType = PacketType.DeviceDebug,
+                                                            PacketType = PacketType.OUTPUT1,
                                                             CmdType = (byte)cmdType,
                                                             CmdData = freqData,
                                                             IPDestination = device.szIpAddress
@@ -804,7 +804,7 @@ namespace TNetManager
                             }
 
                             // 发送批量复合指令（仅TCP模式）
-                            if (CCommonInfo.communicationMode == CommunicationMode.COMM_TCP && deviceCmds.Count > 0)
+                            if (CCommonInfo.communicationMode == CommunicationMode.TCP && deviceCmds.Count > 0)
                             {
                                 // One batch covers every member device. Nothing is sent if every
                                 // device was offline or no map entries matched.
@@ -840,18 +840,18 @@ namespace TNetManager
                                                 bool eqState = mainmodel.bEQ;
                                                 if (device.bOnline)
                                                 {
-                                                    if (CCommonInfo.communicationMode == CommunicationMode.COMM_TCP)
+                                                    if (CCommonInfo.communicationMode == CommunicationMode.TCP)
                                                     {
                                                         byte[] eqData = new byte[] { (byte)(eqState ? 0xff : 0x00) };
                                                         await CCommonInfo.TcpShortManager.SendDeviceCommand(
                                                             (ushort)nDeviceID!,
-                                                            PacketType.DeviceDebug,
-                                                            (byte)OutputCmdType.EqSwitch,
+                                                            PacketType.OUTPUT1,
+                                                            (byte)OutputCmdType.EqAllSwitch,
                                                             eqData,
                                                             device.szIpAddress);
                                                     }
                                                     else
-                                                        SendDeviceCommand(nDeviceID!, deviceType, DeviceCmdType.EqSwitch, DeviceCmdTypeData.CreateEqSwitchData(eqState));
+                                                        SendDeviceCommand(nDeviceID!, deviceType, DeviceCmdType.EQ, DeviceCmdTypeData.CreateEqSwitchData(eqState));
                                                 }
                                                 break;
                                             }
@@ -860,18 +860,18 @@ namespace TNetManager
                                             {
                                                 if (device.bOnline)
                                                 {
-                                                    if (CCommonInfo.communicationMode == CommunicationMode.COMM_TCP)
+                                                    if (CCommonInfo.communicationMode == CommunicationMode.TCP)
                                                     {
                                                         byte[] eqData = new byte[] { 0xAA };
                                                         await CCommonInfo.TcpShortManager.SendDeviceCommand(
                                                             (ushort)nDeviceID!,
-                                                            PacketType.DeviceDebug,
-                                                            (byte)OutputCmdType.FlattenChutron,
+                                                            PacketType.OUTPUT1,
+                                                            (byte)OutputCmdType.EqFlatten,
                                                             eqData,
                                                             device.szIpAddress);
                                                     }
                                                     else        
-                                                        SendDeviceCommand(nDeviceID!, deviceType, DeviceCmdType.FlattenChutron, DeviceCmdTypeData.CreateFlattenData());
+                                                        SendDeviceCommand(nDeviceID!, deviceType, DeviceCmdType.FLATTEN, DeviceCmdTypeData.CreateFlattenData());
                                                 }
                                                 // Flatten resets the model after sending. The
                                                 // refresh then shows flat bands with EQ off.
@@ -890,7 +890,7 @@ namespace TNetManager
                                                 inputband.bBypass = Convert.ToBoolean(bindFilter.commandValue);
                                                 if (device.bOnline)
                                                 {
-                                                    if (CCommonInfo.communicationMode == CommunicationMode.COMM_TCP)
+                                                    if (CCommonInfo.communicationMode == CommunicationMode.TCP)
                                                     {
                                                         // The bypass payload is one byte chosen from the
                                                         // band's bBypass flag.
@@ -898,7 +898,7 @@ namespace TNetManager
 
                                                         await CCommonInfo.TcpShortManager.SendDeviceCommand(
                                                             (ushort)nDeviceID!,
-                                                            PacketType.DeviceDebug,
+                                                            PacketType.OUTPUT1,
                                                             TCPDeviceCmdTypeData.GetEqBandCmdFromIndex(EQBindFilterCommand.EQBindFilterCmdDisableClick, bindFilter.nPointIndex),
                                                             bypassData,
                                                             device.szIpAddress);
@@ -915,12 +915,12 @@ namespace TNetManager
                                                 inputband.nBandType = (int)Convert.ToInt16(bindFilter.commandValue);
                                                 if (device.bOnline)
                                                 {
-                                                    if (CCommonInfo.communicationMode == CommunicationMode.COMM_TCP)
+                                                    if (CCommonInfo.communicationMode == CommunicationMode.TCP)
                                                     {
                                                         byte[] filterTypeData = TCPDeviceCmdTypeData.CreateEqBandFilterTypeData((int)inputband.nBandType);
                                                         await CCommonInfo.TcpShortManager.SendDeviceCommand(
                                                             (ushort)nDeviceID!,
-                                                            PacketType.DeviceDebug,
+                                                            PacketType.OUTPUT1,
                                                             TCPDeviceCmdTypeData.GetEqBandCmdFromIndex(message.EQBindFilterCommand, bindFilter.nPointIndex),
                                                             filterTypeData,
                                                             device.szIpAddress);
@@ -937,12 +937,12 @@ namespace TNetManager
                                                 inputband.nSlpoe = (int)Convert.ToInt16(bindFilter.commandValue);
                                                 if (device.bOnline)
                                                 {
-                                                    if (CCommonInfo.communicationMode == CommunicationMode.COMM_TCP)
+                                                    if (CCommonInfo.communicationMode == CommunicationMode.TCP)
                                                     {
                                                         byte[] slopeData = TCPDeviceCmdTypeData.CreateEQBandSlopeData((int)inputband.nSlpoe);
                                                         await CCommonInfo.TcpShortManager.SendDeviceCommand(
                                                             (ushort)nDeviceID!,
-                                                            PacketType.DeviceDebug,
+                                                            PacketType.OUTPUT1,
                                                             TCPDeviceCmdTypeData.GetEqBandCmdFromIndex(message.EQBindFilterCommand, bindFilter.nPointIndex),
                                                             slopeData,
                                                             device.szIpAddress);
@@ -959,12 +959,12 @@ namespace TNetManager
                                                 inputband.dQ = Convert.ToDouble(bindFilter.commandValue);
                                                 if (device.bOnline)
                                                 {
-                                                    if (CCommonInfo.communicationMode == CommunicationMode.COMM_TCP)
+                                                    if (CCommonInfo.communicationMode == CommunicationMode.TCP)
                                                     {
                                                         byte[] qData = TCPDeviceCmdTypeData.CreateEQBandQData(inputband.dQ);
                                                         await CCommonInfo.TcpShortManager.SendDeviceCommand(
                                                             (ushort)nDeviceID!,
-                                                            PacketType.DeviceDebug,
+                                                            PacketType.OUTPUT1,
                                                             TCPDeviceCmdTypeData.GetEqBandCmdFromIndex(message.EQBindFilterCommand, bindFilter.nPointIndex),
                                                             qData,
                                                             device.szIpAddress);
@@ -981,14 +981,14 @@ namespace TNetManager
                                                 inputband.dFreq = Convert.ToDouble(bindFilter.commandValue);
                                                 if (device.bOnline)
                                                 {
-                                                    if (CCommonInfo.communicationMode == CommunicationMode.COMM_TCP)
+                                                    if (CCommonInfo.communicationMode == CommunicationMode.TCP)
                                                     {
                                                         // The cast to int truncates the frequency. For
                                                         // example, 1000.7 is sent as 1000.
                                                         byte[] freqData = TCPDeviceCmdTypeData.CreateEQBandFrequencyData((int)inputband.dFreq);
                                                         await CCommonInfo.TcpShortManager.SendDeviceCommand(
                                                             (ushort)nDeviceID!,
-                                                            PacketType.DeviceDebug,
+                                                            PacketType.OUTPUT1,
                                                             TCPDeviceCmdTypeData.GetEqBandCmdFromIndex(message.EQBindFilterCommand, bindFilter.nPointIndex),
                                                             freqData,
                                                             device.szIpAddress);
@@ -1005,12 +1005,12 @@ namespace TNetManager
                                                 inputband.dGain = Convert.ToDouble(bindFilter.commandValue);
                                                 if (device.bOnline)
                                                 {
-                                                    if (CCommonInfo.communicationMode == CommunicationMode.COMM_TCP)
+                                                    if (CCommonInfo.communicationMode == CommunicationMode.TCP)
                                                     {
                                                         byte[] gainData = TCPDeviceCmdTypeData.CreateEQBandBoostData(inputband.dGain);
                                                         await CCommonInfo.TcpShortManager.SendDeviceCommand(
                                                             (ushort)nDeviceID!,
-                                                            PacketType.DeviceDebug,
+                                                            PacketType.OUTPUT1,
                                                             TCPDeviceCmdTypeData.GetEqBandCmdFromIndex(message.EQBindFilterCommand, bindFilter.nPointIndex),
                                                             gainData,
                                                             device.szIpAddress);
@@ -1040,13 +1040,13 @@ namespace TNetManager
                                                 }
                                                 if (device.bOnline)
                                                 {
-                                                    if (CCommonInfo.communicationMode == CommunicationMode.COMM_TCP)
+                                                    if (CCommonInfo.communicationMode == CommunicationMode.TCP)
                                                     {
                                                         // 先Gain后Frequency（和原UDP设计保持一致）
                                                         byte[] gainData = TCPDeviceCmdTypeData.CreateEQBandBoostData(inputband.dGain);
                                                         await CCommonInfo.TcpShortManager.SendDeviceCommand(
                                                             (ushort)nDeviceID!,
-                                                            PacketType.DeviceDebug,
+                                                            PacketType.OUTPUT1,
                                                             TCPDeviceCmdTypeData.GetEqBandCmdFromIndex(EQBindFilterCommand.EQBindFilterCmdGainSet, bindFilter.nPointIndex),
                                                             gainData,
                                                             device.szIpAddress);
@@ -1062,7 +1062,7 @@ namespace TNetManager
                                                         byte[] freqData = TCPDeviceCmdTypeData.CreateEQBandFrequencyData((int)Convert.ToInt16(inputband.dFreq));
                                                         await CCommonInfo.TcpShortManager.SendDeviceCommand(
                                                             (ushort)nDeviceID!,
-                                                            PacketType.DeviceDebug,
+                                                            PacketType.OUTPUT1,
                                                             TCPDeviceCmdTypeData.GetEqBandCmdFromIndex(EQBindFilterCommand.EQBindFilterCmdFreqeSet, bindFilter.nPointIndex),
                                                             freqData,
                                                             device.szIpAddress);

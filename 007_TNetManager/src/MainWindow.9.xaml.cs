@@ -14,11 +14,11 @@ using MELVILIX.BLService;
 using MELVILIX.BLSignal;
 using MELVILIX.DIComm;
 using MELVILIX.UIComponent;
-using DY.UIControl;
 using MELVILIX.VMModel;
 using Microsoft.Win32;
 using NLog;
 using static MELVILIX.BLService.TCPWACommunication;
+using PacketType = MELVILIX.BLService.TCPWACommunication.PacketType;
 using static System.Runtime.InteropServices.JavaScript.JSType;
 using MELVILIX.UIDevice;
 
@@ -70,14 +70,14 @@ namespace TNetManager
                         {
                             switch ((OutputCmdType)nCmdType2)
                             {
-                                case OutputCmdType.INSTRUCTION_SWITCH:
+                                case OutputCmdType.Mute:
                                     if(1== nCmdType3)
                                     {  
                                         curDevice.DeviceStateModel.bMute = nCmdDate[0] == 0;
                                         curDevice.bMute = nCmdDate[0] == 0;
                                     }
                                     break;
-                                case OutputCmdType.INSTRUCTION_VOLUME:
+                                case OutputCmdType.Gain:
                                     if (2 == nCmdType3)
                                     {
                                         int dgain = (((nCmdDate[0] << 8) | nCmdDate[1])/10)- CHART_DELAY;
@@ -93,38 +93,38 @@ namespace TNetManager
                                         }
                                     }
                                     break;
-                                case OutputCmdType.INSTRUCTION_HPFC:
+                                case OutputCmdType.HpfFrequency:
                                     int nHPF = (nCmdDate[0] << 8) | nCmdDate[1];
                                     curDevice.DeviceStateModel.nHPF = nHPF;
                                     curDevice.nHPF = nHPF;
                                     break;
-                                case OutputCmdType.INSTRUCTION_LPFC:
+                                case OutputCmdType.LpfFrequency:
                                     int nLPF = (nCmdDate[0] << 8) | nCmdDate[1];
                                     curDevice.DeviceStateModel.nLPF = nLPF;
                                     curDevice.nLPF = nLPF;
                                     break;
-                                case OutputCmdType.INSTRUCTION_EQ_TYPE_1:
-                                case OutputCmdType.INSTRUCTION_EQ_TYPE_2:
-                                case OutputCmdType.INSTRUCTION_EQ_TYPE_3:
-                                case OutputCmdType.INSTRUCTION_EQ_TYPE_4:
-                                case OutputCmdType.INSTRUCTION_EQ_TYPE_5:
-                                case OutputCmdType.INSTRUCTION_EQ_TYPE_6:
-                                case OutputCmdType.INSTRUCTION_EQ_TYPE_7:
-                                case OutputCmdType.INSTRUCTION_EQ_TYPE_8:
+                                case OutputCmdType.EqBand1State:
+                                case OutputCmdType.EqBand2State:
+                                case OutputCmdType.EqBand3State:
+                                case OutputCmdType.EqBand4State:
+                                case OutputCmdType.EqBand5State:
+                                case OutputCmdType.EqBand6State:
+                                case OutputCmdType.EqBand7State:
+                                case OutputCmdType.EqBand8State:
                                     if (1 == nCmdType3)
                                     {// 设置端EQ旁通
                                         int eqIndex = GetEqBandIndex((OutputCmdType)nCmdType2);
                                         curEQDevice.lstInputBand[eqIndex].bBypass = nCmdDate[0] == 0xFF ? false : true;
                                     }
                                     break;
-                                case OutputCmdType.INSTRUCTION_EQ_FORM_1:
-                                case OutputCmdType.INSTRUCTION_EQ_FORM_2:
-                                case OutputCmdType.INSTRUCTION_EQ_FORM_3:
-                                case OutputCmdType.INSTRUCTION_EQ_FORM_4:
-                                case OutputCmdType.INSTRUCTION_EQ_FORM_5:
-                                case OutputCmdType.INSTRUCTION_EQ_FORM_6:
-                                case OutputCmdType.INSTRUCTION_EQ_FORM_7:
-                                case OutputCmdType.INSTRUCTION_EQ_FORM_8:
+                                case OutputCmdType.EqBand1FilterType:
+                                case OutputCmdType.EqBand2FilterType:
+                                case OutputCmdType.EqBand3FilterType:
+                                case OutputCmdType.EqBand4FilterType:
+                                case OutputCmdType.EqBand5FilterType:
+                                case OutputCmdType.EqBand6FilterType:
+                                case OutputCmdType.EqBand7FilterType:
+                                case OutputCmdType.EqBand8FilterType:
                                     if (1 == nCmdType3)
                                     {
                                         // 设置端eq类型
@@ -132,14 +132,14 @@ namespace TNetManager
                                         curEQDevice.lstInputBand[eqIndex].nBandType = TCPDeviceCmdTypeData.ConvertFromProtocolEqType(nCmdDate[0]);
                                     }
                                     break;
-                                case OutputCmdType.INSTRUCTION_EQ_FREQB_1:
-                                case OutputCmdType.INSTRUCTION_EQ_FREQB_2:
-                                case OutputCmdType.INSTRUCTION_EQ_FREQB_3:
-                                case OutputCmdType.INSTRUCTION_EQ_FREQB_4:
-                                case OutputCmdType.INSTRUCTION_EQ_FREQB_5:
-                                case OutputCmdType.INSTRUCTION_EQ_FREQB_6:
-                                case OutputCmdType.INSTRUCTION_EQ_FREQB_7:
-                                case OutputCmdType.INSTRUCTION_EQ_FREQB_8:
+                                case OutputCmdType.EqBand1Frequency:
+                                case OutputCmdType.EqBand2Frequency:
+                                case OutputCmdType.EqBand3Frequency:
+                                case OutputCmdType.EqBand4Frequency:
+                                case OutputCmdType.EqBand5Frequency:
+                                case OutputCmdType.EqBand6Frequency:
+                                case OutputCmdType.EqBand7Frequency:
+                                case OutputCmdType.EqBand8Frequency:
                                     if (2 == nCmdType3)
                                     {
                                         int egindex = GetEqBandIndex((OutputCmdType)nCmdType2);
@@ -147,14 +147,14 @@ namespace TNetManager
                                         curEQDevice.lstInputBand[egindex].dX = UtilBaseInfo.FrequencyToX(curEQDevice.lstInputBand[egindex].dFreq);
                                     }
                                     break;
-                                case OutputCmdType.INSTRUCTION_EQ_Q_1:
-                                case OutputCmdType.INSTRUCTION_EQ_Q_2:
-                                case OutputCmdType.INSTRUCTION_EQ_Q_3:
-                                case OutputCmdType.INSTRUCTION_EQ_Q_4:
-                                case OutputCmdType.INSTRUCTION_EQ_Q_5:
-                                case OutputCmdType.INSTRUCTION_EQ_Q_6:
-                                case OutputCmdType.INSTRUCTION_EQ_Q_7:
-                                case OutputCmdType.INSTRUCTION_EQ_Q_8:
+                                case OutputCmdType.EqBand1Q:
+                                case OutputCmdType.EqBand2Q:
+                                case OutputCmdType.EqBand3Q:
+                                case OutputCmdType.EqBand4Q:
+                                case OutputCmdType.EqBand5Q:
+                                case OutputCmdType.EqBand6Q:
+                                case OutputCmdType.EqBand7Q:
+                                case OutputCmdType.EqBand8Q:
                                     if (2 == nCmdType3)
                                     {
                                         int eqIndex = GetEqBandIndex((OutputCmdType)nCmdType2);
@@ -162,28 +162,28 @@ namespace TNetManager
                                         curEQDevice.lstInputBand[eqIndex].dQ = qOrigin / 100.0;
                                     }
                                     break;
-                                case OutputCmdType.INSTRUCTION_EQ_SLOPE_1:
-                                case OutputCmdType.INSTRUCTION_EQ_SLOPE_2:
-                                case OutputCmdType.INSTRUCTION_EQ_SLOPE_3:
-                                case OutputCmdType.INSTRUCTION_EQ_SLOPE_4:
-                                case OutputCmdType.INSTRUCTION_EQ_SLOPE_5:
-                                case OutputCmdType.INSTRUCTION_EQ_SLOPE_6:
-                                case OutputCmdType.INSTRUCTION_EQ_SLOPE_7:
-                                case OutputCmdType.INSTRUCTION_EQ_SLOPE_8:
+                                case OutputCmdType.EqBand1Slope:
+                                case OutputCmdType.EqBand2Slope:
+                                case OutputCmdType.EqBand3Slope:
+                                case OutputCmdType.EqBand4Slope:
+                                case OutputCmdType.EqBand5Slope:
+                                case OutputCmdType.EqBand6Slope:
+                                case OutputCmdType.EqBand7Slope:
+                                case OutputCmdType.EqBand8Slope:
                                     if (1 == nCmdType3)
                                     {
                                         int egindex = GetEqBandIndex((OutputCmdType)nCmdType2);
                                         curEQDevice.lstInputBand[egindex].nSlpoe = DeviceCmdTypeData.ConvertFromProtocolEqSlope(nCmdDate[0]);
                                     }
                                     break;
-                                case OutputCmdType.INSTRUCTION_EQ_GAIN_1:
-                                case OutputCmdType.INSTRUCTION_EQ_GAIN_2:
-                                case OutputCmdType.INSTRUCTION_EQ_GAIN_3:
-                                case OutputCmdType.INSTRUCTION_EQ_GAIN_4:
-                                case OutputCmdType.INSTRUCTION_EQ_GAIN_5:
-                                case OutputCmdType.INSTRUCTION_EQ_GAIN_6:
-                                case OutputCmdType.INSTRUCTION_EQ_GAIN_7:
-                                case OutputCmdType.INSTRUCTION_EQ_GAIN_8:
+                                case OutputCmdType.EqBand1Boost:
+                                case OutputCmdType.EqBand2Boost:
+                                case OutputCmdType.EqBand3Boost:
+                                case OutputCmdType.EqBand4Boost:
+                                case OutputCmdType.EqBand5Boost:
+                                case OutputCmdType.EqBand6Boost:
+                                case OutputCmdType.EqBand7Boost:
+                                case OutputCmdType.EqBand8Boost:
                                     if (2 == nCmdType3)
                                     {
                                         int eqIndex = GetEqBandIndex((OutputCmdType)nCmdType2);
@@ -192,7 +192,7 @@ namespace TNetManager
                                         curEQDevice.lstInputBand[eqIndex].dY = UtilBaseInfo.GainToY(curEQDevice.lstInputBand[eqIndex].dGain);
                                     }
                                     break;
-                                case OutputCmdType.INSTRUCTION_EQ_SWITCH:
+                                case OutputCmdType.EqAllSwitch:
                                     if (1 == nCmdType3)
                                     {// 设置EQ总开关
                                         curDevice.DeviceStateModel.bEQEnabled = nCmdDate[0] == 0xFF ? true : false;
@@ -202,7 +202,7 @@ namespace TNetManager
                                         curEQDevice.bEQ = curDevice.DeviceStateModel.bEQEnabled;
                                     }
                                     break;
-                                case OutputCmdType.INSTRUCTION_DELAY:
+                                case OutputCmdType.DelayTime:
                                     if (2 == nCmdType3)
                                     {
                                            double dd=UtilBaseInfo.ConvertDelayToMs((nCmdDate[0]<<8)|nCmdDate[1]);
@@ -212,7 +212,7 @@ namespace TNetManager
                                          curDevice.nDelayFeet = UtilBaseInfo.MillisecondsToFeet(curDevice.nDelay);
                                     }
                                     break;
-                                case OutputCmdType.INSTRUCTION_REVERSE:
+                                case OutputCmdType.Polarity:
                                     
                                     if (1 == nCmdType3)
                                     {
@@ -221,14 +221,14 @@ namespace TNetManager
                                     }
 
                                     break;
-                                case OutputCmdType.INSTRUCTION_MODE_SWITCH:
+                                case OutputCmdType.ModeSwitch:
                                     if (1 == nCmdType3)
                                     {
                                         curDevice.DeviceStateModel.bModeEnabled = nCmdDate[0] == 0xFF ? true : false;
                                         curDevice.bMode= nCmdDate[0] == 0xFF ? true : false;
                                     }
                                     break;
-                                case OutputCmdType.INSTRUCTION_MODE_1:
+                                case OutputCmdType.Mode:
                                     if (1 == nCmdType3)
                                     {
                                         curDevice.DeviceStateModel.nMode = (int)nCmdDate[0];
@@ -236,14 +236,14 @@ namespace TNetManager
                                         curDevice.nSAMode = (int)nCmdDate[0];
                                     }
                                     break;
-                                case OutputCmdType.INSTRUCTION_WDR_SWITCH:
+                                case OutputCmdType.AacSwitch:
                                     if (1 == nCmdType3)
                                     {
                                         curDevice.DeviceStateModel.bAACEnabled = nCmdDate[0] == 0xFF ? true : false;
                                         curDevice.bAAC =  nCmdDate[0] == 0xFF ? true : false;
                                     }
                                     break;
-                                 case OutputCmdType.INSTRUCTION_WDR_1:
+                                 case OutputCmdType.AacType:
                                         if (1 == nCmdType3)
                                         {
                                             curDevice.DeviceStateModel.nAAC =(int)nCmdDate[0];
@@ -256,26 +256,26 @@ namespace TNetManager
                         {
                             switch ((SystemCmdType)nCmdType2)
                             {
-                                case SystemCmdType.SYSTEM_INSTRUCTION_POWER_AC:
+                                case SystemCmdType.DeviceAcVoltage:
                                     if (2 == nCmdType3)
                                     {
                                         curDevice.DeviceStateModel.nAC =(int)BitConverter.ToUInt16(new byte[] { nCmdDate[1], nCmdDate[0] }, 0);
                                     }
                                     break;
-                                case SystemCmdType.SYSTEM_INSTRUCTION_TEMPERATURE:
+                                case SystemCmdType.AmplifierTemperature:
                                     if (2 == nCmdType3)
                                     {
                                         ushort rawValue = BitConverter.ToUInt16(new byte[] { nCmdDate[1], nCmdDate[0] }, 0);
                                         curDevice.DeviceStateModel.nTemperature =(float)(rawValue / 10.0 - 55.0);
                                     }
                                     break;
-                                case SystemCmdType.SYSTEM_INSTRUCTION_TILT_ANGLE:
+                                case SystemCmdType.PanelPlacementAngle:
                                     if (1 == nCmdType3)
                                     {
                                         curDevice.DeviceStateModel.nTilt = nCmdDate[0] - 90;
                                     }
                                     break;
-                                case SystemCmdType.SYSTEM_INSTRUCTION_FAN_SPEED:
+                                case SystemCmdType.FanSpeed:
                                     if (2 == nCmdType3)
                                     {
                                         curDevice.DeviceStateModel.nFan = (int)BitConverter.ToUInt16(new byte[] { nCmdDate[1], nCmdDate[0] }, 0);
@@ -340,7 +340,7 @@ namespace TNetManager
                         {
                             switch ((OutputCmdType)nCmdType2)
                             {
-                                case OutputCmdType.INSTRUCTION_SWITCH:
+                                case OutputCmdType.Mute:
                                     if (1 == nCmdType3)
                                     {
                                         // Only a zero byte mutes. Any non-zero value unmutes.
@@ -348,7 +348,7 @@ namespace TNetManager
                                         curDevice.bMute = nCmdDate[0] == 0;
                                     }
                                     break;
-                                case OutputCmdType.INSTRUCTION_VOLUME:
+                                case OutputCmdType.Gain:
                                     if (2 == nCmdType3)
                                     {
                                         // The big-endian 16-bit value is divided by 10 with
@@ -376,7 +376,7 @@ namespace TNetManager
                                         }
                                     }
                                     break;
-                                case OutputCmdType.INSTRUCTION_HPFC:
+                                case OutputCmdType.HpfFrequency:
                                     // This case has no length check, unlike the others. The value
                                     // is read as two big-endian bytes whatever nCmdType3 says, so
                                     // a one-byte payload throws and the catch drops the message.
@@ -385,19 +385,19 @@ namespace TNetManager
                                     curDevice.DeviceStateModel.nHPF = nHPF;
                                     curDevice.nHPF = nHPF;
                                     break;
-                                case OutputCmdType.INSTRUCTION_LPFC:
+                                case OutputCmdType.LpfFrequency:
                                     int nLPF = (nCmdDate[0] << 8) | nCmdDate[1];
                                     curDevice.DeviceStateModel.nLPF = nLPF;
                                     curDevice.nLPF = nLPF;
                                     break;
-                                case OutputCmdType.INSTRUCTION_EQ_TYPE_1:
-                                case OutputCmdType.INSTRUCTION_EQ_TYPE_2:
-                                case OutputCmdType.INSTRUCTION_EQ_TYPE_3:
-                                case OutputCmdType.INSTRUCTION_EQ_TYPE_4:
-                                case OutputCmdType.INSTRUCTION_EQ_TYPE_5:
-                                case OutputCmdType.INSTRUCTION_EQ_TYPE_6:
-                                case OutputCmdType.INSTRUCTION_EQ_TYPE_7:
-                                case OutputCmdType.INSTRUCTION_EQ_TYPE_8:
+                                case OutputCmdType.EqBand1State:
+                                case OutputCmdType.EqBand2State:
+                                case OutputCmdType.EqBand3State:
+                                case OutputCmdType.EqBand4State:
+                                case OutputCmdType.EqBand5State:
+                                case OutputCmdType.EqBand6State:
+                                case OutputCmdType.EqBand7State:
+                                case OutputCmdType.EqBand8State:
                                     if (1 == nCmdType3)
                                     {// 设置端EQ旁通
                                         int eqIndex = GetEqBandIndex((OutputCmdType)nCmdType2);
@@ -407,14 +407,14 @@ namespace TNetManager
                                         curEQDevice.lstInputBand[eqIndex].bBypass = nCmdDate[0] == 0xFF ? false : true;
                                     }
                                     break;
-                                case OutputCmdType.INSTRUCTION_EQ_FORM_1:
-                                case OutputCmdType.INSTRUCTION_EQ_FORM_2:
-                                case OutputCmdType.INSTRUCTION_EQ_FORM_3:
-                                case OutputCmdType.INSTRUCTION_EQ_FORM_4:
-                                case OutputCmdType.INSTRUCTION_EQ_FORM_5:
-                                case OutputCmdType.INSTRUCTION_EQ_FORM_6:
-                                case OutputCmdType.INSTRUCTION_EQ_FORM_7:
-                                case OutputCmdType.INSTRUCTION_EQ_FORM_8:
+                                case OutputCmdType.EqBand1FilterType:
+                                case OutputCmdType.EqBand2FilterType:
+                                case OutputCmdType.EqBand3FilterType:
+                                case OutputCmdType.EqBand4FilterType:
+                                case OutputCmdType.EqBand5FilterType:
+                                case OutputCmdType.EqBand6FilterType:
+                                case OutputCmdType.EqBand7FilterType:
+                                case OutputCmdType.EqBand8FilterType:
                                     if (1 == nCmdType3)
                                     {
                                         // 设置端eq类型
@@ -422,14 +422,14 @@ namespace TNetManager
                                         curEQDevice.lstInputBand[eqIndex].nBandType = TCPDeviceCmdTypeData.ConvertFromProtocolEqType(nCmdDate[0]);
                                     }
                                     break;
-                                case OutputCmdType.INSTRUCTION_EQ_FREQB_1:
-                                case OutputCmdType.INSTRUCTION_EQ_FREQB_2:
-                                case OutputCmdType.INSTRUCTION_EQ_FREQB_3:
-                                case OutputCmdType.INSTRUCTION_EQ_FREQB_4:
-                                case OutputCmdType.INSTRUCTION_EQ_FREQB_5:
-                                case OutputCmdType.INSTRUCTION_EQ_FREQB_6:
-                                case OutputCmdType.INSTRUCTION_EQ_FREQB_7:
-                                case OutputCmdType.INSTRUCTION_EQ_FREQB_8:
+                                case OutputCmdType.EqBand1Frequency:
+                                case OutputCmdType.EqBand2Frequency:
+                                case OutputCmdType.EqBand3Frequency:
+                                case OutputCmdType.EqBand4Frequency:
+                                case OutputCmdType.EqBand5Frequency:
+                                case OutputCmdType.EqBand6Frequency:
+                                case OutputCmdType.EqBand7Frequency:
+                                case OutputCmdType.EqBand8Frequency:
                                     if (2 == nCmdType3)
                                     {
                                         int egindex = GetEqBandIndex((OutputCmdType)nCmdType2);
@@ -443,14 +443,14 @@ namespace TNetManager
                                         curEQDevice.lstInputBand[egindex].dX = UtilBaseInfo.FrequencyToX(curEQDevice.lstInputBand[egindex].dFreq);
                                     }
                                     break;
-                                case OutputCmdType.INSTRUCTION_EQ_Q_1:
-                                case OutputCmdType.INSTRUCTION_EQ_Q_2:
-                                case OutputCmdType.INSTRUCTION_EQ_Q_3:
-                                case OutputCmdType.INSTRUCTION_EQ_Q_4:
-                                case OutputCmdType.INSTRUCTION_EQ_Q_5:
-                                case OutputCmdType.INSTRUCTION_EQ_Q_6:
-                                case OutputCmdType.INSTRUCTION_EQ_Q_7:
-                                case OutputCmdType.INSTRUCTION_EQ_Q_8:
+                                case OutputCmdType.EqBand1Q:
+                                case OutputCmdType.EqBand2Q:
+                                case OutputCmdType.EqBand3Q:
+                                case OutputCmdType.EqBand4Q:
+                                case OutputCmdType.EqBand5Q:
+                                case OutputCmdType.EqBand6Q:
+                                case OutputCmdType.EqBand7Q:
+                                case OutputCmdType.EqBand8Q:
                                     if (2 == nCmdType3)
                                     {
                                         int eqIndex = GetEqBandIndex((OutputCmdType)nCmdType2);
@@ -460,28 +460,28 @@ namespace TNetManager
                                         curEQDevice.lstInputBand[eqIndex].dQ = qOrigin / 100.0;
                                     }
                                     break;
-                                case OutputCmdType.INSTRUCTION_EQ_SLOPE_1:
-                                case OutputCmdType.INSTRUCTION_EQ_SLOPE_2:
-                                case OutputCmdType.INSTRUCTION_EQ_SLOPE_3:
-                                case OutputCmdType.INSTRUCTION_EQ_SLOPE_4:
-                                case OutputCmdType.INSTRUCTION_EQ_SLOPE_5:
-                                case OutputCmdType.INSTRUCTION_EQ_SLOPE_6:
-                                case OutputCmdType.INSTRUCTION_EQ_SLOPE_7:
-                                case OutputCmdType.INSTRUCTION_EQ_SLOPE_8:
+                                case OutputCmdType.EqBand1Slope:
+                                case OutputCmdType.EqBand2Slope:
+                                case OutputCmdType.EqBand3Slope:
+                                case OutputCmdType.EqBand4Slope:
+                                case OutputCmdType.EqBand5Slope:
+                                case OutputCmdType.EqBand6Slope:
+                                case OutputCmdType.EqBand7Slope:
+                                case OutputCmdType.EqBand8Slope:
                                     if (1 == nCmdType3)
                                     {
                                         int egindex = GetEqBandIndex((OutputCmdType)nCmdType2);
                                         curEQDevice.lstInputBand[egindex].nSlpoe = DeviceCmdTypeData.ConvertFromProtocolEqSlope(nCmdDate[0]);
                                     }
                                     break;
-                                case OutputCmdType.INSTRUCTION_EQ_GAIN_1:
-                                case OutputCmdType.INSTRUCTION_EQ_GAIN_2:
-                                case OutputCmdType.INSTRUCTION_EQ_GAIN_3:
-                                case OutputCmdType.INSTRUCTION_EQ_GAIN_4:
-                                case OutputCmdType.INSTRUCTION_EQ_GAIN_5:
-                                case OutputCmdType.INSTRUCTION_EQ_GAIN_6:
-                                case OutputCmdType.INSTRUCTION_EQ_GAIN_7:
-                                case OutputCmdType.INSTRUCTION_EQ_GAIN_8:
+                                case OutputCmdType.EqBand1Boost:
+                                case OutputCmdType.EqBand2Boost:
+                                case OutputCmdType.EqBand3Boost:
+                                case OutputCmdType.EqBand4Boost:
+                                case OutputCmdType.EqBand5Boost:
+                                case OutputCmdType.EqBand6Boost:
+                                case OutputCmdType.EqBand7Boost:
+                                case OutputCmdType.EqBand8Boost:
                                     if (2 == nCmdType3)
                                     {
                                         // GetEqBandIndex turns the per-band command into a
@@ -497,7 +497,7 @@ namespace TNetManager
                                         curEQDevice.lstInputBand[eqIndex].dY = UtilBaseInfo.GainToY(curEQDevice.lstInputBand[eqIndex].dGain);
                                     }
                                     break;
-                                case OutputCmdType.INSTRUCTION_EQ_SWITCH:
+                                case OutputCmdType.EqAllSwitch:
                                     if (1 == nCmdType3)
                                     {// 设置EQ总开关
                                         // Only exactly 0xFF enables EQ; every other byte disables
@@ -517,7 +517,7 @@ namespace TNetManager
                                         curEQDevice.bEQ = curDevice.DeviceStateModel.bEQEnabled;
                                     }
                                     break;
-                                case OutputCmdType.INSTRUCTION_DELAY:
+                                case OutputCmdType.DelayTime:
                                     if (2 == nCmdType3)
                                     {
                                         double dd = UtilBaseInfo.ConvertDelayToMs((nCmdDate[0] << 8) | nCmdDate[1]);
@@ -530,7 +530,7 @@ namespace TNetManager
                                         curDevice.nDelayFeet = UtilBaseInfo.MillisecondsToFeet(curDevice.nDelay);
                                     }
                                     break;
-                                case OutputCmdType.INSTRUCTION_REVERSE:
+                                case OutputCmdType.Polarity:
 
                                     if (1 == nCmdType3)
                                     {
@@ -539,14 +539,14 @@ namespace TNetManager
                                     }
 
                                     break;
-                                case OutputCmdType.INSTRUCTION_MODE_SWITCH:
+                                case OutputCmdType.ModeSwitch:
                                     if (1 == nCmdType3)
                                     {
                                         curDevice.DeviceStateModel.bModeEnabled = nCmdDate[0] == 0xFF ? true : false;
                                         curDevice.bMode = nCmdDate[0] == 0xFF ? true : false;
                                     }
                                     break;
-                                case OutputCmdType.INSTRUCTION_MODE_1:
+                                case OutputCmdType.Mode:
                                     if (1 == nCmdType3)
                                     {
                                         // The same byte feeds the state model, nMode and nSAMode.
@@ -555,14 +555,14 @@ namespace TNetManager
                                         curDevice.nSAMode = (int)nCmdDate[0];
                                     }
                                     break;
-                                case OutputCmdType.INSTRUCTION_WDR_SWITCH:
+                                case OutputCmdType.AacSwitch:
                                     if (1 == nCmdType3)
                                     {
                                         curDevice.DeviceStateModel.bAACEnabled = nCmdDate[0] == 0xFF ? true : false;
                                         curDevice.bAAC = nCmdDate[0] == 0xFF ? true : false;
                                     }
                                     break;
-                                case OutputCmdType.INSTRUCTION_WDR_1:
+                                case OutputCmdType.AacType:
                                     if (1 == nCmdType3)
                                     {
                                         curDevice.DeviceStateModel.nAAC = (int)nCmdDate[0];
@@ -577,7 +577,7 @@ namespace TNetManager
                             // own properties untouched.
                             switch ((SystemCmdType)nCmdType2)
                             {
-                                case SystemCmdType.SYSTEM_INSTRUCTION_POWER_AC:
+                                case SystemCmdType.DeviceAcVoltage:
                                     if (2 == nCmdType3)
                                     {
                                         // The big-endian 16-bit value is stored as is, with no
@@ -585,7 +585,7 @@ namespace TNetManager
                                         curDevice.DeviceStateModel.nAC = (int)BitConverter.ToUInt16(new byte[] { nCmdDate[1], nCmdDate[0] }, 0);
                                     }
                                     break;
-                                case SystemCmdType.SYSTEM_INSTRUCTION_TEMPERATURE:
+                                case SystemCmdType.AmplifierTemperature:
                                     if (2 == nCmdType3)
                                     {
                                         ushort rawValue = BitConverter.ToUInt16(new byte[] { nCmdDate[1], nCmdDate[0] }, 0);
@@ -594,7 +594,7 @@ namespace TNetManager
                                         curDevice.DeviceStateModel.nTemperature = (float)(rawValue / 10.0 - 55.0);
                                     }
                                     break;
-                                case SystemCmdType.SYSTEM_INSTRUCTION_TILT_ANGLE:
+                                case SystemCmdType.PanelPlacementAngle:
                                     if (1 == nCmdType3)
                                     {
                                         // The value is a single unsigned byte offset by 90. The
@@ -603,7 +603,7 @@ namespace TNetManager
                                         curDevice.DeviceStateModel.nTilt = nCmdDate[0] - 90;
                                     }
                                     break;
-                                case SystemCmdType.SYSTEM_INSTRUCTION_FAN_SPEED:
+                                case SystemCmdType.FanSpeed:
                                     if (2 == nCmdType3)
                                     {
                                         curDevice.DeviceStateModel.nFan = (int)BitConverter.ToUInt16(new byte[] { nCmdDate[1], nCmdDate[0] }, 0);
@@ -745,7 +745,7 @@ namespace TNetManager
                                 TCPDevices.Add(new DeviceCommandInfo
                                 {
                                     DeviceId = (ushort)eqItem.nDeviceID,
-                                    PacketType = PacketType.KIGAIN_OUTPUT,
+                                    PacketType = PacketType.OUTPUT1,
                                     CmdType = (byte)outputCmdType,
                                     CmdData = dataFunc(item),
                                     IPDestination = eqItem.szIpAddress
@@ -782,12 +782,12 @@ namespace TNetManager
                         byte[] data = new byte[] { curEQDevice.bEQ ? (byte)0xFF : (byte)0x00 };
                         // 0xFF means on and 0x00 means off, which matches what the receive side
                         // reads back as enabled.
-                        CCommonInfo.TcpShortManager.SendDeviceCommand((ushort)eqItem.nDeviceID, (PacketType.KIGAIN_OUTPUT), (byte)OutputCmdType.INSTRUCTION_EQ_SWITCH, data,  eqItem.szIpAddress);
+                        CCommonInfo.TcpShortManager.SendDeviceCommand((ushort)eqItem.nDeviceID, (PacketType.OUTPUT1), (byte)OutputCmdType.EqAllSwitch, data,  eqItem.szIpAddress);
                     }
                     else
                     {
                         var nType = Enum.Parse(typeof(DeviceType), eqItem.szDeviceName);
-                        SendDeviceCommand((uint)eqItem.nDeviceID, ((DeviceType)nType), DeviceCmdType.DEVICE_EQ, MELVILIX.BLService.DeviceCmdTypeData.CreateEqSwitchData(curEQDevice.bEQ));
+                        SendDeviceCommand((uint)eqItem.nDeviceID, ((DeviceType)nType), DeviceCmdType.EQ, MELVILIX.BLService.DeviceCmdTypeData.CreateEqSwitchData(curEQDevice.bEQ));
                     }
                 }
                 
@@ -851,7 +851,7 @@ namespace TNetManager
                             deviceCmdList.Add(new DeviceCommandInfo
                             {
                                 DeviceId = (ushort)targetDevice.nDeviceID.Value,
-                                PacketType = PacketType.KIGAIN_OUTPUT,
+                                PacketType = PacketType.OUTPUT1,
                                 CmdType = (byte)outputCmdType,
                                 CmdData = dataFunc(item),
                                 IPDestination = targetDevice.szIpAddress

@@ -1,5 +1,5 @@
 using CommunityToolkit.Mvvm.Messaging;
-using DY.BLCommand;
+using MELVILIX.BLCommand;
 using MELVILIX.BLService;
 using MELVILIX.DIComm;
 using DY.UIControl;
@@ -42,27 +42,6 @@ namespace TNetManager
         MainModel mainModel = null;
 
         private bool _isDragging = false;
-        enum MAINSTEP
-        {
-            LOADING,          //加载系统环境
-            WAITING,          //等待用户执行
-            LISTENERING,      //监听 网口下 调用人机对话
-            DIGSEARCHING,     //协助用户查找硬件
-            IDE,              //功能使用阶段
-            UPDATINGEQ,       //数据快速更新 使用此阶段
-        }
-
-        enum ONLINETYPE
-        {
-            NONE,
-            UDP,
-            TCP,
-            /// <summary>
-            /// This is set when a command has been sent and its result is being reported back.
-            /// </summary>
-            TCPUDP  //指令下发后反馈结果时设置此模式
-        }
-
         private MAINSTEP mainStep;
         private ONLINETYPE onLineType;
         #endregion
@@ -457,13 +436,13 @@ namespace TNetManager
 
             switch (CCommonInfo.communicationMode)
             {
-                case MELVILIX.DIComm.CommunicationMode.Wire:
+                case MELVILIX.DIComm.CommunicationMode.RS485:
                     // 事件处理
                     CCommonInfo.WiredArrayComunication.MessageReceived += WiredArrayComunication_MessageReceived;
                     CCommonInfo.WiredArrayComunication.StatusChanged += WiredArrayComunication_StatusChanged;
                     CCommonInfo.WiredArrayComunication.Error += WiredArrayComunication_Error;
                     break;
-                case MELVILIX.DIComm.CommunicationMode.Wireless:
+                case MELVILIX.DIComm.CommunicationMode.TCP:
                     //UDP
                     CCommonInfo.UDPCommunication.MessageReceived += UDPCommunication_MessageReceived;
                     CCommonInfo.UDPCommunication.MessageSent += UDPCommunication_MessageSent;

@@ -4,6 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
+using MELVILIX.BLCommand;
 
 namespace TNetManager
 {
@@ -40,42 +41,42 @@ namespace TNetManager
             string sImageUri = "pack://application:,,,/Images/loading.png";
             switch (CCommonInfo.currentCompany)
             {
-                case DY.BLCommand.Company.CompanyMeldefen:
+                case Company.DY:
                     sImageUri = "pack://application:,,,/Images/loading.png";
 
                     // FindResource throws if no style with this key can be found from this window.
                     pgLoad.Style = (Style)FindResource("BlueProgressBarStyle");
                     break;
 
-                case DY.BLCommand.Company.CompanyPriteViaWeiYe:
+                case Company.SYLAZO:
                     sImageUri = "pack://application:,,,/Images/loadingpsys.png";
                     break;
 
-                case DY.BLCommand.Company.CompanyGarlanex:
+                case Company.BRASAVAN:
                     sImageUri = "pack://application:,,,/Images/loadingvento.png";
 
                     pgLoad.Style = (Style)FindResource("BlueProgressBarStyle");
                     break;
 
-                case DY.BLCommand.Company.CompanyTalraro:
+                case Company.CYRITO:
                     sImageUri = "pack://application:,,,/Images/loadingltm.png";
 
                     pgLoad.Style = (Style)FindResource("BlueProgressBarStyle");
                     break;
 
-                case DY.BLCommand.Company.CompanySYLALIA:
+                case Company.SYLALIA:
                     sImageUri = "pack://application:,,,/Images/loadingbtb.png";
 
                     pgLoad.Style = (Style)FindResource("BlueProgressBarStyle");
                     break;
 
-                case DY.BLCommand.Company.CompanyPelleLix:
+                case Company.PELLELIX:
                     sImageUri = "pack://application:,,,/Images/loadingpellelix.png";
 
                     pgLoad.Style = (Style)FindResource("BlueProgressBarStyle");
                     break;
                 
-                case DY.BLCommand.Company.CompanyZalrovex:
+                case Company.ZALROVEX:
                     sImageUri = "pack://application:,,,/Images/loadingpaxos.png";
 
                     pgLoad.Style = (Style)FindResource("BlueProgressBarStyle");

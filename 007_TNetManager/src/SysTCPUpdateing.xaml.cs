@@ -11,23 +11,17 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
-using DY.BLCommand;
 using MELVILIX.BLService;
-using MELVILIX.BLService.DataService;
 using static MELVILIX.BLService.FirmwareParser;
-using MELVILIX.BLService.TCPWACommunication;
+using static MELVILIX.BLService.TCPWACommunication;
+using PacketType = MELVILIX.BLService.TCPWACommunication.PacketType;
 using MELVILIX.BLSignal;
 using MELVILIX.DIComm;
 using MELVILIX.UIComponent.Controls;
-using MELVILIX.UIComponent.MsgBox;
-using DY.UIControl;
-using DY.UIControl.Controls;
-using MELVILIX.UIDevice.Devices;
 using MELVILIX.VMModel;
 using Microsoft.Win32;
 using CommunityToolkit.Mvvm.Input;
 using NLog.Targets;
-using MELVILIX.UIComponent.Common;
 
 namespace TNetManager
 {
@@ -207,7 +201,7 @@ namespace TNetManager
             // on, and the list is complete before the Count check below.
             viewModel.UpdateDevices.Where(d => d.IsSelected).ToList().ForEach(async updatedevice =>
             {
-                updatedevice.DeviceUpdateStep = TCPDeviceUpdateStep.ReadyFileSend;//设备更新中
+                updatedevice.DeviceUpdateStep = TCPDeviceUpdateStep.StartUpgradeING;//设备更新中
                 // A small non-zero value so the bar moves and the device no longer reads as -1,
                 // which cbAll_Checked uses as the selectable state.
                 updatedevice.Progress = 0.1;
@@ -221,8 +215,8 @@ namespace TNetManager
                 tcpDeviceCommands.Add(new DeviceCommandInfo
                 {
                     DeviceId = (ushort)updatedevice.ID,
-                    PacketType = PacketType.UpgradeFirmware,
-                    CmdType = (byte)FirmwareUpgradeCmdType.FileSendStart,
+                    PacketType = PacketType.FIRMWAREUPGRADE,
+                    CmdType = (byte)FirmwareUpgradeCmdType.FirmwareFileSendStart,
                     CmdData = cmdData,
                     IPDestination = updatedevice.szIPAddress,
                 }); ;
@@ -245,7 +239,7 @@ namespace TNetManager
         {
             if (updateDevice == null) return;
             DeviceUpdateModel currentDevice = updateDevice;
-            currentDevice.DeviceUpdateStep = TCPDeviceUpdateStep.SecondReadyFileSend;//设备更新中
+            currentDevice.DeviceUpdateStep = TCPDeviceUpdateStep.StartUpgradeAgain;//设备更新中
             currentDevice.Progress = 1;
             currentDevice.dtStartTime = DateTime.Now;
             DeviceType deviceType = (DeviceType)Enum.Parse(typeof(DeviceType), currentDevice.DeviceType);
@@ -253,8 +247,8 @@ namespace TNetManager
             // 文件传送开始命令（不同设备发送不同）
             byte[] cmdData = new byte[] { 0xff };
             CCommonInfo.TcpLongManager.SendDeviceCommand((ushort)currentDevice.ID,
-                 PacketType.UpgradeFirmware,
-                (byte)FirmwareUpgradeCmdType.FileSendAgain
+                 PacketType.FIRMWAREUPGRADE,
+                (byte)FirmwareUpgradeCmdType.FirmwareFileStartAgain
                 , cmdData,
                 currentDevice.szIPAddress);
         }
@@ -272,8 +266,8 @@ namespace TNetManager
                 tcpDeviceCommands.Add(new DeviceCommandInfo
                 {
                     DeviceId = (ushort)currentDevice.ID,
-                    PacketType = PacketType.UpgradeFirmware,
-                    CmdType = (byte)FirmwareUpgradeCmdType.FileSendCancel,
+                    PacketType = PacketType.FIRMWAREUPGRADE,
+                    CmdType = (byte)FirmwareUpgradeCmdType.FirmwareProgressCancel,
                     CmdData = cmdData,
                     IPDestination = currentDevice.szIPAddress,
                 });
@@ -315,8 +309,8 @@ namespace TNetManager
             tcpDeviceCommands.Add(new DeviceCommandInfo
             {
                 DeviceId = (ushort)currentDevice.ID,
-                PacketType = PacketType.UpgradeFirmware,
-                CmdType = (byte)FirmwareUpgradeCmdType.FileReceiving,
+                PacketType = PacketType.FIRMWAREUPGRADE,
+                CmdType = (byte)FirmwareUpgradeCmdType.FirmwareDataTransfer,
                 CmdData = cmdData,
                 IPDestination = currentDevice.szIPAddress,
             });
@@ -326,7 +320,7 @@ namespace TNetManager
                 CCommonInfo.TcpLongManager.SendFirmwareUpgradeCommands(tcpDeviceCommands);
             }
             // The device's ACK to this frame triggers the first data frame.
-            currentDevice.DeviceUpdateStep = TCPDeviceUpdateStep.WaitingForStartConfirmation;//设备更新中
+            currentDevice.DeviceUpdateStep = TCPDeviceUpdateStep.SendStartFrameFinsh;//设备更新中
         }
 
         /// <summary>
@@ -400,8 +394,8 @@ namespace TNetManager
                     tcpDeviceCommands.Add(new DeviceCommandInfo
                     {
                         DeviceId = (ushort)currentDevice.ID,
-                        PacketType = PacketType.UpgradeFirmware,
-                        CmdType = (byte)FirmwareUpgradeCmdType.FileReceiving,
+                        PacketType = PacketType.FIRMWAREUPGRADE,
+                        CmdType = (byte)FirmwareUpgradeCmdType.FirmwareDataTransfer,
                         CmdData = cmdfrag,
                         IPDestination = currentDevice.szIPAddress,
                     });
@@ -412,7 +406,7 @@ namespace TNetManager
                     CCommonInfo.TcpLongManager.SendFirmwareUpgradeCommands(tcpDeviceCommands);
                 }
                 // Only an ACK received in this state moves the device to the next packet.
-                currentDevice.DeviceUpdateStep = TCPDeviceUpdateStep.WaitingForDataAck;//设备更新中
+                currentDevice.DeviceUpdateStep = TCPDeviceUpdateStep.SendDataEND;//设备更新中
             }
         }
         /// <summary>
@@ -426,13 +420,13 @@ namespace TNetManager
             viewModel.IsUpgrading = true;
             DeviceType deviceType = (DeviceType)Enum.Parse(typeof(DeviceType), currentDevice.DeviceType);
 
-            byte[] cmdData = new byte[] { (byte)TCPFirmwareCmdType.EOT };
+            byte[] cmdData = new byte[] { (byte)FirmwareFileSendEndStatus.EOT };
             CCommonInfo.TcpLongManager.SendDeviceCommand((ushort)currentDevice.ID,
-                    PacketType.UpgradeFirmware,
-                  (byte)FirmwareUpgradeCmdType.FileReceiving
+                    PacketType.FIRMWAREUPGRADE,
+                  (byte)FirmwareUpgradeCmdType.FirmwareDataTransfer
                     , cmdData,
                     currentDevice.szIPAddress);
-            updateDevice.DeviceUpdateStep = TCPDeviceUpdateStep.WaitingForEotResponse;//设备更新中
+            updateDevice.DeviceUpdateStep = TCPDeviceUpdateStep.SendDataFINISH;//设备更新中
         }
         /// <summary>
         /// 发送结尾数据帧
@@ -475,8 +469,8 @@ namespace TNetManager
             tcpDeviceCommands.Add(new DeviceCommandInfo
             {
                 DeviceId = (ushort)currentDevice.ID,
-                PacketType = PacketType.UpgradeFirmware,
-                CmdType = (byte)FirmwareUpgradeCmdType.FileReceiving,
+                PacketType = PacketType.FIRMWAREUPGRADE,
+                CmdType = (byte)FirmwareUpgradeCmdType.FirmwareDataTransfer,
                 CmdData = cmdData,
                 IPDestination = currentDevice.szIPAddress,
             });
@@ -486,7 +480,7 @@ namespace TNetManager
                 CCommonInfo.TcpLongManager.SendFirmwareUpgradeCommands(tcpDeviceCommands);
             }
             // The device's ACK to this frame is the only path to Progress 100 and UpgradeSuccess.
-            currentDevice.DeviceUpdateStep = TCPDeviceUpdateStep.WaitingForEndConfirmation;//设备更新中
+            currentDevice.DeviceUpdateStep = TCPDeviceUpdateStep.SendEndFrameFinish;//设备更新中
 
         }
 
@@ -537,7 +531,7 @@ namespace TNetManager
                 {
                     if (d.IsSelected)
                     {
-                        if (d.DeviceUpdateStep == TCPDeviceUpdateStep.ReadyFileSend)
+                        if (d.DeviceUpdateStep == TCPDeviceUpdateStep.StartUpgradeING)
                         {
                             if (d.dtStartTime != null)
                                 return (DateTime.Now - d.dtStartTime.Value).TotalSeconds > 1;
@@ -557,8 +551,8 @@ namespace TNetManager
                         tcpDeviceCommands.Add(new DeviceCommandInfo
                         {
                             DeviceId = (ushort)updateDevice.ID,
-                            PacketType = PacketType.UpgradeFirmware,
-                            CmdType = (byte)FirmwareUpgradeCmdType.FileSendStart,
+                            PacketType = PacketType.FIRMWAREUPGRADE,
+                            CmdType = (byte)FirmwareUpgradeCmdType.FirmwareFileSendStart,
                             CmdData = cmdData,
                             IPDestination = updateDevice.szIPAddress,
                         }); ;
@@ -572,7 +566,7 @@ namespace TNetManager
                 {
                     if (d.IsSelected)
                     {
-                        if (d.DeviceUpdateStep == TCPDeviceUpdateStep.SecondReadyFileSend)
+                        if (d.DeviceUpdateStep == TCPDeviceUpdateStep.StartUpgradeAgain)
                         {
                             if (d.dtStartTime != null)
                                 return (DateTime.Now - d.dtStartTime.Value).TotalSeconds > 1;
@@ -590,8 +584,8 @@ namespace TNetManager
                         tcpDeviceCommands.Add(new DeviceCommandInfo
                         {
                             DeviceId = (ushort)updateDevice.ID,
-                            PacketType = PacketType.UpgradeFirmware,
-                            CmdType = (byte)FirmwareUpgradeCmdType.FileSendAgain,
+                            PacketType = PacketType.FIRMWAREUPGRADE,
+                            CmdType = (byte)FirmwareUpgradeCmdType.FirmwareFileStartAgain,
                             CmdData = cmdData,
                             IPDestination = updateDevice.szIPAddress,
                         }); ;
@@ -638,7 +632,7 @@ namespace TNetManager
                 if(device==null)
                     return;
                 // 文件升级
-                if (message.PacketType == PacketType.UpgradeFirmware)
+                if (message.PacketType == PacketType.FIRMWAREUPGRADE)
                 {
                     HandleFirmwareUpgradeMessage(device, message);
                 }
@@ -648,7 +642,7 @@ namespace TNetManager
                     // thread.
                     Dispatcher.Invoke(() =>
                     {
-                        if(message.PacketType == PacketType.UpgradeFirmware)
+                        if(message.PacketType == PacketType.FIRMWAREUPGRADE)
                         lstLogMessages.Add(message);
                     });
                 }
@@ -665,13 +659,13 @@ namespace TNetManager
         {
             switch ((FirmwareUpgradeCmdType)message.CmdType)
             {
-                case FirmwareUpgradeCmdType.FileSendStart://发送大文件文件传送开始
+                case FirmwareUpgradeCmdType.FirmwareFileSendStart://发送大文件文件传送开始
 
                     HandleFirmwareFileSendStartResponse(updateDevice, message);
                     break;
 
 
-                case FirmwareUpgradeCmdType.FileSendData:
+                case FirmwareUpgradeCmdType.AcknowledgeReply:
 
                     HandleFirmwareFileSendResponse(updateDevice, message);
                     break;
@@ -686,13 +680,13 @@ namespace TNetManager
             // empty reply, fails the device with -9.
             if (message.DataLen > 0 && message.Data[0] == 0xff)
             {
-                updateDevice.DeviceUpdateStep = TCPDeviceUpdateStep.FileSendReady;//设备更新中
+                updateDevice.DeviceUpdateStep = TCPDeviceUpdateStep.StartUpgradeACK;//设备更新中
                 updateDevice.Progress = 1;
                 SendStartAgain(updateDevice);
             }
             else
             {
-                updateDevice.DeviceUpdateStep = TCPDeviceUpdateStep.UpgradeFailed;//设备更新中
+                updateDevice.DeviceUpdateStep = TCPDeviceUpdateStep.DataError;//设备更新中
                 updateDevice.Progress = -9;
             }
         }
@@ -705,7 +699,7 @@ namespace TNetManager
         {
             if (message.DataLen > 0 && message.Data[0] == 0x06)//ack 应答
             {
-                if (updateDevice.DeviceUpdateStep == TCPDeviceUpdateStep.WaitingForDataAck)//等待数据包确认
+                if (updateDevice.DeviceUpdateStep == TCPDeviceUpdateStep.SendDataEND)//等待数据包确认
                 {
                     //发送数据帧
                     if (updateDevice.bUserCancel)
@@ -715,26 +709,26 @@ namespace TNetManager
                     else if (updateDevice.nPackNumIndex < updateDevice.nTotalPacketCount - 1)
                     {
                         updateDevice.nPackNumIndex++;
-                        updateDevice.DeviceUpdateStep = TCPDeviceUpdateStep.DataSending;//发送数据
+                        updateDevice.DeviceUpdateStep = TCPDeviceUpdateStep.SendData;//发送数据
                         SendDataFrame(updateDevice);
                     }
                     else
                     {
-                        updateDevice.DeviceUpdateStep = TCPDeviceUpdateStep.EotSending;//发送结束EOT
+                        updateDevice.DeviceUpdateStep = TCPDeviceUpdateStep.SendEOT;//发送结束EOT
                         SendEndEOT(updateDevice);
                     }
                 }
 
-                if (updateDevice.DeviceUpdateStep == TCPDeviceUpdateStep.WaitingForStartConfirmation)//等待开始响应
+                if (updateDevice.DeviceUpdateStep == TCPDeviceUpdateStep.SendStartFrameFinsh)//等待开始响应
                 {
                     //发起文件传送准备
-                    updateDevice.DeviceUpdateStep = TCPDeviceUpdateStep.DataSending;//发送数据
+                    updateDevice.DeviceUpdateStep = TCPDeviceUpdateStep.SendData;//发送数据
                     SendDataFrame(updateDevice);
                 }
-                if (updateDevice.DeviceUpdateStep == TCPDeviceUpdateStep.WaitingForEndConfirmation)//等待结尾响应
+                if (updateDevice.DeviceUpdateStep == TCPDeviceUpdateStep.SendEndFrameFinish)//等待结尾响应
                 {
                     updateDevice.Progress = 100;
-                    updateDevice.DeviceUpdateStep = TCPDeviceUpdateStep.UpgradeSuccess;//升级完成
+                    updateDevice.DeviceUpdateStep = TCPDeviceUpdateStep.UpgradeComplete;//升级完成
                     CheckUpgradeFinish();
                 }
                 if (updateDevice.DeviceUpdateStep == TCPDeviceUpdateStep.UpgradeCancel)//升级取消
@@ -747,15 +741,15 @@ namespace TNetManager
             }
             else if (message.DataLen > 0 && message.Data[0] == 0x15)//nak，没有应答
             {
-                if (updateDevice.DeviceUpdateStep == TCPDeviceUpdateStep.WaitingForEotResponse)//等待EOT响应
+                if (updateDevice.DeviceUpdateStep == TCPDeviceUpdateStep.SendDataFINISH)//等待EOT响应
                 {
-                    updateDevice.DeviceUpdateStep = TCPDeviceUpdateStep.EndFrameSending;//发送结尾数据帧
+                    updateDevice.DeviceUpdateStep = TCPDeviceUpdateStep.SendEndFrame;//发送结尾数据帧
                     updateDevice.nPackNumIndex++;
                     SendEndFrame(updateDevice);
                 }
                 else
                 {
-                    updateDevice.DeviceUpdateStep = TCPDeviceUpdateStep.UpgradeFailed;//升级数据失败
+                    updateDevice.DeviceUpdateStep = TCPDeviceUpdateStep.DataError;//升级数据失败
                     updateDevice.Progress = -9;
                     int nTotalPacketCount = updateDevice.nTotalPacketCount;
                     int nPackNumIndex = updateDevice.nPackNumIndex;
@@ -767,13 +761,13 @@ namespace TNetManager
             else if (message.DataLen > 0 && message.Data[0] == 0x43)
             {
                 //发起文件传送准备
-                updateDevice.DeviceUpdateStep = TCPDeviceUpdateStep.StartFrameSending;//发送开始数据帧
+                updateDevice.DeviceUpdateStep = TCPDeviceUpdateStep.SendStartFrame;//发送开始数据帧
                 updateDevice.Progress = 2;
                 SendStartFrame(updateDevice);
             }
             else
             {
-                updateDevice.DeviceUpdateStep = TCPDeviceUpdateStep.UpgradeFailed;//升级数据失败
+                updateDevice.DeviceUpdateStep = TCPDeviceUpdateStep.DataError;//升级数据失败
                 updateDevice.Progress = -9;
             }
         }
@@ -815,7 +809,7 @@ namespace TNetManager
             {
                 Dispatcher.Invoke(() =>
                 {
-                    if (e.PacketType == PacketType.UpgradeFirmware)
+                    if (e.PacketType == PacketType.FIRMWAREUPGRADE)
                         lstLogMessages.Add(e);
                 });
             }
@@ -854,7 +848,7 @@ namespace TNetManager
                         bTcpMode = true,
                         TcpFirmwareInfo = null,
                         szIPAddress = device.szIpAddress,
-                        DeviceUpdateStep = TCPDeviceUpdateStep.Ide//升级开始
+                        DeviceUpdateStep = TCPDeviceUpdateStep.IDE//升级开始
                     });
                 }
             }
@@ -896,7 +890,7 @@ namespace TNetManager
                         viewModel.UpdateDevices[i].TcpFirmwareInfo = tcpFirmwareInfo;
                         viewModel.UpdateDevices[i].NewFirmware = firmwareInfo.Version;
                         viewModel.UpdateDevices[i].Progress = -1;
-                        viewModel.UpdateDevices[i].DeviceUpdateStep = TCPDeviceUpdateStep.FirmwareUploaded;//文件上传完成
+                        viewModel.UpdateDevices[i].DeviceUpdateStep = TCPDeviceUpdateStep.FimwareUpload;//文件上传完成
                         viewModel.UpdateDevices[i].IsEnabled = true;
                         viewModel.UpdateDevices[i].IsSelected = true;
                         viewModel.UpdateDevices[i].nPackNumIndex = 0;

@@ -99,8 +99,8 @@ namespace TNetManager
                     try
                     {
                         // Runs on a worker thread so the blocking batch send does not freeze the
-                        // UI thread, with the defer flag set.
-                        await Task.Run(() => CCommonInfo.TcpLongManager.SendDeviceBatchCommands(batch, defer: true));
+                        // UI thread.
+                        await Task.Run(() => CCommonInfo.TcpLongManager.SendDeviceBatchCommands(batch));
                         
                         // The pause runs only between batches, never after the last one.
                         if (i + MAX_BATCH_SIZE < allCommands.Count)
@@ -207,14 +207,14 @@ namespace TNetManager
                             {
                                
                                 AddDeviceToExpander(
-                                        panel: panel,
-                                        nGroupId: nGroupID,
-                                        newDeviceName: szDeviceNameTmp,
-                                        nDeviceCount: bAddMaster ? 1 : -1,
-                                        bSelect: true, // 添加时选中整个卡片
-                                        nDeviceId: newDevice.nDeviceID,
-                                        isOnline: true,
-                                        nDVID: newDevice.nVirtualID
+                                        container: panel,
+                                        nGroupID: nGroupID,
+                                        szDeviceName: szDeviceNameTmp,
+                                        nDeviceNum: bAddMaster ? 1 : -1,
+                                        bNew: true, // 添加时选中整个卡片
+                                        nDeviceOnlineID: newDevice.nDeviceID,
+                                        bopenload: true,
+                                        nOpenLoadVirtualID: newDevice.nVirtualID
                                     );
                                
 

@@ -26,7 +26,7 @@ namespace TNetManager
         public DeviceStateModel ParseDeviceStateData(CommMessage message)
         {
             byte deviceId = message.DeviceId;
-            byte deviceType = message.DeviceType;
+            byte deviceType = (byte)message.DeviceType;
             byte[] data = message.Data;
 
             // 严格校验数据长度
@@ -107,7 +107,7 @@ namespace TNetManager
             List<InputBandModel> lstBands = new List<InputBandModel>();
 
             byte deviceId = message.DeviceId;
-            byte deviceType = message.DeviceType;
+            byte deviceType = (byte)message.DeviceType;
             byte[] data = message.Data;
 
             // 严格校验数据长度
@@ -498,8 +498,9 @@ namespace TNetManager
             // The three commands are sent in order: base parameters, input EQ, then device name.
             // Each one waits for a response, and the first failure ends the sequence so later
             // settings are never applied without the earlier ones.
-            bool success1 = await CCommonInfo.WiredArrayComunication.SendMessageAndWaitForResponseAsync(
-                data2, SHUTDOWN_DELAY);
+            // A reply is an EMIT frame; on a timeout the sent message comes back instead.
+            bool success1 = (await CCommonInfo.WiredArrayComunication.SendMessageAndWaitForResponseAsync(
+                data2, SHUTDOWN_DELAY)).PacketType == PacketType.EMIT;
 
             if (!success1)
                 return false;
@@ -507,19 +508,19 @@ namespace TNetManager
             //加载均衡数据
             byte[] data3 = DYDataPacketBuilder.CreateDeviceControlPacket(nDeviceId, PacketType.CALL, deviceType,
                                             DeviceCmdType.SET_EQINPUT_CMD, funcData2);
-            bool success2 = await CCommonInfo.WiredArrayComunication.SendMessageAndWaitForResponseAsync(
-                data3, SHUTDOWN_DELAY);
+            bool success2 = (await CCommonInfo.WiredArrayComunication.SendMessageAndWaitForResponseAsync(
+                data3, SHUTDOWN_DELAY)).PacketType == PacketType.EMIT;
 
             if (!success2)
                 return false;
 
             //加载设备名称
             byte[] data4 = DYDataPacketBuilder.CreateDeviceControlPacket(nDeviceId, PacketType.CALL, deviceType,
-                                            DeviceCmdType.SET_DEVICE_NAME_CMD, funcData2, 0, 0, 0, 0);
-            // The name packet uses the same buffer with four extra zero arguments. The result of
-            // this last step decides overall success.
-            return await CCommonInfo.WiredArrayComunication.SendMessageAndWaitForResponseAsync(
-                data4, SHUTDOWN_DELAY);
+                                            DeviceCmdType.SET_DEVICE_NAME_CMD, funcData2);
+            // The name packet uses the same buffer. The result of this last step decides overall
+            // success.
+            return (await CCommonInfo.WiredArrayComunication.SendMessageAndWaitForResponseAsync(
+                data4, SHUTDOWN_DELAY)).PacketType == PacketType.EMIT;
         }
         #endregion
 

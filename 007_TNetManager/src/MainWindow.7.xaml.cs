@@ -835,7 +835,7 @@ namespace TNetManager
                         {
                             break;
                         }
-                        AddDeviceToExpander(contentPanel, nGroupID, szDeviceName, nDeviceNum);
+                        AddDeviceToExpander(contentPanel, nGroupID, szDeviceName, nDeviceNum, true);
 
                         if (szGroupName == "Free")
                         {

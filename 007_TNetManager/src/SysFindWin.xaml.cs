@@ -7,6 +7,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using static TNetManager.MainWindow;
+using MELVILIX.DIComm;
 
 
 namespace TNetManager
@@ -20,7 +21,7 @@ namespace TNetManager
         /// Holds every device ID seen by CountDuplicateDeviceIds; it is never cleared, so on a
         /// second finish IDs from the first pass would count as duplicates.
         /// </summary>
-        HashSet<byte> uniqueIds = new HashSet<byte>();
+        HashSet<int> uniqueIds = new HashSet<int>();
         public SysFindWin(MainWindow mainWindow)
         {
             InitializeComponent();
@@ -42,7 +43,7 @@ namespace TNetManager
             {
                 this.gdFinding.Visibility = Visibility.Hidden;
                 
-                int nfind = CCommonInfo.lstFindDevices.Count;
+                int nfind = FoundDeviceIds().Count();
                 if (nfind > 0)
                 {
                     // A clash shows the warning panel and returns early, so the success panel and
@@ -67,12 +68,19 @@ namespace TNetManager
             }
         }
 
+        /// <summary>
+        /// IDs found by the current search: the TCP list over the network, the serial one otherwise.
+        /// </summary>
+        private static IEnumerable<int> FoundDeviceIds() => CCommonInfo.communicationMode == CommunicationMode.TCP
+            ? CCommonInfo.lstTCPFindDevices.Select(d => (int)d.DeviceId)
+            : CCommonInfo.lstFindDevices.Select(d => (int)d.DeviceId);
+
         private int CountDuplicateDeviceIds()
         {
             int count = 0;
-            foreach (var fd in CCommonInfo.lstFindDevices)
+            foreach (var id in FoundDeviceIds())
             {
-                if (!uniqueIds.Add(fd.DeviceId))
+                if (!uniqueIds.Add(id))
                 {
                     count++; // Duplicate found
                 }

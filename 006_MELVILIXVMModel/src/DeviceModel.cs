@@ -103,6 +103,17 @@ namespace MELVILIX.VMModel
         public bool isChecking { get; set; } = false;
 
         // 闪烁
+        // 基本参数数据（串口“发送当前设置”使用）
+        public List<byte> Data { get; set; } = new List<byte>();
+
+        // 已准备好闪存保存
+        private bool bprepareflash = false;
+        public bool bPrepareFlash
+        {
+            get => bprepareflash;
+            set => SetProperty(ref bprepareflash, value);
+        }
+
         private bool bfind = false;
         public bool bFind
         {

@@ -23,6 +23,7 @@ namespace MELVILIX.VMModel
         private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
 
         public DeviceModel DeviceModel { get; set; }
+        [System.Text.Json.Serialization.JsonIgnore]
         public EQChartModel EQChartModel { get; set; }
 
         public EQMainModel()
@@ -626,6 +627,43 @@ namespace MELVILIX.VMModel
         }
 
         #endregion
+
+        #region 高通/低通 IIR 系数（串口EQ回读）
+        /// <summary>
+        /// The high-pass and low-pass biquad coefficients, frequency and on/off state last read back
+        /// from the device, by name (HPFA1 .. LPFB2, nHPF, nLPF, bHPF, bLPF).
+        /// </summary>
+        public Dictionary<string, string> FilterCoefficients { get; } = new Dictionary<string, string>();
+        public void szHPFA1(string value) => FilterCoefficients["HPFA1"] = value;
+        public void szHPFA2(string value) => FilterCoefficients["HPFA2"] = value;
+        public void szHPFA3(string value) => FilterCoefficients["HPFA3"] = value;
+        public void szHPFB0(string value) => FilterCoefficients["HPFB0"] = value;
+        public void szHPFB1(string value) => FilterCoefficients["HPFB1"] = value;
+        public void szHPFB2(string value) => FilterCoefficients["HPFB2"] = value;
+        public void szLPFA1(string value) => FilterCoefficients["LPFA1"] = value;
+        public void szLPFA2(string value) => FilterCoefficients["LPFA2"] = value;
+        public void szLPFA3(string value) => FilterCoefficients["LPFA3"] = value;
+        public void szLPFB0(string value) => FilterCoefficients["LPFB0"] = value;
+        public void szLPFB1(string value) => FilterCoefficients["LPFB1"] = value;
+        public void szLPFB2(string value) => FilterCoefficients["LPFB2"] = value;
+        public void nHPF(string value) => FilterCoefficients["nHPF"] = value;
+        public void nLPF(string value) => FilterCoefficients["nLPF"] = value;
+        public void bHPF(bool value) => FilterCoefficients["bHPF"] = value.ToString();
+        public void bLPF(bool value) => FilterCoefficients["bLPF"] = value.ToString();
+        #endregion
+
+        /// <summary>
+        /// 参与组下发的频段数
+        /// </summary>
+        public int GroupCountBMA2 => lstInputBand.Count;
+
+        /// <summary>
+        /// Recomputes every band's curve and the sum curve from the current band values.
+        /// </summary>
+        public void UpdateBiquad()
+        {
+            EQChartModel?.ChangeChartUI(0);
+        }
 
         #region IDisposable接口实现
         private bool disposedValue;

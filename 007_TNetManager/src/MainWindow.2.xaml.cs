@@ -348,7 +348,7 @@ namespace TNetManager
                         await Task.Delay(waitDelay);
 
                         // 如果已经找到所有设备，可以提前结束
-                        if (CCommonInfo.lstFindDevices.Count >= CCommonInfo.expectedFindTCPDeviceCount)
+                        if (CCommonInfo.lstTCPFindDevices.Count >= CCommonInfo.expectedFindTCPDeviceCount)
                         {
                             break;
                         }
@@ -371,7 +371,7 @@ namespace TNetManager
             finally
             {
                 // 查找结束后更新界面
-                MainFindStepChanged?.Invoke(CCommonInfo.lstFindDevices.Count, true);
+                MainFindStepChanged?.Invoke(CCommonInfo.lstTCPFindDevices.Count, true);
                 // This runs after success, after an exception and after the early return. The UI
                 // always gets the final count with true, and the step ends as FINDEND.
                 mainStep = MAINSTEP.FINDEND;
@@ -987,7 +987,7 @@ namespace TNetManager
             var result = await Task.Run(() =>
             {
                 // 在后台线程中执行数据解析
-                var result = DYBLEQParameter.GetIIRHPF_LPF(message.Data);
+                var result = DYBLEQParameter.GetIIRHPF_LPF(message);
 
                 // 判断是哪个 EQ 表并更新UI （注意：线程安全需要在Dispatcher中更新）
                 var band = result.band;
@@ -998,6 +998,18 @@ namespace TNetManager
             await Application.Current.Dispatcher.InvokeAsync(async () =>
             {
                 var (items, bands) = result;
+
+                // The reply's two band records go into the device's EQ model (bands 2n-1 and 2n).
+                if (bands >= 1 && bands <= 4)
+                {
+                    foreach (var parsed in ParseEQStateData(message, bands * 2 - 1))
+                    {
+                        var band = eQMainModel.lstInputBand[parsed.nBandNo - 1];
+                        (band.bBypass, band.nBandType, band.dFreq, band.dQ, band.nSlpoe, band.dGain) =
+                            (parsed.bBypass, parsed.nBandType, parsed.dFreq, parsed.dQ, parsed.nSlpoe, parsed.dGain);
+                    }
+                    eQMainModel.UpdateBiquad();
+                }
 
                 // Band 1 fills the high-pass fields. Bands 2, 3 and 4 all write the same low-pass
                 // fields, so whichever of them arrives last is what the model shows. Each band

@@ -39,8 +39,8 @@ public class SimulatedUnit
     public bool LevelUpload;
     public bool Dhcp = true;
     public byte[] StaticIp;
-    /// <summary>OUTPUT1 codes this unit has no named setting for, kept as sent.</summary>
-    public Dictionary<byte, byte[]> OtherOutputs = new();
+    /// <summary>Commands (packet type, code) this unit has no named setting for, kept as sent.</summary>
+    public Dictionary<(byte type, byte cmd), byte[]> OtherCommands = new();
 
     // System readings and the signal at the input.
     public int AcVoltage = 230;
@@ -70,7 +70,7 @@ public class SimulatedUnit
     /// <summary>Applies an OUTPUT1 set command (OutputCmdType code) to the state.</summary>
     public void ApplyOutput(byte code, byte[] data)
     {
-        if (data.Length == 0) return;
+        if (data.Length == 0) { OtherCommands[((byte)PacketType.OUTPUT1, code)] = data; return; }
         byte b = data[0];
         if (code >= (byte)OutputCmdType.EqBand1State && code <= (byte)OutputCmdType.EqBand8State)
             Bands[code - (byte)OutputCmdType.EqBand1State].Enabled = b == 0xFF;
@@ -102,7 +102,7 @@ public class SimulatedUnit
                 case OutputCmdType.Mode: Mode = b; break;
                 case OutputCmdType.AacSwitch: AacSwitch = b == 0xFF; break;
                 case OutputCmdType.AacType: AacType = b; break;
-                default: OtherOutputs[code] = data; break;
+                default: OtherCommands[((byte)PacketType.OUTPUT1, code)] = data; break;
             }
         }
     }

@@ -229,6 +229,10 @@ public class Simulator : IDisposable
                     foreach (var item in unit.SyncItems())
                         replies.Add(Frame(unit.Id, PacketType.SYNCH, (byte)DeviceSynchCmdType.SyncPacket, item));
                     break;
+                case PacketType.SETPARMD:
+                case PacketType.CMDPARMD:
+                    unit.OtherCommands[((byte)type, cmd)] = data;
+                    break;
                 case PacketType.FIRMWAREUPGRADE when longConnection:
                     var answer = upgrade.Handle(unit, (FirmwareUpgradeCmdType)cmd, data);
                     if (answer != null)

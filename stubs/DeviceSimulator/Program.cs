@@ -1,7 +1,7 @@
 // Stand-in for the amplifier/DSP units, which these machines lack. It speaks the units' serial,
 // UDP and TCP protocol on a loopback address and keeps each unit's state in memory.
 //
-// dotnet run --project stubs/DeviceSimulator -- --ip 127.0.0.1 --udp-port 8887 --pc-udp-port 8886
+// dotnet run --project stubs/DeviceSimulator -- --ip 127.0.0.1 --udp-port 8887 --pc-udp-port 8888
 //     --tcp-short-port 8888 --tcp-long-port 8889 --unit 1,L208A,1.0.3 --unit 2,L110A,1.0.4 [--serial PATH]
 using System.Net;
 using MELVILIX.BLService;

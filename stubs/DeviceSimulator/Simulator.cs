@@ -19,7 +19,7 @@ public class SimulatorOptions
 {
     public IPAddress Address = IPAddress.Loopback;
     public int UdpPort = 8887;
-    public int PcUdpPort = 8886;
+    public int PcUdpPort = 8888;
     public int TcpShortPort = 8888;
     public int TcpLongPort = 8889;
     public string SerialPath;
@@ -279,6 +279,9 @@ public class Simulator : IDisposable
         lock (unit.Lock)
         {
             if (cmd == DeviceCmdType.STATE) payload = unit.SerialState();
+            else if (cmd == DeviceCmdType.DeviceFirmwareName)
+                payload = System.Text.Encoding.ASCII.GetBytes($"{(DeviceType)unit.DeviceType} {unit.Firmware}");
+            else if (cmd == DeviceCmdType.NoCmd) payload = new byte[DYDataPacket.DATA_LENGTH];
             else if (cmd >= DeviceCmdType.EQ1EQ2 && cmd <= DeviceCmdType.EQ7EQ8) payload = unit.SerialBands((cmd - DeviceCmdType.EQ1EQ2) * 2);
             else if (unit.ApplySerial(cmd, data)) payload = data;
             else return null;

@@ -825,6 +825,7 @@ namespace TNetManager
                     : CCommonInfo.lstGroup.Find(p => p.nGroupID == nGroupID).szGroupName;
 
                 string expanderName = "expander" + szGroupName;
+                AddExpanderGroup(szGroupName);
                 foreach (var item in ExpanderContainer.Items)
                 {
                     if (item is Expander expander && expander.Name == expanderName)

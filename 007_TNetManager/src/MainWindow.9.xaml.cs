@@ -623,7 +623,7 @@ namespace TNetManager
 
         private async void RemoveDeviceBtn_Click(object sender, RoutedEventArgs e)
         {
-           
+            if (DeviceFromMenu(sender) is ucDevice tile) await RemoveDeviceTile(tile);
         }
 
         
@@ -874,9 +874,14 @@ namespace TNetManager
             }
         }
 
-        private void MenuInsertBMA2GroupUnit_Click(object sender, RoutedEventArgs e) // EQ：插入分组
+        private async void MenuInsertBMA2GroupUnit_Click(object sender, RoutedEventArgs e) // EQ：插入分组
         {
-            
+            // The group's EQ goes into the device's EQ model and out to the device.
+            if (DeviceFromMenu(sender)?.DataContext is not DeviceModel device || device.nGroupID == 0) return;
+            var groupEQModel = await ProcessEQModel(device.nGroupID);
+            var deviceEQModel = mainModel.EQMainModels.FirstOrDefault(p => p.DeviceModel == device);
+            if (deviceEQModel != null) CopyEQDataTo(groupEQModel, deviceEQModel);
+            await DevieGroupInsertCmd(groupEQModel, device);
         }
 
         private async Task RemoveTargetEQGroupModel(DeviceModel targetSourceDevice)

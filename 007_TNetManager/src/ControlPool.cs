@@ -104,7 +104,7 @@ namespace TNetManager
         /// </summary>
         public ucEQ GetEQControl(EQMainModel model, EventHandler<FlattenEventArgs> onFlatten, Company company)
         {
-            var eq = new ucEQ(model, company);
+            var eq = new ucEQ(model);
             eq.FlattenButtonClicked += onFlatten;
             return eq;
         }

@@ -19,6 +19,7 @@ using System.Windows.Interop;
 using System.Windows.Media.Media3D;
 using Point = System.Windows.Point;
 using WndMessager = MELVILIX.UIComponent.WndMessager;
+using Message = MELVILIX.BLCommand.CommandEQMessage;
 
 namespace TNetManager
 {

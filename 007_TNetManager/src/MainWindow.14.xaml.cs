@@ -112,10 +112,8 @@ namespace TNetManager
                     break;
                 case DeviceCommand.DEVICEPOLARITYON:
                 case DeviceCommand.DEVICEPOLARITYOFF:
-                    bool inverted = message.Command == DeviceCommand.DEVICEPOLARITYON;
-                    device.bPolarity = inverted;
-                    await SendDeviceSetting(device, OutputCmdType.Polarity, () => new[] { OnOff(inverted) },
-                        DeviceCmdType.POLARITY, () => DeviceCmdTypeData.CreatePolarityData(inverted));
+                    device.bPolarity = message.Command == DeviceCommand.DEVICEPOLARITYON;
+                    await SendPolarityAsync(device);
                     break;
                 case DeviceCommand.DEVICEAACON:
                 case DeviceCommand.DEVICEAACOFF:
@@ -156,6 +154,10 @@ namespace TNetManager
             await SendDeviceSetting(device, OutputCmdType.Gain, () => UtilBaseInfo.ConvertTCPGainToCmdData(device.nGain),
                 DeviceCmdType.GAIN, () => UtilBaseInfo.ConvertGainToCmdData(device.nGain));
         }
+
+        private Task SendPolarityAsync(DeviceModel device)
+            => SendDeviceSetting(device, OutputCmdType.Polarity, () => new[] { OnOff(device.bPolarity) },
+                DeviceCmdType.POLARITY, () => DeviceCmdTypeData.CreatePolarityData(device.bPolarity));
 
         private async Task SendAACAsync(DeviceModel device)
         {
@@ -211,12 +213,10 @@ namespace TNetManager
                     break;
                 case GroupCommand.GROUP_INVERT_PHASE:
                 case GroupCommand.GROUP_NORMAL_PHASE:
-                    bool inverted = message.Command == GroupCommand.GROUP_INVERT_PHASE;
                     foreach (var device in members)
                     {
-                        device.bPolarity = inverted;
-                        await SendDeviceSetting(device, OutputCmdType.Polarity, () => new[] { OnOff(inverted) },
-                            DeviceCmdType.POLARITY, () => DeviceCmdTypeData.CreatePolarityData(inverted));
+                        device.bPolarity = message.Command == GroupCommand.GROUP_INVERT_PHASE;
+                        await SendPolarityAsync(device);
                     }
                     break;
                 case GroupCommand.GROUP_AAC_ON:

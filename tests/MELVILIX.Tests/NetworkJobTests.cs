@@ -105,6 +105,35 @@ public class NetworkJobTests : IDisposable
     }
 
     [Fact]
+    public async Task LongConnectionBatchSendsEveryCommandInOrder()
+    {
+        var manager = new TCPLongManager();
+        try
+        {
+            Assert.True(await manager.AddDeviceAsync(2, SimulatorHost.Ip, _host.Options.TcpLongPort));
+            var commands = new[] { 1000, 1500, 2500 }.Select((f, n) => new DeviceCommandInfo
+            {
+                DeviceId = 2, PacketType = PacketType.OUTPUT1, CmdType = (byte)((byte)OutputCmdType.EqBand1Frequency + n),
+                CmdData = TCPDeviceCmdTypeData.CreateEQBandFrequencyData(f), IPDestination = SimulatorHost.Ip,
+            }).Append(new DeviceCommandInfo
+            {
+                DeviceId = 2, PacketType = PacketType.OUTPUT1, CmdType = (byte)OutputCmdType.EqBand1Frequency,
+                CmdData = TCPDeviceCmdTypeData.CreateEQBandFrequencyData(3000), IPDestination = SimulatorHost.Ip,
+            }).ToList();
+
+            await manager.SendDeviceBatchCommands(commands);
+
+            var bands = _host.Unit(2).Bands;
+            Assert.True(await SimulatorHost.WaitUntil(() => bands[0].Frequency == 3000));
+            Assert.Equal((1500, 2500), (bands[1].Frequency, bands[2].Frequency));
+        }
+        finally
+        {
+            manager.Dispose();
+        }
+    }
+
+    [Fact]
     public async Task LevelUploadSendsParsableLevelFrames()
     {
         _host.Unit(1).Gain = 5;

@@ -89,6 +89,7 @@ namespace DY.UIControl
             _redrawTimer.Tick += (s, e) => DrawCurves();
             _chart.SizeChanged += (s, e) => DrawCurves();
             _redrawTimer.Start();
+            Unloaded += (s, e) => Dispose();
         }
 
         private static RegButton Button(string text, Action onClick)
@@ -204,9 +205,12 @@ namespace DY.UIControl
             }
         }
 
+        /// <summary>
+        /// May run on a worker thread (ClearControls), so the timer is stopped on its own thread.
+        /// </summary>
         public void Dispose()
         {
-            _redrawTimer.Stop();
+            _redrawTimer.Dispatcher.BeginInvoke(new Action(_redrawTimer.Stop));
             WndMessager.Unregister(this);
         }
 

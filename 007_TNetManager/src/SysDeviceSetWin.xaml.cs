@@ -24,6 +24,15 @@ namespace TNetManager
             if (model.nIPMode == IPMODE_DHCP) rbDhcp.IsChecked = true; else rbStatic.IsChecked = true;
         }
 
+        /// <summary>
+        /// The wheel would hand the field itself to DeviceSetModel's arrow commands, which take
+        /// the arrow panel; the ID changes through the arrows and typing only.
+        /// </summary>
+        private void IdPanel_PreviewMouseWheel(object sender, System.Windows.Input.MouseWheelEventArgs e)
+        {
+            e.Handled = true;
+        }
+
         private void rbDhcp_Checked(object sender, RoutedEventArgs e)
         {
             _model.nIPMode = IPMODE_DHCP;

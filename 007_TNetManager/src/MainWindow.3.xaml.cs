@@ -301,6 +301,11 @@ namespace TNetManager
                         if (CCommonInfo.bUpdateFirmware == false)
                             CheckDeviceIsOnline(); //检查设备是否在线
 
+                        // The query ends once all four pairs are back, or EQ_QUERY_TIMEOUT_MS after it started.
+                        if ((eqUpdated1 && eqUpdated2 && eqUpdated3 && eqUpdated4) ||
+                            (DateTime.Now - _eqQueryStartTime).TotalMilliseconds > EQ_QUERY_TIMEOUT_MS)
+                            mainStep = MAINSTEP.QUERYEQEND;
+
                         break;
 
                     case MAINSTEP.QUERYEQEND:
@@ -794,17 +799,18 @@ namespace TNetManager
             eqUpdated2 = false;
             eqUpdated3 = false;
             eqUpdated4 = false;
+            _eqQueryStartTime = DateTime.Now;
 
             DeviceModel? deviceselect = CCommonInfo.DeviceSelected;
-            // With no device selected, or an offline one, the step stays QUERYEQING and nothing is
-            // sent. Online checks keep running on later ticks.
-            if (deviceselect == null)
+            // With no device selected, or an offline one, nothing is sent and the query ends.
+            if (deviceselect == null || !deviceselect.bOnline)
+            {
+                mainStep = MAINSTEP.QUERYEQEND;
                 return;
-            if (!deviceselect.bOnline)
-                return;
+            }
             byte nDeviceId = (byte)deviceselect.nDeviceID.Value;
             // A device name that is not a DeviceType name throws here. The timer tick's catch
-            // absorbs that, and the step stays QUERYEQING.
+            // absorbs that, and the query ends at its timeout.
             DeviceType deviceType = (DeviceType)Enum.Parse(typeof(DeviceType), deviceselect.szDeviceName);
 
             //发送查询命令

@@ -784,7 +784,9 @@ public partial class MainWindow : Window
                 // 临时数据转换
                 await ConvertFiltersToHidData(targetGroupEQModel.lstInputBand);
                 // 参数设置命令
-                await SendDeviceCommand(targetDevice.nDeviceID, (DeviceType)Enum.Parse(typeof(DeviceType), targetDevice.szDeviceName), DeviceCmdType.SetEQ, _filtersBuffer.ToArray(), true);
+                // A frame carries 32 data bytes: the index of a first band, then up to three 9-byte band records.
+                for (int nFirst = 0; nFirst < _filtersBuffer.Count / 9; nFirst += 3)
+                    await SendDeviceCommand(targetDevice.nDeviceID, (DeviceType)Enum.Parse(typeof(DeviceType), targetDevice.szDeviceName), DeviceCmdType.SetEQ, _filtersBuffer.Skip(nFirst * 9).Take(27).Prepend((byte)nFirst).ToArray(), true);
                 await SendDeviceCommand(targetDevice.nDeviceID, (DeviceType)Enum.Parse(typeof(DeviceType), targetDevice.szDeviceName), DeviceCmdType.AAC, DeviceCmdTypeData.CreateAacData(targetDevice.nAAC));
                 // The AAC switch goes out as AACSWITCH, as on the single-setting path.
                 await SendDeviceCommand(targetDevice.nDeviceID, (DeviceType)Enum.Parse(typeof(DeviceType), targetDevice.szDeviceName), DeviceCmdType.AACSWITCH, DeviceCmdTypeData.CreateAACSwitchData(targetDevice.bAAC));

@@ -34,6 +34,7 @@ public class SimulatedUnit
     public bool AacSwitch;
     public byte AacType = 1;
     public bool EqSwitch = true;
+    public bool TestTone;
     public SimulatedBand[] Bands = new[] { 63, 125, 250, 500, 1000, 2000, 4000, 8000 }
         .Select(f => new SimulatedBand { Frequency = f }).ToArray();
     public bool LevelUpload;
@@ -205,12 +206,33 @@ public class SimulatedUnit
         return d;
     }
 
-    /// <summary>Applies a serial set command (4-byte big-endian payload); false if not a set.</summary>
+    /// <summary>Applies one 9-byte serial band record (CreateEqTransData) at data[at] to band n.</summary>
+    private void ApplySerialBand(int n, byte[] data, int at)
+    {
+        var band = Bands[n];
+        band.Enabled = data[at] == 0xFF;
+        band.TypeIndex = DeviceCmdTypeData.ConvertFromProtocolEqType(data[at + 1]);
+        band.Frequency = (data[at + 2] << 8) | data[at + 3];
+        band.Q = ((data[at + 4] << 8) | data[at + 5]) / 100.0;
+        band.Slope = data[at + 6];
+        band.Gain = ((data[at + 7] << 8) | data[at + 8]) / 10.0 - 15;
+    }
+
+    /// <summary>Applies a serial set command (4-byte big-endian payload, or band records); false if not a set.</summary>
     public bool ApplySerial(DeviceCmdType cmd, byte[] data)
     {
         int value = (data[0] << 24) | (data[1] << 16) | (data[2] << 8) | data[3];
+        if (cmd >= DeviceCmdType.EQ1 && cmd <= DeviceCmdType.EQ8) { ApplySerialBand(cmd - DeviceCmdType.EQ1, data, 0); return true; }
         switch (cmd)
         {
+            case DeviceCmdType.SetEQ:   // [first band, up to three records]
+                for (int k = 0; k < 3 && data[0] + k < Bands.Length; k++) ApplySerialBand(data[0] + k, data, 1 + k * 9);
+                return true;
+            case DeviceCmdType.EQ: EqSwitch = value == 65535; return true;
+            case DeviceCmdType.FLATTEN: foreach (var band in Bands) band.Gain = 0; return true;
+            case DeviceCmdType.MODESWITCH: ModeSwitch = value == 65535; return true;
+            case DeviceCmdType.AACSWITCH: AacSwitch = value == 65535; return true;
+            case DeviceCmdType.TEST: TestTone = value != 0; return true;
             case DeviceCmdType.MUTE: Mute = value == -65536; return true;
             case DeviceCmdType.POLARITY: Polarity = value == -65536; return true;
             case DeviceCmdType.GAIN: Gain = value - 80; return true;

@@ -62,4 +62,31 @@ public class SerialLinkTests : IDisposable
         Assert.Equal((byte)0xFF, reply.Data[9]);       // band 4 bypassed
         Assert.Equal(195, (reply.Data[16] << 8) | reply.Data[17]); // (4.5 + 15) * 10
     }
+
+    [Fact]
+    public async Task BandSetIsReadBackByItsPairQuery()
+    {
+        // Band 6: high shelf, 2500 Hz, Q 1.41, 24 dB/oct, -3.5 dB, active.
+        var set = await Ask(DeviceCmdType.EQ6, DeviceCmdTypeData.CreateEqTransData(true, 2, 2500, 1.41, 2, -3.5));
+        Assert.Equal(DeviceCmdType.EQ6, set.CmdType);
+
+        var reply = await Ask(DeviceCmdType.EQ5EQ6);
+        Assert.Equal(DeviceCmdType.EQ5EQ6, reply.CmdType);
+        Assert.Equal(new byte[] { 0x00, 4, 0x09, 0xC4, 0, 141, 3, 0, 115 }, reply.Data.Skip(9).Take(9));
+        Assert.Equal(1000, (reply.Data[2] << 8) | reply.Data[3]);  // band 5 untouched
+    }
+
+    [Fact]
+    public async Task ModeAndAacSwitchesShowInTheNextState()
+    {
+        Assert.Equal((1, 1), ((await Ask(DeviceCmdType.STATE)).Data[24], (await Ask(DeviceCmdType.STATE)).Data[25]));
+
+        await Ask(DeviceCmdType.MODESWITCH, DeviceCmdTypeData.CreateModeSwitchData(true));
+        await Ask(DeviceCmdType.AACSWITCH, DeviceCmdTypeData.CreateAACSwitchData(true));
+        var state = await Ask(DeviceCmdType.STATE);
+        Assert.Equal((0, 0), (state.Data[24], state.Data[25]));   // 0x00 reads as on
+
+        await Ask(DeviceCmdType.AACSWITCH, DeviceCmdTypeData.CreateAACSwitchData(false));
+        Assert.Equal(1, (await Ask(DeviceCmdType.STATE)).Data[25]);
+    }
 }

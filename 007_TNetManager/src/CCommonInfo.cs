@@ -40,7 +40,8 @@ namespace TNetManager
         public static readonly SerialCommunication WiredArrayComunication = new SerialCommunication();
         public static readonly UDPCommunication UDPCommunication = new UDPCommunication();
         public static readonly TCPShortManager TcpShortManager = new TCPShortManager();
-        public static readonly TCPLongManager TcpLongManager = new TCPLongManager();
+        // One long link per device: the program takes up to 64 devices (OperAddDevice).
+        public static readonly TCPLongManager TcpLongManager = new TCPLongManager(64);
 
         /// <summary>
         /// The port the devices listen on for the discovery broadcast.

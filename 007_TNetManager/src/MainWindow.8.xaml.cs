@@ -526,7 +526,7 @@ namespace TNetManager
                                                         {
                                                             DeviceId = (ushort)device.nDeviceID!,
                                                             PacketType = PacketType.OUTPUT1,
-                                                            CmdType = (byte)cmdType,
+                                                            CmdType = (byte)((byte)cmdType + bindFilter.nPointIndex),
                                                             CmdData = bypassData,
                                                             IPDestination = device.szIpAddress
                                                         });
@@ -564,7 +564,7 @@ namespace TNetManager
                                                         {
                                                             DeviceId = (ushort)device.nDeviceID!,
                                                             PacketType = PacketType.OUTPUT1,
-                                                            CmdType = (byte)cmdType,
+                                                            CmdType = (byte)((byte)cmdType + bindFilter.nPointIndex),
                                                             CmdData = filterTypeData,
                                                             IPDestination = device.szIpAddress
                                                         });
@@ -601,7 +601,7 @@ namespace TNetManager
                                                         {
                                                             DeviceId = (ushort)device.nDeviceID!,
                                                             PacketType = PacketType.OUTPUT1,
-                                                            CmdType = (byte)cmdType,
+                                                            CmdType = (byte)((byte)cmdType + bindFilter.nPointIndex),
                                                             CmdData = slopeData,
                                                             IPDestination = device.szIpAddress
                                                         });
@@ -636,7 +636,7 @@ namespace TNetManager
                                                         {
                                                             DeviceId = (ushort)device.nDeviceID!,
                                                             PacketType = PacketType.OUTPUT1,
-                                                            CmdType = (byte)cmdType,
+                                                            CmdType = (byte)((byte)cmdType + bindFilter.nPointIndex),
                                                             CmdData = qData,
                                                             IPDestination = device.szIpAddress
                                                         });
@@ -672,7 +672,7 @@ namespace TNetManager
                                                         {
                                                             DeviceId = (ushort)device.nDeviceID!,
                                                             PacketType = PacketType.OUTPUT1,
-                                                            CmdType = (byte)cmdType,
+                                                            CmdType = (byte)((byte)cmdType + bindFilter.nPointIndex),
                                                             CmdData = freqData,
                                                             IPDestination = device.szIpAddress
                                                         });
@@ -707,7 +707,7 @@ namespace TNetManager
                                                         {
                                                             DeviceId = (ushort)device.nDeviceID!,
                                                             PacketType = PacketType.OUTPUT1,
-                                                            CmdType = (byte)cmdType,
+                                                            CmdType = (byte)((byte)cmdType + bindFilter.nPointIndex),
                                                             CmdData = gainData,
                                                             IPDestination = device.szIpAddress
                                                         });
@@ -767,7 +767,7 @@ namespace TNetManager
                                                         {
                                                             DeviceId = (ushort)device.nDeviceID!,
                                                             PacketType = PacketType.OUTPUT1,
-                                                            CmdType = (byte)cmdType,
+                                                            CmdType = (byte)((byte)cmdType + bindFilter.nPointIndex),
                                                             CmdData = gainData,
                                                             IPDestination = device.szIpAddress
                                                         });
@@ -784,7 +784,7 @@ namespace TNetManager
                                                         {
                                                             DeviceId = (ushort)device.nDeviceID!,
                                                             PacketType = PacketType.OUTPUT1,
-                                                            CmdType = (byte)cmdType,
+                                                            CmdType = (byte)((byte)cmdType + bindFilter.nPointIndex),
                                                             CmdData = freqData,
                                                             IPDestination = device.szIpAddress
                                                         });

@@ -68,9 +68,23 @@ public class SimulatedUnit
     private static int Be16(byte[] d) => d.Length >= 2 ? (d[0] << 8) | d[1] : d.Length == 1 ? d[0] : 0;
     private static byte[] ToBe16(int v) => new[] { (byte)(v >> 8), (byte)v };
 
-    /// <summary>Applies an OUTPUT1 set command (OutputCmdType code) to the state.</summary>
+    /// <summary>OUTPUT1 code of Load EQ's filter block: per band state, type, frequency, Q, slope, gain.</summary>
+    public const byte EqBlock = 0xC0;
+    private static readonly (OutputCmdType first, int length)[] EqBlockFields =
+    {
+        (OutputCmdType.EqBand1State, 1), (OutputCmdType.EqBand1FilterType, 1), (OutputCmdType.EqBand1Frequency, 2),
+        (OutputCmdType.EqBand1Q, 2), (OutputCmdType.EqBand1Slope, 1), (OutputCmdType.EqBand1Boost, 2),
+    };
+
+    /// <summary>Applies an OUTPUT1 set command (OutputCmdType code, or the EQ block) to the state.</summary>
     public void ApplyOutput(byte code, byte[] data)
     {
+        if (code == EqBlock)
+        {
+            for (int n = 0, at = 0; n < Bands.Length && at + 9 <= data.Length; n++)
+                foreach (var (first, length) in EqBlockFields) { ApplyOutput((byte)((byte)first + n), data[at..(at + length)]); at += length; }
+            return;
+        }
         if (data.Length == 0) { OtherCommands[((byte)PacketType.OUTPUT1, code)] = data; return; }
         byte b = data[0];
         if (code >= (byte)OutputCmdType.EqBand1State && code <= (byte)OutputCmdType.EqBand8State)

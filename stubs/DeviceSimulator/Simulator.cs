@@ -229,6 +229,12 @@ public class Simulator : IDisposable
                     foreach (var item in unit.SyncItems())
                         replies.Add(Frame(unit.Id, PacketType.SYNCH, (byte)DeviceSynchCmdType.SyncPacket, item));
                     break;
+                case PacketType.SETPARMD when cmd == (byte)TCPDeviceCmdType.SubHPF:
+                    unit.ApplyOutput((byte)OutputCmdType.HpfFrequency, data);
+                    break;
+                case PacketType.SETPARMD when cmd == (byte)TCPDeviceCmdType.SubLPF:
+                    unit.ApplyOutput((byte)OutputCmdType.LpfFrequency, data);
+                    break;
                 case PacketType.SETPARMD:
                 case PacketType.CMDPARMD:
                     unit.OtherCommands[((byte)type, cmd)] = data;

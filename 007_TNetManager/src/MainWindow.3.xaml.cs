@@ -402,7 +402,11 @@ namespace TNetManager
                             // 更新UI显示
                             sysLoading.ReceiveMessage($"Loading {device.szDeviceNameShow} ({i + 1}/{nOnlineDeviceCount})");
 
-                            bool bResult = await SendDataToDeviceAsync(device, cts.Token);
+                            // A device with a stored settings block gets it over the serial link;
+                            // any other gets its project settings over the current link.
+                            bool bResult = device.Data.Count == 58 || device.Data.Count == 50
+                                ? await SendDataToDeviceAsync(device, cts.Token)
+                                : await OpenDeviceEQ(device);
 
                             // Progress is counted after each device, whether or not the send
                             // succeeded. For example, with 4 devices the bar reads 25, 50, 75 and

@@ -671,9 +671,11 @@ namespace TNetManager
         #region**********************DeviceCommand指令发送************************
 
         /// <summary>
-        /// Pushes the device's EQ bands and then its EQ master switch to the device. Returns false
-        /// when no EQ model is found or when any step throws. Returns true otherwise, including
-        /// when the device is offline and nothing is sent.
+        /// Pushes the device's EQ bands, then its EQ master switch and, through
+        /// UpdateDeviceCommandFromFileLoad, its other settings to the device (SendCurrentSetting,
+        /// for a device without a stored settings block). Returns false when no EQ model is found
+        /// or when any step throws. Returns true otherwise, including when the device is offline
+        /// and nothing is sent.
         /// </summary>
         private async Task<bool> OpenDeviceEQ(DeviceModel device)
         {

@@ -46,7 +46,8 @@ namespace TNetManager
             var header = new DockPanel { Background = Brushes.Transparent };
             header.Children.Add(new TextBlock { Text = group?.szGroupRemark ?? szGroupName, FontWeight = FontWeights.Bold });
             header.Children.Add(count);
-            header.MouseLeftButtonUp += async (s, e) => await SelectGroup(expander);
+            // The header sits in the toggle button, which captures the mouse: only the tunnelling press reaches it.
+            header.PreviewMouseLeftButtonDown += async (s, e) => await SelectGroup(expander);
             expander.Header = header;
 
             ExpanderContainer.Items.Add(expander);

@@ -226,7 +226,8 @@ namespace MELVILIX.UIComponent.Controls
             // Rounding to the decimal places of Step removes floating-point noise, for example 0.1
             // + 0.2 shown as "0.3" when Step is 0.1.
             nextValue = Math.Round(nextValue, GetDecimalPlaces(Step));
-            // Setting Text here updates any binding on Text before the arrow command runs.
+            // Setting Text here updates a binding on Text that follows each change before the arrow
+            // command runs; with a binding that updates on focus loss, the arrow command applies the text.
             Text = NumberFormatHelper.FormatDouble(nextValue, GetDecimalPlaces(Step));
 
             // The direction commands run even when clamping left the value unchanged, and they

@@ -143,7 +143,8 @@ namespace DY.UIControl
                 ArrowUpCommand = _model.ArrowUpCommand, ArrowDownCommand = _model.ArrowDownCommand,
                 LostFocusCommand = lostFocus, KeyDownCommand = keyDown,
             };
-            box.SetBinding(TextBox.TextProperty, new Binding(path) { Mode = BindingMode.TwoWay, UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged });
+            // Typed text reaches the band through the LostFocus/Enter/arrow commands, so "1." is not written back as "1" while typing.
+            box.SetBinding(TextBox.TextProperty, new Binding(path) { Mode = BindingMode.TwoWay, UpdateSourceTrigger = UpdateSourceTrigger.LostFocus });
             return box;
         }
 

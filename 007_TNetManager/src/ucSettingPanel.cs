@@ -70,31 +70,37 @@ namespace TNetManager
         }
 
         /// <summary>
-        /// A number field: typing, the arrows and the wheel change the model's value within
-        /// min..max; the apply command runs after each arrow step and when the field loses focus.
+        /// A number field: typing (on focus loss), the arrows and the wheel change the model's value
+        /// within min..max; the apply command runs after each arrow step and when the field loses focus.
         /// </summary>
         public ucSettingPanel Number(string label, string path, double min, double max, double step, ICommand apply = null)
         {
             var box = new RegTextBoxNumber { MinValue = min, MaxValue = max, Step = step, Width = 120, HorizontalAlignment = HorizontalAlignment.Left };
-            box.SetBinding(TextBox.TextProperty, new Binding(path) { Mode = BindingMode.TwoWay, UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged });
+            // The text reaches the model on focus loss or a step, so "2." is not written back as "2" while typing.
+            box.SetBinding(TextBox.TextProperty, new Binding(path) { Mode = BindingMode.TwoWay, UpdateSourceTrigger = UpdateSourceTrigger.LostFocus });
+            void Apply(RegTextBoxNumber target)
+            {
+                target.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
+                if (apply?.CanExecute(null) == true) apply.Execute(null);
+            }
             void Step(RegTextBoxNumber target, int direction)
             {
                 double.TryParse(target.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out var value);
                 value = Math.Clamp(Math.Round(value + direction * target.Step, 2), target.MinValue, target.MaxValue);
                 target.Text = value.ToString(CultureInfo.InvariantCulture);
-                if (apply?.CanExecute(null) == true) apply.Execute(null);
+                Apply(target);
             }
             box.ArrowUpCommand = new RelayCommand<RegTextBoxNumber>(t => Step(t, 1));
             box.ArrowDownCommand = new RelayCommand<RegTextBoxNumber>(t => Step(t, -1));
-            box.LostFocusCommand = new RelayCommand<RegTextBoxNumber>(_ => { if (apply?.CanExecute(null) == true) apply.Execute(null); });
+            box.LostFocusCommand = new RelayCommand<RegTextBoxNumber>(Apply);
             Row(label, box);
             return this;
         }
 
-        public ucSettingPanel Reading(string label, string path, string format = null)
+        public ucSettingPanel Reading(string label, string path, string format = null, IValueConverter converter = null)
         {
             var text = new TextBlock { Foreground = System.Windows.Media.Brushes.White, VerticalAlignment = VerticalAlignment.Center };
-            text.SetBinding(TextBlock.TextProperty, new Binding(path) { Mode = BindingMode.OneWay, StringFormat = format });
+            text.SetBinding(TextBlock.TextProperty, new Binding(path) { Mode = BindingMode.OneWay, StringFormat = format, Converter = converter });
             Row(label, text);
             return this;
         }

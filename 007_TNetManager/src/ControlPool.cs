@@ -55,7 +55,7 @@ namespace TNetManager
                 .Reading("Output low/mid/high", "nLowLevel")
                 .Reading("", "nMidLevel")
                 .Reading("", "nHighLevel")
-                .Reading("Temperature (°C)", nameof(DeviceStateModel.nTemperature), "F1")
+                .Reading(CCommonInfo.bCurrentIsCentigrade ? "Temperature (°C)" : "Temperature (°F)", nameof(DeviceStateModel.nTemperature), "F1", new TemperatureConverter())
                 .Reading("Over temperature", nameof(DeviceStateModel.bLimitTemp))
                 .Reading("Fan", nameof(DeviceStateModel.nFan))
                 .Reading("AC voltage", nameof(DeviceStateModel.nAC))
@@ -107,6 +107,18 @@ namespace TNetManager
             var eq = new ucEQ(model);
             eq.FlattenButtonClicked += onFlatten;
             return eq;
+        }
+
+        /// <summary>
+        /// A temperature kept in °C, shown in the unit chosen in the monitor settings.
+        /// </summary>
+        private sealed class TemperatureConverter : System.Windows.Data.IValueConverter
+        {
+            public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+                => CCommonInfo.bCurrentIsCentigrade ? value : System.Convert.ToDouble(value) * 1.8 + 32;
+
+            public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+                => System.Windows.Data.Binding.DoNothing;
         }
     }
 }

@@ -68,8 +68,12 @@ namespace TNetManager
         private void btnNew_Click(object sender, RoutedEventArgs e)
         {
             if (mainModel.bOnLine) return;
-            bool? result = new SysNewFileOption { Owner = this }.ShowDialog();
-            if (result == null) return;
+            // Closing the dialog with its X also returns false: only "Connect Unit" counts as false.
+            var newFileOption = new SysNewFileOption { Owner = this };
+            bool bConnectUnit = false;
+            newFileOption.btnConnectUnit.Click += (s, e) => bConnectUnit = true;
+            bool? result = newFileOption.ShowDialog();
+            if (result != true && !bConnectUnit) return;
             ClearProject();
             mainModel.szCurrrentSystemFile = "Not loaded.";
             // “连接设备”：新工程从设备读取
@@ -78,6 +82,7 @@ namespace TNetManager
 
         private void btnOpen_Click(object sender, RoutedEventArgs e)
         {
+            if (mainModel.bOnLine) return;
             var openFileDialog = new OpenFileDialog { Filter = "文档(*.dy)|*.dy|所有文件(*.*)|*.*" };
             if (openFileDialog.ShowDialog() == true)
             {
@@ -153,8 +158,8 @@ namespace TNetManager
             miRecentFiles.Items.Clear();
             foreach (var file in _recentFilesManager.RecentFiles)
             {
-                var item = new MenuItem { Header = Path.GetFileName(file), ToolTip = file };
-                item.Click += (s, e) => OpenProject(file);
+                var item = new MenuItem { Header = Path.GetFileName(file), ToolTip = file, Foreground = SystemColors.MenuTextBrush };
+                item.Click += (s, e) => { if (!mainModel.bOnLine) OpenProject(file); };
                 miRecentFiles.Items.Add(item);
             }
             miRecentFiles.IsEnabled = miRecentFiles.Items.Count > 0;
@@ -163,6 +168,10 @@ namespace TNetManager
         private void btnMonitor_Click(object sender, RoutedEventArgs e)
         {
             new SysMonitorSetting { Owner = this }.ShowDialog();
+            // The status panel shows the temperature in the unit just chosen.
+            if (CCommonInfo.DeviceSelected == null || gdStatus.Children.Count == 0) return;
+            gdStatus.Children.Clear();
+            gdStatus.Children.Add(_controlPool.GetDeviceStatusControl(CCommonInfo.DeviceSelected));
         }
 
         /// <summary>

@@ -408,6 +408,8 @@ namespace TNetManager
             // 根据通信模式订阅对应的事件
             SwitchCommunicationMode();
             RegisterMessages();
+            // The firmware upgrade runs over the long TCP link only.
+            btnFirmware.Visibility = CCommonInfo.communicationMode == MELVILIX.DIComm.CommunicationMode.TCP ? Visibility.Visible : Visibility.Collapsed;
 
             maintimer = new DispatcherTimer();
             // The main loop ticks every CHART_DELAY (100 ms) on the UI thread. The other delay

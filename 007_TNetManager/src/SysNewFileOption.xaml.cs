@@ -27,8 +27,8 @@ namespace TNetManager
 
         private void btnConnectUnit_Click(object sender, RoutedEventArgs e)
         {
-            // False means connect to a unit, so the caller must tell it apart from the null
-            // returned on close.
+            // False means connect to a unit. Closing with the X returns false as well, so the
+            // caller also watches this button.
             this.DialogResult = false;
         }
     }

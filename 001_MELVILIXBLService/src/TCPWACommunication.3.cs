@@ -20,7 +20,7 @@ public partial class TCPWACommunication
 		/// <summary>
 		/// 数据包最大数据长度
 		/// </summary>
-		public const int MAX_DATA_LENGTH = 1035;
+		public const int MAX_DATA_LENGTH = 255; // LEN is one byte
 		
 		/// <summary>
 		/// 数据包最小数据长度 (SOF + DEVICE_ID(2) + FC + AC + LEN + CRC + EOF = 8字节)
@@ -96,8 +96,8 @@ public partial class TCPWACommunication
 		{
 			// 数据部分长度处理
 			if (data == null) data = new byte[0];
-			// Data bytes are copied as given. The length byte at position 5 holds data.Length cast
-			// to a byte.
+			// Data bytes are copied as given. The length byte at position 5 holds data.Length, so
+			// no more than 255 bytes fit.
 			if (data.Length > DYDataPacket.MAX_DATA_LENGTH) throw new ArgumentException($"数据长度不能超过 {DYDataPacket.MAX_DATA_LENGTH} 字节");
 			// 数据长度
 			byte dataLength = (byte)data.Length;

@@ -41,7 +41,8 @@ public class FrameTests
     [Fact]
     public void TcpFrameRejectsDataOverItsLimit()
     {
-        Assert.Equal(8 + 1035, TcpBuilder.CreateDeviceControlPacket(1, 0xB1, 0x01, new byte[1035]).Length);
-        Assert.Throws<ArgumentException>(() => TcpBuilder.CreateDeviceControlPacket(1, 0xB1, 0x01, new byte[1036]));
+        byte[] frame = TcpBuilder.CreateDeviceControlPacket(1, 0xB1, 0x01, new byte[255]);
+        Assert.Equal((8 + 255, (byte)255), (frame.Length, frame[5]));
+        Assert.Throws<ArgumentException>(() => TcpBuilder.CreateDeviceControlPacket(1, 0xB1, 0x01, new byte[256]));
     }
 }

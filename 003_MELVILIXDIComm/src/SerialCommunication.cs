@@ -158,8 +158,8 @@ namespace MELVILIX.DIComm
             try
             {
                 // Reconnecting tears down the old port, send task and pending waiters first, so
-                // two ports and two senders never run at once.
-                if (IsConnected)
+                // two ports and two senders never run at once, also when the port closed by itself.
+                if (Status == CommStatus.Connected)
                 {
                     Disconnect();
                 }
@@ -309,7 +309,7 @@ namespace MELVILIX.DIComm
                 _pendingResponses.Clear();
 
                 // 清空队列
-                while (_sendQueue.TryDequeue(out _, out _)) { }
+                lock (_queueLock) { while (_sendQueue.TryDequeue(out _, out _)) { } }
                 
                 // 清空接收缓冲区
                 lock (_receiveBufferLock)
@@ -453,8 +453,8 @@ namespace MELVILIX.DIComm
             }
             finally
             {
-                // 清理响应等待
-                _pendingResponses.TryRemove(deviceId, out _);
+                // 清理响应等待 (only this call's own waiter; a later request may have replaced it)
+                _pendingResponses.TryRemove(new KeyValuePair<byte, TaskCompletionSource<CommMessage>>(deviceId, message.ResponseTcs));
             }
         }
 
@@ -472,9 +472,13 @@ namespace MELVILIX.DIComm
             // 广播到所有设备ID (1-64)
             for (byte deviceId = 1; deviceId <= 64; deviceId++)
             {
+                // Each copy carries its device's ID, and so its own checksum.
+                byte[] frame = (byte[])data.Clone();
+                frame[2] = deviceId;
+                frame[DYDataPacket.CHECKSUM_POSITION] = CalculateInfo.CalculateCheckCRC8(frame, 2, DYDataPacket.HEADER_LENGTH + DYDataPacket.DATA_LENGTH - 2);
                 CommMessage message = new CommMessage
                 {
-                    Data = data,
+                    Data = frame,
                     DeviceId = deviceId,
                     Priority = isControlCommand ? 0 : 1
                 };

@@ -109,8 +109,8 @@ namespace MELVILIX.DIComm
 
                 _networkStream = _tcpClient.GetStream();
                 Status = CommStatus.Connected;
-                // Counter resets only on success, so each reconnect cycle gets the full
-                // MaxReconnectAttempts budget.
+                // Counter resets on success and at the start of each reconnect cycle, so each
+                // cycle gets the full MaxReconnectAttempts budget.
                 _reconnectAttempts = 0;
 
                 CancellationToken receiveToken;
@@ -254,17 +254,17 @@ namespace MELVILIX.DIComm
                     using var receiveCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
                     receiveCts.CancelAfter(_receiveTimeoutMs);
 
-                    // A read that sees no data for _receiveTimeoutMs (ten minutes) is cancelled
-                    // and ends the loop through the cancellation catch, which leaves it without
-                    // starting a reconnect.
+                    // A read that sees no data for _receiveTimeoutMs (ten minutes) is cancelled;
+                    // as the instance token is not, it is reported and reconnected below like any
+                    // other receive failure.
                     int bytesRead = await _networkStream!.ReadAsync(buffer, receiveCts.Token);
 
-                    // Zero bytes means the peer closed the stream; the loop ends quietly and no
-                    // reconnect is started from here.
+                    // Zero bytes means the peer closed the stream; it is reported and reconnected
+                    // below.
                     if (bytesRead == 0)
                     {
                         // 连接被远程关闭
-                        break;
+                        throw new IOException("连接被远程关闭");
                     }
                     // Bytes are appended and frames cut under the same lock, so the buffer is only
                     // changed while _bufferLock is held. Message handlers run inside this lock and
@@ -279,7 +279,7 @@ namespace MELVILIX.DIComm
                     }
                 }
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
             {
                 // 正常取消，不需要处理
             }
@@ -464,6 +464,7 @@ namespace MELVILIX.DIComm
             }
             catch (Exception ex)
             {
+                OnError(new CommErrorEventArgs("处理接收消息异常: " + ex.Message, ex));
             }
         }
 
@@ -487,13 +488,17 @@ namespace MELVILIX.DIComm
             try
             {
                 Status = CommStatus.Reconnecting;
+                _reconnectAttempts = 0;
                 OnStatusChanged(new CommStatusChangedEventArgs(CommStatus.Reconnecting, "开始重连"));
 
-                // Stops when attempts reach MaxReconnectAttempts or the object is disposed; if
+                // Stops when attempts reach MaxReconnectAttempts, the object is disposed or
+                // Disconnect is called; if
                 // MaxReconnectAttempts is zero or less, no attempt is made and Disconnected is
                 // reported at once.
                 while (_reconnectAttempts < _connectionParams.MaxReconnectAttempts && !_disposed)
                 {
+                    // A Disconnect while waiting between attempts ends the cycle.
+                    if (Status != CommStatus.Reconnecting) return;
                     _reconnectAttempts++;
 
                     // InternalConnectAsync does not start a nested reconnect here because

@@ -58,8 +58,8 @@ namespace MELVILIX.DIComm
             int heartbeatInterval = 10,  int maxReconnectAttempts = 10)
         {
             // The limit is checked against the current count before any old entry with the same id
-            // is removed. When the manager is full, re-adding an existing id is therefore refused.
-            if (_devices.Count >= _maxConnections)
+            // is removed; re-adding an existing id replaces it and is not refused.
+            if (_devices.Count >= _maxConnections && !_devices.ContainsKey(deviceId))
             {
                 string logMsg = $"已达到最大长连接数限制: {_maxConnections}";
                 OnError(new CommErrorEventArgs(logMsg));
@@ -118,12 +118,12 @@ namespace MELVILIX.DIComm
 
             // 建立连接
             bool connected = await device.ConnectAsync(parameters);
-            if (connected)
+            // The device is registered only after a successful connect. A failed attempt, or one
+            // that lost to a concurrent add of the same id, leaves the dictionary unchanged and
+            // its connection is released below.
+            if (connected && _devices.TryAdd(deviceId, deviceInfo))
             {
                 deviceInfo.SetConnectedStatus(connected);
-                // The device is registered only after a successful connect. A failed attempt
-                // leaves the dictionary unchanged.
-                _devices.TryAdd(deviceId, deviceInfo);
                 
                 // The heartbeat starts after the entry is added because the heartbeat loop runs
                 // only while the id is in the dictionary.
@@ -215,13 +215,11 @@ namespace MELVILIX.DIComm
             }
 
             deviceInfo.HeartbeatCts = new CancellationTokenSource();
+            // The token is taken here, so a later restart cancels this loop and not only its own.
+            var cancellationToken = deviceInfo.HeartbeatCts.Token;
             
             _ = Task.Run(async () => 
             {
-                // The token is read inside the task from the info object. It therefore belongs to
-                // the source that was current when the task started running.
-                var cancellationToken = deviceInfo.HeartbeatCts.Token;
-                
                 try
                 {
                     // 启动后延迟3秒再开始心跳，避免与连接和首次状态检查冲突
@@ -455,10 +453,9 @@ namespace MELVILIX.DIComm
                 var targetDevice = _devices.FirstOrDefault(kvp => 
                     kvp.Value.Params?.szIP == ipAddress);
                 
-                // FirstOrDefault on the dictionary returns a default pair with key 0 when no
-                // device has this IP. A device registered under id 0 therefore counts as not found
-                // and is never renamed.
-                if (targetDevice.Key == 0)
+                // FirstOrDefault on the dictionary returns a default pair with a null value when no
+                // device has this IP.
+                if (targetDevice.Value == null)
                 {
                     return false;
                 }
@@ -490,13 +487,12 @@ namespace MELVILIX.DIComm
                 
                 // 重新绑定事件处理器，使用新的deviceId
                 device.StatusChanged += (sender, e) => {
-                    // The new id is cast to ushort here, so the handler receives a value already
-                    // cut to 16 bits. The dictionary key, however, stays the full uint.
-                    HandleStatusChanged((ushort)newDeviceId, deviceInfo, e);
+                    // The handlers get the full id, the dictionary key that reconnection looks up.
+                    HandleStatusChanged(newDeviceId, deviceInfo, e);
                 };
                 
                 device.Error += (sender, e) => {
-                    HandleConnectionError((ushort)newDeviceId, deviceInfo, e);
+                    HandleConnectionError(newDeviceId, deviceInfo, e);
                     OnError(e);
                 };
                 
@@ -608,6 +604,7 @@ namespace MELVILIX.DIComm
             {
                 // 记录发送错误
                 System.Diagnostics.Debug.WriteLine($"发送设备命令失败: {ex.Message}");
+                OnError(new CommErrorEventArgs($"发送设备命令失败: {ex.Message}", ex));
             }
         }
 
@@ -651,6 +648,13 @@ namespace MELVILIX.DIComm
                     };
                     
                     var results = await SendMultipleAsync(messages);
+                    // A piece that did not go out ends the run and is reported: the rest of its
+                    // block would be incomplete anyway.
+                    if (results.ContainsValue(false))
+                    {
+                        OnError(new CommErrorEventArgs($"固件数据发送失败: 设备 {command.DeviceId}"));
+                        return;
+                    }
                     
                     // 固件升级间设置较长间隔，确保数据传输稳定
                     await Task.Delay(50);
@@ -827,8 +831,8 @@ namespace MELVILIX.DIComm
             });
 
             // This blocks until every device has been disconnected, and only then clears the
-            // dictionary.
-            Task.WhenAll(tasks).GetAwaiter().GetResult();
+            // dictionary. The work runs on the pool, so a blocked UI thread's context is not needed.
+            Task.Run(() => Task.WhenAll(tasks)).GetAwaiter().GetResult();
             _devices.Clear();
         }
 

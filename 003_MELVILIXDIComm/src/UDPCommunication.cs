@@ -164,7 +164,7 @@ namespace MELVILIX.DIComm
                     string ipa = sender.Address.ToString();
                     int port = sender.Port;
                     // A 0x44 frame shorter than 6 bytes throws IndexOutOfRangeException here, and
-                    // the catch below drops the packet silently.
+                    // the catch below drops the packet and reports it through Error.
                     ushort id = (ushort)((bReciveData[1] << 8) | bReciveData[2]);
                     byte type = bReciveData[3];
                     byte cmd = bReciveData[4];
@@ -200,7 +200,7 @@ namespace MELVILIX.DIComm
             }
             catch (Exception ex)
             {
-
+                OnError(new CommErrorEventArgs($"处理接收消息异常: {ex.Message}", ex));
 
             }
 
@@ -320,6 +320,7 @@ namespace MELVILIX.DIComm
             {
                 // 0) 先切换运行标识，通知UDP接收循环可以尽快退出
                 IsUdpRunning = false;
+                Status = CommStatus.Disconnected;
                 // 1) 关闭UDP监听，会让正在等待的ReceiveAsync立即抛出SocketException并退出
                 try
                 {
@@ -408,8 +409,9 @@ namespace MELVILIX.DIComm
                         if (repeat < 2 - 1)
                         {
                             // There are two sends with a 100 ms gap, only between them, not after
-                            // the last one.
-                            await Task.Delay(100);
+                            // the last one. The rest, with its blocking waits, runs on the pool
+                            // and not on the caller's (UI) thread.
+                            await Task.Delay(100).ConfigureAwait(false);
                         }
                     }
 
@@ -471,6 +473,7 @@ namespace MELVILIX.DIComm
             }
             catch (Exception ex)
             {
+                OnError(new CommErrorEventArgs($"广播发送失败: {ex.Message}", ex));
             }
         }
 
@@ -506,6 +509,7 @@ namespace MELVILIX.DIComm
                     _udpListener = new UdpClient(UdpPort);  // 监听指定端口
                     _udpListener.EnableBroadcast = true;
                     IsUdpRunning = true;
+                    Status = CommStatus.Connected;
                     // This starts the loop without awaiting it; it runs until its first await and
                     // then returns here.
                     UdpListenLoop();

@@ -95,6 +95,17 @@ public class FirmwareUpgradeTests : IDisposable
     }
 
     [Fact]
+    public async Task APieceThatCannotGoOutEndsTheRunWithAnError()
+    {
+        var errors = new ConcurrentQueue<CommErrorEventArgs>();
+        _manager.Error += (_, e) => errors.Enqueue(e);
+
+        await _manager.SendFirmwareUpgradeCommands(new() { Command(FirmwareUpgradeCmdType.FirmwareFileSendStart, 0xFF), Command(FirmwareUpgradeCmdType.FirmwareFileStartAgain, 0xFF) });
+
+        Assert.Single(errors);   // the unit's long link is not up
+    }
+
+    [Fact]
     public async Task CorruptBlockIsRefusedAndCancelIsAcknowledged()
     {
         Assert.True(await _manager.AddDeviceAsync(1, SimulatorHost.Ip, _host.Options.TcpLongPort));

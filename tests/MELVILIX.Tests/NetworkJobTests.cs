@@ -25,6 +25,7 @@ public class NetworkJobTests : IDisposable
         using var udp = new UDPCommunication();
         udp.MessageReceived += (_, m) => replies.Add(m);
         Assert.True(udp.Connect(new UDPCommParams { PortName = _host.Options.PcUdpPort }));
+        Assert.True(udp.IsConnected);
 
         var call = new TCPCommMessage
         {

@@ -30,9 +30,31 @@ public class SerialLinkTests : IDisposable
         Directory.Delete(_dir, true);
     }
 
+    private static byte[] Frame(byte id, DeviceCmdType cmd, byte[] payload = null) =>
+        DYDataPacketBuilder.CreateDeviceControlPacket(id, PacketType.CALL, DeviceType.L208A, cmd, payload ?? new byte[32]);
+
     private Task<CommMessage> Ask(DeviceCmdType cmd, byte[] payload = null) =>
-        _serial.SendMessageAndWaitForResponseAsync(
-            DYDataPacketBuilder.CreateDeviceControlPacket(1, PacketType.CALL, DeviceType.L208A, cmd, payload ?? new byte[32]), 2000);
+        _serial.SendMessageAndWaitForResponseAsync(Frame(1, cmd, payload), 2000);
+
+    [Fact]
+    public async Task OverlappingRequestsToOneUnitKeepTheLaterWaiter()
+    {
+        // Ten control frames to an absent unit go ahead, so the first request times out unsent.
+        for (int i = 0; i < 10; i++) _serial.SendMessage(Frame(3, DeviceCmdType.STATE), isControlCommand: true);
+        var first = _serial.SendMessageAndWaitForResponseAsync(Frame(1, DeviceCmdType.STATE), 100);
+        var second = Ask(DeviceCmdType.STATE);
+
+        Assert.Equal(PacketType.CALL, (await first).PacketType);   // timed out: the request itself
+        Assert.Equal(PacketType.EMIT, (await second).PacketType);
+    }
+
+    [Fact]
+    public async Task BroadcastReachesEveryUnit()
+    {
+        _serial.BroadcastMessage(Frame(1, DeviceCmdType.MUTE, DeviceCmdTypeData.CreateMuteData(true)));
+
+        Assert.True(await SimulatorHost.WaitUntil(() => _host.Unit(1).Mute && _host.Unit(2).Mute));
+    }
 
     [Fact]
     public async Task StateReplyCarriesTheUnitsValuesAndMuteChangesIt()

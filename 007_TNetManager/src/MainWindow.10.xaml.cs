@@ -191,9 +191,10 @@ namespace TNetManager
                     int nGroupID = newDevice.nGroupID;
                     bool bAddMaster = true;
 
-                    // Find returns null when the group ID is not in CCommonInfo.lstGroup, and
-                    // reading szGroupName then throws.
-                    var szGrouplName = nGroupID == 0 ? "Free" : CCommonInfo.lstGroup.Find(p => p.nGroupID == nGroupID).szGroupName;
+                    // A device of a group ID that is not in CCommonInfo.lstGroup (a damaged file)
+                    // is skipped; its EQ entry below is then reported as not found.
+                    var szGrouplName = nGroupID == 0 ? "Free" : CCommonInfo.lstGroup.Find(p => p.nGroupID == nGroupID)?.szGroupName;
+                    if (szGrouplName == null) continue;
                     // The panel is matched by name, so it must follow the "expander" + group name
                     // pattern used when the panel was created.
                     string szExpanderName = "expander" + szGrouplName;

@@ -234,7 +234,7 @@ namespace TNetManager
 
                 if (deviceCommands.Count > 0 && CCommonInfo.communicationMode == CommunicationMode.TCP) // TCP连接下执行此函数
                 {
-                    CCommonInfo.TcpShortManager.SendDeviceBatchCommands(deviceCommands);
+                    await CCommonInfo.TcpShortManager.SendDeviceBatchCommands(deviceCommands);
                 }
             }
         }

@@ -566,18 +566,19 @@ namespace TNetManager
         )
         {
             // 确保之前的任务已完全停止
+            CancellationTokenSource queryCts;
             lock (_queryTaskLock)
             {
                 // 取消现有任务并等待完成
                 CancelDeviceStatusQueryTask();
 
                 // 创建新的取消令牌
-                _queryTaskCts = new CancellationTokenSource();
+                _queryTaskCts = queryCts = new CancellationTokenSource();
             }
 
-            // The token is read outside the lock, so a cancellation running at the same time could
-            // replace or null _queryTaskCts between these lines.
-            var token = _queryTaskCts.Token;
+            // This call's own source: a start or cancel running at the same time may replace or
+            // null _queryTaskCts.
+            var token = queryCts.Token;
 
             try
             {
@@ -728,11 +729,14 @@ namespace TNetManager
                 // 清理资源
                 lock (_queryTaskLock)
                 {
-                    // The CTS and the task are cleared under the lock after the loop ends. A later
-                    // start then finds nothing to cancel.
-                    _queryTaskCts?.Dispose();
-                    _queryTaskCts = null;
-                    _currentQueryTask = null;
+                    // The CTS and the task are cleared under the lock after the loop ends, unless a
+                    // later start has already put its own in their place.
+                    if (_queryTaskCts == queryCts)
+                    {
+                        _queryTaskCts?.Dispose();
+                        _queryTaskCts = null;
+                        _currentQueryTask = null;
+                    }
                 }
 
                 Console.Out.Flush(); // 确保刷新输出

@@ -73,6 +73,8 @@ public partial class MainWindow : Window
                 }
             }
             
+            // Nothing to save for a selection without an EQ model (an empty group, say).
+            if (curEQModel == null) return;
             txconfirm = "Would you like to save the EQ setttings?";
             var comfrimOverallWin = new SysComfirmWin("Notification", txconfirm, true, true, true) { };
             bool? comfirmDialogResult = comfrimOverallWin.ShowDialog();
@@ -575,8 +577,9 @@ public partial class MainWindow : Window
                     sysLoading = new SysLoading(true);
                     var cts = new CancellationTokenSource();
                     // Closing the loading window cancels the token, which stops further devices
-                    // from being sent and cancels the pending delays.
-                    sysLoading.Closed += (s, args) => cts.Cancel();
+                    // from being sent and cancels the pending delays. Once the load is over the
+                    // source is disposed and there is nothing left to cancel.
+                    sysLoading.Closed += (s, args) => { try { cts.Cancel(); } catch (ObjectDisposedException) { } };
                     sysLoading.Show();
 
                     // 在後台線程處理EQ加載
@@ -589,9 +592,8 @@ public partial class MainWindow : Window
                         }
                         finally
                         {
-                            // The token source is disposed only after the whole load finishes, so
-                            // the Closed handler may still call Cancel on a disposed source if the
-                            // window closes afterwards.
+                            // The token source is disposed only after the whole load finishes; the
+                            // Closed handler ignores a close that comes afterwards.
                             cts.Dispose();
                         }
                     });
@@ -678,11 +680,15 @@ public partial class MainWindow : Window
 
         // 向每个设备发送命令
         int nDevicetempCount = 0;
+        int nFailedCount = 0;
         foreach (var targetDevice in lstTargetDevice)
         {
             // 检查是否被取消
-            if (!targetDevice.bOnline || cancellationToken.IsCancellationRequested)
+            if (cancellationToken.IsCancellationRequested)
                 break;
+            // An offline device is skipped; the devices after it are still sent.
+            if (!targetDevice.bOnline)
+                continue;
 
             // 更新进度
             Dispatcher.Invoke(() => {
@@ -708,13 +714,15 @@ public partial class MainWindow : Window
             }
             catch (Exception)
             {
+                nFailedCount++;
             }
         }
         // 通知进度完成
         Dispatcher.Invoke(() => {
-            // This success message is shown even after a cancel, an offline stop or swallowed send
-            // errors.
-            sysLoading.ReceiveMessage("The EQ configuration has been successfully imported and applied！");
+            // The success message is shown unless a device's send failed (after a cancel the
+            // window is already closed).
+            sysLoading.ReceiveMessage(nFailedCount == 0 ? "The EQ configuration has been successfully imported and applied！"
+                : $"The EQ configuration could not be applied to {nFailedCount} device(s).");
         });
 
         await Task.Delay(WINMESSAGE_DELAY, cancellationToken);
@@ -754,6 +762,10 @@ public partial class MainWindow : Window
 
                 byte[] bData56 = MELVILIX.BLSignal.UtilBaseInfo.ConvertDisplayTCPDelayCmdData(targetDevice.nDelay, 48000);
                 await CCommonInfo.TcpShortManager.SendDeviceCommand(targetDevice.nDeviceID, TCPWACommunication.PacketType.OUTPUT1, 0x56, bData56, targetDevice.szIpAddress);
+                await Task.Delay(5);
+
+                byte[] bData05 = MELVILIX.BLSignal.UtilBaseInfo.ConvertTCPGainToCmdData(targetDevice.nGain);
+                await CCommonInfo.TcpShortManager.SendDeviceCommand(targetDevice.nDeviceID, TCPWACommunication.PacketType.OUTPUT1, 0x05, bData05, targetDevice.szIpAddress);
                 await Task.Delay(5);
 
                 byte[] bData5 = [targetDevice.bMute ? (byte)0 : (byte)255];

@@ -345,8 +345,8 @@ namespace TNetManager
                 {
                     if (device.bMute)
                     {
-                        // In Short mode the mute state goes in the one-byte payload: 0x01 for
-                        // muted. The unmuted branch below sends 0xFF.
+                        // In TCP mode the mute state goes in the one-byte payload: 0x00
+                        // (MuteStatus.Mute) for muted. The unmuted branch below sends 0xFF.
                         if(CCommonInfo.communicationMode==CommunicationMode.TCP)
                         { byte[] cmdData = new byte[1];
                             CCommonInfo.TcpShortManager.SendDeviceCommand((ushort)device.nDeviceID.Value, PacketType.OUTPUT1, 0x01, cmdData, device.szIpAddress);
@@ -571,6 +571,9 @@ namespace TNetManager
             deviceContainer.DragEnter += DeviceContainer_DragEnter;
             deviceContainer.DragOver += DeviceContainer_DragOver;
             deviceContainer.Drop += DeviceContainer_Drop;
+            // The highlight also ends when the drag leaves, or drops onto a device tile that takes the drop.
+            deviceContainer.DragLeave += (s, e) => deviceContainer.Background = System.Windows.Media.Brushes.Transparent;
+            deviceContainer.PreviewDrop += (s, e) => deviceContainer.Background = System.Windows.Media.Brushes.Transparent;
             deviceContainer.Background = System.Windows.Media.Brushes.Transparent;
 
             if (deviceContainer.Children.Count == 0)
@@ -613,7 +616,7 @@ namespace TNetManager
             if (sender is StackPanel panel)
             {
                 // Semi-transparent blue highlight while dragging over the panel. It is reset to
-                // Transparent in the drop handler.
+                // Transparent on a drop or when the drag leaves.
                 panel.Background = new SolidColorBrush(Color.FromArgb(30, 0, 120, 215));
             }
 
@@ -807,9 +810,9 @@ namespace TNetManager
             bool? result = sysDeviceAddWin.ShowDialog();
             if ((bool)result)
             {
-                // The limit is checked against the devices already listed, before the new ones are
-                // added, so a batch may push the total past 64.
-                if (CCommonInfo.lstDevices.Count>64)
+                // The limit is checked against the devices already listed plus the new ones, so a
+                // batch cannot push the total past 64.
+                if (CCommonInfo.lstDevices.Count + sysDeviceAddWin.nDeviceNum > 64)
                 {
                     SysComfirmWin sysComfirmWin = new SysComfirmWin("Hint", "Exceeded the maximum number of supported devices by the system", true, false, false);
                     sysComfirmWin.ShowDialog();

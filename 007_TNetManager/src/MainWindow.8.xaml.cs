@@ -124,9 +124,10 @@ namespace TNetManager
                                                     var eqMainModel = mainModel.EQMainModels.FirstOrDefault(p => { return p.DeviceModel != null && p.DeviceModel.szIpAddress == curDevice.szIpAddress; });
                                                     if (eqMainModel != null)
                                                     {
-                                                        //ID冲突的设备不允许粘贴(回读ID冲突的更新了，UI仍然显示旧数据的问题)
+                                                        //ID冲突的设备不允许粘贴(回读ID冲突的更新了，UI仍然显示旧数据的问题); the
+                                                        // other members are still pasted.
                                                         if (!CheckIDConflictDevice(curDevice.bIDConflict))
-                                                            return;
+                                                            continue;
                                                         // The local model is filled from the copy first,
                                                         // because the commands below read their values back
                                                         // from eqMainModel.
@@ -227,11 +228,10 @@ namespace TNetManager
                                         // devices, so the group view shows the pasted curve too.
                                         int nGroupID = mainModel.nSelectedGroupID;
                                         var curPastGroupEQ = mainModel.EQGroupMainModels.FirstOrDefault(p => { return p.DeviceModel.nGroupID == nGroupID; });
-                                        if (curPastGroupEQ != null)
+                                        // Without copied data (paste before any copy) there is
+                                        // nothing to write into the group's model either.
+                                        if (curPastGroupEQ != null && mainModel.CopiedEQData != null)
                                         {
-                                            // CopiedEQData is used here without a null check. This
-                                            // point is reached only when copy data existed before
-                                            // the paste.
                                             curPastGroupEQ.bEQ = mainModel.CopiedEQData.bEQ;
                                             var inputBands = mainModel.CopiedEQData.lstInputBand;
                                             if (inputBands != null)
@@ -1086,6 +1086,12 @@ namespace TNetManager
             }
             catch (Exception ex)
             {
+                // Closing the loading window cancels a paste and ends it here; any other error is
+                // shown, and a paste's loading window is closed.
+                if (message.EQBindFilterCommand is EQBindFilterCommand.EQBindFilterCmdPasteClick && sysLoading?.IsLoaded == true)
+                    sysLoading.Close();
+                if (ex is not OperationCanceledException)
+                    MessageBox.Show($"An error occurred while applying the EQ settings.：{ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally
             {

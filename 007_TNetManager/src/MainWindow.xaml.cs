@@ -614,8 +614,8 @@ namespace TNetManager
         }
         private void MainWindow_SizeChanged(object sender, SizeChangedEventArgs e)
         {
-            // The buttons follow bWindowStateMax, not WindowState. Double-clicking the header
-            // changes WindowState without updating this flag.
+            // The buttons follow bWindowStateMax, not WindowState; the header's double-click goes
+            // through the same buttons.
             if (bWindowStateMax == true)
             {
                 btnNor.Visibility = Visibility.Visible;
@@ -670,10 +670,8 @@ namespace TNetManager
             // released and would swallow the double-click toggle.
             if (e.ClickCount == 2)
             {
-                // 双击实现最大化/恢复
-                this.WindowState = this.WindowState == WindowState.Maximized
-                    ? WindowState.Normal
-                    : WindowState.Maximized;
+                // 双击实现最大化/恢复, as the maximise and restore buttons do it
+                if (bWindowStateMax) btnNor_Click(sender, e); else btnMax_Click(sender, e);
                 return;
             }
 

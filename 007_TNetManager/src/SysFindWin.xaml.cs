@@ -29,6 +29,8 @@ namespace TNetManager
             // raises the event for a reused dialog.
             mainWindow.MainFindStepChanged -= MainWindow_MainFindStepChanged;
             mainWindow.MainFindStepChanged += MainWindow_MainFindStepChanged;
+            // A closed dialog leaves the main window's event.
+            Closed += (s, e) => mainWindow.MainFindStepChanged -= MainWindow_MainFindStepChanged;
         }
 
         /// <summary>
@@ -50,8 +52,8 @@ namespace TNetManager
                     // Online button stay hidden.
                     if (CountDuplicateDeviceIds() > 0)
                     {
-                        // Lists every distinct ID seen, not only the clashing ones.
-                        string ids = string.Join(",", uniqueIds);
+                        // Lists the clashing IDs only.
+                        string ids = string.Join(",", FoundDeviceIds().GroupBy(id => id).Where(g => g.Count() > 1).Select(g => g.Key));
                         this.tbAlarmMessage.Text = "ID " + ids + " device confilct";
                         this.gdFindWarning.Visibility = Visibility.Visible;
                         return;

@@ -96,8 +96,8 @@ namespace TNetManager
         }
         /// <summary>
         /// Only flags the cancel and restarts the device's clock. The cancel frame itself goes out
-        /// on the device's next data ACK, and CheckAndResendStartUpgradeCommand marks it cancelled
-        /// if 8 s pass without that.
+        /// on the device's next data ACK, the ACK after it confirms the cancel, and
+        /// CheckAndResendStartUpgradeCommand marks it cancelled if 8 s pass without that.
         /// </summary>
         private void CancelClick(DeviceUpdateModel model)
         {
@@ -165,7 +165,7 @@ namespace TNetManager
         }
 
         /// <summary>
-        /// Progress 100 means success and -2 means cancelled; only selected devices are counted.
+        /// Progress 100 means success, -2 cancelled and -9 failed; only selected devices are counted.
         /// </summary>
         private void RefreashFinishState()
         {
@@ -178,6 +178,11 @@ namespace TNetManager
             if (successCount > 0)
             {
                 returnmessage.Append($" Cancelled：{successCount};");
+            }
+            successCount = viewModel.UpdateDevices.Count(p => p.Progress == -9 && p.IsSelected);
+            if (successCount > 0)
+            {
+                returnmessage.Append($" Failed：{successCount};");
             }
             returnmessage.Append(" The device is restarting; you can continue upgrading other devices.");
             var win = new SysComfirmWin("Notification", returnmessage.ToString(), true);
@@ -192,8 +197,8 @@ namespace TNetManager
         /// </summary>
         private void StartUpgrade()
         {
-            // 检查升级完成
-            checkUpdateTask = Task.Run(async () => await CheckUpdateAsync());
+            // 检查升级完成: one loop for the window's life, since the response channel has a single reader
+            checkUpdateTask ??= Task.Run(async () => await CheckUpdateAsync());
 
             // 遍历所有选择的设备，启动升级
             List<DeviceCommandInfo> tcpDeviceCommands = new List<DeviceCommandInfo>();
@@ -500,9 +505,19 @@ namespace TNetManager
                         CheckAndResendStartUpgradeCommand();
                         lastCheckTime = DateTime.Now;
                     }
-                    // 等待队列消息
-                    if (!await _responseReader.WaitToReadAsync(_checkCts.Token))
-                        break;
+                    // 等待队列消息, no longer than until the next check, so resends and the cancel
+                    // timeout also run while the devices are silent
+                    using var waitCts = CancellationTokenSource.CreateLinkedTokenSource(_checkCts.Token);
+                    waitCts.CancelAfter(500);
+                    try
+                    {
+                        if (!await _responseReader.WaitToReadAsync(waitCts.Token))
+                            break;
+                    }
+                    catch (OperationCanceledException) when (!_checkCts.IsCancellationRequested)
+                    {
+                        continue;
+                    }
 
                     // 批量处理多个消息
                     while (_responseReader.TryRead(out var message))
@@ -598,7 +613,8 @@ namespace TNetManager
                 {
                     if (d.IsSelected && d.bUserCancel)
                     {
-                        if (d.DeviceUpdateStep != TCPDeviceUpdateStep.UpgradeCancel)
+                        // Not yet confirmed: the cancel frame is not sent, or not answered.
+                        if (d.Progress != -2)
                         {
                             if (d.dtStartTime != null)
                                 return (DateTime.Now - d.dtStartTime.Value).TotalSeconds > 8;
@@ -609,12 +625,12 @@ namespace TNetManager
                 // 存在超8s没有返回取消成功的结果则强行计算取消操作
                 if (timeoutDevices.Any())
                 {
-                    // Forcing -2 lets CheckUpgradeFinish count the device as done, but that
-                    // happens only the next time an ACK calls it.
+                    // Forcing -2 lets CheckUpgradeFinish count the device as done.
                     foreach (var updateDevice in timeoutDevices)
                     {
                         updateDevice.Progress = -2;
                     }
+                    CheckUpgradeFinish();
                 }
 
             }
@@ -688,6 +704,7 @@ namespace TNetManager
             {
                 updateDevice.DeviceUpdateStep = TCPDeviceUpdateStep.DataError;//设备更新中
                 updateDevice.Progress = -9;
+                CheckUpgradeFinish();
             }
         }
 
@@ -705,6 +722,7 @@ namespace TNetManager
                     if (updateDevice.bUserCancel)
                     {
                         SendCancel(updateDevice);
+                        return; // the device's next ACK confirms the cancel
                     }
                     else if (updateDevice.nPackNumIndex < updateDevice.nTotalPacketCount - 1)
                     {
@@ -769,6 +787,7 @@ namespace TNetManager
             {
                 updateDevice.DeviceUpdateStep = TCPDeviceUpdateStep.DataError;//升级数据失败
                 updateDevice.Progress = -9;
+                CheckUpgradeFinish();
             }
         }
 
@@ -778,8 +797,8 @@ namespace TNetManager
         private void CheckUpgradeFinish()
         {
             bool bUpgradeFinish = false;
-            // 检查是否所有设备都完成升级
-            int fcount = viewModel.UpdateDevices.Count(p => (p.Progress == -2 || p.Progress == 100) && p.IsSelected);
+            // 检查是否所有设备都完成升级: upgraded (100), cancelled (-2) or failed (-9)
+            int fcount = viewModel.UpdateDevices.Count(p => (p.Progress == -2 || p.Progress == 100 || p.Progress == -9) && p.IsSelected);
             if (fcount > 0)
             {
                 int allcount = viewModel.UpdateDevices.Count(p => p.IsSelected);

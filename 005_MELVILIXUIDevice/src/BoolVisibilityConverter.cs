@@ -17,12 +17,12 @@ namespace MELVILIX.UIDevice
         }
 
         /// <summary>
-        /// Returns an int rather than a bool, so two-way bindings get 0 back.
+        /// Visible maps back to true and anything else to false, the reverse of Convert.
         /// </summary>
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
             // ConvertBack is not typically needed for this scenario.
-            return 0;
+            return value is Visibility v && v == Visibility.Visible;
         }
     }
 }

@@ -14,8 +14,8 @@ namespace MELVILIX.UIDevice
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            // Only the unselected solo path maps back to true, the reverse of Convert.
-            return value is string s && s == "Images/btn_solo.png";
+            // Only the selected solo path maps back to true, as in Convert.
+            return value is string s && s == "Images/btn_solo_selected.png";
         }
     }
 }

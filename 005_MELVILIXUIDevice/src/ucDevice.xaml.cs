@@ -67,8 +67,8 @@ namespace MELVILIX.UIDevice
             currentCompany = curCompany;
             this.deviceModel = devModel;
             
-            // InitializeControl has already attached Loaded and Unloaded, and this call attaches
-            // them again with new delegates, so each event fires twice.
+            // InitializeControl has already attached Loaded and Unloaded and set the flag, so this
+            // call adds nothing and each event fires once.
             SubscribeLifecycleEvents();
             SubscribeBusinessEvents();
         }
@@ -82,8 +82,8 @@ namespace MELVILIX.UIDevice
         // 分离生命周期事件订阅
         private void SubscribeLifecycleEvents()
         {
-            // The flag guards only this method; the handlers that InitializeControl attached are
-            // not counted.
+            // The flag is also set by InitializeControl for the pair it attached; those are not
+            // counted.
             lock (_eventLock)
             {
                 if (!_eventsSubscribed)
@@ -120,8 +120,8 @@ namespace MELVILIX.UIDevice
         }
 
         /// <summary>
-        /// Overwrites loadedHandler and unloadedHandler, so these references are later replaced by
-        /// SubscribeLifecycleEvents.
+        /// Attaches Loaded and Unloaded and marks them subscribed, so SubscribeLifecycleEvents does
+        /// not attach a second pair that Dispose could not detach.
         /// </summary>
         private void InitializeControl()
         {
@@ -132,6 +132,7 @@ namespace MELVILIX.UIDevice
 
             this.Loaded += loadedHandler;
             this.Unloaded += unloadedHandler;
+            _eventsSubscribed = true;
         }
 
         /// <summary>

@@ -132,8 +132,9 @@ namespace MELVILIX.VMModel
                         // 执行绑定的FlashButton
                         FlashButtonCommand.Execute(null);
 
-                        // 闪烁
-                        WeakReferenceMessenger.Default.Send(new CommandDeviceMessage(DeviceCommand.DEVICEFLASH, nVirtualID));
+                        // 闪烁, unless the command above has sent it with its button's flash
+                        if (buttonReference == null || !buttonReference.TryGetTarget(out _))
+                            WeakReferenceMessenger.Default.Send(new CommandDeviceMessage(DeviceCommand.DEVICEFLASH, nVirtualID));
                     }
 
                 }

@@ -248,6 +248,9 @@ namespace TNetManager
 
                     case MAINSTEP.ONLINECHECKEND:
 
+                        // As in ONLINE, the step moves on before the awaits, so a tick during the
+                        // indicator send does not run this case a second time.
+                        mainStep = MAINSTEP.ONLINECHECKING;
 
                         // The single-device message is only sent when a TCP search found at least
                         // one device.

@@ -124,8 +124,8 @@ namespace TNetManager
                                                     var eqMainModel = mainModel.EQMainModels.FirstOrDefault(p => { return p.DeviceModel != null && p.DeviceModel.szIpAddress == curDevice.szIpAddress; });
                                                     if (eqMainModel != null)
                                                     {
-                                                        //ID冲突的设备不允许粘贴(回读ID冲突的更新了，UI仍然显示旧数据的问题); the
-                                                        // other members are still pasted.
+                                                        //ID冲突的设备不允许粘贴(回读ID冲突的更新了，UI仍然显示旧数据的问题)
+                                                        // The other members are still pasted.
                                                         if (!CheckIDConflictDevice(curDevice.bIDConflict))
                                                             continue;
                                                         // The local model is filled from the copy first,

@@ -560,7 +560,7 @@ namespace MELVILIX.VMModel
                     nPointIndex = nindex,
                     commandValue = value
                 };
-                WeakReferenceMessenger.Default.Send(new CommandEQMessage(EQBindFilterCommand.EQBindFilterCmdFreqeSet, stbindfilter));
+                WeakReferenceMessenger.Default.Send(new CommandEQMessage(EQBindFilterCommand.EQBindFilterCmdFreqSet, stbindfilter));
             }
         }
 

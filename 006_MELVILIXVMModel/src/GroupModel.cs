@@ -392,7 +392,7 @@ namespace MELVILIX.VMModel
                 }
                 else
                 {
-                    WeakReferenceMessenger.Default.Send<CommandGroupMessage>(new CommandGroupMessage(GroupCommand.GROUP_NOARMAL, nGroupID.ToString()));
+                    WeakReferenceMessenger.Default.Send<CommandGroupMessage>(new CommandGroupMessage(GroupCommand.GROUP_NORMAL, nGroupID.ToString()));
                 }
             }
 

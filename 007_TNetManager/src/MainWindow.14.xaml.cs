@@ -87,7 +87,7 @@ namespace TNetManager
                 var testDevice = CCommonInfo.lstDevices.FirstOrDefault(d => d.nVirtualID == test.nVirtualID);
                 if (testDevice != null)
                     await SendDeviceSetting(testDevice, OutputCmdType.TestGenerator, () => new[] { OnOff(test.bTest) },
-                        DeviceCmdType.TEST, () => DeviceCmdTypeData.CreateTestVolumnhData(test.bTest ? 1 : 0));
+                        DeviceCmdType.TEST, () => DeviceCmdTypeData.CreateTestVolumeData(test.bTest ? 1 : 0));
                 return;
             }
 
@@ -187,7 +187,7 @@ namespace TNetManager
                 case GroupCommand.GROUP_MUTE:
                     HandleGroupMute(members, group, commands);
                     break;
-                case GroupCommand.GROUP_NOARMAL:
+                case GroupCommand.GROUP_NORMAL:
                     int oldMuteCount = CCommonInfo.lstDevices.Count(d => d.bMute);
                     foreach (var device in members.Where(d => d.bMute))
                     {

@@ -505,7 +505,7 @@ namespace TNetManager
 
             //基本设置数据
             byte[] data2 = DYDataPacketBuilder.CreateDeviceControlPacket(nDeviceId, PacketType.CALL, deviceType,
-                DeviceCmdType.SET_BASEPRARMETERS_CMD, funcData2);
+                DeviceCmdType.SET_BASEPARAMETERS_CMD, funcData2);
 
             // The three commands are sent in order: base parameters, input EQ, then device name.
             // Each one waits for a response, and the first failure ends the sequence so later

@@ -653,7 +653,7 @@ namespace TNetManager
                                                 
                                             break;
                                         }
-                                        case EQBindFilterCommand.EQBindFilterCmdFreqeSet:
+                                        case EQBindFilterCommand.EQBindFilterCmdFreqSet:
                                         {
                                             var inputband = mainmodel.lstInputBand[bindFilter.nPointIndex];
                                             inputband.dFreq = Convert.ToDouble(bindFilter.commandValue);
@@ -773,7 +773,7 @@ namespace TNetManager
                                                         });
                                                     }
                                                     
-                                                    string freqKey = TCPDeviceCmdTypeData.GetEqTransMapKey(EQBindFilterCommand.EQBindFilterCmdFreqeSet);
+                                                    string freqKey = TCPDeviceCmdTypeData.GetEqTransMapKey(EQBindFilterCommand.EQBindFilterCmdFreqSet);
                                                     if (MainWindow.TCPEqTransMap.TryGetValue(freqKey, out var freqMapping))
                                                     {
                                                         var (cmdType, dataFunc) = freqMapping;
@@ -976,7 +976,7 @@ namespace TNetManager
                                                 break;
                                             }
 
-                                        case EQBindFilterCommand.EQBindFilterCmdFreqeSet:
+                                        case EQBindFilterCommand.EQBindFilterCmdFreqSet:
                                             {
                                                 var inputband = mainmodel.lstInputBand[bindFilter.nPointIndex];
                                                 inputband.dFreq = Convert.ToDouble(bindFilter.commandValue);
@@ -1064,7 +1064,7 @@ namespace TNetManager
                                                         await CCommonInfo.TcpShortManager.SendDeviceCommand(
                                                             (ushort)nDeviceID!,
                                                             PacketType.OUTPUT1,
-                                                            TCPDeviceCmdTypeData.GetEqBandCmdFromIndex(EQBindFilterCommand.EQBindFilterCmdFreqeSet, bindFilter.nPointIndex),
+                                                            TCPDeviceCmdTypeData.GetEqBandCmdFromIndex(EQBindFilterCommand.EQBindFilterCmdFreqSet, bindFilter.nPointIndex),
                                                             freqData,
                                                             device.szIpAddress);
                                                     }

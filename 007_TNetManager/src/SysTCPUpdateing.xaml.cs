@@ -325,7 +325,7 @@ namespace TNetManager
                 CCommonInfo.TcpLongManager.SendFirmwareUpgradeCommands(tcpDeviceCommands);
             }
             // The device's ACK to this frame triggers the first data frame.
-            currentDevice.DeviceUpdateStep = TCPDeviceUpdateStep.SendStartFrameFinsh;//设备更新中
+            currentDevice.DeviceUpdateStep = TCPDeviceUpdateStep.SendStartFrameFinish;//设备更新中
         }
 
         /// <summary>
@@ -737,7 +737,7 @@ namespace TNetManager
                     }
                 }
 
-                if (updateDevice.DeviceUpdateStep == TCPDeviceUpdateStep.SendStartFrameFinsh)//等待开始响应
+                if (updateDevice.DeviceUpdateStep == TCPDeviceUpdateStep.SendStartFrameFinish)//等待开始响应
                 {
                     //发起文件传送准备
                     updateDevice.DeviceUpdateStep = TCPDeviceUpdateStep.SendData;//发送数据
@@ -909,7 +909,7 @@ namespace TNetManager
                         viewModel.UpdateDevices[i].TcpFirmwareInfo = tcpFirmwareInfo;
                         viewModel.UpdateDevices[i].NewFirmware = firmwareInfo.Version;
                         viewModel.UpdateDevices[i].Progress = -1;
-                        viewModel.UpdateDevices[i].DeviceUpdateStep = TCPDeviceUpdateStep.FimwareUpload;//文件上传完成
+                        viewModel.UpdateDevices[i].DeviceUpdateStep = TCPDeviceUpdateStep.FirmwareUpload;//文件上传完成
                         viewModel.UpdateDevices[i].IsEnabled = true;
                         viewModel.UpdateDevices[i].IsSelected = true;
                         viewModel.UpdateDevices[i].nPackNumIndex = 0;

@@ -45,7 +45,7 @@ namespace MELVILIX.BLService
         FIRMWAREUPGRADEREQUEST = 0x62,  // 请求固件升级状态，类型62
         ANGLECALIBRATION = 0x70,        // 校准命令，发送后，耳机进入校准模式'
         SetEQ = 0x19,                   // 整组EQ滤波数据: first band index, then up to three 9-byte band records
-        SET_BASEPRARMETERS_CMD = 0x1A,  // 基本参数下发
+        SET_BASEPARAMETERS_CMD = 0x1A,  // 基本参数下发
         SET_EQINPUT_CMD = 0x1B,         // EQ输入参数下发
         SET_DEVICE_NAME_CMD = 0x1C,     // 设备名称下发
         NoCmd = 0x1D,                   // 空指令（在线探测）

@@ -1,5 +1,4 @@
 using System;
-using MELVILIX.BLService;
 
 namespace MELVILIX.BLService
 {
@@ -103,7 +102,7 @@ namespace MELVILIX.BLService
             return data;
         }
 
-        public static byte[] CreateTestVolumnhData(int value)
+        public static byte[] CreateTestVolumeData(int value)
         {
             byte[] data = BitConverter.GetBytes(value);
             if (BitConverter.IsLittleEndian)
@@ -120,9 +119,8 @@ namespace MELVILIX.BLService
         /// <returns>数据</returns>
         public static byte[] CreateHpfData(int frequency)
         {
-            // The zero test maps zero to zero, so any frequency, including negatives, goes through
-            // unchanged with no range check.
-            byte[] data = BitConverter.GetBytes(frequency == 0 ? 0 : frequency);
+            // Any frequency, including negatives, goes through unchanged with no range check.
+            byte[] data = BitConverter.GetBytes(frequency);
             if (BitConverter.IsLittleEndian)
             {
                 Array.Reverse(data);
@@ -165,8 +163,8 @@ namespace MELVILIX.BLService
         public enum BassMode
         {
             Normal, // 正常
-            CardiodFront, // 前心形
-            CardiodRear, // 后心形
+            CardioidFront, // 前心形
+            CardioidRear, // 后心形
 
         }
 
@@ -281,21 +279,12 @@ namespace MELVILIX.BLService
                 throw new ArgumentOutOfRangeException(nameof(gain), "增益值必须在-15.0dB到+15.0dB之间");
             }
 
-            // 激活状态: 1字节 (0xFF为激活，0x00为非激活)
-            byte activeByte = active ? (byte)0xFF : (byte)0x00;
-            
-            // EQ类型: 1字节 (1-6)
-            byte typeByte = (byte)type;
-            
-            // 斜率类型: 1字节 (1-4)
-            byte slopeByte = (byte)slope;
-            
             // 构造完整的9字节EQ数据
             byte[] result = new byte[9];
             // Layout of the 9 bytes: active, type, frequency (2), Q (2), slope, gain (2), with
             // each 2-byte field high byte first.
-            result[0] = activeByte;  // Active: 1字节
-            result[1] = typeByte;    // Type: 1字节
+            result[0] = active ? (byte)0xFF : (byte)0x00;  // Active: 1字节 (0xFF为激活，0x00为非激活)
+            result[1] = (byte)type;    // Type: 1字节 (1-6)
             
             // Frequency: 2字节 (20-20000)
             byte[] freqData = CreateEqFrequencyData(frequency);
@@ -308,7 +297,7 @@ namespace MELVILIX.BLService
             result[5] = qData[1];     // Q low byte
             
             // 斜率: 1字节 (1-4)
-            result[6] = slopeByte;
+            result[6] = (byte)slope;
             
             // 增益: 2字节 (-15.0dB~15.0dB，精度0.1dB)
             byte[] gainData = CreateEqGainData(gain);

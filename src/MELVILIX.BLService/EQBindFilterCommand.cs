@@ -9,7 +9,7 @@ public enum EQBindFilterCommand
 	EQBindFilterCmdFlatClick,
 	EQBindFilterCmdDisableClick,
 	EQBindFilterCmdFilterClick,
-	EQBindFilterCmdFreqeSet,
+	EQBindFilterCmdFreqSet,
 	EQBindFilterCmdQValueSet,
 	EQBindFilterCmdSlopefilterClick,
 	EQBindFilterCmdGainSet,

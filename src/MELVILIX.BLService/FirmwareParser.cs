@@ -15,7 +15,7 @@ public class FirmwareParser
 		/// </summary>
 		LOADING = 0,
 		IDE = 1,
-		FimwareUpload = 2,			// 固件文件上传
+		FirmwareUpload = 2,			// 固件文件上传
 		StartUpgrade = 3,			// 点击开始升级
 		StartUpgradeING = 4,			// 开始升级中
 		StartUpgradeACK = 5,		// 开始升级是否等待ACK
@@ -25,7 +25,7 @@ public class FirmwareParser
 		/// The start frame is sent only after the StartUpgrade ACK exchange has finished.
 		/// </summary>
 		SendStartFrame = 7,			// 固件文件开始帧
-		SendStartFrameFinsh = 8,	// 发送开始帧完毕
+		SendStartFrameFinish = 8,	// 发送开始帧完毕
 
 		SendData = 9,				// 发送数据中
 		SendDataEND = 10,			//发送数据完毕

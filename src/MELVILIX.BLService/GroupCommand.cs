@@ -6,7 +6,7 @@ namespace MELVILIX.BLCommand;
 public enum GroupCommand
 {
 	GROUP_MUTE,
-	GROUP_NOARMAL,
+	GROUP_NORMAL,
 	GROUP_SOLO,
 	GROUP_NORMAL_SOLO,
 	GROUP_GAIN,

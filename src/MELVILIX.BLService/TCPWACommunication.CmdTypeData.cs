@@ -165,7 +165,7 @@ public partial class TCPWACommunication
 				case EQBindFilterCommand.EQBindFilterCmdFilterClick:
 					return "FilterType";
             
-				case EQBindFilterCommand.EQBindFilterCmdFreqeSet:
+				case EQBindFilterCommand.EQBindFilterCmdFreqSet:
 					return "Frequency";
             
 				case EQBindFilterCommand.EQBindFilterCmdQValueSet:
@@ -192,20 +192,20 @@ public partial class TCPWACommunication
 		    switch (bindType)
 		    {
 			    case EQBindFilterCommand.EQBindFilterCmdDisableClick:
-			       // The bases equal the OutputCmdType codes for band 1 (State 0x10, FilterType
-			       // 0x1A, and so on). Index 0 is band 1, so index 3 with Boost gives 0x45, which
-			       // is EqBand4Boost. These bases do not match InputCmdType.
-			       return (byte)(0x10 + nPointIndex);
+			       // The bases are the OutputCmdType codes for band 1. Index 0 is band 1, so index 3
+			       // with Boost gives 0x45, which is EqBand4Boost. These bases do not match
+			       // InputCmdType.
+			       return (byte)((byte)OutputCmdType.EqBand1State + nPointIndex);
 			    case EQBindFilterCommand.EQBindFilterCmdFilterClick:
-			       return (byte)(0x1A + nPointIndex);
-			    case EQBindFilterCommand.EQBindFilterCmdFreqeSet:
-			       return (byte)(0x24 + nPointIndex);
+			       return (byte)((byte)OutputCmdType.EqBand1FilterType + nPointIndex);
+			    case EQBindFilterCommand.EQBindFilterCmdFreqSet:
+			       return (byte)((byte)OutputCmdType.EqBand1Frequency + nPointIndex);
 			    case EQBindFilterCommand.EQBindFilterCmdQValueSet:
-			       return (byte)(0x2E + nPointIndex);
+			       return (byte)((byte)OutputCmdType.EqBand1Q + nPointIndex);
 			    case EQBindFilterCommand.EQBindFilterCmdSlopefilterClick:
-			       return (byte)(0x38 + nPointIndex);
+			       return (byte)((byte)OutputCmdType.EqBand1Slope + nPointIndex);
 			    case EQBindFilterCommand.EQBindFilterCmdGainSet:
-			       return (byte)(0x42 + nPointIndex);
+			       return (byte)((byte)OutputCmdType.EqBand1Boost + nPointIndex);
 			    default:
 				    throw new ArgumentException($"Unsupported bind type: {bindType}");
 		    }

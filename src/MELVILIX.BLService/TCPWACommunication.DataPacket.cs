@@ -109,24 +109,23 @@ public partial class TCPWACommunication
 			packet[0] = DYDataPacket.SOF;
 			// The frame layout is: SOF, device ID high, device ID low, FC, AC, LEN, data, CRC,
 			// EOF. With no data the frame is 8 bytes.
-			packet[1] = (byte)(deviceId >> 8);     // DEVICE_ID 高位
-			packet[2] = (byte)(deviceId & 0xFF);   // DEVICE_ID 低位
-			packet[3] = functionCode;
-			packet[4] = addressCode;
-			packet[5] = dataLength;
+			packet[DYDataPacket.DEVICE_ID_HIGH_POSITION] = (byte)(deviceId >> 8);     // DEVICE_ID 高位
+			packet[DYDataPacket.DEVICE_ID_LOW_POSITION] = (byte)(deviceId & 0xFF);   // DEVICE_ID 低位
+			packet[DYDataPacket.FC_POSITION] = functionCode;
+			packet[DYDataPacket.AC_POSITION] = addressCode;
+			packet[DYDataPacket.DATA_LENGTH_POSITION] = dataLength;
 			// 添加数据部分内容
 			if(data.Length > 0)
-				Array.Copy(data, 0, packet, 6, data.Length);
+				Array.Copy(data, 0, packet, DYDataPacket.DATA_START_POSITION, data.Length);
 			// 计算CRC校验值,从DEVICE_ID到DATA部分数据
-			int dataPackagePosition = 1; // 索引偏移
 			// The CRC covers positions 1 through 5 plus the data, so everything between SOF and
 			// the CRC byte. SOF, CRC and EOF are excluded.
 			int checkDataLength = 5 + data.Length;
 			byte[] calculateCRCData = new byte[checkDataLength];
-			Array.Copy(packet, dataPackagePosition, calculateCRCData, 0, checkDataLength);
+			Array.Copy(packet, DYDataPacket.DEVICE_ID_HIGH_POSITION, calculateCRCData, 0, checkDataLength);
 			byte crc = CalculateCRC8(calculateCRCData);
 			// 添加CRC和帧尾
-			packet[6 + data.Length] = crc;
+			packet[DYDataPacket.DATA_START_POSITION + data.Length] = crc;
 			// EOF is always the last byte, directly after the CRC at index 6 + data.Length.
 			packet[totalLength - 1] = DYDataPacket.EOF;
 			return packet;

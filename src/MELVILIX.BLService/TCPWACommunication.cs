@@ -130,11 +130,11 @@ public partial class TCPWACommunication
 		/// <summary>
 		/// 确认失败 (0x00)
 		/// </summary>
-		AskFail = 0x00,
+		AckFail = 0x00,
 		/// <summary>
 		/// 确认成功 (0xFF)
 		/// </summary>
-		AskSuccess = 0xFF
+		AckSuccess = 0xFF
 	}
 	#endregion
 	
@@ -1535,7 +1535,7 @@ public partial class TCPWACommunication
 		/// <summary>
 		/// 状态值 - 开启上传 [0x01]
 		/// </summary>
-		UPloadEnable = 0x01
+		UploadEnable = 0x01
 	}
 	#endregion
 

@@ -211,7 +211,7 @@ public class Simulator : IDisposable
                             replies.Add(Frame(unit.Id, PacketType.TCPCONTROL, cmd, new[] { (byte)KeepaliveStatus.KeepAlive }));
                             break;
                         case TcpControlCmdType.LevelUpload when data.Length > 0:
-                            unit.LevelUpload = data[0] == (byte)LevelUploadStatus.UPloadEnable;
+                            unit.LevelUpload = data[0] == (byte)LevelUploadStatus.UploadEnable;
                             break;
                         case TcpControlCmdType.SetDhcp:
                             unit.Dhcp = true;

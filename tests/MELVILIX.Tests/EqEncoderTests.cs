@@ -25,7 +25,7 @@ public class EqEncoderTests
         Assert.Equal(0x2E + 7, TCPDeviceCmdTypeData.GetEqBandCmdFromIndex(EQBindFilterCommand.EQBindFilterCmdQValueSet, 7));
         Assert.Equal("Q", TCPDeviceCmdTypeData.GetEqTransMapKey(EQBindFilterCommand.EQBindFilterCmdQValueSet));
         Assert.Equal("Gain", TCPDeviceCmdTypeData.GetEqTransMapKey(EQBindFilterCommand.EQBindFilterCmdGainSet));
-        Assert.Equal("Frequency", TCPDeviceCmdTypeData.GetEqTransMapKey(EQBindFilterCommand.EQBindFilterCmdFreqeSet));
+        Assert.Equal("Frequency", TCPDeviceCmdTypeData.GetEqTransMapKey(EQBindFilterCommand.EQBindFilterCmdFreqSet));
     }
 
     [Fact]

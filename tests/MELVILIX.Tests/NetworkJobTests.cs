@@ -144,7 +144,7 @@ public class NetworkJobTests : IDisposable
         Assert.True(udp.Connect(new UDPCommParams { PortName = _host.Options.PcUdpPort }));
 
         using var manager = ShortManager();
-        await manager.SendDeviceCommand(1, PacketType.TCPCONTROL, (byte)TcpControlCmdType.LevelUpload, new[] { (byte)LevelUploadStatus.UPloadEnable }, SimulatorHost.Ip);
+        await manager.SendDeviceCommand(1, PacketType.TCPCONTROL, (byte)TcpControlCmdType.LevelUpload, new[] { (byte)LevelUploadStatus.UploadEnable }, SimulatorHost.Ip);
 
         Assert.True(await SimulatorHost.WaitUntil(() => !frames.IsEmpty));
         frames.TryDequeue(out var frame);

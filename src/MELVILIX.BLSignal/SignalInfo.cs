@@ -14,7 +14,6 @@ namespace MELVILIX.BLSignal
         /// </summary>
         public static string EQType(int type, int nslope)
         {
-            string eqType = "PEQ";
             if (type == 0) return "PEQ";
             if (type == 1)
             {
@@ -42,7 +41,7 @@ namespace MELVILIX.BLSignal
             }
             if (type == 5)
                 return "NOTCH";
-            return eqType;
+            return "PEQ";
         }
 
         /// <summary>
@@ -74,13 +73,11 @@ namespace MELVILIX.BLSignal
         public static List<(double x, double y)> GenerateFilterResponse(
         string filterType,
         double frequency,
-        List<double> frequencyList,
+        List<double> frequencies,
         double sampleRate = 48000.0,
         double q = 0.707,
         double gain = 1.0)
         {
-            var frequencies = frequencyList;
-
             if (filterType.StartsWith("HIGHPASS") || filterType.StartsWith("LOWPASS"))
             {
                 var phaseFactors = CalcPhaseFactors(frequencies, sampleRate);
@@ -90,9 +87,9 @@ namespace MELVILIX.BLSignal
             }
             else
             {
-                var phaseFactors = CalcPhaseFactorslst(frequencies, sampleRate);
+                var phiValues = CalcPhiValues(frequencies, sampleRate);
                 var coeffs = CalcFilterCoefficients(filterType, frequency, sampleRate, q, gain);
-                var magnitudeResponses = CalcMagnitudeResponse(coeffs, phaseFactors);
+                var magnitudeResponses = CalcMagnitudeResponse(coeffs, phiValues);
                 return frequencies.Zip(magnitudeResponses, (f, r) => (f, r)).ToList();
             }
         }
@@ -205,15 +202,14 @@ namespace MELVILIX.BLSignal
         /// CalcMagnitudeResponse expresses the squared magnitude as a polynomial in phi. phi runs
         /// from 0 at DC to 4 at Nyquist.
         /// </summary>
-        private static List<double> CalcPhaseFactorslst(List<double> frequencies, double sampleRate)
+        private static List<double> CalcPhiValues(List<double> frequencies, double sampleRate)
         {
             var result = new double[frequencies.Count];
             for (int i = 0; i < frequencies.Count; i++)
             {
                 var freq = frequencies[i];
                 var w = 2 * Math.PI * freq / sampleRate;
-                var dA = 4.0 * Math.Pow(Math.Sin(w / 2.0), 2);
-                result[i] = dA;
+                result[i] = 4.0 * Math.Pow(Math.Sin(w / 2.0), 2);
             }
             return result.ToList();
         }
@@ -360,15 +356,14 @@ namespace MELVILIX.BLSignal
                         // PEQ splits the gain between numerator and denominator damping: alpha*A
                         // above and alpha/A below. The peak height at f0 is therefore A^2 in
                         // amplitude, and 0 dB gain gives a flat curve.
-                        double PEQA = Math.Pow(10, gain / 40.0);
-                        double denom = 1 + alpha / PEQA;
+                        double denom = 1 + alpha / A;
                         return (
                             b0: 1,
                             b1: 2 * cos_w0 / denom,
-                            b2: -(1 - alpha / PEQA) / denom,
-                            a0: (1 + alpha * PEQA) / denom,
+                            b2: -(1 - alpha / A) / denom,
+                            a0: (1 + alpha * A) / denom,
                             a1: -2 * cos_w0 / denom,
-                            a2: (1 - alpha * PEQA) / denom
+                            a2: (1 - alpha * A) / denom
                         );
                     }
                 case "LOW_SHELF_6":
@@ -496,12 +491,12 @@ namespace MELVILIX.BLSignal
         /// </summary>
         private static List<double> CalcMagnitudeResponse(
             (double b0, double b1, double b2, double a0, double a1, double a2) coeffs,
-            List<double> phaseFactors)
+            List<double> phiValues)
         {
-            var result = new double[phaseFactors.Count];
-            for (int i = 0; i < phaseFactors.Count; i++)
+            var result = new double[phiValues.Count];
+            for (int i = 0; i < phiValues.Count; i++)
             {
-                var e = phaseFactors[i];
+                var e = phiValues[i];
                 result[i] = 10 * Math.Log10(Math.Pow((coeffs.a0 + coeffs.a1 + coeffs.a2), 2) +
                     (coeffs.a0 * coeffs.a2 * e - (coeffs.a1 * (coeffs.a0 + coeffs.a2) + 4.0 * coeffs.a0 * coeffs.a2)) * e)
                   - 10 * Math.Log10(Math.Pow(coeffs.b0 - coeffs.b1 - coeffs.b2, 2) +

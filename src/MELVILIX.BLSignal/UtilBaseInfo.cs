@@ -121,13 +121,7 @@ namespace MELVILIX.BLSignal
         public static byte[] ConvertGainToCmdData(int dBValue)
         {
             dBValue = ValidateGainValue(dBValue);
-            int sixteenBitData = dBValue + 80;
-            byte[] cmdData = BitConverter.GetBytes(sixteenBitData);
-            if (cmdData.Length != 4)
-            {
-                cmdData = new byte[4];
-                Array.Copy(BitConverter.GetBytes(sixteenBitData), cmdData, 4);
-            }
+            byte[] cmdData = BitConverter.GetBytes(dBValue + 80);
             if (BitConverter.IsLittleEndian)
             {
                 Array.Reverse(cmdData);
@@ -143,7 +137,7 @@ namespace MELVILIX.BLSignal
         {
             dBValue = Math.Max(-80, Math.Min(12, dBValue));
             byte[] data = BitConverter.GetBytes((ushort)Math.Round((dBValue + 100) * 10));
-            if (BitConverter.IsLittleEndian.Equals(true))
+            if (BitConverter.IsLittleEndian)
             {
                 Array.Reverse(data);
             }
@@ -172,9 +166,7 @@ namespace MELVILIX.BLSignal
         /// </summary>
         public static double ConvertDelayToMs(int delayValue)
         {
-            double maxDelayMs = MAX_DELAY_MS;
-            int maxAddress = MAX_ADDRESS;
-            return Math.Round(delayValue * maxDelayMs / maxAddress, 2, MidpointRounding.AwayFromZero);
+            return Math.Round(delayValue * MAX_DELAY_MS / MAX_ADDRESS, 2, MidpointRounding.AwayFromZero);
         }
 
         /// <summary>
@@ -186,13 +178,13 @@ namespace MELVILIX.BLSignal
             if (displayDelayMs < 0.0) displayDelayMs = 0.0;
             if (displayDelayMs > MAX_DELAY_MS) displayDelayMs = MAX_DELAY_MS;
             int delayValue = (int)Math.Round(displayDelayMs * 48.0);
-            int delayValue1 = (int)Math.Floor(displayDelayMs * 48.0);
+            int flooredDelayValue = (int)Math.Floor(displayDelayMs * 48.0);
 
             // If rounding up would overshoot the request by more than 0.01 ms, the floor is used
             // instead. For example, 0.0105 ms rounds to 1 step (0.0208 ms), so it is sent as 0.
             if (delayValue / 48.0 > displayDelayMs + 0.01)
             {
-                delayValue = delayValue1;
+                delayValue = flooredDelayValue;
             }
             if (delayValue < 0) delayValue = 0;
             if (delayValue > MAX_ADDRESS) delayValue = MAX_ADDRESS;

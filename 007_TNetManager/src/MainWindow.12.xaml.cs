@@ -280,7 +280,7 @@ namespace TNetManager
             var token = _processingCts.Token;
             var reader = _udpMessageReader;
             _processingTasks.Add(Task.Run(() => ProcessUDPMessagesAsync(reader, token)));
-            CCommonInfo.UDPCommunication.Connect(new UDPCommParams { PortName = AppSettings.Current.PcUdpPort });
+            CCommonInfo.UDPCommunication.Connect(new UDPCommParams { Port = AppSettings.Current.PcUdpPort });
         }
 
         private async Task StopUDPProcessingAsync()
@@ -308,7 +308,7 @@ namespace TNetManager
                 var state = device.DeviceStateModel;
                 for (int group = 0; group < message.Data.Length / 5; group++)
                 {
-                    var level = CCommonInfo.UDPCommunication.ParseUDPLeveData(message.Data, group);
+                    var level = CCommonInfo.UDPCommunication.ParseUDPLevelData(message.Data, group);
                     await Dispatcher.InvokeAsync(() =>
                     {
                         device.dtUDPTime = DateTime.Now;

@@ -2,12 +2,8 @@ namespace MELVILIX.DIComm
 {
 
     using System;
-    using System.Collections.Concurrent;
-    using System.IO.Ports;
-    using System.Net.Sockets;
     using System.Threading;
     using System.Threading.Tasks;
-   
 
     /// <summary>
     /// This enum lists physical link modes; transport selection uses ConnectType.

@@ -1,13 +1,6 @@
 using MELVILIX.BLService;
 using System;
-using System.IO.Ports;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
 using System.Threading.Tasks;
-using System.Buffers;
-using System.Collections.Concurrent;
-using MELVILIX.BLService;
-using System.Net.Http;
 
 namespace MELVILIX.DIComm
 {

@@ -1,13 +1,3 @@
-using MELVILIX.BLService;
-using MELVILIX.BLService;
-using System.IO.Ports;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Buffers;
-using System.Collections.Concurrent;
-using MELVILIX.BLService;
-using System.Net.Http;
-
 namespace MELVILIX.DIComm
 {
     /// <summary>

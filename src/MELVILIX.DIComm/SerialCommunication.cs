@@ -377,7 +377,7 @@ namespace MELVILIX.DIComm
             CommMessage message = new CommMessage
             {
                 Data = data,
-                Priority = isControlCommand ? 0 : 1
+                Priority = isControlCommand ? MessagePriority.High : MessagePriority.Normal
             };
 
             // 加入发送队列
@@ -412,7 +412,7 @@ namespace MELVILIX.DIComm
                 ResponseTcs = new TaskCompletionSource<CommMessage>(),
                 TimeoutMs = timeoutMs,
                 DeviceId = deviceId,
-                Priority = isControlCommand ? 0 : 1
+                Priority = isControlCommand ? MessagePriority.High : MessagePriority.Normal
             };
 
             // 注册等待响应（使用设备ID作为key）
@@ -480,7 +480,7 @@ namespace MELVILIX.DIComm
                 {
                     Data = frame,
                     DeviceId = deviceId,
-                    Priority = isControlCommand ? 0 : 1
+                    Priority = isControlCommand ? MessagePriority.High : MessagePriority.Normal
                 };
                 EnqueueMessage(message);
             }
@@ -634,7 +634,7 @@ namespace MELVILIX.DIComm
                 }
 
                 // 检查剩余数据是否足够读取完整数据包
-                if (headerIndex + 40 > _receiveBuffer.Count)
+                if (headerIndex + DYDataPacket.PACKAGE_LENGTH > _receiveBuffer.Count)
                 {
                     // 数据不够完整，保留从头部开始的数据
                     if (headerIndex > 0)
@@ -645,7 +645,7 @@ namespace MELVILIX.DIComm
                 }
 
                 // 检查包尾 0A
-                bool validTail = headerIndex + 39 < _receiveBuffer.Count && _receiveBuffer[headerIndex + 39] == 0x0A;
+                bool validTail = headerIndex + DYDataPacket.PACKAGE_LENGTH - 1 < _receiveBuffer.Count && _receiveBuffer[headerIndex + DYDataPacket.PACKAGE_LENGTH - 1] == DYDataPacket.END_MARK;
                 if (!validTail)
                 {
                     // 不是有效包，跳过该头继续搜索
@@ -656,14 +656,14 @@ namespace MELVILIX.DIComm
                 try
                 {
                     // 提取完整数据包
-                    byte[] packet = new byte[40];
-                    Array.Copy(_receiveBuffer.ToArray(), headerIndex, packet, 0, 40);
+                    byte[] packet = new byte[DYDataPacket.PACKAGE_LENGTH];
+                    Array.Copy(_receiveBuffer.ToArray(), headerIndex, packet, 0, DYDataPacket.PACKAGE_LENGTH);
 
-                    if (packet[0] == 0x52 && packet[1] == 0x53 && packet[39] == 0x0A)
+                    if (packet[0] == DYDataPacket.HEADER[0] && packet[1] == DYDataPacket.HEADER[1] && packet[DYDataPacket.PACKAGE_LENGTH - 1] == DYDataPacket.END_MARK)
                     {
-                        byte[] body = new byte[32];
+                        byte[] body = new byte[DYDataPacket.DATA_LENGTH];
                         // The body is bytes 6 to 37. Byte 38 is not parsed or checked.
-                        Array.Copy(packet, 6, body, 0, 32);
+                        Array.Copy(packet, DYDataPacket.HEADER_LENGTH, body, 0, DYDataPacket.DATA_LENGTH);
 
                         // 解析消息
                         var message = new CommMessage
@@ -680,7 +680,7 @@ namespace MELVILIX.DIComm
                     }
 
                     // 移除已处理的数据
-                    _receiveBuffer.RemoveRange(0, headerIndex + 40);
+                    _receiveBuffer.RemoveRange(0, headerIndex + DYDataPacket.PACKAGE_LENGTH);
 
                     // 重置index，重新搜索
                     index = 0;

@@ -1,10 +1,3 @@
-using System.Buffers;
-using System.Buffers.Binary;
-using System.Collections.Concurrent;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using MELVILIX.BLService;
-
 namespace MELVILIX.DIComm
 {
     /// <summary>

@@ -1,4 +1,5 @@
 using System.Net.Sockets;
+using static MELVILIX.BLService.TCPWACommunication;
 
 namespace MELVILIX.DIComm
 {
@@ -320,7 +321,7 @@ namespace MELVILIX.DIComm
                 int headerIndex = -1;
                 for (int i = 0; i < _receiveBuffer.Count; i++)
                 {
-                    if (_receiveBuffer[i] == 0x44)
+                    if (_receiveBuffer[i] == DYDataPacket.SOF)
                     {
                         headerIndex = i;
                         break;
@@ -367,7 +368,7 @@ namespace MELVILIX.DIComm
                     return null; // 数据不足，等待更多数据
                 }
                     //双重验证：检查包尾是否为0x59
-                if (_receiveBuffer[packetLength - 1] != 0x59)
+                if (_receiveBuffer[packetLength - 1] != DYDataPacket.EOF)
                 {
                     _receiveBuffer.RemoveAt(0); // 不是完整包，丢弃
                     continue;
@@ -390,24 +391,24 @@ namespace MELVILIX.DIComm
         /// <summary>
         /// 处理接收到的消息
         /// </summary>
-        private void ProcessReceivedMessage(byte[] bReciveData)
+        private void ProcessReceivedMessage(byte[] bReceiveData)
         {
             try
             {
-                if (bReciveData.Length == 0)
+                if (bReceiveData.Length == 0)
                 {
                     return;
                 }
 
                 // 检查包头是否正确，判断是否私有类型
-                if (bReciveData[0] == 0x44)
+                if (bReceiveData[0] == DYDataPacket.SOF)
                 {
                     string ipAddress = "localhost"; // 默认值，根据实际情况获取
                     int port = 0; // 默认值，根据实际情况获取
 
                     byte[] deviceIdBytes = new byte[2];
-                    deviceIdBytes[0] = bReciveData[1];
-                    deviceIdBytes[1] = bReciveData[2];
+                    deviceIdBytes[0] = bReceiveData[1];
+                    deviceIdBytes[1] = bReceiveData[2];
                     // 为了保证在不同 CPU 端序上的一致性，如果是小端，需要颠倒顺序（反转）数组
                     // 如果是大端，得到的就是原始 int 数值
                     if (BitConverter.IsLittleEndian)
@@ -418,18 +419,18 @@ namespace MELVILIX.DIComm
                     ushort deviceId = BitConverter.ToUInt16(deviceIdBytes, 0);
 
                     MELVILIX.BLService.TCPWACommunication.PacketType ePacketType =
-                        (MELVILIX.BLService.TCPWACommunication.PacketType)bReciveData[3];
+                        (MELVILIX.BLService.TCPWACommunication.PacketType)bReceiveData[3];
 
-                    byte cmdType = bReciveData[4];
+                    byte cmdType = bReceiveData[4];
 
-                    byte dataLen = bReciveData[5];
+                    byte dataLen = bReceiveData[5];
 
                     byte[] data = new byte[dataLen];
                     // The length check keeps a short array from throwing; if it fails, data stays
                     // zero-filled.
-                    if (dataLen > 0 && bReciveData.Length >= 6 + dataLen)
+                    if (dataLen > 0 && bReceiveData.Length >= 6 + dataLen)
                     {
-                        Array.Copy(bReciveData, 6, data, 0, dataLen);
+                        Array.Copy(bReceiveData, 6, data, 0, dataLen);
                     }
 
 
@@ -443,7 +444,7 @@ namespace MELVILIX.DIComm
                         IPAddress = ipAddress,
                         Port = port,
                         IPDestination = "PC",
-                        Priority = 0,
+                        Priority = MessagePriority.High,
                         NeedResponse = false,
                     };
                     OnMessageReceived(comMessage);
@@ -454,8 +455,8 @@ namespace MELVILIX.DIComm
                     // fields parsed.
                     TCPCommMessage comMessage = new TCPCommMessage
                     {
-                        Data = bReciveData,
-                        Priority = 0,
+                        Data = bReceiveData,
+                        Priority = MessagePriority.High,
                         NeedResponse = false,
                         IPDestination = "PC" 
                     };

@@ -70,7 +70,7 @@ namespace MELVILIX.DIComm
             // connection is made. Two links never share one key.
             if (_devices.ContainsKey(deviceId))
             {
-                var removeResult = await RemoveDeviceAsync(deviceId);
+                await RemoveDeviceAsync(deviceId);
             }
 
             
@@ -278,20 +278,18 @@ namespace MELVILIX.DIComm
             try
             {
                 // 构造心跳数据包
-                var cmdData = new byte[] { 0xBB };
+                var cmdData = new byte[] { (byte)KeepaliveStatus.KeepAlive };
                 var packetBytes = DYDataPacketBuilder.CreateDeviceControlPacket(
                     (ushort)deviceId, 
                     (byte)PacketType.TCPCONTROL, 
-                    0x21, 
+                    (byte)TcpControlCmdType.KeepAlive, 
                     cmdData);
 
                 var message = new TCPCommMessage
                 {
                     PacketType = PacketType.TCPCONTROL,
-                    CmdType = 0x21,
-#pragma warning disable BL0005
+                    CmdType = (byte)TcpControlCmdType.KeepAlive,
                     DeviceId = (ushort)deviceId,
-#pragma warning restore BL0005
                     Data = packetBytes,
                     IPAddress = "PC",
                     IPDestination = "localhost",
@@ -568,7 +566,7 @@ namespace MELVILIX.DIComm
             {
                 DeviceId = (ushort)deviceId,
                 Data = data,
-                Priority = 0,
+                Priority = MessagePriority.High,
                 NeedResponse = false
             };
 
@@ -622,7 +620,7 @@ namespace MELVILIX.DIComm
                     // One message per call, so several commands for one device (EQ bands) all
                     // go out, in the order given.
                     var messages = new Dictionary<uint, TCPCommMessage> { { command.DeviceId, message } };
-                    var results = await SendMultipleAsync(messages);
+                    await SendMultipleAsync(messages);
                 }
             }
             catch (Exception)

@@ -2,12 +2,12 @@ namespace MELVILIX.DIComm
 {
     /// <summary>
     /// UDP模式通讯参数
-    /// PortName is the local port the PC listens on for device replies and level frames.
+    /// Port is the local port the PC listens on for device replies and level frames.
     /// </summary>
     public class UDPCommParams : CommParams
     {
         public override string CommType => "UDP";
 
-        public int PortName { get; set; } = 8888;
+        public int Port { get; set; } = 8888;
     }
 }

@@ -4,9 +4,6 @@ namespace MELVILIX.DIComm
     using System;
     using System.Collections.Concurrent;
     using System.Collections.Generic;
-    using System.Data;
-    using System.Data.Common;
-    using System.IO.Ports;
     using System.Linq;
     using System.Net;
     using System.Net.NetworkInformation;
@@ -103,22 +100,22 @@ namespace MELVILIX.DIComm
 
 
                         var res = await _udpListener.ReceiveAsync();
-                        var bReciveData = res.Buffer;
+                        var bReceiveData = res.Buffer;
                         var sender = res.RemoteEndPoint;
                         string message = "";
                         // A datagram whose first byte is 0x44 is always treated as binary,
                         // whatever its other bytes are.
-                        if (IsLikelyTextData(bReciveData))
+                        if (IsLikelyTextData(bReceiveData))
                         {
-                            message = Encoding.UTF8.GetString(bReciveData);
+                            message = Encoding.UTF8.GetString(bReceiveData);
                             ProcessReceivedMessage(message, sender);
                         }
                         else
                         {
                             // The hex text is built but not passed on; only the raw bytes go to
                             // the binary handler.
-                            message = BitConverter.ToString(bReciveData);
-                            ProcessReceivedMessage(bReciveData, sender);
+                            message = BitConverter.ToString(bReceiveData);
+                            ProcessReceivedMessage(bReceiveData, sender);
                         }
                     }
                     catch (SocketException ex)
@@ -146,36 +143,36 @@ namespace MELVILIX.DIComm
         /// <summary>
         /// 处理接收到的UDP消息
         /// </summary>
-        private void ProcessReceivedMessage(byte[] bReciveData, IPEndPoint sender)  
+        private void ProcessReceivedMessage(byte[] bReceiveData, IPEndPoint sender)  
         { 
             try
             {
 
                 // 数据有效性
-                if (bReciveData.Length == 0)
+                if (bReceiveData.Length == 0)
                 {
                     return;
                 }
 
                 // Frame layout: 0x44, 2-byte big-endian device id, type, cmd, data length, then
                 // the data. For 44 00 05 01 02 01 7F, id is 5 and the one data byte is 0x7F.
-                if (bReciveData[0] == 0x44)
+                if (bReceiveData[0] == DYDataPacket.SOF)
                 {
                     string ipa = sender.Address.ToString();
                     int port = sender.Port;
                     // A 0x44 frame shorter than 6 bytes throws IndexOutOfRangeException here, and
                     // the catch below drops the packet and reports it through Error.
-                    ushort id = (ushort)((bReciveData[1] << 8) | bReciveData[2]);
-                    byte type = bReciveData[3];
-                    byte cmd = bReciveData[4];
-                    byte datalen = bReciveData[5];
+                    ushort id = (ushort)((bReceiveData[1] << 8) | bReceiveData[2]);
+                    byte type = bReceiveData[3];
+                    byte cmd = bReceiveData[4];
+                    byte datalen = bReceiveData[5];
                     var data = new byte[datalen];
 
                     // Frames with zero data length, or shorter than the declared length, are
                     // dropped without raising a message.
-                    if (datalen > 0 && bReciveData.Length >= (6 + datalen))
+                    if (datalen > 0 && bReceiveData.Length >= (6 + datalen))
                     {
-                        Array.Copy(bReciveData, 6, data, 0, datalen);
+                        Array.Copy(bReceiveData, 6, data, 0, datalen);
 
                         TCPCommMessage message = new TCPCommMessage
                         {
@@ -242,7 +239,7 @@ namespace MELVILIX.DIComm
             if (data == null || data.Length == 0)
                 return true;
 
-            if (data[0] == 0x44 && data.Length >= 2)
+            if (data[0] == DYDataPacket.SOF && data.Length >= 2)
             {
                 return false;
             }
@@ -490,11 +487,11 @@ namespace MELVILIX.DIComm
 
             if (parameters is UDPCommParams)
             {
-                _udpPort = ((UDPCommParams)parameters).PortName;
+                _udpPort = ((UDPCommParams)parameters).Port;
 
             }
 
-            UdpPort = Convert.ToInt32(_udpPort);
+            UdpPort = _udpPort;
 
             //建立UDP连接
             if (IsUdpRunning == true)
@@ -550,7 +547,7 @@ namespace MELVILIX.DIComm
         }
 
         /// <summary>
-        /// 解析UDF查询LEVEL的数据
+        /// 解析UDP查询LEVEL的数据
         /// </summary>
         public class UDPParsedData
         {
@@ -563,9 +560,9 @@ namespace MELVILIX.DIComm
 
 
         /// <summary>
-        /// 解析UDF查询LEVEL的数据
+        /// 解析UDP查询LEVEL的数据
         /// </summary>
-        public UDPParsedData ParseUDPLeveData(byte[] devicedata, int groupindex)
+        public UDPParsedData ParseUDPLevelData(byte[] devicedata, int groupindex)
         {
             // 每组数据的固定长度
             const int groupLength = 5;
@@ -596,15 +593,13 @@ namespace MELVILIX.DIComm
             int nCurValue = nCurValueRaw / 10 - 100;
 
 
-            var parsedata = new UDPParsedData
+            // 封装结果并返回
+            return new UDPParsedData
             {
                 FC = fc,
                 AC = ac,
                 NcurValue = nCurValue
             };
-
-            // 封装结果并返回
-            return parsedata;
         }
 
 

@@ -24,7 +24,7 @@ public class NetworkJobTests : IDisposable
         var replies = new ConcurrentBag<TCPCommMessage>();
         using var udp = new UDPCommunication();
         udp.MessageReceived += (_, m) => replies.Add(m);
-        Assert.True(udp.Connect(new UDPCommParams { PortName = _host.Options.PcUdpPort }));
+        Assert.True(udp.Connect(new UDPCommParams { Port = _host.Options.PcUdpPort }));
         Assert.True(udp.IsConnected);
 
         var call = new TCPCommMessage
@@ -141,7 +141,7 @@ public class NetworkJobTests : IDisposable
         var frames = new ConcurrentQueue<TCPCommMessage>();
         using var udp = new UDPCommunication();
         udp.MessageReceived += (_, m) => { if (m.PacketType == PacketType.UDPUPLOAD) frames.Enqueue(m); };
-        Assert.True(udp.Connect(new UDPCommParams { PortName = _host.Options.PcUdpPort }));
+        Assert.True(udp.Connect(new UDPCommParams { Port = _host.Options.PcUdpPort }));
 
         using var manager = ShortManager();
         await manager.SendDeviceCommand(1, PacketType.TCPCONTROL, (byte)TcpControlCmdType.LevelUpload, new[] { (byte)LevelUploadStatus.UploadEnable }, SimulatorHost.Ip);
@@ -149,8 +149,8 @@ public class NetworkJobTests : IDisposable
         Assert.True(await SimulatorHost.WaitUntil(() => !frames.IsEmpty));
         frames.TryDequeue(out var frame);
         Assert.Equal((ushort)1, frame.DeviceId);
-        Assert.Equal(-20, udp.ParseUDPLeveData(frame.Data, 0).NcurValue);
-        Assert.Equal(-15, udp.ParseUDPLeveData(frame.Data, 1).NcurValue);
+        Assert.Equal(-20, udp.ParseUDPLevelData(frame.Data, 0).NcurValue);
+        Assert.Equal(-15, udp.ParseUDPLevelData(frame.Data, 1).NcurValue);
 
         await manager.SendDeviceCommand(1, PacketType.TCPCONTROL, (byte)TcpControlCmdType.LevelUpload, new[] { (byte)LevelUploadStatus.UploadDisable }, SimulatorHost.Ip);
         Assert.True(await SimulatorHost.WaitUntil(() => !_host.Unit(1).LevelUpload));

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using static System.Net.Mime.MediaTypeNames;
 
 namespace MELVILIX.UIComponent.Controls
 {

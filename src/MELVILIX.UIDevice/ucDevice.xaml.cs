@@ -22,7 +22,7 @@ namespace MELVILIX.UIDevice
         /// Sixteen values from 0 to 60 in steps of 4.
         /// </summary>
         private static readonly List<int> lstinput = new List<int>() { 0, 4, 8, 12, 16, 20, 24, 28, 32, 36, 40, 44, 48, 52, 56, 60 };
-        private MELVILIX.BLCommand.Company currentCompany;
+        private Company currentCompany;
         private DeviceModel deviceModel;
         private bool disposedValue = false;
         private readonly object animationLock = new object();
@@ -59,7 +59,7 @@ namespace MELVILIX.UIDevice
         /// Chains to the parameterless constructor, so InitializeControl runs first and _instanceId
         /// is set only on this path.
         /// </summary>
-        public ucDevice(DeviceModel devModel, MELVILIX.BLCommand.Company curCompany) : this()
+        public ucDevice(DeviceModel devModel, Company curCompany) : this()
         {
             _instanceId = Interlocked.Increment(ref _totalInstanceCount);
             this.AllowDrop = true;
@@ -174,7 +174,7 @@ namespace MELVILIX.UIDevice
 
         private void UcDevice_Loaded(object sender, RoutedEventArgs e)
         {
-            GetDeviceModeShowByCompnay();
+            GetDeviceModeShowByCompany();
         }
 
         /// <summary>
@@ -182,7 +182,7 @@ namespace MELVILIX.UIDevice
         /// tree. Only CYRITO gets the small style; all other cases, including unknown values, get the
         /// regular label style.
         /// </summary>
-        private void GetDeviceModeShowByCompnay()
+        private void GetDeviceModeShowByCompany()
         {
             switch (currentCompany)
             {

@@ -4,7 +4,7 @@ using System.Globalization;
 
 namespace MELVILIX.UIDevice
 {
-    public class SoleImageConverter : IValueConverter
+    public class SoloImageConverter : IValueConverter
     {
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {

@@ -75,7 +75,7 @@ namespace TNetManager
             bool? result = newFileOption.ShowDialog();
             if (result != true && !bConnectUnit) return;
             ClearProject();
-            mainModel.szCurrrentSystemFile = "Not loaded.";
+            mainModel.szCurrentSystemFile = "Not loaded.";
             // “连接设备”：新工程从设备读取
             if (result == false) StartSearch();
         }
@@ -100,7 +100,7 @@ namespace TNetManager
                 var json = CCommonInfo.DecryptData(File.ReadAllText(filePath));
                 var configData = JsonSerializer.Deserialize<CCommonInfo.ConfigurationData>(json);
                 SynSettingLoad(configData);
-                mainModel.szCurrrentSystemFile = filePath;
+                mainModel.szCurrentSystemFile = filePath;
                 _recentFilesManager.AddFile(filePath);
             }
             catch (Exception ex)

@@ -62,7 +62,7 @@ namespace TNetManager
                                 // source device. It is remembered because a later device paste
                                 // requires it to be non-zero.
                                 var copyVirtualID = Convert.ToInt32(message.Parameter);
-                                mainModel.nCopyVirtaulID = copyVirtualID;
+                                mainModel.nCopyVirtualID = copyVirtualID;
                                 var copyDevice = CCommonInfo.lstDevices.FirstOrDefault(p => { return p.nVirtualID == copyVirtualID; });
                                 var mainmodel = mainModel.EQMainModels.FirstOrDefault(p => p.DeviceModel == copyDevice);
                                 if (mainmodel != null)
@@ -92,7 +92,7 @@ namespace TNetManager
                                     // A zero in both IDs means nothing has been selected for copy
                                     // or paste yet, and the whole group paste, including the
                                     // loading window's content, is skipped.
-                                    if (mainModel.nCopyVirtaulID != 0 || mainModel.nSelectedGroupID != 0)
+                                    if (mainModel.nCopyVirtualID != 0 || mainModel.nSelectedGroupID != 0)
                                     {
                                         var devices = CCommonInfo.lstDevices.Where(p => { return p.nGroupID == mainModel.nSelectedGroupID; });
                                         if (devices != null)
@@ -270,11 +270,11 @@ namespace TNetManager
                                 {
                                     // The parameter here is the target device's virtual ID. Both
                                     // IDs must be set, and zero means unset.
-                                    mainModel.nPasteVirtaulID = Convert.ToInt32(message.Parameter);
-                                    if (mainModel.nCopyVirtaulID == 0 || mainModel.nPasteVirtaulID == 0)
+                                    mainModel.nPasteVirtualID = Convert.ToInt32(message.Parameter);
+                                    if (mainModel.nCopyVirtualID == 0 || mainModel.nPasteVirtualID == 0)
                                         return;
-                                    var paste = CCommonInfo.lstDevices.FirstOrDefault(p => { return p.nVirtualID == mainModel.nPasteVirtaulID; });
-                                    var copy = CCommonInfo.lstDevices.FirstOrDefault(p => { return p.nVirtualID == mainModel.nCopyVirtaulID; });
+                                    var paste = CCommonInfo.lstDevices.FirstOrDefault(p => { return p.nVirtualID == mainModel.nPasteVirtualID; });
+                                    var copy = CCommonInfo.lstDevices.FirstOrDefault(p => { return p.nVirtualID == mainModel.nCopyVirtualID; });
                                     // A paste needs the source and target devices in lstDevices as
                                     // well as copied data. Otherwise nothing happens.
                                     if (paste != null && copy != null && mainModel.CopiedEQData != null)

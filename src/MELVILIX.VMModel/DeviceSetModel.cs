@@ -82,7 +82,7 @@ namespace MELVILIX.VMModel
 
         #endregion
 
-        #region Contructor
+        #region Constructor
 
         /// <summary>
         /// 建立設備設定VM
@@ -117,31 +117,31 @@ namespace MELVILIX.VMModel
                 RegTextBoxNumber oRegTxtBoxNumber = (RegTextBoxNumber)(Control)sender.TemplatedParent;
 
                 //取得Text值
-                string oMoney = oRegTxtBoxNumber.Text;
+                string szValue = oRegTxtBoxNumber.Text;
 
                 //取得Step模式
                 double nStep = Convert.ToDouble(((Control)sender.TemplatedParent).Tag);
 
                 // Starts empty, so a Tag other than 1, 0.1 or 0.01 writes an empty string into the
                 // box.
-                string nOutMoney = "";
+                string szOutValue = "";
                 if (nStep == 1)
                 {
                     // Rounding to the step's decimal places removes double drift, e.g. 2.3 + 0.1
                     // gives 2.4 and not 2.4000000000000004.
-                    nOutMoney = Math.Round(Convert.ToDouble(oMoney) + 1, 0).ToString();
+                    szOutValue = Math.Round(Convert.ToDouble(szValue) + 1, 0).ToString();
                 }
                 else if (nStep == 0.1)
                 {
-                    nOutMoney = Math.Round(Convert.ToDouble(oMoney) + 0.1, 1).ToString();
+                    szOutValue = Math.Round(Convert.ToDouble(szValue) + 0.1, 1).ToString();
                 }
                 else if (nStep == 0.01)
                 {
-                    nOutMoney = Math.Round(Convert.ToDouble(oMoney) + 0.01, 2).ToString();
+                    szOutValue = Math.Round(Convert.ToDouble(szValue) + 0.01, 2).ToString();
                 }
 
                 //輸出
-                oRegTxtBoxNumber.Text = nOutMoney;
+                oRegTxtBoxNumber.Text = szOutValue;
             }
             catch (Exception)
             {
@@ -177,30 +177,30 @@ namespace MELVILIX.VMModel
                 RegTextBoxNumber oRegTxtBoxNumber = (RegTextBoxNumber)(Control)sender.TemplatedParent;
 
                 //取得Text值
-                string oMoney = oRegTxtBoxNumber.Text;
+                string szValue = oRegTxtBoxNumber.Text;
 
                 //取得Step模式
                 double nStep = Convert.ToDouble(((Control)sender.TemplatedParent).Tag);
 
                 // As in ArrowUp, an unmatched Tag step writes an empty string.
-                string nOutMoney = "";
+                string szOutValue = "";
                 if (nStep == 1)
                 {
                     // There is no lower bound, so stepping down can produce negative values such
                     // as 0 - 1 = -1.
-                    nOutMoney = Math.Round(Convert.ToDouble(oMoney) - 1, 0).ToString();
+                    szOutValue = Math.Round(Convert.ToDouble(szValue) - 1, 0).ToString();
                 }
                 else if (nStep == 0.1)
                 {
-                    nOutMoney = Math.Round(Convert.ToDouble(oMoney) - 0.1, 1).ToString();
+                    szOutValue = Math.Round(Convert.ToDouble(szValue) - 0.1, 1).ToString();
                 }
                 else if (nStep == 0.01)
                 {
-                    nOutMoney = Math.Round(Convert.ToDouble(oMoney) - 0.01, 2).ToString();
+                    szOutValue = Math.Round(Convert.ToDouble(szValue) - 0.01, 2).ToString();
                 }
 
                 //輸出
-                oRegTxtBoxNumber.Text = nOutMoney;
+                oRegTxtBoxNumber.Text = szOutValue;
             }
             catch (Exception)
             {

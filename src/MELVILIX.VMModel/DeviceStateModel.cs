@@ -7,7 +7,7 @@ namespace MELVILIX.VMModel
     /// </summary>
     public class DeviceStateModel : ObservableObject
     {
-        #region Proerties
+        #region Properties
         /// <summary>
         /// NG1 輸入准位
         /// </summary>

@@ -12,13 +12,8 @@ using SkiaSharp;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.ComponentModel.DataAnnotations;
 using System.Linq;
-using System.Security.Cryptography;
-using System.Security.Policy;
 using System.Text.Json.Serialization;
-using System.Threading.Channels;
-using System.Timers;
 
 
 namespace MELVILIX.VMModel
@@ -125,7 +120,7 @@ namespace MELVILIX.VMModel
                     // X is stored as log10(f) so the log-spaced frequencies sit evenly along the
                     // axis. For example, 20 Hz gives about 1.30 and 20 kHz gives about 4.30.
                     pointsPool[bandIndex][i].X = Math.Log10(frequencies[i]);
-                    pointsPool[bandIndex][i].Y = Convert.ToDouble(result[i].y);
+                    pointsPool[bandIndex][i].Y = result[i].y;
                 }
                 return pointsPool[bandIndex];
             }
@@ -140,7 +135,7 @@ namespace MELVILIX.VMModel
                 {
                     points[i] = new ObservablePoint(
                         Math.Log10(frequencies[i]),
-                        Convert.ToDouble(result[i].y)
+                        result[i].y
                     );
                 }
                 return points;
@@ -472,12 +467,12 @@ namespace MELVILIX.VMModel
             List<double> freq1 = new List<double>(frequencies);
             List<(double freq, double gain)> result = SignalInfo.GenerateFilterResponse(type, freq, freq1, 48000, q, gain);
 
-            ObservablePoint[] points5 = new ObservablePoint[frequencies.Length];
+            ObservablePoint[] points = new ObservablePoint[frequencies.Length];
             for (int i = 0; i < frequencies.Length; i++)
             {
-                points5[i] = new ObservablePoint(Math.Log10(frequencies[i]), Convert.ToDouble(result[i].gain));
+                points[i] = new ObservablePoint(Math.Log10(frequencies[i]), result[i].gain);
             }
-            return points5;
+            return points;
         }
 
         /// <summary>

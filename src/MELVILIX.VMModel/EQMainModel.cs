@@ -200,7 +200,7 @@ namespace MELVILIX.VMModel
             WeakReferenceMessenger.Default.Send(new CommandEQMessage(EQBindFilterCommand.EQBindFilterCmdDisableClick, stbindfilter));
         }
 
-        #region TextBoxNumper箭头控件特殊处理
+        #region TextBoxNumber箭头控件特殊处理
 
         /// <summary>
         /// 在Loaded事件中查找箭头按钮

@@ -29,11 +29,11 @@ namespace MELVILIX.VMModel
             /// Device and group selection have separate flags; nothing here keeps them mutually
             /// exclusive.
             /// </summary>
-            private bool bdeiveselected;     //是否已选择设备
+            private bool bdeviceselected;     //是否已选择设备
             public bool bDeviceSelected
             {
-                get { return bdeiveselected; }
-                set { SetProperty(ref bdeiveselected, value); }
+                get { return bdeviceselected; }
+                set { SetProperty(ref bdeviceselected, value); }
             }
 
             private bool bgroupselected;     //是否已选择分组
@@ -95,24 +95,24 @@ namespace MELVILIX.VMModel
             /// Copy and paste virtual IDs are only cached here and never checked against each
             /// other.
             /// </summary>
-            private int ncopyvirtaulid;    //拷贝设备的虚拟ID缓存
-            public int nCopyVirtaulID
+            private int ncopyvirtualid;    //拷贝设备的虚拟ID缓存
+            public int nCopyVirtualID
             {
-                get { return ncopyvirtaulid; }
-                set { SetProperty(ref ncopyvirtaulid, value); }
+                get { return ncopyvirtualid; }
+                set { SetProperty(ref ncopyvirtualid, value); }
             }
-            private int npastevirtaulid;    //粘贴设备的虚拟ID缓存
-            public int nPasteVirtaulID
+            private int npastevirtualid;    //粘贴设备的虚拟ID缓存
+            public int nPasteVirtualID
             {
-                get { return npastevirtaulid; }
-                set { SetProperty(ref npastevirtaulid, value); }
+                get { return npastevirtualid; }
+                set { SetProperty(ref npastevirtualid, value); }
             }
 
             /// <summary>
             /// Display text shown until a system file has been loaded.
             /// </summary>
             private string szcurrentsystemfile = "Not loaded.";    //当前系统文件
-            public string szCurrrentSystemFile
+            public string szCurrentSystemFile
             {
                 get { return szcurrentsystemfile; }
                 set { SetProperty(ref szcurrentsystemfile, value); }

@@ -290,7 +290,7 @@ namespace TNetManager
 
                     // 构建取消指示信号命令
                     byte[] cmdData = { 0x00 };
-                    var packet = DYDataPacketBuilder.CreateDeviceControlPacket((ushort)nDeviceAddress, (byte)PacketType.TCPCONTROL, (byte)TCPWACommunication.TcpControlCmdType.LevelUpload, cmdData);
+                    var packet = DYDataPacketBuilder.CreateDeviceControlPacket(nDeviceAddress, (byte)PacketType.TCPCONTROL, (byte)TCPWACommunication.TcpControlCmdType.LevelUpload, cmdData);
                     CCommonInfo.TcpShortManager.SendDeviceCommand(nDeviceAddress, PacketType.TCPCONTROL, (byte)TCPWACommunication.TcpControlCmdType.LevelUpload, cmdData, device.szIpAddress);
                 }
             }
@@ -492,7 +492,7 @@ namespace TNetManager
                     {
                         // The local model takes the new ID right after the send, without waiting
                         // for a reply from the device. It is matched by the old ID.
-                        device.nDeviceID = (int?)nNewID;
+                        device.nDeviceID = nNewID;
                     }
                 }
             }

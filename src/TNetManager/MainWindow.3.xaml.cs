@@ -42,12 +42,12 @@ namespace TNetManager
             {
                 // Level bytes are offset by 60. For example, a raw value of 60 gives 0 and a raw
                 // value of 0 gives -60.
-                deviceState.nInputLevel = (int)(data[0]) - 60;
-                deviceState.nLowLevel = (int)(data[1]) - 60;
-                deviceState.nMidLevel = (int)(data[2]) - 60;
-                deviceState.nHighLevel = (int)(data[3]) - 60;
+                deviceState.nInputLevel = data[0] - 60;
+                deviceState.nLowLevel = data[1] - 60;
+                deviceState.nMidLevel = data[2] - 60;
+                deviceState.nHighLevel = data[3] - 60;
                 // The tilt byte is offset by 90, so a raw value of 90 means 0.
-                deviceState.nTilt = (int)(data[4]) - 90;
+                deviceState.nTilt = data[4] - 90;
                 deviceState.nAC = (data[5] << 8) | data[6];
 
                 // The temperature is a big-endian 16-bit value in tenths of a degree, offset by
@@ -69,26 +69,26 @@ namespace TNetManager
                 deviceState.bLimit = (data[11] == 1);
                 // Byte 12 is stored both as a raw number and as two flags. A value of 1 sets bSIG,
                 // 2 sets bCLIP, and any other value sets neither.
-                deviceState.nSignalType = (int)data[12];
+                deviceState.nSignalType = data[12];
                 deviceState.bSIG = (data[12] == 1);
                 deviceState.bCLIP = (data[12] == 2);
-                deviceState.nHPF = (int)data[13];
-                deviceState.nLPF = (int)data[14];
-                deviceState.nMode = (int)data[15];
-                deviceState.nAAC = (int)data[16];
+                deviceState.nHPF = data[13];
+                deviceState.nLPF = data[14];
+                deviceState.nMode = data[15];
+                deviceState.nAAC = data[16];
                 deviceState.bMute = (data[17] == 1);
                 deviceState.bPolarity = (data[18] == 1);
                 deviceState.nDelay = UtilBaseInfo.ConvertDelayToMs(((data[19] << 8) | data[20]));
                 // The gain byte is offset by 80. For example, a raw value of 100 gives +20 and a
                 // raw value of 20 gives -60.
-                deviceState.nGain = (int)(data[21]) - 80; //nGain: 20 --- -60(step:1) 协议 原码 FF CFF 负 十六进制
+                deviceState.nGain = data[21] - 80; //nGain: 20 --- -60(step:1) 协议 原码 FF CFF 负 十六进制
                 deviceState.bRestoreDefault = (data[22] == 1);
                 // These enable flags are inverted: 0x00 means enabled, and any other value means
                 // disabled.
                 deviceState.bEQEnabled = (data[23] == 0x00);
                 deviceState.bModeEnabled = (data[24] == 0x00);
                 deviceState.bAACEnabled = (data[25] == 0x00);
-                deviceState.nTestToneVolume = (int)data[26];
+                deviceState.nTestToneVolume = data[26];
             }
             catch (Exception)
             {
@@ -1108,7 +1108,7 @@ namespace TNetManager
                                     // The ID is truncated to 16 bits before widening to uint. For
                                     // example, 70000 would become 4464.
                                     bool blong = await CCommonInfo.TcpLongManager.AddDeviceAsync(
-                                        (uint)(ushort)ndeviceid,                // 设备ID
+                                        (ushort)ndeviceid,                // 设备ID
                                         szipaddress,             // 设备IP（参数传入）
                                         CCommonInfo.nTCPLongPort,                         // 固定端口
                                         10, 10
@@ -1173,7 +1173,7 @@ namespace TNetManager
 
                         //开启长连接
                         bool blong = await CCommonInfo.TcpLongManager.AddDeviceAsync(
-                                        (uint)(ushort)nfinddeviceid,                // 设备ID
+                                        (ushort)nfinddeviceid,                // 设备ID
                                         szdeviceipaddress,             // 设备IP（参数传入）
                                         CCommonInfo.nTCPLongPort,                         // 固定端口
                                         10, 10

@@ -179,7 +179,7 @@ namespace TNetManager
                                                                         // 同时发送所有参数
                                                                         deviceCmds.Add(new DeviceCommandInfo
                                                                         {
-                                                                            DeviceId = (ushort)nDeviceID,
+                                                                            DeviceId = nDeviceID,
                                                                             PacketType = PacketType.OUTPUT1,
                                                                             CmdType = (byte)actualCmdType,
                                                                             CmdData = getDataFunc(inputBandData),
@@ -341,7 +341,7 @@ namespace TNetManager
                                                             // 同时发送所有参数
                                                             deviceCmds.Add(new DeviceCommandInfo
                                                             {
-                                                                DeviceId = (ushort)nDeviceID,
+                                                                DeviceId = nDeviceID,
                                                                 PacketType = PacketType.OUTPUT1,
                                                                 CmdType = (byte)actualCmdType,
                                                                 CmdData = getDataFunc(inputBandData),
@@ -548,7 +548,7 @@ namespace TNetManager
                                         case EQBindFilterCommand.EQBindFilterCmdFilterClick:
                                         {
                                             var inputband = mainmodel.lstInputBand[bindFilter.nPointIndex];
-                                            inputband.nBandType = (int)Convert.ToInt16(bindFilter.commandValue);
+                                            inputband.nBandType = Convert.ToInt16(bindFilter.commandValue);
                                             if (device.bOnline)
                                             {
                                                 if (CCommonInfo.communicationMode == CommunicationMode.TCP)
@@ -583,7 +583,7 @@ namespace TNetManager
                                         case EQBindFilterCommand.EQBindFilterCmdSlopefilterClick:
                                         {
                                             var inputband = mainmodel.lstInputBand[bindFilter.nPointIndex];
-                                            inputband.nSlpoe = (int)Convert.ToInt16(bindFilter.commandValue);
+                                            inputband.nSlpoe = Convert.ToInt16(bindFilter.commandValue);
                                             // Slope is not sent for band types 0 and 5, though the
                                             // local value and saved state still change.
                                             if (device.bOnline && inputband.nBandType != 0 && inputband.nBandType != 5)
@@ -845,7 +845,7 @@ namespace TNetManager
                                                     {
                                                         byte[] eqData = new byte[] { (byte)(eqState ? 0xff : 0x00) };
                                                         await CCommonInfo.TcpShortManager.SendDeviceCommand(
-                                                            (ushort)nDeviceID!,
+                                                            nDeviceID!,
                                                             PacketType.OUTPUT1,
                                                             (byte)OutputCmdType.EqAllSwitch,
                                                             eqData,
@@ -865,7 +865,7 @@ namespace TNetManager
                                                     {
                                                         byte[] eqData = new byte[] { 0xAA };
                                                         await CCommonInfo.TcpShortManager.SendDeviceCommand(
-                                                            (ushort)nDeviceID!,
+                                                            nDeviceID!,
                                                             PacketType.OUTPUT1,
                                                             (byte)OutputCmdType.EqFlatten,
                                                             eqData,
@@ -898,7 +898,7 @@ namespace TNetManager
                                                         byte[] bypassData = new byte[] { (byte)(inputband.bBypass ? 0x00 : 0xFF) };
 
                                                         await CCommonInfo.TcpShortManager.SendDeviceCommand(
-                                                            (ushort)nDeviceID!,
+                                                            nDeviceID!,
                                                             PacketType.OUTPUT1,
                                                             TCPDeviceCmdTypeData.GetEqBandCmdFromIndex(EQBindFilterCommand.EQBindFilterCmdDisableClick, bindFilter.nPointIndex),
                                                             bypassData,
@@ -913,14 +913,14 @@ namespace TNetManager
                                         case EQBindFilterCommand.EQBindFilterCmdFilterClick:
                                             {
                                                 var inputband = mainmodel.lstInputBand[bindFilter.nPointIndex];
-                                                inputband.nBandType = (int)Convert.ToInt16(bindFilter.commandValue);
+                                                inputband.nBandType = Convert.ToInt16(bindFilter.commandValue);
                                                 if (device.bOnline)
                                                 {
                                                     if (CCommonInfo.communicationMode == CommunicationMode.TCP)
                                                     {
-                                                        byte[] filterTypeData = TCPDeviceCmdTypeData.CreateEqBandFilterTypeData((int)inputband.nBandType);
+                                                        byte[] filterTypeData = TCPDeviceCmdTypeData.CreateEqBandFilterTypeData(inputband.nBandType);
                                                         await CCommonInfo.TcpShortManager.SendDeviceCommand(
-                                                            (ushort)nDeviceID!,
+                                                            nDeviceID!,
                                                             PacketType.OUTPUT1,
                                                             TCPDeviceCmdTypeData.GetEqBandCmdFromIndex(message.EQBindFilterCommand, bindFilter.nPointIndex),
                                                             filterTypeData,
@@ -935,14 +935,14 @@ namespace TNetManager
                                         case EQBindFilterCommand.EQBindFilterCmdSlopefilterClick:
                                             {
                                                 var inputband = mainmodel.lstInputBand[bindFilter.nPointIndex];
-                                                inputband.nSlpoe = (int)Convert.ToInt16(bindFilter.commandValue);
+                                                inputband.nSlpoe = Convert.ToInt16(bindFilter.commandValue);
                                                 if (device.bOnline)
                                                 {
                                                     if (CCommonInfo.communicationMode == CommunicationMode.TCP)
                                                     {
-                                                        byte[] slopeData = TCPDeviceCmdTypeData.CreateEQBandSlopeData((int)inputband.nSlpoe);
+                                                        byte[] slopeData = TCPDeviceCmdTypeData.CreateEQBandSlopeData(inputband.nSlpoe);
                                                         await CCommonInfo.TcpShortManager.SendDeviceCommand(
-                                                            (ushort)nDeviceID!,
+                                                            nDeviceID!,
                                                             PacketType.OUTPUT1,
                                                             TCPDeviceCmdTypeData.GetEqBandCmdFromIndex(message.EQBindFilterCommand, bindFilter.nPointIndex),
                                                             slopeData,
@@ -964,7 +964,7 @@ namespace TNetManager
                                                     {
                                                         byte[] qData = TCPDeviceCmdTypeData.CreateEQBandQData(inputband.dQ);
                                                         await CCommonInfo.TcpShortManager.SendDeviceCommand(
-                                                            (ushort)nDeviceID!,
+                                                            nDeviceID!,
                                                             PacketType.OUTPUT1,
                                                             TCPDeviceCmdTypeData.GetEqBandCmdFromIndex(message.EQBindFilterCommand, bindFilter.nPointIndex),
                                                             qData,
@@ -988,7 +988,7 @@ namespace TNetManager
                                                         // example, 1000.7 is sent as 1000.
                                                         byte[] freqData = TCPDeviceCmdTypeData.CreateEQBandFrequencyData((int)inputband.dFreq);
                                                         await CCommonInfo.TcpShortManager.SendDeviceCommand(
-                                                            (ushort)nDeviceID!,
+                                                            nDeviceID!,
                                                             PacketType.OUTPUT1,
                                                             TCPDeviceCmdTypeData.GetEqBandCmdFromIndex(message.EQBindFilterCommand, bindFilter.nPointIndex),
                                                             freqData,
@@ -1010,7 +1010,7 @@ namespace TNetManager
                                                     {
                                                         byte[] gainData = TCPDeviceCmdTypeData.CreateEQBandBoostData(inputband.dGain);
                                                         await CCommonInfo.TcpShortManager.SendDeviceCommand(
-                                                            (ushort)nDeviceID!,
+                                                            nDeviceID!,
                                                             PacketType.OUTPUT1,
                                                             TCPDeviceCmdTypeData.GetEqBandCmdFromIndex(message.EQBindFilterCommand, bindFilter.nPointIndex),
                                                             gainData,
@@ -1046,7 +1046,7 @@ namespace TNetManager
                                                         // 先Gain后Frequency（和原UDP设计保持一致）
                                                         byte[] gainData = TCPDeviceCmdTypeData.CreateEQBandBoostData(inputband.dGain);
                                                         await CCommonInfo.TcpShortManager.SendDeviceCommand(
-                                                            (ushort)nDeviceID!,
+                                                            nDeviceID!,
                                                             PacketType.OUTPUT1,
                                                             TCPDeviceCmdTypeData.GetEqBandCmdFromIndex(EQBindFilterCommand.EQBindFilterCmdGainSet, bindFilter.nPointIndex),
                                                             gainData,
@@ -1060,9 +1060,9 @@ namespace TNetManager
                                                         // OverflowException above 32767. It is a different
                                                         // conversion from the plain cast used for a
                                                         // frequency-only edit.
-                                                        byte[] freqData = TCPDeviceCmdTypeData.CreateEQBandFrequencyData((int)Convert.ToInt16(inputband.dFreq));
+                                                        byte[] freqData = TCPDeviceCmdTypeData.CreateEQBandFrequencyData(Convert.ToInt16(inputband.dFreq));
                                                         await CCommonInfo.TcpShortManager.SendDeviceCommand(
-                                                            (ushort)nDeviceID!,
+                                                            nDeviceID!,
                                                             PacketType.OUTPUT1,
                                                             TCPDeviceCmdTypeData.GetEqBandCmdFromIndex(EQBindFilterCommand.EQBindFilterCmdFreqSet, bindFilter.nPointIndex),
                                                             freqData,

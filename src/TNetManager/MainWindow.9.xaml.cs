@@ -231,9 +231,9 @@ namespace TNetManager
                                 case OutputCmdType.Mode:
                                     if (1 == nCmdType3)
                                     {
-                                        curDevice.DeviceStateModel.nMode = (int)nCmdDate[0];
-                                        curDevice.nMode = (int)nCmdDate[0];
-                                        curDevice.nSAMode = (int)nCmdDate[0];
+                                        curDevice.DeviceStateModel.nMode = nCmdDate[0];
+                                        curDevice.nMode = nCmdDate[0];
+                                        curDevice.nSAMode = nCmdDate[0];
                                     }
                                     break;
                                 case OutputCmdType.AacSwitch:
@@ -246,8 +246,8 @@ namespace TNetManager
                                  case OutputCmdType.AacType:
                                         if (1 == nCmdType3)
                                         {
-                                            curDevice.DeviceStateModel.nAAC =(int)nCmdDate[0];
-                                            curDevice.nAAC =(int)nCmdDate[0];
+                                            curDevice.DeviceStateModel.nAAC = nCmdDate[0];
+                                            curDevice.nAAC = nCmdDate[0];
                                         }
                                     break;
                             }
@@ -259,7 +259,7 @@ namespace TNetManager
                                 case SystemCmdType.DeviceAcVoltage:
                                     if (2 == nCmdType3)
                                     {
-                                        curDevice.DeviceStateModel.nAC =(int)BitConverter.ToUInt16(new byte[] { nCmdDate[1], nCmdDate[0] }, 0);
+                                        curDevice.DeviceStateModel.nAC = BitConverter.ToUInt16(new byte[] { nCmdDate[1], nCmdDate[0] }, 0);
                                     }
                                     break;
                                 case SystemCmdType.AmplifierTemperature:
@@ -278,7 +278,7 @@ namespace TNetManager
                                 case SystemCmdType.FanSpeed:
                                     if (2 == nCmdType3)
                                     {
-                                        curDevice.DeviceStateModel.nFan = (int)BitConverter.ToUInt16(new byte[] { nCmdDate[1], nCmdDate[0] }, 0);
+                                        curDevice.DeviceStateModel.nFan = BitConverter.ToUInt16(new byte[] { nCmdDate[1], nCmdDate[0] }, 0);
                                     }
                                     break;
                             }
@@ -550,9 +550,9 @@ namespace TNetManager
                                     if (1 == nCmdType3)
                                     {
                                         // The same byte feeds the state model, nMode and nSAMode.
-                                        curDevice.DeviceStateModel.nMode = (int)nCmdDate[0];
-                                        curDevice.nMode = (int)nCmdDate[0];
-                                        curDevice.nSAMode = (int)nCmdDate[0];
+                                        curDevice.DeviceStateModel.nMode = nCmdDate[0];
+                                        curDevice.nMode = nCmdDate[0];
+                                        curDevice.nSAMode = nCmdDate[0];
                                     }
                                     break;
                                 case OutputCmdType.AacSwitch:
@@ -565,8 +565,8 @@ namespace TNetManager
                                 case OutputCmdType.AacType:
                                     if (1 == nCmdType3)
                                     {
-                                        curDevice.DeviceStateModel.nAAC = (int)nCmdDate[0];
-                                        curDevice.nAAC = (int)nCmdDate[0];
+                                        curDevice.DeviceStateModel.nAAC = nCmdDate[0];
+                                        curDevice.nAAC = nCmdDate[0];
                                     }
                                     break;
                             }
@@ -582,7 +582,7 @@ namespace TNetManager
                                     {
                                         // The big-endian 16-bit value is stored as is, with no
                                         // scaling. Fan speed below is handled the same way.
-                                        curDevice.DeviceStateModel.nAC = (int)BitConverter.ToUInt16(new byte[] { nCmdDate[1], nCmdDate[0] }, 0);
+                                        curDevice.DeviceStateModel.nAC = BitConverter.ToUInt16(new byte[] { nCmdDate[1], nCmdDate[0] }, 0);
                                     }
                                     break;
                                 case SystemCmdType.AmplifierTemperature:
@@ -606,7 +606,7 @@ namespace TNetManager
                                 case SystemCmdType.FanSpeed:
                                     if (2 == nCmdType3)
                                     {
-                                        curDevice.DeviceStateModel.nFan = (int)BitConverter.ToUInt16(new byte[] { nCmdDate[1], nCmdDate[0] }, 0);
+                                        curDevice.DeviceStateModel.nFan = BitConverter.ToUInt16(new byte[] { nCmdDate[1], nCmdDate[0] }, 0);
                                     }
                                     break;
                             }

@@ -8,10 +8,7 @@ using MELVILIX.BLCommand;
 
 namespace MELVILIX.VMModel
 {
-        using System;
         using System.Windows;
-        using global::MELVILIX.BLCommand;
-        using global::MELVILIX.BLSignal;
 
         /// <summary>
         /// 分组数据模型，用于管理和显示音频输出分组的配置信息

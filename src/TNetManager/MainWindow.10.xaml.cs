@@ -1,32 +1,16 @@
 using System;
 using System.IO;
-using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.Mime;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Markup;
-using System.Windows.Media.Effects;
 using MELVILIX.DIComm;
 using MELVILIX.VMModel;
-using Microsoft.Win32;
 using MELVILIX.BLService;
 using PacketType = MELVILIX.BLService.TCPWACommunication.PacketType;
-using System.Windows.Automation;
-using System.Net.NetworkInformation;
-using System.Security.Cryptography;
-using Application = System.Windows.Application;
-using Button = System.Windows.Controls.Button;
-using ComboBox = System.Windows.Controls.ComboBox;
 using Expander = System.Windows.Controls.Expander;
-using File = System.IO.File;
 using MessageBox = System.Windows.MessageBox;
-using Point = System.Windows.Point;
-using MELVILIX.UIComponent;
-using SkiaSharp;
-using System.Windows.Threading;
 
 namespace TNetManager
 {

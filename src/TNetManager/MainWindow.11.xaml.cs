@@ -1,29 +1,4 @@
-using CommunityToolkit.Mvvm.Messaging;
-using MELVILIX.BLService;
-using MELVILIX.UIComponent;
-using MELVILIX.UIDevice;
-using NLog;
-using SkiaSharp;
-using SkiaSharp.HarfBuzz;
-using System.Collections.Concurrent;
 using System.Net.Http;
-using System.Net.Http.Json;
-using System.Runtime.ConstrainedExecution;
-using System.Text.Json;
-using System.Windows;
-using System.Windows.Controls;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Diagnostics.Eventing.Reader;
-using System.Windows.Controls.Primitives;
-using System.Reflection.Emit;
-using System.Windows.Media.Media3D;
-using System.Windows.Threading;
-using System.CodeDom.Compiler;
-using System.ComponentModel.Design;
-using MELVILIX.BLSignal;
-using System.Windows.Media.Animation;
-
 namespace TNetManager
 {
    public partial class MainWindow

@@ -8,7 +8,6 @@ using System.Windows.Controls;
 using MELVILIX.BLService;
 using MELVILIX.DIComm;
 using MELVILIX.UIDevice;
-using MELVILIX.VMModel;
 using Microsoft.Win32;
 using static MELVILIX.BLService.TCPWACommunication;
 using PacketType = MELVILIX.BLService.TCPWACommunication.PacketType;

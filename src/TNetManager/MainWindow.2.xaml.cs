@@ -1,33 +1,17 @@
 using MELVILIX.BLService;         // 添加对新库的引用
-using MELVILIX.BLSignal;          // 添加对新库的引用
 using System.IO;
 using System;
 using System.Collections.Generic;
-using System.ComponentModel; // 添加System.ComponentModel命名空间以使用DependencyPropertyDescriptor
 using System.Linq;
-using System.Net;
 using System.Text;
-using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using System.Runtime.CompilerServices;
-using System.Windows.Interop;
-using System.Windows.Controls;
-using System.Windows.Documents;
-using System.Windows.Shapes;
-using System.Windows.Threading;
-using CommunityToolkit.Mvvm.Input;
 using PacketType = MELVILIX.BLService.TCPWACommunication.PacketType;
 using DYDataPacketBuilder = MELVILIX.BLService.TCPWACommunication.DYDataPacketBuilder;
 using MELVILIX.DIComm;
-using MELVILIX.UIDevice;
 using MELVILIX.VMModel;
-using NLog;
-using System.Windows.Markup;
-using System.Windows.Media.Media3D;
 using DeviceModel = MELVILIX.VMModel.DeviceModel;
-using Path = System.IO.Path;
 
 namespace TNetManager
 {

@@ -2,18 +2,13 @@ using MELVILIX.BLService;
 using MELVILIX.BLSignal;
 using MELVILIX.DIComm;
 using MELVILIX.VMModel;
-using NLog;
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media.Animation;
 
 namespace TNetManager
 {

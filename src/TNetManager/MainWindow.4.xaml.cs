@@ -1,22 +1,9 @@
-using NLog;
 using System.Linq;
-using System.Net.NetworkInformation;
 using System.Windows;
-using System.Windows.Automation.Peers;
-using System.Windows.Controls;
 using MELVILIX.BLService;
-using MELVILIX.VMModel;
-using MELVILIX.UIComponent;
 using MELVILIX.DIComm;
-using System.Collections;
-using System.Collections.Concurrent;
 using System;
 using System.Collections.Generic;
-using static TNetManager.CCommonInfo;
-using System.Windows.Controls.Primitives;
-using Microsoft.Win32;
-using System.Security.Cryptography;
-using System.Windows.Threading;
 
 namespace TNetManager
 {

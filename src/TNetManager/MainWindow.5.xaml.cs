@@ -1,21 +1,11 @@
 using MELVILIX.BLCommand;
-using MELVILIX.DIComm;
 using DY.UIControl;
-using MELVILIX.UIDevice;
 using MELVILIX.VMModel;
-using NLog;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
-using System.Net.NetworkInformation;
-using System.Runtime.Intrinsics.Arm;
-using System.Text.Json;
-using System.Threading.Channels;
 using System.Threading.Tasks;
-using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Documents;
 using Window = System.Windows.Window;
 
 namespace TNetManager

@@ -1,27 +1,18 @@
 using MELVILIX.BLService;
 using MELVILIX.DIComm;
-using MELVILIX.UIComponent;
 using DY.UIControl;
 using MELVILIX.UIDevice;
 using MELVILIX.VMModel;
 using Microsoft.Win32;
-using SkiaSharp;
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net.NetworkInformation;
-using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading;
-using System.Threading.Channels;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Documents;
-using static MELVILIX.VMModel.MainModel;
 
 namespace TNetManager;
 

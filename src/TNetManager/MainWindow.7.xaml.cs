@@ -4,11 +4,9 @@ using MELVILIX.DIComm;
 using MELVILIX.UIDevice;
 using MELVILIX.VMModel;
 using Microsoft.Win32;
-using NLog;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Interop;
 using System.Windows.Media;
 
 

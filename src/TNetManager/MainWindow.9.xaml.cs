@@ -1,25 +1,15 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.NetworkInformation;
 using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using System.Windows.Input;
-using System.Windows.Interop;
-using System.Windows.Media.Animation;
-using System.Windows.Threading;
 using MELVILIX.BLService;
 using MELVILIX.BLSignal;
 using MELVILIX.DIComm;
-using MELVILIX.UIComponent;
 using MELVILIX.VMModel;
-using Microsoft.Win32;
-using NLog;
 using static MELVILIX.BLService.TCPWACommunication;
 using PacketType = MELVILIX.BLService.TCPWACommunication.PacketType;
-using static System.Runtime.InteropServices.JavaScript.JSType;
 using MELVILIX.UIDevice;
 
 namespace TNetManager

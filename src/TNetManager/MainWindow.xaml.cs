@@ -1,15 +1,12 @@
 using CommunityToolkit.Mvvm.Messaging;
 using MELVILIX.BLCommand;
-using MELVILIX.BLService;
 using MELVILIX.DIComm;
 using DY.UIControl;
-using MELVILIX.UIDevice;
 using MELVILIX.VMModel;
 using System.Collections.Concurrent;
 using System.Net;
 using System.Threading.Channels;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;

@@ -1,12 +1,7 @@
-using CommunityToolkit.Mvvm.ComponentModel;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Threading;
-using static TNetManager.MainWindow;
 using MELVILIX.DIComm;
 
 

@@ -2,11 +2,9 @@ using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Media.Animation;
 using System.Linq;
 using System.Collections.ObjectModel;
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Channels;
@@ -15,13 +13,10 @@ using MELVILIX.BLService;
 using static MELVILIX.BLService.FirmwareParser;
 using static MELVILIX.BLService.TCPWACommunication;
 using PacketType = MELVILIX.BLService.TCPWACommunication.PacketType;
-using MELVILIX.BLSignal;
 using MELVILIX.DIComm;
-using MELVILIX.UIComponent.Controls;
 using MELVILIX.VMModel;
 using Microsoft.Win32;
 using CommunityToolkit.Mvvm.Input;
-using NLog.Targets;
 
 namespace TNetManager
 {

@@ -1,4 +1,3 @@
-using MELVILIX.BLService;
 using MELVILIX.DIComm;
 using MELVILIX.VMModel;
 using PacketType = MELVILIX.BLService.TCPWACommunication.PacketType;

@@ -1,4 +1,3 @@
-using System.Text;
 using MELVILIX.BLCommand;
 
 namespace MELVILIX.BLService;

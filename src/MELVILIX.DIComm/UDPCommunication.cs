@@ -2,11 +2,9 @@ namespace MELVILIX.DIComm
 {
     using static MELVILIX.BLService.TCPWACommunication;
     using System;
-    using System.Collections.Concurrent;
     using System.Collections.Generic;
     using System.Linq;
     using System.Net;
-    using System.Net.NetworkInformation;
     using System.Net.Sockets;
     using System.Text;
     using System.Threading;

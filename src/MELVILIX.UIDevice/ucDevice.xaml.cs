@@ -1,5 +1,4 @@
 using MELVILIX.BLCommand;
-using MELVILIX.UIComponent.Controls;
 using MELVILIX.VMModel;
 using System;
 using System.Collections.Generic;
@@ -12,7 +11,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using CommunityToolkit.Mvvm.Messaging;
-using System.Windows.Controls.Primitives;
 
 namespace MELVILIX.UIDevice
 {

@@ -1,9 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using MELVILIX.BLCommand;
-using MELVILIX.BLService;
 using MELVILIX.BLSignal;
-using MELVILIX.UIComponent;
 using LiveChartsCore;
 using LiveChartsCore.Defaults;
 using LiveChartsCore.SkiaSharpView;

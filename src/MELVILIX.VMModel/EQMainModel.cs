@@ -1,17 +1,13 @@
 using System;
 using System.Collections.ObjectModel;
-using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using System.Windows.Input;
-using System.Windows.Media.Animation;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
 using MELVILIX.BLCommand;
 using MELVILIX.UIComponent.Controls;
 using NLog;
-using SkiaSharp;
 
 namespace MELVILIX.VMModel
 {

@@ -1,6 +1,5 @@
 using System;
 using MELVILIX.BLSignal;
-using CommunityToolkit.Mvvm;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
@@ -8,7 +7,6 @@ using MELVILIX.BLCommand;
 
 namespace MELVILIX.VMModel
 {
-        using System.Windows;
 
         /// <summary>
         /// 分组数据模型，用于管理和显示音频输出分组的配置信息

@@ -1,4 +1,3 @@
-using CommunityToolkit.Mvvm;
 using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace MELVILIX.VMModel

@@ -1,6 +1,4 @@
-using MELVILIX.BLService;
 using System.Collections.ObjectModel;
-using CommunityToolkit.Mvvm;
 using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace MELVILIX.VMModel

@@ -1,10 +1,8 @@
-using CommunityToolkit.Mvvm;
 using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace MELVILIX.VMModel;
 
 using System.Net;
-using System.Runtime.CompilerServices;
 
 /// <summary>
 /// 表示网络接口模型类，用于在WPF界面显示网卡信息

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.ObjectModel;
-using System.Runtime.CompilerServices;
 using System.Windows.Media;
-using CommunityToolkit.Mvvm;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using MELVILIX.BLService;

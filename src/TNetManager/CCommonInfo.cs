@@ -37,7 +37,7 @@ namespace TNetManager
         public static CommunicationMode communicationMode = CommunicationMode.TCP;
 
         // 通讯对象：只创建一次，卸载时总能使用
-        public static readonly SerialCommunication WiredArrayComunication = new SerialCommunication();
+        public static readonly SerialCommunication WiredArrayCommunication = new SerialCommunication();
         public static readonly UDPCommunication UDPCommunication = new UDPCommunication();
         public static readonly TCPShortManager TcpShortManager = new TCPShortManager();
         // One long link per device: the program takes up to 64 devices (OperAddDevice).
@@ -83,7 +83,7 @@ namespace TNetManager
 
         public static void GetComPorts()
         {
-            lstComPorts = WiredArrayComunication.GetComList();
+            lstComPorts = WiredArrayCommunication.GetComList();
         }
 
         /// <summary>

@@ -199,7 +199,7 @@ namespace TNetManager
             // set before this window is constructed.
             SetLogoImage();
             SetApplicationTitle();
-            SetDeiveModeStyleByCompany();
+            SetDeviceModeStyleByCompany();
         }
         private void SetLogoImage()
         {
@@ -258,7 +258,7 @@ namespace TNetManager
             }
             return retImagePath;
         }
-        private void SetDeiveModeStyleByCompany()
+        private void SetDeviceModeStyleByCompany()
         {
             switch (CCommonInfo.currentCompany)
             {
@@ -437,9 +437,9 @@ namespace TNetManager
             {
                 case MELVILIX.DIComm.CommunicationMode.RS485:
                     // 事件处理
-                    CCommonInfo.WiredArrayComunication.MessageReceived += WiredArrayComunication_MessageReceived;
-                    CCommonInfo.WiredArrayComunication.StatusChanged += WiredArrayComunication_StatusChanged;
-                    CCommonInfo.WiredArrayComunication.Error += WiredArrayComunication_Error;
+                    CCommonInfo.WiredArrayCommunication.MessageReceived += WiredArrayCommunication_MessageReceived;
+                    CCommonInfo.WiredArrayCommunication.StatusChanged += WiredArrayCommunication_StatusChanged;
+                    CCommonInfo.WiredArrayCommunication.Error += WiredArrayCommunication_Error;
                     break;
                 case MELVILIX.DIComm.CommunicationMode.TCP:
                     //UDP
@@ -465,9 +465,9 @@ namespace TNetManager
         /// </summary>
         private void UnsubscribeAllEvents()
         {
-            CCommonInfo.WiredArrayComunication.MessageReceived -= WiredArrayComunication_MessageReceived;
-            CCommonInfo.WiredArrayComunication.StatusChanged -= WiredArrayComunication_StatusChanged;
-            CCommonInfo.WiredArrayComunication.Error -= WiredArrayComunication_Error;
+            CCommonInfo.WiredArrayCommunication.MessageReceived -= WiredArrayCommunication_MessageReceived;
+            CCommonInfo.WiredArrayCommunication.StatusChanged -= WiredArrayCommunication_StatusChanged;
+            CCommonInfo.WiredArrayCommunication.Error -= WiredArrayCommunication_Error;
 
             CCommonInfo.UDPCommunication.MessageReceived -= UDPCommunication_MessageReceived;
             CCommonInfo.UDPCommunication.MessageSent -= UDPCommunication_MessageSent;
@@ -499,10 +499,9 @@ namespace TNetManager
 
             double screenWidth = 1920.0;
             double ratio = curScreenWidth / screenWidth;
-            double firstPara = this.MenuWidth;
             // Convert.ToInt32 rounds to nearest, with halves rounded to even, so 212.5 would
             // become 212.
-            this.MenuWidth = Convert.ToInt32(firstPara * ratio);
+            this.MenuWidth = Convert.ToInt32(this.MenuWidth * ratio);
 
             imgLogo.Width = 200;
             MenuFontSize = 12;
@@ -636,10 +635,10 @@ namespace TNetManager
 
             // The serial link is disconnected before it is disposed. Event handlers are removed
             // afterwards, so late messages raised while disconnecting can still reach this window.
-            CCommonInfo.WiredArrayComunication.Disconnect();
+            CCommonInfo.WiredArrayCommunication.Disconnect();
 
             // 确保释放端口！！！
-            CCommonInfo.WiredArrayComunication.Dispose();
+            CCommonInfo.WiredArrayCommunication.Dispose();
 
             UnsubscribeAllEvents();
             UnregisterMessages();

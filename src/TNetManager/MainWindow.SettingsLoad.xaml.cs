@@ -27,12 +27,12 @@ public partial class MainWindow : Window
         if (szEvenType == "Flatten")
         {
             txconfirm = "All the gain of EQ points will set to 0dB. Do you want to continue?";
-            var comfrimOverallWin = new SysComfirmWin("Warning", txconfirm, true, false, false) { };
-            bool? comfirmDialogResult = comfrimOverallWin.ShowDialog();
+            var confirmOverallWin = new SysConfirmWin("Warning", txconfirm, true, false, false) { };
+            bool? confirmDialogResult = confirmOverallWin.ShowDialog();
             var controlSender = sender as ucEQ;
             if (controlSender != null)
             {
-                if (comfirmDialogResult == true)
+                if (confirmDialogResult == true)
                 {
                     controlSender.HandleFlattenConfirmResult(true);
                 }
@@ -67,9 +67,9 @@ public partial class MainWindow : Window
             // Nothing to save for a selection without an EQ model (an empty group, say).
             if (curEQModel == null) return;
             txconfirm = "Would you like to save the EQ setttings?";
-            var comfrimOverallWin = new SysComfirmWin("Notification", txconfirm, true, true, true) { };
-            bool? comfirmDialogResult = comfrimOverallWin.ShowDialog();
-            if (comfirmDialogResult == true)
+            var confirmOverallWin = new SysConfirmWin("Notification", txconfirm, true, true, true) { };
+            bool? confirmDialogResult = confirmOverallWin.ShowDialog();
+            if (confirmDialogResult == true)
             {
                 //弹出保存文件对话框
                 SaveFileDialog saveFileDialog = new SaveFileDialog();
@@ -559,7 +559,7 @@ public partial class MainWindow : Window
 
                 // 確認加載操作
                 string txconfirm = "The imported EQ settings will overwrite the current settings. Do you want to proceed? ";
-                var confirmWin = new SysComfirmWin("Notification", txconfirm, true, false, false);
+                var confirmWin = new SysConfirmWin("Notification", txconfirm, true, false, false);
                 bool? confirmDialogResult = confirmWin.ShowDialog();
 
                 if (confirmDialogResult == true)

@@ -43,7 +43,7 @@ namespace TNetManager
                 byte nCmdType2 = 0;
                 byte nCmdType3 = 0;
 
-                byte[] nCmdDate=new byte[1];
+                byte[] nCmdData=new byte[1];
 
                 byte[] data = deviceMessage.Data;
 
@@ -55,7 +55,7 @@ namespace TNetManager
                         nCmdType2 = data[1];
                         nCmdType3 = data[2];
 
-                        nCmdDate = ExtractDataByLength(data, nCmdType3);
+                        nCmdData = ExtractDataByLength(data, nCmdType3);
                         if (177== nCmdType1)
                         {
                             switch ((OutputCmdType)nCmdType2)
@@ -63,14 +63,14 @@ namespace TNetManager
                                 case OutputCmdType.Mute:
                                     if(1== nCmdType3)
                                     {  
-                                        curDevice.DeviceStateModel.bMute = nCmdDate[0] == 0;
-                                        curDevice.bMute = nCmdDate[0] == 0;
+                                        curDevice.DeviceStateModel.bMute = nCmdData[0] == 0;
+                                        curDevice.bMute = nCmdData[0] == 0;
                                     }
                                     break;
                                 case OutputCmdType.Gain:
                                     if (2 == nCmdType3)
                                     {
-                                        int dgain = (((nCmdDate[0] << 8) | nCmdDate[1])/10)- CHART_DELAY;
+                                        int dgain = (((nCmdData[0] << 8) | nCmdData[1])/10)- 100;
                                         curDevice.DeviceStateModel.nGain = dgain;
                                         curDevice.nGain = dgain;
                                         if (curDevice.nGain > 0)
@@ -84,12 +84,12 @@ namespace TNetManager
                                     }
                                     break;
                                 case OutputCmdType.HpfFrequency:
-                                    int nHPF = (nCmdDate[0] << 8) | nCmdDate[1];
+                                    int nHPF = (nCmdData[0] << 8) | nCmdData[1];
                                     curDevice.DeviceStateModel.nHPF = nHPF;
                                     curDevice.nHPF = nHPF;
                                     break;
                                 case OutputCmdType.LpfFrequency:
-                                    int nLPF = (nCmdDate[0] << 8) | nCmdDate[1];
+                                    int nLPF = (nCmdData[0] << 8) | nCmdData[1];
                                     curDevice.DeviceStateModel.nLPF = nLPF;
                                     curDevice.nLPF = nLPF;
                                     break;
@@ -104,7 +104,7 @@ namespace TNetManager
                                     if (1 == nCmdType3)
                                     {// 设置端EQ旁通
                                         int eqIndex = GetEqBandIndex((OutputCmdType)nCmdType2);
-                                        curEQDevice.lstInputBand[eqIndex].bBypass = nCmdDate[0] == 0xFF ? false : true;
+                                        curEQDevice.lstInputBand[eqIndex].bBypass = nCmdData[0] == 0xFF ? false : true;
                                     }
                                     break;
                                 case OutputCmdType.EqBand1FilterType:
@@ -119,7 +119,7 @@ namespace TNetManager
                                     {
                                         // 设置端eq类型
                                         int eqIndex = GetEqBandIndex((OutputCmdType)nCmdType2);
-                                        curEQDevice.lstInputBand[eqIndex].nBandType = TCPDeviceCmdTypeData.ConvertFromProtocolEqType(nCmdDate[0]);
+                                        curEQDevice.lstInputBand[eqIndex].nBandType = TCPDeviceCmdTypeData.ConvertFromProtocolEqType(nCmdData[0]);
                                     }
                                     break;
                                 case OutputCmdType.EqBand1Frequency:
@@ -132,9 +132,9 @@ namespace TNetManager
                                 case OutputCmdType.EqBand8Frequency:
                                     if (2 == nCmdType3)
                                     {
-                                        int egindex = GetEqBandIndex((OutputCmdType)nCmdType2);
-                                        curEQDevice.lstInputBand[egindex].dFreq =BitConverter.ToUInt16(new byte[] { nCmdDate[1], nCmdDate[0] }, 0);
-                                        curEQDevice.lstInputBand[egindex].dX = UtilBaseInfo.FrequencyToX(curEQDevice.lstInputBand[egindex].dFreq);
+                                        int eqIndex = GetEqBandIndex((OutputCmdType)nCmdType2);
+                                        curEQDevice.lstInputBand[eqIndex].dFreq =BitConverter.ToUInt16(new byte[] { nCmdData[1], nCmdData[0] }, 0);
+                                        curEQDevice.lstInputBand[eqIndex].dX = UtilBaseInfo.FrequencyToX(curEQDevice.lstInputBand[eqIndex].dFreq);
                                     }
                                     break;
                                 case OutputCmdType.EqBand1Q:
@@ -148,7 +148,7 @@ namespace TNetManager
                                     if (2 == nCmdType3)
                                     {
                                         int eqIndex = GetEqBandIndex((OutputCmdType)nCmdType2);
-                                        ushort qOrigin = BitConverter.ToUInt16(new byte[] { nCmdDate[1], nCmdDate[0] }, 0);
+                                        ushort qOrigin = BitConverter.ToUInt16(new byte[] { nCmdData[1], nCmdData[0] }, 0);
                                         curEQDevice.lstInputBand[eqIndex].dQ = qOrigin / 100.0;
                                     }
                                     break;
@@ -162,8 +162,8 @@ namespace TNetManager
                                 case OutputCmdType.EqBand8Slope:
                                     if (1 == nCmdType3)
                                     {
-                                        int egindex = GetEqBandIndex((OutputCmdType)nCmdType2);
-                                        curEQDevice.lstInputBand[egindex].nSlpoe = DeviceCmdTypeData.ConvertFromProtocolEqSlope(nCmdDate[0]);
+                                        int eqIndex = GetEqBandIndex((OutputCmdType)nCmdType2);
+                                        curEQDevice.lstInputBand[eqIndex].nSlpoe = DeviceCmdTypeData.ConvertFromProtocolEqSlope(nCmdData[0]);
                                     }
                                     break;
                                 case OutputCmdType.EqBand1Boost:
@@ -177,7 +177,7 @@ namespace TNetManager
                                     if (2 == nCmdType3)
                                     {
                                         int eqIndex = GetEqBandIndex((OutputCmdType)nCmdType2);
-                                        ushort gainOrigin = BitConverter.ToUInt16(new byte[] { nCmdDate[1], nCmdDate[0] }, 0);
+                                        ushort gainOrigin = BitConverter.ToUInt16(new byte[] { nCmdData[1], nCmdData[0] }, 0);
                                         curEQDevice.lstInputBand[eqIndex].dGain = (gainOrigin / 10.0) - 100;
                                         curEQDevice.lstInputBand[eqIndex].dY = UtilBaseInfo.GainToY(curEQDevice.lstInputBand[eqIndex].dGain);
                                     }
@@ -185,7 +185,7 @@ namespace TNetManager
                                 case OutputCmdType.EqAllSwitch:
                                     if (1 == nCmdType3)
                                     {// 设置EQ总开关
-                                        curDevice.DeviceStateModel.bEQEnabled = nCmdDate[0] == 0xFF ? true : false;
+                                        curDevice.DeviceStateModel.bEQEnabled = nCmdData[0] == 0xFF ? true : false;
                                         curEQDevice = curDevice != null
                                          ? mainModel.EQMainModels.FirstOrDefault(p => p.DeviceModel == curDevice)
                                          : null;
@@ -195,7 +195,7 @@ namespace TNetManager
                                 case OutputCmdType.DelayTime:
                                     if (2 == nCmdType3)
                                     {
-                                           double dd=UtilBaseInfo.ConvertDelayToMs((nCmdDate[0]<<8)|nCmdDate[1]);
+                                           double dd=UtilBaseInfo.ConvertDelayToMs((nCmdData[0]<<8)|nCmdData[1]);
                                          curDevice.DeviceStateModel.nDelay = dd;
                                          curDevice.nDelay = dd;
                                          curDevice.nDelayM = UtilBaseInfo.MillisecondsToMeters(curDevice.nDelay);
@@ -206,38 +206,38 @@ namespace TNetManager
                                     
                                     if (1 == nCmdType3)
                                     {
-                                        curDevice.DeviceStateModel.bPolarity= nCmdDate[0] == 0xFF ? true : false;
-                                        curDevice.bPolarity = nCmdDate[0]== 0xFF ? true : false;
+                                        curDevice.DeviceStateModel.bPolarity= nCmdData[0] == 0xFF ? true : false;
+                                        curDevice.bPolarity = nCmdData[0]== 0xFF ? true : false;
                                     }
 
                                     break;
                                 case OutputCmdType.ModeSwitch:
                                     if (1 == nCmdType3)
                                     {
-                                        curDevice.DeviceStateModel.bModeEnabled = nCmdDate[0] == 0xFF ? true : false;
-                                        curDevice.bMode= nCmdDate[0] == 0xFF ? true : false;
+                                        curDevice.DeviceStateModel.bModeEnabled = nCmdData[0] == 0xFF ? true : false;
+                                        curDevice.bMode= nCmdData[0] == 0xFF ? true : false;
                                     }
                                     break;
                                 case OutputCmdType.Mode:
                                     if (1 == nCmdType3)
                                     {
-                                        curDevice.DeviceStateModel.nMode = nCmdDate[0];
-                                        curDevice.nMode = nCmdDate[0];
-                                        curDevice.nSAMode = nCmdDate[0];
+                                        curDevice.DeviceStateModel.nMode = nCmdData[0];
+                                        curDevice.nMode = nCmdData[0];
+                                        curDevice.nSAMode = nCmdData[0];
                                     }
                                     break;
                                 case OutputCmdType.AacSwitch:
                                     if (1 == nCmdType3)
                                     {
-                                        curDevice.DeviceStateModel.bAACEnabled = nCmdDate[0] == 0xFF ? true : false;
-                                        curDevice.bAAC =  nCmdDate[0] == 0xFF ? true : false;
+                                        curDevice.DeviceStateModel.bAACEnabled = nCmdData[0] == 0xFF ? true : false;
+                                        curDevice.bAAC =  nCmdData[0] == 0xFF ? true : false;
                                     }
                                     break;
                                  case OutputCmdType.AacType:
                                         if (1 == nCmdType3)
                                         {
-                                            curDevice.DeviceStateModel.nAAC = nCmdDate[0];
-                                            curDevice.nAAC = nCmdDate[0];
+                                            curDevice.DeviceStateModel.nAAC = nCmdData[0];
+                                            curDevice.nAAC = nCmdData[0];
                                         }
                                     break;
                             }
@@ -249,26 +249,26 @@ namespace TNetManager
                                 case SystemCmdType.DeviceAcVoltage:
                                     if (2 == nCmdType3)
                                     {
-                                        curDevice.DeviceStateModel.nAC = BitConverter.ToUInt16(new byte[] { nCmdDate[1], nCmdDate[0] }, 0);
+                                        curDevice.DeviceStateModel.nAC = BitConverter.ToUInt16(new byte[] { nCmdData[1], nCmdData[0] }, 0);
                                     }
                                     break;
                                 case SystemCmdType.AmplifierTemperature:
                                     if (2 == nCmdType3)
                                     {
-                                        ushort rawValue = BitConverter.ToUInt16(new byte[] { nCmdDate[1], nCmdDate[0] }, 0);
+                                        ushort rawValue = BitConverter.ToUInt16(new byte[] { nCmdData[1], nCmdData[0] }, 0);
                                         curDevice.DeviceStateModel.nTemperature =(float)(rawValue / 10.0 - 55.0);
                                     }
                                     break;
                                 case SystemCmdType.PanelPlacementAngle:
                                     if (1 == nCmdType3)
                                     {
-                                        curDevice.DeviceStateModel.nTilt = nCmdDate[0] - 90;
+                                        curDevice.DeviceStateModel.nTilt = nCmdData[0] - 90;
                                     }
                                     break;
                                 case SystemCmdType.FanSpeed:
                                     if (2 == nCmdType3)
                                     {
-                                        curDevice.DeviceStateModel.nFan = BitConverter.ToUInt16(new byte[] { nCmdDate[1], nCmdDate[0] }, 0);
+                                        curDevice.DeviceStateModel.nFan = BitConverter.ToUInt16(new byte[] { nCmdData[1], nCmdData[0] }, 0);
                                     }
                                     break;
                             }
@@ -323,7 +323,7 @@ namespace TNetManager
                         // nCmdType3 is treated as the payload length. Each case below acts only
                         // when it equals the width that case decodes: 1 for flags and single-byte
                         // values, 2 for 16-bit values. Otherwise the message is ignored.
-                        byte[] nCmdDate = ExtractDataByLength(data, nCmdType3);
+                        byte[] nCmdData = ExtractDataByLength(data, nCmdType3);
                         // A first byte of 177 routes the second byte through OutputCmdType, and
                         // 131 routes it through SystemCmdType. Any other first byte is ignored.
                         if (177 == nCmdType1)
@@ -334,19 +334,19 @@ namespace TNetManager
                                     if (1 == nCmdType3)
                                     {
                                         // Only a zero byte mutes. Any non-zero value unmutes.
-                                        curDevice.DeviceStateModel.bMute = nCmdDate[0] == 0;
-                                        curDevice.bMute = nCmdDate[0] == 0;
+                                        curDevice.DeviceStateModel.bMute = nCmdData[0] == 0;
+                                        curDevice.bMute = nCmdData[0] == 0;
                                     }
                                     break;
                                 case OutputCmdType.Gain:
                                     if (2 == nCmdType3)
                                     {
-                                        // The big-endian 16-bit value is divided by 10 with
-                                        // integer division, so the fraction is dropped before
-                                        // CHART_DELAY is subtracted. For example, bytes 0x03, 0xE9
-                                        // give 1001 / 10 = 100, and then CHART_DELAY is
-                                        // subtracted.
-                                        int dgain = (((nCmdDate[0] << 8) | nCmdDate[1]) / 10) - CHART_DELAY;
+                                        // The gain is sent as (dB + 100) * 10. The big-endian
+                                        // 16-bit value is divided by 10 with integer division, so
+                                        // the fraction is dropped before the offset of 100 is
+                                        // subtracted. For example, bytes 0x03, 0xE9 give
+                                        // 1001 / 10 - 100 = 0 dB.
+                                        int dgain = (((nCmdData[0] << 8) | nCmdData[1]) / 10) - 100;
                                         curDevice.DeviceStateModel.nGain = dgain;
                                         // Most output cases write the same value to both
                                         // DeviceStateModel and the device's own property. Both
@@ -371,12 +371,12 @@ namespace TNetManager
                                     // is read as two big-endian bytes whatever nCmdType3 says, so
                                     // a one-byte payload throws and the catch drops the message.
                                     // The LPF case below follows the same rule.
-                                    int nHPF = (nCmdDate[0] << 8) | nCmdDate[1];
+                                    int nHPF = (nCmdData[0] << 8) | nCmdData[1];
                                     curDevice.DeviceStateModel.nHPF = nHPF;
                                     curDevice.nHPF = nHPF;
                                     break;
                                 case OutputCmdType.LpfFrequency:
-                                    int nLPF = (nCmdDate[0] << 8) | nCmdDate[1];
+                                    int nLPF = (nCmdData[0] << 8) | nCmdData[1];
                                     curDevice.DeviceStateModel.nLPF = nLPF;
                                     curDevice.nLPF = nLPF;
                                     break;
@@ -394,7 +394,7 @@ namespace TNetManager
                                         // The sense is inverted here. Only 0xFF clears bypass;
                                         // every other byte, including 0x00, marks the band as
                                         // bypassed.
-                                        curEQDevice.lstInputBand[eqIndex].bBypass = nCmdDate[0] == 0xFF ? false : true;
+                                        curEQDevice.lstInputBand[eqIndex].bBypass = nCmdData[0] == 0xFF ? false : true;
                                     }
                                     break;
                                 case OutputCmdType.EqBand1FilterType:
@@ -409,7 +409,7 @@ namespace TNetManager
                                     {
                                         // 设置端eq类型
                                         int eqIndex = GetEqBandIndex((OutputCmdType)nCmdType2);
-                                        curEQDevice.lstInputBand[eqIndex].nBandType = TCPDeviceCmdTypeData.ConvertFromProtocolEqType(nCmdDate[0]);
+                                        curEQDevice.lstInputBand[eqIndex].nBandType = TCPDeviceCmdTypeData.ConvertFromProtocolEqType(nCmdData[0]);
                                     }
                                     break;
                                 case OutputCmdType.EqBand1Frequency:
@@ -422,15 +422,15 @@ namespace TNetManager
                                 case OutputCmdType.EqBand8Frequency:
                                     if (2 == nCmdType3)
                                     {
-                                        int egindex = GetEqBandIndex((OutputCmdType)nCmdType2);
+                                        int eqIndex = GetEqBandIndex((OutputCmdType)nCmdType2);
                                         // The two payload bytes are swapped before
                                         // BitConverter.ToUInt16, which reads little-endian on
                                         // Windows hosts, so the value is decoded big-endian. For
                                         // example, bytes 0x03, 0xE8 give 1000. dX is recomputed
                                         // from the new frequency so the band's position on the
                                         // curve follows it.
-                                        curEQDevice.lstInputBand[egindex].dFreq = BitConverter.ToUInt16(new byte[] { nCmdDate[1], nCmdDate[0] }, 0);
-                                        curEQDevice.lstInputBand[egindex].dX = UtilBaseInfo.FrequencyToX(curEQDevice.lstInputBand[egindex].dFreq);
+                                        curEQDevice.lstInputBand[eqIndex].dFreq = BitConverter.ToUInt16(new byte[] { nCmdData[1], nCmdData[0] }, 0);
+                                        curEQDevice.lstInputBand[eqIndex].dX = UtilBaseInfo.FrequencyToX(curEQDevice.lstInputBand[eqIndex].dFreq);
                                     }
                                     break;
                                 case OutputCmdType.EqBand1Q:
@@ -444,7 +444,7 @@ namespace TNetManager
                                     if (2 == nCmdType3)
                                     {
                                         int eqIndex = GetEqBandIndex((OutputCmdType)nCmdType2);
-                                        ushort qOrigin = BitConverter.ToUInt16(new byte[] { nCmdDate[1], nCmdDate[0] }, 0);
+                                        ushort qOrigin = BitConverter.ToUInt16(new byte[] { nCmdData[1], nCmdData[0] }, 0);
                                         // The raw value is in hundredths. Bytes 0x00, 0x46 give
                                         // 70, so Q becomes 0.70.
                                         curEQDevice.lstInputBand[eqIndex].dQ = qOrigin / 100.0;
@@ -460,8 +460,8 @@ namespace TNetManager
                                 case OutputCmdType.EqBand8Slope:
                                     if (1 == nCmdType3)
                                     {
-                                        int egindex = GetEqBandIndex((OutputCmdType)nCmdType2);
-                                        curEQDevice.lstInputBand[egindex].nSlpoe = DeviceCmdTypeData.ConvertFromProtocolEqSlope(nCmdDate[0]);
+                                        int eqIndex = GetEqBandIndex((OutputCmdType)nCmdType2);
+                                        curEQDevice.lstInputBand[eqIndex].nSlpoe = DeviceCmdTypeData.ConvertFromProtocolEqSlope(nCmdData[0]);
                                     }
                                     break;
                                 case OutputCmdType.EqBand1Boost:
@@ -478,7 +478,7 @@ namespace TNetManager
                                         // position in lstInputBand. The list must be long enough
                                         // for that index.
                                         int eqIndex = GetEqBandIndex((OutputCmdType)nCmdType2);
-                                        ushort gainOrigin = BitConverter.ToUInt16(new byte[] { nCmdDate[1], nCmdDate[0] }, 0);
+                                        ushort gainOrigin = BitConverter.ToUInt16(new byte[] { nCmdData[1], nCmdData[0] }, 0);
                                         // The raw value is in tenths with an offset of 100. Raw
                                         // 1000 gives 0.0, raw 1100 gives +10.0 and raw 600 gives
                                         // -40.0. dY is refreshed from the new gain so the drawn
@@ -493,7 +493,7 @@ namespace TNetManager
                                         // Only exactly 0xFF enables EQ; every other byte disables
                                         // it. The same rule applies to polarity, mode switch and
                                         // WDR switch below.
-                                        curDevice.DeviceStateModel.bEQEnabled = nCmdDate[0] == 0xFF ? true : false;
+                                        curDevice.DeviceStateModel.bEQEnabled = nCmdData[0] == 0xFF ? true : false;
                                         // curDevice cannot be null at this point because of the
                                         // early return at the top, so this repeats the earlier
                                         // lookup.
@@ -510,7 +510,7 @@ namespace TNetManager
                                 case OutputCmdType.DelayTime:
                                     if (2 == nCmdType3)
                                     {
-                                        double dd = UtilBaseInfo.ConvertDelayToMs((nCmdDate[0] << 8) | nCmdDate[1]);
+                                        double dd = UtilBaseInfo.ConvertDelayToMs((nCmdData[0] << 8) | nCmdData[1]);
                                         // nDelay must be assigned before the metre and feet
                                         // values, because both are derived from curDevice.nDelay
                                         // rather than from dd.
@@ -524,39 +524,39 @@ namespace TNetManager
 
                                     if (1 == nCmdType3)
                                     {
-                                        curDevice.DeviceStateModel.bPolarity = nCmdDate[0] == 0xFF ? true : false;
-                                        curDevice.bPolarity = nCmdDate[0] == 0xFF ? true : false;
+                                        curDevice.DeviceStateModel.bPolarity = nCmdData[0] == 0xFF ? true : false;
+                                        curDevice.bPolarity = nCmdData[0] == 0xFF ? true : false;
                                     }
 
                                     break;
                                 case OutputCmdType.ModeSwitch:
                                     if (1 == nCmdType3)
                                     {
-                                        curDevice.DeviceStateModel.bModeEnabled = nCmdDate[0] == 0xFF ? true : false;
-                                        curDevice.bMode = nCmdDate[0] == 0xFF ? true : false;
+                                        curDevice.DeviceStateModel.bModeEnabled = nCmdData[0] == 0xFF ? true : false;
+                                        curDevice.bMode = nCmdData[0] == 0xFF ? true : false;
                                     }
                                     break;
                                 case OutputCmdType.Mode:
                                     if (1 == nCmdType3)
                                     {
                                         // The same byte feeds the state model, nMode and nSAMode.
-                                        curDevice.DeviceStateModel.nMode = nCmdDate[0];
-                                        curDevice.nMode = nCmdDate[0];
-                                        curDevice.nSAMode = nCmdDate[0];
+                                        curDevice.DeviceStateModel.nMode = nCmdData[0];
+                                        curDevice.nMode = nCmdData[0];
+                                        curDevice.nSAMode = nCmdData[0];
                                     }
                                     break;
                                 case OutputCmdType.AacSwitch:
                                     if (1 == nCmdType3)
                                     {
-                                        curDevice.DeviceStateModel.bAACEnabled = nCmdDate[0] == 0xFF ? true : false;
-                                        curDevice.bAAC = nCmdDate[0] == 0xFF ? true : false;
+                                        curDevice.DeviceStateModel.bAACEnabled = nCmdData[0] == 0xFF ? true : false;
+                                        curDevice.bAAC = nCmdData[0] == 0xFF ? true : false;
                                     }
                                     break;
                                 case OutputCmdType.AacType:
                                     if (1 == nCmdType3)
                                     {
-                                        curDevice.DeviceStateModel.nAAC = nCmdDate[0];
-                                        curDevice.nAAC = nCmdDate[0];
+                                        curDevice.DeviceStateModel.nAAC = nCmdData[0];
+                                        curDevice.nAAC = nCmdData[0];
                                     }
                                     break;
                             }
@@ -572,13 +572,13 @@ namespace TNetManager
                                     {
                                         // The big-endian 16-bit value is stored as is, with no
                                         // scaling. Fan speed below is handled the same way.
-                                        curDevice.DeviceStateModel.nAC = BitConverter.ToUInt16(new byte[] { nCmdDate[1], nCmdDate[0] }, 0);
+                                        curDevice.DeviceStateModel.nAC = BitConverter.ToUInt16(new byte[] { nCmdData[1], nCmdData[0] }, 0);
                                     }
                                     break;
                                 case SystemCmdType.AmplifierTemperature:
                                     if (2 == nCmdType3)
                                     {
-                                        ushort rawValue = BitConverter.ToUInt16(new byte[] { nCmdDate[1], nCmdDate[0] }, 0);
+                                        ushort rawValue = BitConverter.ToUInt16(new byte[] { nCmdData[1], nCmdData[0] }, 0);
                                         // The raw value is in tenths with an offset of 55. Raw 800
                                         // (bytes 0x03, 0x20) gives 25.0, and raw 0 gives -55.0.
                                         curDevice.DeviceStateModel.nTemperature = (float)(rawValue / 10.0 - 55.0);
@@ -590,13 +590,13 @@ namespace TNetManager
                                         // The value is a single unsigned byte offset by 90. The
                                         // reachable range is -90 (byte 0) to 165 (byte 255), and
                                         // byte 90 means 0.
-                                        curDevice.DeviceStateModel.nTilt = nCmdDate[0] - 90;
+                                        curDevice.DeviceStateModel.nTilt = nCmdData[0] - 90;
                                     }
                                     break;
                                 case SystemCmdType.FanSpeed:
                                     if (2 == nCmdType3)
                                     {
-                                        curDevice.DeviceStateModel.nFan = BitConverter.ToUInt16(new byte[] { nCmdDate[1], nCmdDate[0] }, 0);
+                                        curDevice.DeviceStateModel.nFan = BitConverter.ToUInt16(new byte[] { nCmdData[1], nCmdData[0] }, 0);
                                     }
                                     break;
                             }
@@ -811,7 +811,7 @@ namespace TNetManager
         /// <param name="targetGroupEQModel">目标设备组</param>
         /// <param name="targetDevice">目标设备</param>
         /// <returns></returns>
-        private async Task DevieGroupInsertCmd(EQMainModel targetGroupEQModel, DeviceModel targetDevice)
+        private async Task DeviceGroupInsertCmd(EQMainModel targetGroupEQModel, DeviceModel targetDevice)
         {
             // Sends the group's first GroupCountBMA2 bands to one device. The bands are batched in
             // TCP mode and sent one by one in serial mode. Nothing is sent when the device is
@@ -873,7 +873,7 @@ namespace TNetManager
             var groupEQModel = await ProcessEQModel(device.nGroupID);
             var deviceEQModel = mainModel.EQMainModels.FirstOrDefault(p => p.DeviceModel == device);
             if (deviceEQModel != null) CopyEQDataTo(groupEQModel, deviceEQModel);
-            await DevieGroupInsertCmd(groupEQModel, device);
+            await DeviceGroupInsertCmd(groupEQModel, device);
         }
 
         private async Task RemoveTargetEQGroupModel(DeviceModel targetSourceDevice)

@@ -20,8 +20,6 @@ namespace TNetManager
     {
         public DeviceStateModel ParseDeviceStateData(CommMessage message)
         {
-            byte deviceId = message.DeviceId;
-            byte deviceType = (byte)message.DeviceType;
             byte[] data = message.Data;
 
             // 严格校验数据长度
@@ -101,8 +99,6 @@ namespace TNetManager
         {
             List<InputBandModel> lstBands = new List<InputBandModel>();
 
-            byte deviceId = message.DeviceId;
-            byte deviceType = (byte)message.DeviceType;
             byte[] data = message.Data;
 
             // 严格校验数据长度
@@ -121,11 +117,11 @@ namespace TNetManager
             // Each 16-bit field is sent high byte first; the bytes are swapped before BitConverter
             // so the value reads correctly on a little-endian host. For example, bytes 0x03 0xE8
             // give 1000.
-            ushort uitem = BitConverter.ToUInt16(new byte[] { data[N + 1], data[N] }, 0); ;
+            ushort uitem = BitConverter.ToUInt16(new byte[] { data[N + 1], data[N] }, 0);
             band.dFreq = uitem;
             band.dX = UtilBaseInfo.FrequencyToX(uitem);
             N = N + 2;
-            uitem = BitConverter.ToUInt16(new byte[] { data[N + 1], data[N] }, 0); ;
+            uitem = BitConverter.ToUInt16(new byte[] { data[N + 1], data[N] }, 0);
             // Q is sent as a fixed-point value times 100. For example, a raw value of 141 gives Q
             // = 1.41.
             band.dQ = uitem / 100.0;
@@ -149,11 +145,11 @@ namespace TNetManager
             N = N + 1;
             band2.nBandType = DeviceCmdTypeData.ConvertFromProtocolEqType(data[N]);
             N = N + 1;
-            uitem = BitConverter.ToUInt16(new byte[] { data[N + 1], data[N] }, 0); ;
+            uitem = BitConverter.ToUInt16(new byte[] { data[N + 1], data[N] }, 0);
             band2.dFreq = uitem;
             band2.dX = UtilBaseInfo.FrequencyToX(uitem);
             N = N + 2;
-            uitem = BitConverter.ToUInt16(new byte[] { data[N + 1], data[N] }, 0); ;
+            uitem = BitConverter.ToUInt16(new byte[] { data[N + 1], data[N] }, 0);
             band2.dQ = uitem / 100.0;
             N = N + 2;
             band2.nSlpoe = DeviceCmdTypeData.ConvertFromProtocolEqSlope(data[N]);
@@ -251,7 +247,7 @@ namespace TNetManager
                         // one device.
                         if (CCommonInfo.communicationMode == CommunicationMode.TCP && CCommonInfo.lstTCPFindDevices.Count > 0)
                         {
-                            await SendSingalDeviceAsync(true);
+                            await SendSignalDeviceAsync(true);
                             await Task.Delay(20);
                         }
 
@@ -409,8 +405,8 @@ namespace TNetManager
                             // Progress is counted after each device, whether or not the send
                             // succeeded. For example, with 4 devices the bar reads 25, 50, 75 and
                             // then 100.
-                            double dnprogress = ((i + 1.0) / nOnlineDeviceCount) * 100;
-                            sysLoading.UpdateProgress(dnprogress);
+                            double dProgress = ((i + 1.0) / nOnlineDeviceCount) * 100;
+                            sysLoading.UpdateProgress(dProgress);
 
                             // 失败则提示
                             if (!bResult)
@@ -506,8 +502,8 @@ namespace TNetManager
             // Each one waits for a response, and the first failure ends the sequence so later
             // settings are never applied without the earlier ones.
             // A reply is an EMIT frame; on a timeout the sent message comes back instead.
-            bool success1 = (await CCommonInfo.WiredArrayComunication.SendMessageAndWaitForResponseAsync(
-                data2, SHUTDOWN_DELAY)).PacketType == PacketType.EMIT;
+            bool success1 = (await CCommonInfo.WiredArrayCommunication.SendMessageAndWaitForResponseAsync(
+                data2)).PacketType == PacketType.EMIT;
 
             if (!success1)
                 return false;
@@ -515,8 +511,8 @@ namespace TNetManager
             //加载均衡数据
             byte[] data3 = DYDataPacketBuilder.CreateDeviceControlPacket(nDeviceId, PacketType.CALL, deviceType,
                                             DeviceCmdType.SET_EQINPUT_CMD, funcData2);
-            bool success2 = (await CCommonInfo.WiredArrayComunication.SendMessageAndWaitForResponseAsync(
-                data3, SHUTDOWN_DELAY)).PacketType == PacketType.EMIT;
+            bool success2 = (await CCommonInfo.WiredArrayCommunication.SendMessageAndWaitForResponseAsync(
+                data3)).PacketType == PacketType.EMIT;
 
             if (!success2)
                 return false;
@@ -526,8 +522,8 @@ namespace TNetManager
                                             DeviceCmdType.SET_DEVICE_NAME_CMD, funcData2);
             // The name packet uses the same buffer. The result of this last step decides overall
             // success.
-            return (await CCommonInfo.WiredArrayComunication.SendMessageAndWaitForResponseAsync(
-                data4, SHUTDOWN_DELAY)).PacketType == PacketType.EMIT;
+            return (await CCommonInfo.WiredArrayCommunication.SendMessageAndWaitForResponseAsync(
+                data4)).PacketType == PacketType.EMIT;
         }
         #endregion
 
@@ -658,8 +654,8 @@ namespace TNetManager
                                             var data = DYDataPacketBuilder.CreateDeviceControlPacket(currentDeviceId,
                                                 PacketType.CALL, deviceType, DeviceCmdType.STATE, cmddata);
 
-                                            await CCommonInfo.WiredArrayComunication.SendMessageAndWaitForResponseAsync(
-                                                data, SHUTDOWN_DELAY,false );
+                                            await CCommonInfo.WiredArrayCommunication.SendMessageAndWaitForResponseAsync(
+                                                data, isControlCommand: false);
 
                                         }
 
@@ -827,24 +823,24 @@ namespace TNetManager
             {
                 byte[] dataeq = DYDataPacketBuilder.CreateDeviceControlPacket(nDeviceId, PacketType.CALL, deviceType,
                     DeviceCmdType.EQ1EQ2, data);  //查询A路1&2均衡状态
-                CCommonInfo.WiredArrayComunication.SendMessage(dataeq, false);
+                CCommonInfo.WiredArrayCommunication.SendMessage(dataeq, false);
                 // The four sends are spaced 50 ms apart with a blocking sleep on the calling
                 // thread, so the device is not sent overlapping requests.
                 System.Threading.Thread.Sleep(50);
 
                 dataeq = DYDataPacketBuilder.CreateDeviceControlPacket(nDeviceId, PacketType.CALL, deviceType,
                     DeviceCmdType.EQ3EQ4, data);  //查询A路3&4均衡状态
-                CCommonInfo.WiredArrayComunication.SendMessage(dataeq, false);
+                CCommonInfo.WiredArrayCommunication.SendMessage(dataeq, false);
                 System.Threading.Thread.Sleep(50);
 
                 dataeq = DYDataPacketBuilder.CreateDeviceControlPacket(nDeviceId, PacketType.CALL, deviceType,
                     DeviceCmdType.EQ5EQ6, data);  //查询A路5&6均衡状态
-                CCommonInfo.WiredArrayComunication.SendMessage(dataeq, false);
+                CCommonInfo.WiredArrayCommunication.SendMessage(dataeq, false);
                 System.Threading.Thread.Sleep(50);
 
                 dataeq = DYDataPacketBuilder.CreateDeviceControlPacket(nDeviceId, PacketType.CALL, deviceType,
                     DeviceCmdType.EQ7EQ8, data);  //查询A路7&8均衡状态
-                CCommonInfo.WiredArrayComunication.SendMessage(dataeq, false);
+                CCommonInfo.WiredArrayCommunication.SendMessage(dataeq, false);
                 System.Threading.Thread.Sleep(50);
             }
         }
@@ -872,12 +868,12 @@ namespace TNetManager
                     for (int j = 0; j < CCommonInfo.lstDevices.Count; j++)
                     {
                         int ndeviceid = Convert.ToInt32(CCommonInfo.lstDevices[j].nDeviceID);
-                        string devicethpe = CCommonInfo.lstDevices[j].szDeviceName;
+                        string deviceType = CCommonInfo.lstDevices[j].szDeviceName;
                         if (ndeviceid > 0)
                         {
                             if (nfinddeviceid == ndeviceid)   //已经添加了该设备
                             {
-                                if (CCommonInfo.CompareEnumNameByValue(finddevicetype, devicethpe))   //当前设备ID与类型相同
+                                if (CCommonInfo.CompareEnumNameByValue(finddevicetype, deviceType))   //当前设备ID与类型相同
                                 {
                                     CCommonInfo.lstDevices[j].bOnline = true;         //设置设备上线
                                     CCommonInfo.lstDevices[j].dtUDPTime = DateTime.Now;     //获取当前时间
@@ -1046,7 +1042,7 @@ namespace TNetManager
                 var buildData = DYDataPacketBuilder.CreateDeviceControlPacket((byte)device.nDeviceID.Value,
                 PacketType.CALL, DeviceType.All, DeviceCmdType.NoCmd, data);
 
-                CCommonInfo.WiredArrayComunication.SendMessage(buildData, false);
+                CCommonInfo.WiredArrayCommunication.SendMessage(buildData, false);
 
             }
             catch (TimeoutException)
@@ -1091,12 +1087,12 @@ namespace TNetManager
                     {
 
                         int ndeviceid = Convert.ToInt32(CCommonInfo.lstDevices[j].nDeviceID);
-                        string devicethpe = CCommonInfo.lstDevices[j].szDeviceName;
+                        string deviceType = CCommonInfo.lstDevices[j].szDeviceName;
                         if (ndeviceid > 0)
                         {
                             if (nfinddeviceid == ndeviceid)   //已经添加了该设备
                             {
-                                if (CCommonInfo.CompareEnumTCPNameByValue(finddevicetype, devicethpe))   //当前设备ID与类型相同
+                                if (CCommonInfo.CompareEnumTCPNameByValue(finddevicetype, deviceType))   //当前设备ID与类型相同
                                 {
                                     CCommonInfo.lstDevices[j].bOnline = true;         //设置设备上线
 

@@ -104,7 +104,7 @@ namespace TNetManager
             }
             catch (Exception ex)
             {
-                new SysComfirmWin("Error", "The project file could not be opened: " + ex.Message, true, false, false).ShowDialog();
+                new SysConfirmWin("Error", "The project file could not be opened: " + ex.Message, true, false, false).ShowDialog();
                 _recentFilesManager.CleanupInvalidFiles();
             }
             UpdateRecentFilesMenu();
@@ -181,7 +181,7 @@ namespace TNetManager
             CCommonInfo.bUpdateFirmware = true;
             try
             {
-                new SysTCPUpdateing { Owner = this }.ShowDialog();
+                new SysTCPUpdating { Owner = this }.ShowDialog();
             }
             finally
             {
@@ -195,7 +195,7 @@ namespace TNetManager
             if (File.Exists(docsPath))
                 Process.Start(new ProcessStartInfo(docsPath) { UseShellExecute = true });
             else
-                new SysComfirmWin("Notification", "The manual is not installed: " + docsPath, true, false, false).ShowDialog();
+                new SysConfirmWin("Notification", "The manual is not installed: " + docsPath, true, false, false).ShowDialog();
         }
 
         private void btnMin_Click(object sender, RoutedEventArgs e)
@@ -239,7 +239,7 @@ namespace TNetManager
             mainStep = MAINSTEP.FINDING;
             try
             {
-                var serial = CCommonInfo.WiredArrayComunication;
+                var serial = CCommonInfo.WiredArrayCommunication;
                 if (!serial.IsConnected &&
                     !serial.Connect(new SerialCommParams(AppSettings.Current.SerialPort, AppSettings.Current.SerialBaudRate)))
                 {

@@ -5,12 +5,12 @@ namespace TNetManager
     /// <summary>
     /// 提示/确认窗口：OK returns true, Cancel and close return false
     /// </summary>
-    public partial class SysComfirmWin : Window
+    public partial class SysConfirmWin : Window
     {
         /// <param name="bOk">show the OK button</param>
         /// <param name="bCancel">show the Cancel button (a yes/no question)</param>
         /// <param name="bClose">show the close button in the title row</param>
-        public SysComfirmWin(string title, string message, bool bOk = true, bool bCancel = false, bool bClose = false)
+        public SysConfirmWin(string title, string message, bool bOk = true, bool bCancel = false, bool bClose = false)
         {
             InitializeComponent();
             Title = title;

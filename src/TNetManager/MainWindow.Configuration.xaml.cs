@@ -132,15 +132,15 @@ namespace TNetManager
                             AddExpanderGroup(groupModelTmp.szGroupName);
                         }
 
-                        var groupModleLoad = configData.lstGroup.FirstOrDefault(p => p.nGroupID == group);
+                        var groupModelLoad = configData.lstGroup.FirstOrDefault(p => p.nGroupID == group);
 
-                        if (groupModelTmp != null && groupModleLoad != null)
+                        if (groupModelTmp != null && groupModelLoad != null)
                         {
                             // 将 configData.lstGroup 中的属性值赋给 CCommonInfo.lstGroup 中的属性
                             
-                            groupModelTmp.bGroupMute = groupModleLoad.bGroupMute;
-                            groupModelTmp.bGroupSolo = groupModleLoad.bGroupSolo;
-                            groupModelTmp.nGain = groupModleLoad.nGain;
+                            groupModelTmp.bGroupMute = groupModelLoad.bGroupMute;
+                            groupModelTmp.bGroupSolo = groupModelLoad.bGroupSolo;
+                            groupModelTmp.nGain = groupModelLoad.nGain;
                             if (groupModelTmp.nGain > 0)
                             {
                                 // Positive gain is doubled for the slider, so a gain of 6 gives
@@ -153,10 +153,10 @@ namespace TNetManager
                                 
                             }
                             
-                            groupModelTmp.nDelay = groupModleLoad.nDelay;
-                            groupModelTmp.bGroupPolarity = groupModleLoad.bGroupPolarity;
-                            groupModelTmp.nDelay = groupModleLoad.nDelay;
-                            groupModelTmp.nDeviceNum = groupModleLoad.nDeviceNum;
+                            groupModelTmp.nDelay = groupModelLoad.nDelay;
+                            groupModelTmp.bGroupPolarity = groupModelLoad.bGroupPolarity;
+                            groupModelTmp.nDelay = groupModelLoad.nDelay;
+                            groupModelTmp.nDeviceNum = groupModelLoad.nDeviceNum;
                             
                             
                         }
@@ -177,11 +177,11 @@ namespace TNetManager
 
                     // A device of a group ID that is not in CCommonInfo.lstGroup (a damaged file)
                     // is skipped; its EQ entry below is then reported as not found.
-                    var szGrouplName = nGroupID == 0 ? "Free" : CCommonInfo.lstGroup.Find(p => p.nGroupID == nGroupID)?.szGroupName;
-                    if (szGrouplName == null) continue;
+                    var szGroupName = nGroupID == 0 ? "Free" : CCommonInfo.lstGroup.Find(p => p.nGroupID == nGroupID)?.szGroupName;
+                    if (szGroupName == null) continue;
                     // The panel is matched by name, so it must follow the "expander" + group name
                     // pattern used when the panel was created.
-                    string szExpanderName = "expander" + szGrouplName;
+                    string szExpanderName = "expander" + szGroupName;
                     Expander targetExpander = null;
                     foreach (var item in ExpanderContainer.Items)
                     {
@@ -210,7 +210,7 @@ namespace TNetManager
                     }
                     
                     // 设置设备数量
-                    if (szGrouplName == "Free")
+                    if (szGroupName == "Free")
                     {
                         // If no panel matched, targetExpander is still null here and this call
                         // throws.
@@ -219,7 +219,7 @@ namespace TNetManager
                     else
                     {
                         int nCurGroupID =
-                            CCommonInfo.lstGroup.Find(p => p.szGroupName == szGrouplName).nGroupID;
+                            CCommonInfo.lstGroup.Find(p => p.szGroupName == szGroupName).nGroupID;
                         // The count is recomputed from the whole list each time a device is added,
                         // so the final value equals the number of devices in the group.
                         var devicesInGroup = configData.lstDevices.Count(p => p.nGroupID == nCurGroupID);
@@ -235,7 +235,7 @@ namespace TNetManager
             {
                 foreach (var item in configData.lstEQMianModel)
                 {
-                    bool bEQTriger = item.bEQ;
+                    bool bEQTrigger = item.bEQ;
                     var targetDevice = item.DeviceModel;
                     EQMainModel curEQDevice = null;
 
@@ -330,10 +330,10 @@ namespace TNetManager
                     }
 
                     // 发送EQ开关命令
-                    if (bEQTriger != curEQDevice.bEQ)
+                    if (bEQTrigger != curEQDevice.bEQ)
                     {
                         // 执行eq开关操作
-                        curEQDevice.bEQ = bEQTriger;
+                        curEQDevice.bEQ = bEQTrigger;
 
                         if (targetDeviceModel.bOnline)
                         {
@@ -342,7 +342,7 @@ namespace TNetManager
 
                             SendDeviceCommand((uint)targetDeviceModel.nDeviceID, devType,
                                 DeviceCmdType.EQ
-                                , DeviceCmdTypeData.CreateEqSwitchData(bEQTriger)); 
+                                , DeviceCmdTypeData.CreateEqSwitchData(bEQTrigger)); 
                             
                             
                         }

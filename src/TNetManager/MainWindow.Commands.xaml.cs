@@ -338,12 +338,12 @@ namespace TNetManager
         /// </summary>
         private async Task SendDeviceCommand(long? id, DeviceType deviceType, DeviceCmdType cmdType, byte[] data, bool bWaitResponse = false)
         {
-            if (id == null || !CCommonInfo.WiredArrayComunication.IsConnected) return;
+            if (id == null || !CCommonInfo.WiredArrayCommunication.IsConnected) return;
             var frame = MELVILIX.BLService.DYDataPacketBuilder.CreateDeviceControlPacket((byte)id.Value, MELVILIX.BLService.PacketType.CALL, deviceType, cmdType, data);
             if (bWaitResponse)
-                await CCommonInfo.WiredArrayComunication.SendMessageAndWaitForResponseAsync(frame, SHUTDOWN_DELAY, true);
+                await CCommonInfo.WiredArrayCommunication.SendMessageAndWaitForResponseAsync(frame, isControlCommand: true);
             else
-                CCommonInfo.WiredArrayComunication.SendMessage(frame, true);
+                CCommonInfo.WiredArrayCommunication.SendMessage(frame, true);
         }
 
         /// <summary>

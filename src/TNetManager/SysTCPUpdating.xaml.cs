@@ -21,9 +21,9 @@ using CommunityToolkit.Mvvm.Input;
 namespace TNetManager
 {
     /// <summary>
-    /// SysTCPUpdateing.xaml 的交互逻辑
+    /// SysTCPUpdating.xaml 的交互逻辑
     /// </summary>
-    public partial class SysTCPUpdateing : Window
+    public partial class SysTCPUpdating : Window
     {
         /// <summary>
         /// Window-level phase, advanced by the UI thread and by the background check loop and read
@@ -62,7 +62,7 @@ namespace TNetManager
         private readonly ChannelReader<TCPCommMessage> _responseReader;
         private readonly CancellationTokenSource _checkCts;
         private Task checkUpdateTask;
-        public SysTCPUpdateing()
+        public SysTCPUpdating()
         {
             InitializeComponent();
             this.viewModel = new UpdateViewModel();
@@ -97,7 +97,7 @@ namespace TNetManager
         private void CancelClick(DeviceUpdateModel model)
         {
             string message = $"Are you sure you want to cancel the upgrade?";
-            var win = new SysComfirmWin("Alarm", message, true, true, true);
+            var win = new SysConfirmWin("Alarm", message, true, true, true);
             if (win.ShowDialog() == true)
             {
                 // The 8 s forced-cancel window in CheckAndResendStartUpgradeCommand is counted
@@ -149,7 +149,7 @@ namespace TNetManager
                     break;
                 case UpdateStep.UPGRADECOMPLETE:
                     updateStep = UpdateStep.IDE;
-                    RefreashFinishState();
+                    RefreshFinishState();
                     break;
                 case UpdateStep.IDE:
                 case UpdateStep.LOADINGFIRMWARE:
@@ -162,7 +162,7 @@ namespace TNetManager
         /// <summary>
         /// Progress 100 means success, -2 cancelled and -9 failed; only selected devices are counted.
         /// </summary>
-        private void RefreashFinishState()
+        private void RefreshFinishState()
         {
 
             StringBuilder returnmessage = new StringBuilder();
@@ -180,7 +180,7 @@ namespace TNetManager
                 returnmessage.Append($" Failed：{successCount};");
             }
             returnmessage.Append(" The device is restarting; you can continue upgrading other devices.");
-            var win = new SysComfirmWin("Notification", returnmessage.ToString(), true);
+            var win = new SysConfirmWin("Notification", returnmessage.ToString(), true);
             win.ShowDialog();
             this.btnSelectFirmware.IsEnabled = true;
             // Clearing the selection keeps finished devices out of the next run until a firmware
@@ -945,13 +945,13 @@ namespace TNetManager
         {
             if (viewModel.SelectedCount < 1)
             {
-                var fwin = new SysComfirmWin("Notification", "No device to be upgraded is selected.", true, false, false);
+                var fwin = new SysConfirmWin("Notification", "No device to be upgraded is selected.", true, false, false);
                 fwin.ShowDialog();
                 return;
             }
             if (viewModel.SelectedCount > MAX_UPGRADE_DEVICE_COUNT)
             {
-                var fwin = new SysComfirmWin("Notification", $"To ensure stable communication, please do not upgrade more than {MAX_UPGRADE_DEVICE_COUNT} units at the same time.", true, false, false);
+                var fwin = new SysConfirmWin("Notification", $"To ensure stable communication, please do not upgrade more than {MAX_UPGRADE_DEVICE_COUNT} units at the same time.", true, false, false);
                 fwin.ShowDialog();
                 return;
             }
@@ -1044,17 +1044,17 @@ namespace TNetManager
                 _disposed = true;
             }
         }
-        private void btnFinshClose_Click(object sender, RoutedEventArgs e)
+        private void btnFinishClose_Click(object sender, RoutedEventArgs e)
         {
             // Any phase other than IDE, including firmware loaded but not started, asks for a
             // second confirmation before closing.
             if (updateStep != UpdateStep.IDE)
             {
-                var win = new SysComfirmWin("Alarm", "There are devices currently updating. Are you sure you want to exit?", true, true, true);
+                var win = new SysConfirmWin("Alarm", "There are devices currently updating. Are you sure you want to exit?", true, true, true);
                 var dr = win.ShowDialog();
                 if (dr == true)
                 {
-                    var tipWin = new SysComfirmWin("System Prompt", "Exit and wait for the device to reboot before clicking Online again.");
+                    var tipWin = new SysConfirmWin("System Prompt", "Exit and wait for the device to reboot before clicking Online again.");
                      dr = tipWin.ShowDialog();
                     if (dr == true)
                         this.DialogResult = true;
@@ -1062,7 +1062,7 @@ namespace TNetManager
             }
             else
             {
-                var tipWin = new SysComfirmWin("System Prompt", "Exit and wait for the device to reboot before clicking Online again.");
+                var tipWin = new SysConfirmWin("System Prompt", "Exit and wait for the device to reboot before clicking Online again.");
                 var dr = tipWin.ShowDialog();
                 if (dr == true)
                     this.DialogResult = true; // 关闭窗口并返回成功结果

@@ -812,8 +812,8 @@ namespace TNetManager
                 // batch cannot push the total past 64.
                 if (CCommonInfo.lstDevices.Count + sysDeviceAddWin.nDeviceNum > 64)
                 {
-                    SysComfirmWin sysComfirmWin = new SysComfirmWin("Hint", "Exceeded the maximum number of supported devices by the system", true, false, false);
-                    sysComfirmWin.ShowDialog();
+                    SysConfirmWin sysConfirmWin = new SysConfirmWin("Hint", "Exceeded the maximum number of supported devices by the system", true, false, false);
+                    sysConfirmWin.ShowDialog();
                     return;
                 }
                 string szDeviceName = sysDeviceAddWin.szDeviceName;
@@ -912,7 +912,7 @@ namespace TNetManager
             // 20 ms pauses space out the steps.
             if (CCommonInfo.communicationMode == CommunicationMode.TCP)
             {
-                await SendSingalDeviceAsync(false);
+                await SendSignalDeviceAsync(false);
                 await Task.Delay(20);
                 await SendConnectDeviceAsync(false);
                 await Task.Delay(20);
@@ -957,12 +957,12 @@ namespace TNetManager
             bool hasSaved = false;
             if (CCommonInfo.lstDevices.Count == 0)
             {
-                SysComfirmWin ConfirmWindow = new SysComfirmWin("Notification", "There is no device, so there is no need to save. ", true, false, false);
+                SysConfirmWin ConfirmWindow = new SysConfirmWin("Notification", "There is no device, so there is no need to save. ", true, false, false);
                 ConfirmWindow.ShowDialog();
                 return false;
             }
             string message = $"Would you like to save the  setttings?";
-            bool? result = new SysComfirmWin("Notification", message, true, true, true).ShowDialog();
+            bool? result = new SysConfirmWin("Notification", message, true, true, true).ShowDialog();
             if ((bool)result)
             {
                 var saveFileDialog = new SaveFileDialog();

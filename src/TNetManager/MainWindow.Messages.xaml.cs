@@ -170,7 +170,6 @@ namespace TNetManager
 
                 // 构建取消激活命令
                 byte[] cmdData = { 0x00 };
-                var packet = DYDataPacketBuilder.CreateDeviceControlPacket(nDeviceAddress, (byte)PacketType.CONN, (byte)TCPWACommunication.DeviceConnCmdType.Connect, cmdData);
                 CCommonInfo.TcpShortManager.SendDeviceCommand(nDeviceAddress, PacketType.CONN, (byte)TCPWACommunication.DeviceConnCmdType.Connect, cmdData, device.szIpAddress);
             }
         }
@@ -180,7 +179,7 @@ namespace TNetManager
         /// </summary>
         /// <param name="bsignal"></param>
         /// <returns></returns>
-        private async Task SendSingalDeviceAsync(bool bsignal)
+        private async Task SendSignalDeviceAsync(bool bsignal)
         {
             if (CCommonInfo.communicationMode == CommunicationMode.TCP)
             {
@@ -193,16 +192,13 @@ namespace TNetManager
                     if (device.bOnline)                 // 使设备激活
                     {
                         byte[] cmdData;
-                        int nDeviceAddress = Convert.ToInt16(device.nDeviceID);
                         if (bsignal)
                         {
                             cmdData = new byte[] { 0x01 };// 构建激活命令
-                            var packet = DYDataPacketBuilder.CreateDeviceControlPacket((ushort)nDeviceAddress, (byte)PacketType.TCPCONTROL, (byte)TCPWACommunication.TcpControlCmdType.LevelUpload, cmdData);
                         }
                         else
                         {
                             cmdData = new byte[] { 0x00 };
-                            var packet = DYDataPacketBuilder.CreateDeviceControlPacket((ushort)nDeviceAddress, (byte)PacketType.TCPCONTROL, (byte)TCPWACommunication.TcpControlCmdType.LevelUpload, cmdData);
                         }
 
                         deviceCommands.Add(new DeviceCommandInfo       // 定义每个参数内容
@@ -229,7 +225,7 @@ namespace TNetManager
         /// <param name="ndeviceorgroupid">设备ID或组ID</param>
         /// <param name="bgroup">true-按组、false-单个设备</param>
         /// <returns></returns>
-        private async Task SendDisSingalDeviceAsync(int ndeviceorgroupid, bool bgroup)
+        private async Task SendDisSignalDeviceAsync(int ndeviceorgroupid, bool bgroup)
         {
             if (CCommonInfo.communicationMode == CommunicationMode.TCP)
             {
@@ -244,9 +240,7 @@ namespace TNetManager
                         // indicator off.
                         if (device.bOnline)
                         {
-                            int nDeviceAddress = Convert.ToInt16(device.nDeviceID);
                             byte[] cmdData = new byte[] { 0x00 };
-                            var packet = DYDataPacketBuilder.CreateDeviceControlPacket((ushort)nDeviceAddress, (byte)PacketType.TCPCONTROL, (byte)TCPWACommunication.TcpControlCmdType.LevelUpload, cmdData);
 
                             deviceCommands.Add(new DeviceCommandInfo
                             {
@@ -274,7 +268,6 @@ namespace TNetManager
 
                     // 构建取消指示信号命令
                     byte[] cmdData = { 0x00 };
-                    var packet = DYDataPacketBuilder.CreateDeviceControlPacket(nDeviceAddress, (byte)PacketType.TCPCONTROL, (byte)TCPWACommunication.TcpControlCmdType.LevelUpload, cmdData);
                     CCommonInfo.TcpShortManager.SendDeviceCommand(nDeviceAddress, PacketType.TCPCONTROL, (byte)TCPWACommunication.TcpControlCmdType.LevelUpload, cmdData, device.szIpAddress);
                 }
             }
@@ -423,10 +416,10 @@ namespace TNetManager
 
                     // The IP found in discovery is copied into the matching model, so later sends
                     // to that device use its current address.
-                    var million = CCommonInfo.lstDevices.FirstOrDefault(p => p.nDeviceID == device.DeviceId);
-                    if (million != null)
+                    var modelDevice = CCommonInfo.lstDevices.FirstOrDefault(p => p.nDeviceID == device.DeviceId);
+                    if (modelDevice != null)
                     {
-                        million.szIpAddress = device.szIpAddress;
+                        modelDevice.szIpAddress = device.szIpAddress;
                     }
                 }
 
@@ -520,13 +513,13 @@ namespace TNetManager
                     byte[] cmdData = NetworkValidator.ConvertNetworkSettingsToBytes(szIP, szNetMask, szGateWay);
                     CCommonInfo.TcpShortManager.SendDeviceCommand((ushort)ndeviceID, PacketType.TCPCONTROL, (byte)TCPWACommunication.TcpControlCmdType.SetStaticIp, cmdData, findDevice.szIpAddress);
 
-                    var findmillion = CCommonInfo.lstDevices.FirstOrDefault(p => p.nDeviceID == ndeviceID);
-                    if (findmillion != null)
+                    var modelDevice = CCommonInfo.lstDevices.FirstOrDefault(p => p.nDeviceID == ndeviceID);
+                    if (modelDevice != null)
                     {
                         // The model's IP is replaced by the requested static IP as soon as the
                         // command is sent. The command itself still goes to the IP the device was
                         // found at.
-                        findmillion.szIpAddress = szIP;
+                        modelDevice.szIpAddress = szIP;
                     }
                 }
             }
@@ -538,7 +531,7 @@ namespace TNetManager
         /// <summary>
         /// Communication errors are received here and not acted on.
         /// </summary>
-        private void WiredArrayComunication_Error(object sender, CommErrorEventArgs e)
+        private void WiredArrayCommunication_Error(object sender, CommErrorEventArgs e)
         {
         }
 
@@ -547,7 +540,7 @@ namespace TNetManager
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void WiredArrayComunication_StatusChanged(object sender, CommStatusChangedEventArgs e)
+        private void WiredArrayCommunication_StatusChanged(object sender, CommStatusChangedEventArgs e)
         {
         }
 
@@ -556,7 +549,7 @@ namespace TNetManager
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void WiredArrayComunication_MessageReceived(object sender, CommMessage e)
+        private void WiredArrayCommunication_MessageReceived(object sender, CommMessage e)
         {
             // 将消息加入队列中
             _messageQueue.Enqueue(e);
@@ -702,7 +695,6 @@ namespace TNetManager
                         break;
                     default:
                         // 处理其他步骤
-                        var szaa = Encoding.ASCII.GetString(message.Data);
                         break;
                 }
 
@@ -855,27 +847,27 @@ namespace TNetManager
             {
                 lock (_queryTaskLock) // 添加同步机制
                 {
-                    var newnDeviceState = ParseDeviceStateData(message);
+                    var newDeviceState = ParseDeviceStateData(message);
 
                     // 当未选择组时，执行单个设备参数更新逻辑
                     if (!mainModel.bGroupSelected)
                     {
                         // 音量发生变化优先执行
-                        var nNewGain = Convert.ToInt16(newnDeviceState.nGain);
+                        var nNewGain = Convert.ToInt16(newDeviceState.nGain);
                         if (nNewGain != device.nGain)
                         {
                             device.UpdateGainSafely(nNewGain);
                         }
 
                         // 高通
-                        var nNewHPF = Convert.ToInt16(newnDeviceState.nHPF);
+                        var nNewHPF = Convert.ToInt16(newDeviceState.nHPF);
                         if (device.nHPF != nNewHPF)
                         {
                             device.UpdateHPFSafely(nNewHPF);
                         }
 
                         // 低通
-                        var nNewLPF = Convert.ToInt16(newnDeviceState.nLPF);
+                        var nNewLPF = Convert.ToInt16(newDeviceState.nLPF);
                         if (device.nLPF != nNewLPF && nNewLPF != 0)
                         {
                             device.UpdateLPFSafely(nNewLPF);
@@ -886,13 +878,13 @@ namespace TNetManager
                         device.DeviceStateModel.bLimitTemp = bLimitTemp;
 
                         // OFFSET延时
-                        if (device.nDelay != newnDeviceState.nDelay)
+                        if (device.nDelay != newDeviceState.nDelay)
                         {
-                            device.nDelay = newnDeviceState.nDelay;
+                            device.nDelay = newDeviceState.nDelay;
                         }
 
                         // 某个设备参数发生变化后也要更新，否则设备中组参数变化后，设备显示的参数不更新
-                        UpdateDeviceStateModelProperties(device.DeviceStateModel, newnDeviceState); // 仅更新单个设备的Model
+                        UpdateDeviceStateModelProperties(device.DeviceStateModel, newDeviceState); // 仅更新单个设备的Model
                         device.dtUDPTime = DateTime.Now;
                         return;
                     }
@@ -900,7 +892,7 @@ namespace TNetManager
                     // In group mode only the live status fields are copied: levels, mute, tilt,
                     // AC, temperature, fan, limit, signal and clip. Setting values such as gain,
                     // filters and delay stay as they were on the device model.
-                    UpdateGroupStateModelProperties(device.DeviceStateModel, newnDeviceState);
+                    UpdateGroupStateModelProperties(device.DeviceStateModel, newDeviceState);
                     device.dtUDPTime = DateTime.Now;
                 }
             });

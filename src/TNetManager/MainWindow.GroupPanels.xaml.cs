@@ -347,7 +347,7 @@ namespace TNetManager
                         // (MuteStatus.Mute) for muted. The unmuted branch below sends 0xFF.
                         if(CCommonInfo.communicationMode==CommunicationMode.TCP)
                         { byte[] cmdData = new byte[1];
-                            CCommonInfo.TcpShortManager.SendDeviceCommand((ushort)device.nDeviceID.Value, PacketType.OUTPUT1, 0x01, cmdData, device.szIpAddress);
+                            CCommonInfo.TcpShortManager.SendDeviceCommand((ushort)device.nDeviceID.Value, PacketType.OUTPUT1, (byte)TCPWACommunication.OutputCmdType.Mute, cmdData, device.szIpAddress);
                         }
                         else SendDeviceCommand((ushort)device.nDeviceID.Value, dType, DeviceCmdType.MUTE, DeviceCmdTypeData.CreateMuteData(true));
                     }
@@ -356,7 +356,7 @@ namespace TNetManager
                         if (CCommonInfo.communicationMode == CommunicationMode.TCP)
                         {
                             byte[] cmdData = new byte[] {0xFF };
-                            CCommonInfo.TcpShortManager.SendDeviceCommand((ushort)device.nDeviceID.Value, PacketType.OUTPUT1, 0x01, cmdData, device.szIpAddress);
+                            CCommonInfo.TcpShortManager.SendDeviceCommand((ushort)device.nDeviceID.Value, PacketType.OUTPUT1, (byte)TCPWACommunication.OutputCmdType.Mute, cmdData, device.szIpAddress);
 
                         }
                         else SendDeviceCommand((ushort)device.nDeviceID.Value, dType, DeviceCmdType.MUTE, DeviceCmdTypeData.CreateMuteData(false));

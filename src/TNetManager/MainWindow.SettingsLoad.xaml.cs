@@ -179,7 +179,7 @@ public partial class MainWindow : Window
                         // 255 on command 0x01, while polarity and the other switches send 255 for
                         // on.
                         byte[] bData = [0];
-                        CCommonInfo.TcpShortManager.SendDeviceCommand(nDeviceid, TCPWACommunication.PacketType.OUTPUT1, 0x01, bData, curDevice.szIpAddress);
+                        CCommonInfo.TcpShortManager.SendDeviceCommand(nDeviceid, TCPWACommunication.PacketType.OUTPUT1, (byte)TCPWACommunication.OutputCmdType.Mute, bData, curDevice.szIpAddress);
                     }
                     else
                     {
@@ -191,7 +191,7 @@ public partial class MainWindow : Window
                     if (CCommonInfo.communicationMode == CommunicationMode.TCP)
                     {
                         byte[] bData = [255];
-                        CCommonInfo.TcpShortManager.SendDeviceCommand(nDeviceid, TCPWACommunication.PacketType.OUTPUT1, 0x01, bData, curDevice.szIpAddress);
+                        CCommonInfo.TcpShortManager.SendDeviceCommand(nDeviceid, TCPWACommunication.PacketType.OUTPUT1, (byte)TCPWACommunication.OutputCmdType.Mute, bData, curDevice.szIpAddress);
                     }
                     else
                     {
@@ -214,7 +214,7 @@ public partial class MainWindow : Window
                     if (CCommonInfo.communicationMode == CommunicationMode.TCP)
                     {
                         byte[] bData = [255];
-                        CCommonInfo.TcpShortManager.SendDeviceCommand(nDeviceid, TCPWACommunication.PacketType.OUTPUT1, 0x57, bData, curDevice.szIpAddress);
+                        CCommonInfo.TcpShortManager.SendDeviceCommand(nDeviceid, TCPWACommunication.PacketType.OUTPUT1, (byte)TCPWACommunication.OutputCmdType.Polarity, bData, curDevice.szIpAddress);
                     }
                     else
                     {
@@ -226,7 +226,7 @@ public partial class MainWindow : Window
                     if (CCommonInfo.communicationMode == CommunicationMode.TCP)
                     {
                         byte[] bData = [0];
-                        CCommonInfo.TcpShortManager.SendDeviceCommand(nDeviceid, TCPWACommunication.PacketType.OUTPUT1, 0x57, bData, curDevice.szIpAddress);
+                        CCommonInfo.TcpShortManager.SendDeviceCommand(nDeviceid, TCPWACommunication.PacketType.OUTPUT1, (byte)TCPWACommunication.OutputCmdType.Polarity, bData, curDevice.szIpAddress);
                     }
                     else
                     {
@@ -254,7 +254,7 @@ public partial class MainWindow : Window
                         // The TCP delay encoding is computed at a 48000 Hz sample rate, unlike the
                         // non-TCP encoding which takes only the delay value.
                         var dataDelay = MELVILIX.BLSignal.UtilBaseInfo.ConvertDisplayTCPDelayCmdData(curDevice.nDelay, 48000);
-                        CCommonInfo.TcpShortManager.SendDeviceCommand(nDeviceid, TCPWACommunication.PacketType.OUTPUT1, 0x56, dataDelay, curDevice.szIpAddress);
+                        CCommonInfo.TcpShortManager.SendDeviceCommand(nDeviceid, TCPWACommunication.PacketType.OUTPUT1, (byte)TCPWACommunication.OutputCmdType.DelayTime, dataDelay, curDevice.szIpAddress);
                     }
                     else
                     {
@@ -287,7 +287,7 @@ public partial class MainWindow : Window
                     if (CCommonInfo.communicationMode == CommunicationMode.TCP)
                     {
                         var bData = MELVILIX.BLSignal.UtilBaseInfo.ConvertTCPGainToCmdData(curDevice.nGain);
-                        CCommonInfo.TcpShortManager.SendDeviceCommand(nDeviceid, TCPWACommunication.PacketType.OUTPUT1, 0x05, bData, curDevice.szIpAddress);
+                        CCommonInfo.TcpShortManager.SendDeviceCommand(nDeviceid, TCPWACommunication.PacketType.OUTPUT1, (byte)TCPWACommunication.OutputCmdType.Gain, bData, curDevice.szIpAddress);
                     }
                     else
                     {
@@ -313,7 +313,7 @@ public partial class MainWindow : Window
                         if (CCommonInfo.communicationMode == CommunicationMode.TCP)
                         {
                             byte[] bData = [(byte)curDevice.nAAC];
-                            CCommonInfo.TcpShortManager.SendDeviceCommand(nDeviceid, TCPWACommunication.PacketType.OUTPUT1, 0x5B, bData, curDevice.szIpAddress);
+                            CCommonInfo.TcpShortManager.SendDeviceCommand(nDeviceid, TCPWACommunication.PacketType.OUTPUT1, (byte)TCPWACommunication.OutputCmdType.AacType, bData, curDevice.szIpAddress);
                         }
                         else
                         {
@@ -337,7 +337,7 @@ public partial class MainWindow : Window
                             if (CCommonInfo.communicationMode == CommunicationMode.TCP)
                             {
                                 byte[] bData = [255];
-                                CCommonInfo.TcpShortManager.SendDeviceCommand(nDeviceid, TCPWACommunication.PacketType.OUTPUT1, 0x5A, bData, curDevice.szIpAddress);
+                                CCommonInfo.TcpShortManager.SendDeviceCommand(nDeviceid, TCPWACommunication.PacketType.OUTPUT1, (byte)TCPWACommunication.OutputCmdType.AacSwitch, bData, curDevice.szIpAddress);
                             }
                             else
                             {
@@ -351,7 +351,7 @@ public partial class MainWindow : Window
                             if (CCommonInfo.communicationMode == CommunicationMode.TCP)
                             {
                                 byte[] bData = [0];
-                                CCommonInfo.TcpShortManager.SendDeviceCommand(nDeviceid, TCPWACommunication.PacketType.OUTPUT1, 0x5A, bData, curDevice.szIpAddress);
+                                CCommonInfo.TcpShortManager.SendDeviceCommand(nDeviceid, TCPWACommunication.PacketType.OUTPUT1, (byte)TCPWACommunication.OutputCmdType.AacSwitch, bData, curDevice.szIpAddress);
                             }
                             else
                             {
@@ -379,7 +379,7 @@ public partial class MainWindow : Window
                     if (CCommonInfo.communicationMode == CommunicationMode.TCP)
                     {
                         byte[] bData = [(byte)curDevice.nMode];
-                        CCommonInfo.TcpShortManager.SendDeviceCommand(nDeviceid, TCPWACommunication.PacketType.OUTPUT1, 0x59, bData, curDevice.szIpAddress);
+                        CCommonInfo.TcpShortManager.SendDeviceCommand(nDeviceid, TCPWACommunication.PacketType.OUTPUT1, (byte)TCPWACommunication.OutputCmdType.Mode, bData, curDevice.szIpAddress);
                     }
                     else
                     {
@@ -401,7 +401,7 @@ public partial class MainWindow : Window
                         if (CCommonInfo.communicationMode == CommunicationMode.TCP)
                         {
                             byte[] bData = [(byte)curDevice.nSAMode];
-                            CCommonInfo.TcpShortManager.SendDeviceCommand(nDeviceid, TCPWACommunication.PacketType.OUTPUT1, 0x59, bData, curDevice.szIpAddress);
+                            CCommonInfo.TcpShortManager.SendDeviceCommand(nDeviceid, TCPWACommunication.PacketType.OUTPUT1, (byte)TCPWACommunication.OutputCmdType.Mode, bData, curDevice.szIpAddress);
                         }
                         else
                         {
@@ -423,7 +423,7 @@ public partial class MainWindow : Window
                         if (CCommonInfo.communicationMode == CommunicationMode.TCP)
                         {
                             byte[] bData = curDevice.bMode ? [255] : [0];
-                            CCommonInfo.TcpShortManager.SendDeviceCommand(nDeviceid, TCPWACommunication.PacketType.OUTPUT1, 0x58, bData, curDevice.szIpAddress);
+                            CCommonInfo.TcpShortManager.SendDeviceCommand(nDeviceid, TCPWACommunication.PacketType.OUTPUT1, (byte)TCPWACommunication.OutputCmdType.ModeSwitch, bData, curDevice.szIpAddress);
                         }
                         else
                         {
@@ -446,7 +446,7 @@ public partial class MainWindow : Window
                 if (CCommonInfo.communicationMode == CommunicationMode.TCP)
                 {
                     byte[] bData = TCPWACommunication.TCPDeviceCmdTypeData.CreateHpfData(curDevice.nHPF);
-                    CCommonInfo.TcpShortManager.SendDeviceCommand(nDeviceid, TCPWACommunication.PacketType.OUTPUT1, 0x07, bData, curDevice.szIpAddress);
+                    CCommonInfo.TcpShortManager.SendDeviceCommand(nDeviceid, TCPWACommunication.PacketType.OUTPUT1, (byte)TCPWACommunication.OutputCmdType.HpfFrequency, bData, curDevice.szIpAddress);
 
                 }
                 else
@@ -471,7 +471,7 @@ public partial class MainWindow : Window
                 if (CCommonInfo.communicationMode == CommunicationMode.TCP)
                 {
                     var bData = TCPWACommunication.TCPDeviceCmdTypeData.CreateLpfData(curDevice.nLPF);
-                    CCommonInfo.TcpShortManager.SendDeviceCommand(nDeviceid, TCPWACommunication.PacketType.OUTPUT1, 0x09, bData, curDevice.szIpAddress);
+                    CCommonInfo.TcpShortManager.SendDeviceCommand(nDeviceid, TCPWACommunication.PacketType.OUTPUT1, (byte)TCPWACommunication.OutputCmdType.LpfFrequency, bData, curDevice.szIpAddress);
                 }
                 else
                 {
@@ -736,35 +736,35 @@ public partial class MainWindow : Window
                 await CCommonInfo.TcpShortManager.SendDeviceCommand(targetDevice, TCPWACommunication.PacketType.OUTPUT1, TCPWACommunication.TCPDeviceCmdType.DataMasterOffset, TCPWACommunication.TCPDeviceCmdTypeData.CreateDataMasterData(0));
                 await Task.Delay(5);
 
-                await CCommonInfo.TcpShortManager.SendDeviceCommand(targetDevice, TCPWACommunication.PacketType.OUTPUT1, 0x5b, [(byte)targetDevice.nAAC]);
+                await CCommonInfo.TcpShortManager.SendDeviceCommand(targetDevice, TCPWACommunication.PacketType.OUTPUT1, (byte)TCPWACommunication.OutputCmdType.AacType, [(byte)targetDevice.nAAC]);
                 await Task.Delay(5);
                 byte[] baACC = targetDevice.bAAC ? [255] : [0];
-                await CCommonInfo.TcpShortManager.SendDeviceCommand(targetDevice, TCPWACommunication.PacketType.OUTPUT1, 0x5a, baACC);
+                await CCommonInfo.TcpShortManager.SendDeviceCommand(targetDevice, TCPWACommunication.PacketType.OUTPUT1, (byte)TCPWACommunication.OutputCmdType.AacSwitch, baACC);
                 await Task.Delay(5);
 
 
                 byte[] bData = [(byte)targetDevice.nMode];
-                await CCommonInfo.TcpShortManager.SendDeviceCommand(targetDevice.nDeviceID, TCPWACommunication.PacketType.OUTPUT1, 0x59, bData, targetDevice.szIpAddress);
+                await CCommonInfo.TcpShortManager.SendDeviceCommand(targetDevice.nDeviceID, TCPWACommunication.PacketType.OUTPUT1, (byte)TCPWACommunication.OutputCmdType.Mode, bData, targetDevice.szIpAddress);
                 await Task.Delay(5);
 
                 byte[] bData58 = [targetDevice.bMode ? (byte)255 : (byte)0];
-                await CCommonInfo.TcpShortManager.SendDeviceCommand(targetDevice.nDeviceID, TCPWACommunication.PacketType.OUTPUT1, 0x58, bData58, targetDevice.szIpAddress);
+                await CCommonInfo.TcpShortManager.SendDeviceCommand(targetDevice.nDeviceID, TCPWACommunication.PacketType.OUTPUT1, (byte)TCPWACommunication.OutputCmdType.ModeSwitch, bData58, targetDevice.szIpAddress);
                 await Task.Delay(5);
 
                 byte[] bData56 = MELVILIX.BLSignal.UtilBaseInfo.ConvertDisplayTCPDelayCmdData(targetDevice.nDelay, 48000);
-                await CCommonInfo.TcpShortManager.SendDeviceCommand(targetDevice.nDeviceID, TCPWACommunication.PacketType.OUTPUT1, 0x56, bData56, targetDevice.szIpAddress);
+                await CCommonInfo.TcpShortManager.SendDeviceCommand(targetDevice.nDeviceID, TCPWACommunication.PacketType.OUTPUT1, (byte)TCPWACommunication.OutputCmdType.DelayTime, bData56, targetDevice.szIpAddress);
                 await Task.Delay(5);
 
                 byte[] bData05 = MELVILIX.BLSignal.UtilBaseInfo.ConvertTCPGainToCmdData(targetDevice.nGain);
-                await CCommonInfo.TcpShortManager.SendDeviceCommand(targetDevice.nDeviceID, TCPWACommunication.PacketType.OUTPUT1, 0x05, bData05, targetDevice.szIpAddress);
+                await CCommonInfo.TcpShortManager.SendDeviceCommand(targetDevice.nDeviceID, TCPWACommunication.PacketType.OUTPUT1, (byte)TCPWACommunication.OutputCmdType.Gain, bData05, targetDevice.szIpAddress);
                 await Task.Delay(5);
 
                 byte[] bData5 = [targetDevice.bMute ? (byte)0 : (byte)255];
-                await CCommonInfo.TcpShortManager.SendDeviceCommand(targetDevice.nDeviceID, TCPWACommunication.PacketType.OUTPUT1, 0x01, bData5, targetDevice.szIpAddress);
+                await CCommonInfo.TcpShortManager.SendDeviceCommand(targetDevice.nDeviceID, TCPWACommunication.PacketType.OUTPUT1, (byte)TCPWACommunication.OutputCmdType.Mute, bData5, targetDevice.szIpAddress);
                 await Task.Delay(5);
 
                 byte[] bData57 = [targetDevice.bPolarity ? (byte)255 : (byte)0];
-                await CCommonInfo.TcpShortManager.SendDeviceCommand(targetDevice.nDeviceID, TCPWACommunication.PacketType.OUTPUT1, 0x57, bData57, targetDevice.szIpAddress);
+                await CCommonInfo.TcpShortManager.SendDeviceCommand(targetDevice.nDeviceID, TCPWACommunication.PacketType.OUTPUT1, (byte)TCPWACommunication.OutputCmdType.Polarity, bData57, targetDevice.szIpAddress);
                 await Task.Delay(5);
 
                 var datahpfacc = TCPWACommunication.TCPDeviceCmdTypeData.CreateHpfData(targetDevice.nHPF);

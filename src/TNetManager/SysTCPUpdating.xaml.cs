@@ -336,7 +336,7 @@ namespace TNetManager
 
             // Start offset of the sent image, read big-endian from bytes 2 and 3 of the file. For
             // example, 0x01 and 0x00 give 256.
-            var gstartVersionAddr = firmwareData.FileData[2] << 8 | firmwareData.FileData[3];
+            var startVersionAddr = firmwareData.FileData[2] << 8 | firmwareData.FileData[3];
 
             DeviceType deviceType = (DeviceType)Enum.Parse(typeof(DeviceType), currentDevice.DeviceType);
             // 文件传送数据命令
@@ -350,7 +350,7 @@ namespace TNetManager
                 double percent = ((double)(nCurrPacket + 1) / nTotalPacketCount) * 99;
                 currentDevice.Progress = Math.Max(1, Math.Min(100, (int)Math.Round(percent)));
                 int origDataLen = 1024;
-                int dataOffset = gstartVersionAddr + nCurrPacket * origDataLen;
+                int dataOffset = startVersionAddr + nCurrPacket * origDataLen;
                 // A short last packet is zero-padded to 1024 bytes. A copy length of zero or less
                 // means the offset is past the end of the file, and nothing is sent.
                 int copyLen = Math.Min(origDataLen, firmwareData.FileData.Length - dataOffset);

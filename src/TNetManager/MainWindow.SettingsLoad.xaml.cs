@@ -738,8 +738,8 @@ public partial class MainWindow : Window
 
                 await CCommonInfo.TcpShortManager.SendDeviceCommand(targetDevice, TCPWACommunication.PacketType.OUTPUT1, (byte)TCPWACommunication.OutputCmdType.AacType, [(byte)targetDevice.nAAC]);
                 await Task.Delay(5);
-                byte[] baACC = targetDevice.bAAC ? [255] : [0];
-                await CCommonInfo.TcpShortManager.SendDeviceCommand(targetDevice, TCPWACommunication.PacketType.OUTPUT1, (byte)TCPWACommunication.OutputCmdType.AacSwitch, baACC);
+                byte[] bAacSwitchData = targetDevice.bAAC ? [255] : [0];
+                await CCommonInfo.TcpShortManager.SendDeviceCommand(targetDevice, TCPWACommunication.PacketType.OUTPUT1, (byte)TCPWACommunication.OutputCmdType.AacSwitch, bAacSwitchData);
                 await Task.Delay(5);
 
 
@@ -747,24 +747,24 @@ public partial class MainWindow : Window
                 await CCommonInfo.TcpShortManager.SendDeviceCommand(targetDevice.nDeviceID, TCPWACommunication.PacketType.OUTPUT1, (byte)TCPWACommunication.OutputCmdType.Mode, bData, targetDevice.szIpAddress);
                 await Task.Delay(5);
 
-                byte[] bData58 = [targetDevice.bMode ? (byte)255 : (byte)0];
-                await CCommonInfo.TcpShortManager.SendDeviceCommand(targetDevice.nDeviceID, TCPWACommunication.PacketType.OUTPUT1, (byte)TCPWACommunication.OutputCmdType.ModeSwitch, bData58, targetDevice.szIpAddress);
+                byte[] bModeSwitchData = [targetDevice.bMode ? (byte)255 : (byte)0];
+                await CCommonInfo.TcpShortManager.SendDeviceCommand(targetDevice.nDeviceID, TCPWACommunication.PacketType.OUTPUT1, (byte)TCPWACommunication.OutputCmdType.ModeSwitch, bModeSwitchData, targetDevice.szIpAddress);
                 await Task.Delay(5);
 
-                byte[] bData56 = MELVILIX.BLSignal.UtilBaseInfo.ConvertDisplayTCPDelayCmdData(targetDevice.nDelay, 48000);
-                await CCommonInfo.TcpShortManager.SendDeviceCommand(targetDevice.nDeviceID, TCPWACommunication.PacketType.OUTPUT1, (byte)TCPWACommunication.OutputCmdType.DelayTime, bData56, targetDevice.szIpAddress);
+                byte[] bDelayData = MELVILIX.BLSignal.UtilBaseInfo.ConvertDisplayTCPDelayCmdData(targetDevice.nDelay, 48000);
+                await CCommonInfo.TcpShortManager.SendDeviceCommand(targetDevice.nDeviceID, TCPWACommunication.PacketType.OUTPUT1, (byte)TCPWACommunication.OutputCmdType.DelayTime, bDelayData, targetDevice.szIpAddress);
                 await Task.Delay(5);
 
-                byte[] bData05 = MELVILIX.BLSignal.UtilBaseInfo.ConvertTCPGainToCmdData(targetDevice.nGain);
-                await CCommonInfo.TcpShortManager.SendDeviceCommand(targetDevice.nDeviceID, TCPWACommunication.PacketType.OUTPUT1, (byte)TCPWACommunication.OutputCmdType.Gain, bData05, targetDevice.szIpAddress);
+                byte[] bGainData = MELVILIX.BLSignal.UtilBaseInfo.ConvertTCPGainToCmdData(targetDevice.nGain);
+                await CCommonInfo.TcpShortManager.SendDeviceCommand(targetDevice.nDeviceID, TCPWACommunication.PacketType.OUTPUT1, (byte)TCPWACommunication.OutputCmdType.Gain, bGainData, targetDevice.szIpAddress);
                 await Task.Delay(5);
 
-                byte[] bData5 = [targetDevice.bMute ? (byte)0 : (byte)255];
-                await CCommonInfo.TcpShortManager.SendDeviceCommand(targetDevice.nDeviceID, TCPWACommunication.PacketType.OUTPUT1, (byte)TCPWACommunication.OutputCmdType.Mute, bData5, targetDevice.szIpAddress);
+                byte[] bMuteData = [targetDevice.bMute ? (byte)0 : (byte)255];
+                await CCommonInfo.TcpShortManager.SendDeviceCommand(targetDevice.nDeviceID, TCPWACommunication.PacketType.OUTPUT1, (byte)TCPWACommunication.OutputCmdType.Mute, bMuteData, targetDevice.szIpAddress);
                 await Task.Delay(5);
 
-                byte[] bData57 = [targetDevice.bPolarity ? (byte)255 : (byte)0];
-                await CCommonInfo.TcpShortManager.SendDeviceCommand(targetDevice.nDeviceID, TCPWACommunication.PacketType.OUTPUT1, (byte)TCPWACommunication.OutputCmdType.Polarity, bData57, targetDevice.szIpAddress);
+                byte[] bPolarityData = [targetDevice.bPolarity ? (byte)255 : (byte)0];
+                await CCommonInfo.TcpShortManager.SendDeviceCommand(targetDevice.nDeviceID, TCPWACommunication.PacketType.OUTPUT1, (byte)TCPWACommunication.OutputCmdType.Polarity, bPolarityData, targetDevice.szIpAddress);
                 await Task.Delay(5);
 
                 var datahpfacc = TCPWACommunication.TCPDeviceCmdTypeData.CreateHpfData(targetDevice.nHPF);

@@ -195,9 +195,9 @@ namespace TNetManager
                                 case OutputCmdType.DelayTime:
                                     if (2 == nCmdType3)
                                     {
-                                           double dd=UtilBaseInfo.ConvertDelayToMs((nCmdData[0]<<8)|nCmdData[1]);
-                                         curDevice.DeviceStateModel.nDelay = dd;
-                                         curDevice.nDelay = dd;
+                                           double dDelay=UtilBaseInfo.ConvertDelayToMs((nCmdData[0]<<8)|nCmdData[1]);
+                                         curDevice.DeviceStateModel.nDelay = dDelay;
+                                         curDevice.nDelay = dDelay;
                                          curDevice.nDelayM = UtilBaseInfo.MillisecondsToMeters(curDevice.nDelay);
                                          curDevice.nDelayFeet = UtilBaseInfo.MillisecondsToFeet(curDevice.nDelay);
                                     }
@@ -510,12 +510,12 @@ namespace TNetManager
                                 case OutputCmdType.DelayTime:
                                     if (2 == nCmdType3)
                                     {
-                                        double dd = UtilBaseInfo.ConvertDelayToMs((nCmdData[0] << 8) | nCmdData[1]);
+                                        double dDelay = UtilBaseInfo.ConvertDelayToMs((nCmdData[0] << 8) | nCmdData[1]);
                                         // nDelay must be assigned before the metre and feet
                                         // values, because both are derived from curDevice.nDelay
-                                        // rather than from dd.
-                                        curDevice.DeviceStateModel.nDelay = dd;
-                                        curDevice.nDelay = dd;
+                                        // rather than from dDelay.
+                                        curDevice.DeviceStateModel.nDelay = dDelay;
+                                        curDevice.nDelay = dDelay;
                                         curDevice.nDelayM = UtilBaseInfo.MillisecondsToMeters(curDevice.nDelay);
                                         curDevice.nDelayFeet = UtilBaseInfo.MillisecondsToFeet(curDevice.nDelay);
                                     }

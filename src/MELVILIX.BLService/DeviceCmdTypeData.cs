@@ -187,7 +187,7 @@ namespace MELVILIX.BLService
         }
 
         
-        // 添加一个方法将Flutter传来的EqType转换为DY协议要求的EqType
+        // 将App传来的EqType转换为DY协议要求的EqType
         public static EqType ConvertToProtocolEqType(int appFilterType)
         {
             switch (appFilterType)
@@ -204,7 +204,7 @@ namespace MELVILIX.BLService
             }
         }
 
-        // 添加一个方法将DY协议EqType转换为Flutter端使用的整数值
+        // 将DY协议EqType转换为App端使用的整数值
         public static int ConvertFromProtocolEqType(byte protocolFilterType)
         {
             switch (protocolFilterType)
@@ -219,7 +219,7 @@ namespace MELVILIX.BLService
             }
         }
 
-        // 添加一个方法将Flutter传来的EqSlope值转换为DY协议要求的EqSlope
+        // 将App传来的EqSlope值转换为DY协议要求的EqSlope
         public static EqSlope ConvertToProtocolEqSlope(int appSlopeType)
         {
             switch (appSlopeType)
@@ -233,7 +233,7 @@ namespace MELVILIX.BLService
             }
         }
 
-        // 添加一个方法将DY协议EqSlope转换为Flutter端使用的整数值
+        // 将DY协议EqSlope转换为App端使用的整数值
         public static int ConvertFromProtocolEqSlope(byte protocolSlopeType)
         {
             switch (protocolSlopeType)

@@ -13,7 +13,7 @@ namespace MELVILIX.DIComm
             public TCPLongCommParams Params { get; set; }
             public CancellationTokenSource HeartbeatCts { get; set; }
             
-            // 添加线程安全的属性访问方法
+            // 线程安全的属性访问方法
             public void SetConnectedStatus(bool connected)
             {
                 lock (_lockObject)

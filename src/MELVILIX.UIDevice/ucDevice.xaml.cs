@@ -26,15 +26,15 @@ namespace MELVILIX.UIDevice
         private readonly object animationLock = new object();
         private DoubleAnimation currentFlashAnimation;
 
-        // 添加事件处理器引用，以便正确取消订阅
+        // 事件处理器引用，以便正确取消订阅
         private RoutedEventHandler loadedHandler;
         private RoutedEventHandler unloadedHandler;
 
-        // 添加标记以确保事件只被订阅一次
+        // 标记，确保事件只被订阅一次
         private bool _eventsSubscribed = false;
         private readonly object _eventLock = new object();
 
-        // 添加事件订阅计数器和统计
+        // 事件订阅计数器和统计
         private int _subscribedEventCount = 0;
         /// <summary>
         /// Shared across all instances and only ever incremented, so it also counts disposed
@@ -150,7 +150,7 @@ namespace MELVILIX.UIDevice
             this.DataContext = devModel;
         }
 
-        // 添加用于更新选中状态的方法
+        // 用于更新选中状态的方法
         public void UpdateSelectedState(bool isSelected)
         {
             // Updates whatever model is the DataContext, which may differ from the deviceModel
@@ -532,7 +532,7 @@ namespace MELVILIX.UIDevice
         }
     }
 
-    // 添加扩展方法来获取和清理绑定
+    // 获取和清理绑定的扩展方法
     public static class FrameworkElementExtensions
     {
         /// <summary>

@@ -323,7 +323,7 @@ namespace MELVILIX.VMModel
         private DateTime _lastGainModificationTime = DateTime.MinValue;
         private readonly object _gainLock = new object();
 
-        // 添加锁定方法
+        // 锁定方法
         public bool IsGainBeingModified()
         {
             // The check and the auto-clear happen under one lock, so a concurrent SetGainModifying
@@ -360,7 +360,7 @@ namespace MELVILIX.VMModel
             }
         }
 
-        // 添加安全更新方法
+        // 安全更新方法
         public bool UpdateGainSafely(int newGain)
         {
             // Returns true only when the lock has lapsed and the value differs; an equal value or
@@ -392,7 +392,7 @@ namespace MELVILIX.VMModel
         private DateTime _lastHPFModificationTime = DateTime.MinValue;
         private readonly object _hpfLock = new object();
 
-        // 添加锁定方法
+        // 锁定方法
         public bool IsHPFBeingModified()
         {
             lock (_hpfLock)
@@ -427,7 +427,7 @@ namespace MELVILIX.VMModel
             }
         }
 
-        // 添加安全更新方法
+        // 安全更新方法
         public bool UpdateHPFSafely(int newHPF)
         {
             // Returns true only when the HPF lock has lapsed and the value differs; otherwise
@@ -454,7 +454,7 @@ namespace MELVILIX.VMModel
         private DateTime _lastLPFModificationTime = DateTime.MinValue;
         private readonly object _lpfLock = new object();
 
-        // 添加锁定方法
+        // 锁定方法
         public bool IsLPFBeingModified()
         {
             lock (_lpfLock)
@@ -489,7 +489,7 @@ namespace MELVILIX.VMModel
             }
         }
 
-        // 添加安全更新方法
+        // 安全更新方法
         public bool UpdateLPFSafely(int newLPF)
         {
             // Returns true only when the LPF lock has lapsed and the value differs; otherwise
@@ -615,7 +615,7 @@ namespace MELVILIX.VMModel
             }
         }
 
-        // 添加按钮引用
+        // 按钮引用
         private WeakReference<FrameworkElement>? buttonReference;
 
         // 设置按钮引用的方法

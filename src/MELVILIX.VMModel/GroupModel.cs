@@ -65,14 +65,14 @@ namespace MELVILIX.VMModel
             /// This flag and the time below make a short guard that keeps device updates from
             /// overwriting a gain the user is still dragging.
             /// </summary>
-            private bool _isGainBeingModified = false;  // 添加: 增益是否正在被修改的标志
-            private DateTime _lastGainModificationTime = DateTime.MinValue;  // 添加: 最后一次修改时间
-            private readonly object _gainLock = new object();  // 添加: 线程安全锁
+            private bool _isGainBeingModified = false;  // 增益是否正在被修改的标志
+            private DateTime _lastGainModificationTime = DateTime.MinValue;  // 最后一次修改时间
+            private readonly object _gainLock = new object();  // 线程安全锁
             /// <summary>
             /// Once this many milliseconds pass since the last SetGainModifying, the guard lapses
             /// even if ClearGainModifying is never called.
             /// </summary>
-            private const int GAIN_LOCK_TIME_MS = 100;  // 添加: 锁定时间(毫秒)
+            private const int GAIN_LOCK_TIME_MS = 100;  // 锁定时间(毫秒)
 
             /// <summary>
             /// 组ID属性
@@ -287,7 +287,7 @@ namespace MELVILIX.VMModel
                 set { SetProperty(ref nlpf, value); }
             }
 
-            // 添加: 判断是否正在修改增益值的方法
+            // 判断是否正在修改增益值的方法
             public bool IsGainBeingModified()
             {
                 // Reads and may clear the flag under the same lock SetGainModifying uses, so a
@@ -311,7 +311,7 @@ namespace MELVILIX.VMModel
                 }
             }
 
-            // 添加: 标记增益值正在被修改的方法
+            // 标记增益值正在被修改的方法
             public void SetGainModifying()
             {
                 // Each call refreshes the timestamp, so repeated calls while dragging keep the
@@ -323,7 +323,7 @@ namespace MELVILIX.VMModel
                 }
             }
 
-            // 添加: 取消增益值修改标志的方法
+            // 取消增益值修改标志的方法
             public void ClearGainModifying()
             {
                 lock (_gainLock)
@@ -332,7 +332,7 @@ namespace MELVILIX.VMModel
                 }
             }
 
-            // 添加: 安全地更新增益值，避免与GUI交互冲突
+            // 安全地更新增益值，避免与GUI交互冲突
             public bool UpdateGainSafely(int newGain)
             {
                 // 如果不是正在修改中，并且值有变化，才更新

@@ -1,4 +1,4 @@
-using MELVILIX.BLService;         // 添加对新库的引用
+using MELVILIX.BLService;
 using System.IO;
 using System;
 using System.Collections.Generic;
@@ -635,7 +635,7 @@ namespace TNetManager
                 // The device lookup, the EQ model lookup and the time stamp are done under
                 // _deviceAccessLock, the same lock used by the finding handler and the progress
                 // count.
-                lock (_deviceAccessLock) // 添加同步机制
+                lock (_deviceAccessLock)
                 {
                     device = CCommonInfo.lstDevices.FirstOrDefault(d => d.nDeviceID == message.DeviceId);
                     eQMainModel = device != null ?
@@ -712,7 +712,7 @@ namespace TNetManager
         {
             var szmessage = Encoding.ASCII.GetString(message.Data);
 
-            lock (_deviceAccessLock) // 添加同步机制
+            lock (_deviceAccessLock)
             {
                 // 检查设备是否已存在
                 var foundDevice = CCommonInfo.lstFindDevices.FirstOrDefault(d => d.DeviceId == message.DeviceId);
@@ -743,7 +743,7 @@ namespace TNetManager
             // its properties are bound to the view.
             await Application.Current?.Dispatcher?.InvokeAsync(() =>
             {
-                lock (_queryTaskLock) // 添加同步机制
+                lock (_queryTaskLock)
                 {
                     if (device != null)
                     {
@@ -845,7 +845,7 @@ namespace TNetManager
         {
             await Application.Current?.Dispatcher?.InvokeAsync(() =>
             {
-                lock (_queryTaskLock) // 添加同步机制
+                lock (_queryTaskLock)
                 {
                     var newDeviceState = ParseDeviceStateData(message);
 
@@ -1067,7 +1067,7 @@ namespace TNetManager
                 await this.Dispatcher.InvokeAsync(() =>
                 {
                     int nDeviceCount;
-                    lock (_deviceAccessLock) // 添加同步机制
+                    lock (_deviceAccessLock)
                     {
                         // Over WiFi the progress count comes from lstTCPFindDevices, otherwise
                         // from lstFindDevices. Both reads are made under the same lock the finding

@@ -18,13 +18,13 @@ namespace TNetManager;
 
 public partial class MainWindow : Window
 {
-    #region new add 3.4
+    #region EQ 操作与文件加载
     private void UcEQ_FlattenButtonClicked(object sender, FlattenEventArgs e)
     {
 
-        string szEvenType = e.Message.ToString();
+        string szEventType = e.Message.ToString();
         string txconfirm = "";
-        if (szEvenType == "Flatten")
+        if (szEventType == "Flatten")
         {
             txconfirm = "All the gain of EQ points will set to 0dB. Do you want to continue?";
             var confirmOverallWin = new SysConfirmWin("Warning", txconfirm, true, false, false) { };
@@ -43,7 +43,7 @@ public partial class MainWindow : Window
 
             }
         }
-        if (szEvenType == "SaveEQ")
+        if (szEventType == "SaveEQ")
         {
             EQMainModel curEQModel = null;
             if (mainModel.bGroupSelected)
@@ -93,7 +93,7 @@ public partial class MainWindow : Window
                 }
             }
         }
-        if (szEvenType == "LoadEQ")
+        if (szEventType == "LoadEQ")
         {
             // 创建一个OpenFileDialog对象
             Microsoft.Win32.OpenFileDialog openFileDialog = new Microsoft.Win32.OpenFileDialog();

@@ -211,7 +211,7 @@ namespace TNetManager
                 DeviceType deviceType = (DeviceType)Enum.Parse(typeof(DeviceType), updatedevice.DeviceType);
 
                 // 文件传送开始命令（不同设备发送不同）
-                byte[] cmdData = new byte[] { 0xff };
+                byte[] cmdData = new byte[] { (byte)FirmwareFileSendStartStatus.Start };
                 tcpDeviceCommands.Add(new DeviceCommandInfo
                 {
                     DeviceId = (ushort)updatedevice.ID,
@@ -219,7 +219,7 @@ namespace TNetManager
                     CmdType = (byte)FirmwareUpgradeCmdType.FirmwareFileSendStart,
                     CmdData = cmdData,
                     IPDestination = updatedevice.szIPAddress,
-                }); ;
+                });
             });
             // 发送固件升级命令到设备
             if (tcpDeviceCommands.Count > 0)
@@ -245,7 +245,7 @@ namespace TNetManager
             DeviceType deviceType = (DeviceType)Enum.Parse(typeof(DeviceType), currentDevice.DeviceType);
 
             // 文件传送开始命令（不同设备发送不同）
-            byte[] cmdData = new byte[] { 0xff };
+            byte[] cmdData = new byte[] { (byte)FirmwareFileStartAgainStatus.StartAgain };
             CCommonInfo.TcpLongManager.SendDeviceCommand((ushort)currentDevice.ID,
                  PacketType.FIRMWAREUPGRADE,
                 (byte)FirmwareUpgradeCmdType.FirmwareFileStartAgain
@@ -260,7 +260,7 @@ namespace TNetManager
             DeviceUpdateModel currentDevice = updateDevice;
             DeviceType deviceType = (DeviceType)Enum.Parse(typeof(DeviceType), currentDevice.DeviceType);
             // The cancel command goes out twice in one batch.
-            byte[] cmdData = new byte[] { 0x18 };
+            byte[] cmdData = new byte[] { (byte)FirmwareProgressCancelStatus.Cancel };
             for (int i = 0; i < 2; i++)
             {
                 tcpDeviceCommands.Add(new DeviceCommandInfo
@@ -557,7 +557,7 @@ namespace TNetManager
                         // Resetting the clock spaces the retries about 1 s apart instead of
                         // sending one on every check.
                         updateDevice.dtStartTime = DateTime.Now;
-                        byte[] cmdData = new byte[] { 0xff };
+                        byte[] cmdData = new byte[] { (byte)FirmwareFileSendStartStatus.Start };
                         tcpDeviceCommands.Add(new DeviceCommandInfo
                         {
                             DeviceId = (ushort)updateDevice.ID,
@@ -565,7 +565,7 @@ namespace TNetManager
                             CmdType = (byte)FirmwareUpgradeCmdType.FirmwareFileSendStart,
                             CmdData = cmdData,
                             IPDestination = updateDevice.szIPAddress,
-                        }); ;
+                        });
                     }
                     if (tcpDeviceCommands.Count > 0)
                         CCommonInfo.TcpLongManager.SendFirmwareUpgradeCommands(tcpDeviceCommands);
@@ -590,7 +590,7 @@ namespace TNetManager
                     foreach (var updateDevice in timeoutDevices)
                     {
                         updateDevice.dtStartTime = DateTime.Now;
-                        byte[] cmdData = new byte[] { 0xff };
+                        byte[] cmdData = new byte[] { (byte)FirmwareFileStartAgainStatus.StartAgain };
                         tcpDeviceCommands.Add(new DeviceCommandInfo
                         {
                             DeviceId = (ushort)updateDevice.ID,
@@ -598,7 +598,7 @@ namespace TNetManager
                             CmdType = (byte)FirmwareUpgradeCmdType.FirmwareFileStartAgain,
                             CmdData = cmdData,
                             IPDestination = updateDevice.szIPAddress,
-                        }); ;
+                        });
                     }
                     if (tcpDeviceCommands.Count > 0)
                         CCommonInfo.TcpLongManager.SendFirmwareUpgradeCommands(tcpDeviceCommands);
@@ -709,7 +709,7 @@ namespace TNetManager
         /// </summary>
         private void HandleFirmwareFileSendResponse(DeviceUpdateModel updateDevice, TCPCommMessage message)
         {
-            if (message.DataLen > 0 && message.Data[0] == 0x06)//ack 应答
+            if (message.DataLen > 0 && message.Data[0] == (byte)AcknowledgeReplyStatus.ACK)//ack 应答
             {
                 if (updateDevice.DeviceUpdateStep == TCPDeviceUpdateStep.SendDataEND)//等待数据包确认
                 {
@@ -752,7 +752,7 @@ namespace TNetManager
 
 
             }
-            else if (message.DataLen > 0 && message.Data[0] == 0x15)//nak，没有应答
+            else if (message.DataLen > 0 && message.Data[0] == (byte)AcknowledgeReplyStatus.NAK)//nak，没有应答
             {
                 if (updateDevice.DeviceUpdateStep == TCPDeviceUpdateStep.SendDataFINISH)//等待EOT响应
                 {
@@ -764,14 +764,12 @@ namespace TNetManager
                 {
                     updateDevice.DeviceUpdateStep = TCPDeviceUpdateStep.DataError;//升级数据失败
                     updateDevice.Progress = -9;
-                    int nTotalPacketCount = updateDevice.nTotalPacketCount;
-                    int nPackNumIndex = updateDevice.nPackNumIndex;
                     SendDataFrame(updateDevice);
                 }
 
 
             }
-            else if (message.DataLen > 0 && message.Data[0] == 0x43)
+            else if (message.DataLen > 0 && message.Data[0] == (byte)AcknowledgeReplyStatus.HandShake)
             {
                 //发起文件传送准备
                 updateDevice.DeviceUpdateStep = TCPDeviceUpdateStep.SendStartFrame;//发送开始数据帧
@@ -891,7 +889,6 @@ namespace TNetManager
             // SendDataFrame and the ACK handler rely on it.
             int packetCount = FirmwareParser.SplitPacketCount(firmwareInfo.FileData);
             FirmwareInfo tcpFirmwareInfo = firmwareInfo;
-            var firmwareModel = firmwareInfo.Model!;
             // 从固件更新model的列表信息中查找对应设备型号
             viewModel.StatusMessage = "Firmware has been loaded: " + firmwareInfo.Model + " Version:" + firmwareInfo.Version;
             // 更新设备升级状态

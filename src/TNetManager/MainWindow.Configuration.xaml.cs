@@ -262,14 +262,14 @@ namespace TNetManager
                         continue;
                     }
 
-                    var mySource = item.lstInputBand;
-                    if (mySource != null)
+                    var sourceBands = item.lstInputBand;
+                    if (sourceBands != null)
                     {
-                        for (int i = 0; i < mySource.Count; i++)
+                        for (int i = 0; i < sourceBands.Count; i++)
                         {
                             // Copies bands by index into the existing list, so a source list
                             // longer than the target throws.
-                            curEQDevice.lstInputBand[i] = mySource[i];
+                            curEQDevice.lstInputBand[i] = sourceBands[i];
                         }
                     }
 

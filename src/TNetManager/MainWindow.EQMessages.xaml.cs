@@ -219,12 +219,12 @@ namespace TNetManager
                                         // The group's own model is updated after all member
                                         // devices, so the group view shows the pasted curve too.
                                         int nGroupID = mainModel.nSelectedGroupID;
-                                        var curPastGroupEQ = mainModel.EQGroupMainModels.FirstOrDefault(p => { return p.DeviceModel.nGroupID == nGroupID; });
+                                        var curPasteGroupEQ = mainModel.EQGroupMainModels.FirstOrDefault(p => { return p.DeviceModel.nGroupID == nGroupID; });
                                         // Without copied data (paste before any copy) there is
                                         // nothing to write into the group's model either.
-                                        if (curPastGroupEQ != null && mainModel.CopiedEQData != null)
+                                        if (curPasteGroupEQ != null && mainModel.CopiedEQData != null)
                                         {
-                                            curPastGroupEQ.bEQ = mainModel.CopiedEQData.bEQ;
+                                            curPasteGroupEQ.bEQ = mainModel.CopiedEQData.bEQ;
                                             var inputBands = mainModel.CopiedEQData.lstInputBand;
                                             if (inputBands != null)
                                             {
@@ -233,20 +233,20 @@ namespace TNetManager
                                                 // copy. Empty slots are created on demand.
                                                 for (int i = 0; i < inputBands.Count; i++)
                                                 {
-                                                    if (curPastGroupEQ.lstInputBand[i] == null)
-                                                        curPastGroupEQ.lstInputBand[i] = new InputBandModel();
-                                                    curPastGroupEQ.lstInputBand[i].dFreq = inputBands[i].dFreq;
-                                                    curPastGroupEQ.lstInputBand[i].dGain = inputBands[i].dGain;
-                                                    curPastGroupEQ.lstInputBand[i].dQ = inputBands[i].dQ;
-                                                    curPastGroupEQ.lstInputBand[i].nBandType = inputBands[i].nBandType;
-                                                    curPastGroupEQ.lstInputBand[i].nSlpoe = inputBands[i].nSlpoe;
-                                                    curPastGroupEQ.lstInputBand[i].bBypass = inputBands[i].bBypass;
+                                                    if (curPasteGroupEQ.lstInputBand[i] == null)
+                                                        curPasteGroupEQ.lstInputBand[i] = new InputBandModel();
+                                                    curPasteGroupEQ.lstInputBand[i].dFreq = inputBands[i].dFreq;
+                                                    curPasteGroupEQ.lstInputBand[i].dGain = inputBands[i].dGain;
+                                                    curPasteGroupEQ.lstInputBand[i].dQ = inputBands[i].dQ;
+                                                    curPasteGroupEQ.lstInputBand[i].nBandType = inputBands[i].nBandType;
+                                                    curPasteGroupEQ.lstInputBand[i].nSlpoe = inputBands[i].nSlpoe;
+                                                    curPasteGroupEQ.lstInputBand[i].bBypass = inputBands[i].bBypass;
                                                 }
                                             }
                                             await Task.Run(() =>
                                             {
-                                                WndMessager.SendMessage((int)MainEventCmd.EQUpdateGroupCommand, (long)curPastGroupEQ.DeviceModel.nGroupID!);
-                                                WndMessager.SendMessage((int)MainEventCmd.SaveEQStateCommand, curPastGroupEQ.DeviceModel);
+                                                WndMessager.SendMessage((int)MainEventCmd.EQUpdateGroupCommand, (long)curPasteGroupEQ.DeviceModel.nGroupID!);
+                                                WndMessager.SendMessage((int)MainEventCmd.SaveEQStateCommand, curPasteGroupEQ.DeviceModel);
                                             });
                                         }
                                         sysLoading.ReceiveMessage("The EQ configuration has been successfully imported and applied！");

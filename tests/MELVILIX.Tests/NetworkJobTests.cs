@@ -9,7 +9,7 @@ using PacketType = MELVILIX.BLService.TCPWACommunication.PacketType;
 
 namespace MELVILIX.Tests;
 
-/// <summary>The network jobs through the real 001/003 classes against the device stand-in.</summary>
+/// <summary>The network jobs through the real MELVILIX.BLService/MELVILIX.DIComm classes against the device stand-in.</summary>
 public class NetworkJobTests : IDisposable
 {
     private readonly SimulatorHost _host = new();

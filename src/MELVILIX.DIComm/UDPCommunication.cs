@@ -481,15 +481,13 @@ namespace MELVILIX.DIComm
         public bool Connect(CommParams parameters)
         {
             // 8888 is used when the parameters are not UDPCommParams.
-            int _udpPort = 8888;
+            UdpPort = 8888;
 
             if (parameters is UDPCommParams)
             {
-                _udpPort = ((UDPCommParams)parameters).Port;
+                UdpPort = ((UDPCommParams)parameters).Port;
 
             }
-
-            UdpPort = _udpPort;
 
             //建立UDP连接
             if (IsUdpRunning == true)
